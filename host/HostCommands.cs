@@ -1,0 +1,41 @@
+// Console commands that let a person at the host act in the stand-in world: wait, place things,
+// look at the local player's inventory.
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+
+namespace Host
+{
+    public static class HostCommands
+    {
+        public static void Register()
+        {
+            new Terminal.ConsoleCommand("wait", "[seconds] - let the game run", args => GameHost.Run(args.TryParameterFloat(1, 1f)));
+            new Terminal.ConsoleCommand("spawn", "[prefab] [amount] [distance] - place a prefab in front of the player", Spawn, isCheat: true);
+            new Terminal.ConsoleCommand("inventory", "- list the local player's items", args =>
+            {
+                foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
+                    args.Context.AddString($"{item.m_shared.m_name} x{item.m_stack}");
+                args.Context.AddString($"{Player.m_localPlayer.GetInventory().NrOfItems()} stacks");
+            });
+            new Terminal.ConsoleCommand("drops", "- list the items lying around the player", args =>
+            {
+                Vector3 from = Player.m_localPlayer.transform.position;
+                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d))
+                    args.Context.AddString($"{Utils.GetPrefabName(drop.gameObject)} x{drop.m_itemData.m_stack} at {Vector3.Distance(drop.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m");
+            });
+        }
+
+        private static void Spawn(Terminal.ConsoleEventArgs args)
+        {
+            GameObject prefab = args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null) { args.Context.AddString("Missing object " + (args.Length > 1 ? args[1] : "")); return; }
+            int amount = args.TryParameterInt(2, 1);
+            Transform player = Player.m_localPlayer.transform;
+            Vector3 at = player.position + player.forward * args.TryParameterFloat(3, 2f) + Vector3.up;
+            GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
+            if (go.GetComponent<ItemDrop>() is ItemDrop drop) { drop.m_itemData.m_stack = amount; drop.Save(); }
+            args.Context.AddString($"Spawned {Utils.GetPrefabName(go)} at {at}");
+        }
+    }
+}

@@ -1,0 +1,41 @@
+// Stand-in for the mod loader's logging: every log source writes its lines to standard output.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data)
+        {
+            lock (Console.Out) Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+        public void Dispose() => Logger.Sources.Remove(this);
+    }
+
+    public static class Logger
+    {
+        public static List<ManualLogSource> Sources { get; } = new List<ManualLogSource>();
+
+        public static ManualLogSource CreateLogSource(string sourceName)
+        {
+            var source = new ManualLogSource(sourceName);
+            Sources.Add(source);
+            return source;
+        }
+    }
+}

@@ -1,0 +1,117 @@
+// Stand-in for the game's creatures and players: Character, Humanoid (carries an Inventory and
+// picks items up) and Player (the local player, its frame and auto pickup).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Character : MonoBehaviour
+{
+    public static readonly List<Character> s_characters = new List<Character>();
+    public string m_name = "";
+    public ZNetView m_nview;
+    public Rigidbody m_body;
+    public float m_health = 10f;
+    public int m_level = 1;
+
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        s_characters.Add(this);
+    }
+
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+    public virtual bool IsPlayer() => false;
+    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
+    public void SetHealth(float health) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health); }
+    public float GetMaxHealth() => m_health;
+    public virtual bool IsDead() => GetHealth() <= 0f;
+    public float GetRadius() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.radius : 0.5f;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
+    public string GetHoverName() => m_name;
+    public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+}
+
+public class Humanoid : Character
+{
+    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
+
+    public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Puts a dropped item into the inventory and removes the drop from the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    {
+        ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
+        if (drop == null || !drop.CanPickup(autoPickupDelay) || !m_inventory.CanAddItem(drop.m_itemData)) return false;
+        drop.Load();
+        drop.m_itemData.m_pickedUp = true;
+        if (!m_inventory.AddItem(drop.m_itemData)) return false;
+        if (drop.m_nview) drop.m_nview.Destroy(); else Destroy(go);
+        return true;
+    }
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public float m_autoPickupRange = 2f;
+    public int m_autoPickupMask = ~0;
+    public string m_playerName = "Stranger";
+    public long m_playerID;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    private void Update()
+    {
+        if (m_localPlayer != this || IsDead()) return;
+        AutoPickup(Time.deltaTime);
+    }
+
+    public override bool IsPlayer() => true;
+    public static List<Player> GetAllPlayers() => s_players;
+    public string GetPlayerName() => m_playerName;
+    public long GetPlayerID() => m_playerID;
+    public void SetLocalPlayer() => m_localPlayer = this;
+
+    /// <summary>Pulls items within the pickup range towards the player at 15 m/s, never past it, and picks up
+    /// those closer than 0.3 m.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AutoPickup(float dt)
+    {
+        Vector3 pos = transform.position + Vector3.up;
+        foreach (Collider collider in Physics.OverlapSphere(pos, m_autoPickupRange, m_autoPickupMask))
+        {
+            ItemDrop item = collider.GetComponentInParent<ItemDrop>();
+            if (item == null || !item.m_autoPickup || !item.CanPickup() || !m_inventory.CanAddItem(item.m_itemData)) continue;
+            float num = Vector3.Distance(item.transform.position, pos);
+            float arrivalSpeed = num / dt;
+            if (num > m_autoPickupRange) continue;
+            if (num < 0.3f) { Pickup(item.gameObject); continue; }
+            item.transform.position = item.transform.position + Vector3.Normalize(pos - item.transform.position) * Math.Min(15f, arrivalSpeed) * dt;
+        }
+    }
+}

@@ -1,0 +1,140 @@
+// Stand-in for the game's scene and world services: ZNetScene (prefabs and live networked
+// objects), ObjectDB (item prefabs), ZoneSystem (zones and a flat ground), Utils, Piece, Game.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public void AddPrefab(GameObject prefab)
+    {
+        if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab);
+        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+    internal void RemoveInstance(ZDO zdo) { if (zdo != null) m_instances.Remove(zdo); }
+
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZNetView view = FindInstance(ZDOMan.instance.GetZDO(id));
+        return view ? view.gameObject : null;
+    }
+
+    public bool IsAreaReady(Vector3 point) => true;
+    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
+
+    /// <summary>Creates the scene object of a ZDO that has none, as when its zone loads.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.s_nextZDO = zdo;
+        GameObject go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        ZNetView.s_nextZDO = null;
+        return go;
+    }
+
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go ? go.GetComponent<ZNetView>() : null;
+        if (view && view.GetZDO() != null) view.Destroy();
+        else UnityEngine.Object.Destroy(go);
+    }
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+
+    private void Awake() { instance = this; }
+
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
+    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
+    public ItemDrop GetItemByName(string sharedName) =>
+        m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public const float c_ZoneSize = 64f;
+    public static ZoneSystem instance;
+    public float m_waterLevel = 30f;
+
+    private void Awake() { instance = this; }
+
+    public static Vector2i GetZone(Vector3 point) =>
+        new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+
+    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    /// <summary>The world is flat ground at height 32, above the water; colliders standing on it raise the floor.</summary>
+    public float GetGroundHeight(Vector3 p) => 32f;
+
+    public bool FindFloor(Vector3 p, out float height)
+    {
+        height = Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit hit, 1000f) ? Math.Max(hit.point.y, GetGroundHeight(p)) : GetGroundHeight(p);
+        return true;
+    }
+
+    public bool IsZoneLoaded(Vector3 point) => true;
+}
+
+public static class Utils
+{
+    /// <summary>The prefab's name: an instance's name without "(Clone)".</summary>
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
+    }
+
+    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+}
+
+public class Piece : MonoBehaviour
+{
+    public static readonly List<Piece> s_allPieces = new List<Piece>();
+    public string m_name = "";
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        s_allPieces.Add(this);
+    }
+
+    private void OnDestroy() => s_allPieces.Remove(this);
+
+    public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
+    public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static bool isModded;
+
+    private void Awake() { instance = this; }
+}

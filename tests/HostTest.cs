@@ -1,0 +1,27 @@
+// Each test starts a fresh world in the host, in a folder of its own, and stops it afterwards.
+using System;
+using System.IO;
+using Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class HostTest : IDisposable
+{
+    protected readonly string Folder = Path.Combine(Path.GetTempPath(), "host-test-" + Guid.NewGuid().ToString("N"));
+    protected readonly Player Player;
+
+    protected HostTest()
+    {
+        UnityEngine.Application.isBatchMode = false;
+        Player = GameHost.Start(Folder);
+    }
+
+    protected string ConfigFile(string guid) => Path.Combine(BepInEx.Paths.ConfigPath, guid + ".cfg");
+
+    public virtual void Dispose()
+    {
+        GameHost.Stop();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
