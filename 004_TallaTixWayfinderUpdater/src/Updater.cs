@@ -24,9 +24,9 @@ namespace TallaTix.WayfinderUpdater
                 return;
             }
             bool instanceOwned;
-            // The mutex name carries the user's SID, so one copy runs per user while other users
-            // on the machine are unaffected.
-            using (var mutex = new System.Threading.Mutex(true, @"Local\TallaTix.WayfinderUpdater." + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value, out instanceOwned))
+            // The mutex name carries the user's SID (the user name where the platform has no SIDs),
+            // so one copy runs per user while other users on the machine are unaffected.
+            using (var mutex = new System.Threading.Mutex(true, @"Local\TallaTix.WayfinderUpdater." + (Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Security.Principal.WindowsIdentity.GetCurrent().User.Value : Environment.UserName), out instanceOwned))
             {
                 if (!instanceOwned)
                 {
