@@ -142,13 +142,22 @@ public sealed class Machine : IDisposable
         return AssemblyName.GetAssemblyName(Path.Combine(profile, "BepInEx", "plugins", "Wayfinder", "ValheimWayfinder.dll")).Version.ToString(3);
     }
 
-    /// <summary>A process named valheim, as the running game.</summary>
-    public static Process Game()
+}
+
+/// <summary>The running game: a process named valheim, ended by Close or at the end of the test.</summary>
+public sealed class Game : IDisposable
+{
+    private readonly Process process;
+
+    public Game()
     {
-        string game = Path.Combine(Root, "valheim");
-        if (!File.Exists(game)) { File.Copy("/bin/sleep", game); Process.Start("chmod", "+x \"" + game + "\"").WaitForExit(); }
-        return Process.Start(game, "120");
+        string game = Path.Combine(Machine.Root, "valheim");
+        if (!File.Exists(game)) { File.Copy("/bin/sleep", game); Process.Start(new ProcessStartInfo("chmod", "+x \"" + game + "\"") { UseShellExecute = false }).WaitForExit(); }
+        process = Process.Start(new ProcessStartInfo(game, "120") { UseShellExecute = false });
     }
+
+    public void Close() { if (!process.HasExited) { process.Kill(); process.WaitForExit(); } }
+    public void Dispose() { Close(); process.Dispose(); }
 }
 
 /// <summary>The updater started as its program is, with these arguments; the test works its window
@@ -187,6 +196,11 @@ public sealed class Updater : IDisposable
         throw new TimeoutException("No such window opened.");
     }
 
+    public static void WaitFor(Func<bool> done)
+    {
+        for (var watch = Stopwatch.StartNew(); !done(); Thread.Sleep(50)) if (watch.ElapsedMilliseconds > 20000) throw new TimeoutException();
+    }
+
     public Updater Opened() { Window = WaitForm(f => f is UpdaterForm); return this; }
     public bool Ended(int milliseconds = 10000) { return ended.Wait(milliseconds); }
 
@@ -199,16 +213,31 @@ public sealed class Updater : IDisposable
         return text;
     }
 
-    /// <summary>Picks a folder in the open folder dialog and presses OK.</summary>
+    /// <summary>Opens the folder dialog's tree down to a folder, selects it and presses OK.</summary>
     public static void ChooseFolder(string folder)
     {
         Form dialog = WaitForm(f => f.GetType().Name == "DialogForm" && Find<TreeView>(f).Any());
         dialog.Invoke(new Action(() =>
         {
             TreeView tree = Find<TreeView>(dialog).First();
-            tree.GetType().GetProperty("SelectedPath", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(tree, folder);
+            tree.SelectedNode = Walk(tree.Nodes[0].Nodes, folder);
             Find<Button>(dialog).First(b => b.Text == "OK").PerformClick();
         }));
+    }
+
+    /// <summary>Follows the nodes whose folders lead to the one sought, through "My Computer".</summary>
+    private static TreeNode Walk(TreeNodeCollection nodes, string folder)
+    {
+        foreach (TreeNode node in nodes)
+        {
+            string path = (string)node.GetType().GetProperty("RealPath").GetValue(node);
+            if (path == folder) return node;
+            if (!path.Contains("://") && !folder.StartsWith(path.TrimEnd('/') + "/")) continue;
+            node.Expand();
+            TreeNode found = Walk(node.Nodes, folder);
+            if (found != null) return found;
+        }
+        return null;
     }
 
     private static IEnumerable<T> Find<T>(Control parent) where T : Control
@@ -235,9 +264,11 @@ public sealed class Updater : IDisposable
         throw new TimeoutException("The log never said \"" + text + "\":\n" + Log);
     }
 
+    /// <summary>Closes what the test left open, dialogs first, then the window.</summary>
     public void Dispose()
     {
-        if (Window != null && !Window.IsDisposed) Window.BeginInvoke(new Action(Window.Close));
+        foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToArray())
+            if (form.IsHandleCreated && !form.IsDisposed) form.Invoke(new Action(form.Close));
         Ended();
     }
 }
