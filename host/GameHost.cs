@@ -19,6 +19,7 @@ namespace Host
         public static Player Start(string gameFolder, string playerName = "Stranger")
         {
             Paths.SetGameRoot(gameFolder);
+            Application.persistentDataPath = Paths.GameRootPath;
             Player player = StandInGame.Start(playerName);
             HostCommands.Register();
             return player;

@@ -161,7 +161,7 @@ internal static class Commands
     Out(args, $"<color=yellow>{StatSync.Name(a)}</color> ({a.m_id})");
     // The split is on '\n' and each line has '\r' trimmed, so text with either line ending prints
     // as separate lines.
-    foreach (var line in Guide.AchievementsPanel.Compose(a, showSecrets: false).Split('\n'))
+    foreach (var line in Guide.AchievementsPanel.Compose(a, rich: false).Split('\n'))
       Out(args, line.TrimEnd('\r'));
     foreach (var req in Guide.Requirements.Sorted(a))
       Out(args, $"  {(req.Met ? "<color=green>[x]</color>" : "[ ]")} {req.Label} ({req.Progress})");

@@ -23,7 +23,7 @@ public class UnshamedPlugin : BaseUnityPlugin
   private static string ConfigFileName = ModGUID + ".cfg";
   private static string ConfigFileFullPath = BepInEx.Paths.ConfigPath + Path.DirectorySeparatorChar + ConfigFileName;
 
-  public static readonly ManualLogSource UnshamedLogger = Logger.CreateLogSource(ModName);
+  public static readonly ManualLogSource UnshamedLogger = BepInEx.Logging.Logger.CreateLogSource(ModName);
 
   private readonly Harmony _harmony = new(ModGUID);
 

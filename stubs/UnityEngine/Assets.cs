@@ -24,3 +24,8 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object { }
+}

@@ -102,9 +102,9 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            m_components.Add(new Transform { m_gameObject = this });
+            m_components.Add(components.Contains(typeof(RectTransform)) ? new RectTransform { m_gameObject = this } : new Transform { m_gameObject = this });
             s_all.Add(this);
-            foreach (Type type in components) AddComponent(type);
+            foreach (Type type in components.Where(t => t != typeof(RectTransform))) AddComponent(type);
         }
 
         public Transform transform => (Transform)m_components[0];
@@ -193,12 +193,14 @@ namespace UnityEngine
 
         internal GameObject CloneHierarchy(Dictionary<object, object> map, Transform parent)
         {
-            var copy = new GameObject(name) { layer = layer, tag = tag, m_activeSelf = m_activeSelf };
+            var copy = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { layer = layer, tag = tag, m_activeSelf = m_activeSelf };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.m_localPosition = transform.m_localPosition;
             copy.transform.m_localRotation = transform.m_localRotation;
             copy.transform.localScale = transform.localScale;
+            if (transform is RectTransform rect) ((RectTransform)copy.transform).CopyRect(rect);
+            var children = transform.m_children.ToList();
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var component in m_components.Skip(1))
             {
@@ -208,13 +210,14 @@ namespace UnityEngine
                 copy.m_components.Add(clone);
                 map[component] = clone;
             }
-            foreach (Transform child in transform.m_children.ToList())
+            foreach (Transform child in children)
                 child.gameObject.CloneHierarchy(map, copy.transform);
             return copy;
         }
 
         internal static void Remap(Component component, Dictionary<object, object> map)
         {
+            if (component is Transform) return; // the hierarchy is already wired by CloneHierarchy
             for (Type type = component.GetType(); type != null && type != typeof(Component); type = type.BaseType)
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -324,6 +327,15 @@ namespace UnityEngine
         {
             for (Transform t = this; t != null; t = t.m_parent) if (t == other) return true;
             return false;
+        }
+
+        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
         }
     }
 

@@ -114,4 +114,25 @@ public class Player : Humanoid
             item.transform.position = item.transform.position + Vector3.Normalize(pos - item.transform.position) * Math.Min(15f, arrivalSpeed) * dt;
         }
     }
+
+    /// <summary>Placements that won't count for building, owed for pieces the player removed.</summary>
+    public int m_buildRemoveDebt;
+
+    /// <summary>Sheltered when something stands over the player's head.</summary>
+    public bool InShelter() => Physics.Raycast(transform.position + Vector3.up * 2.5f, Vector3.up, out RaycastHit _, 30f);
+
+    /// <summary>1, plus 1 in shelter, plus the comfort pieces within 10 m: the best of each group, each other kind once.</summary>
+    public int GetComfortLevel()
+    {
+        if (!InShelter()) return 1;
+        var pieces = new List<Piece>();
+        Piece.GetAllComfortPiecesInRadius(transform.position, 10f, pieces);
+        pieces.Sort(SE_Rested.PieceComfortSort);
+        int comfort = 2;
+        for (int i = 0; i < pieces.Count; i++)
+            if (i == 0 || pieces[i].m_name != pieces[i - 1].m_name &&
+                (pieces[i].m_comfortGroup == Piece.ComfortGroup.None || pieces[i].m_comfortGroup != pieces[i - 1].m_comfortGroup))
+                comfort += pieces[i].GetComfort();
+        return comfort;
+    }
 }

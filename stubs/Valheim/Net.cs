@@ -281,6 +281,9 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime(2024, 1, 1).AddSeconds(GetTimeSeconds());
     public float GetWrappedDayTimeSeconds() => (float)(GetTimeSeconds() % 1800.0);
     public void SetNetTime(double time) => m_netTime = time - Time.time;
+
+    public World m_world = new World("Stand-in world");
+    public World GetWorld() => m_world;
 }
 
 public class ZRoutedRpc

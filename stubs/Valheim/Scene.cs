@@ -72,6 +72,12 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public ItemDrop GetItemByName(string sharedName) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+
+    public List<Recipe> m_recipes = new List<Recipe>();
+
+    /// <summary>Every piece prefab the player can build (the stand-in hides none).</summary>
+    public List<Piece> GetAllBuildPieces(bool includeHidden = false) =>
+        ZNetScene.instance ? ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -97,6 +103,10 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector3 point) => true;
+
+    /// <summary>The world's global keys (its modifiers), with their values.</summary>
+    public Dictionary<GlobalKeys, string> m_globalKeys = new Dictionary<GlobalKeys, string>();
+    public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
 }
 
 public static class Utils
@@ -129,6 +139,19 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+
+    [Flags] public enum UsageTagFlags { Hearth = 1, Sleeping = 2 }
+    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public UsageTagFlags m_usage;
+    public int m_comfort;
+    public ComfortGroup m_comfortGroup;
+    /// <summary>Pieces of each usage tag around the player, counted when a piece is placed; null until then.</summary>
+    public static int[] m_tagStats;
+
+    public int GetComfort() => m_comfort;
+
+    public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
+        pieces.AddRange(s_allPieces.Where(piece => piece && piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, p) < radius));
 }
 
 public class Game : MonoBehaviour
@@ -136,5 +159,22 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static bool isModded;
 
-    private void Awake() { instance = this; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake() { instance = this; }
+
+    public PlayerProfile m_playerProfile;
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>The character is saved when it leaves the world.</summary>
+    private void OnDestroy() => m_playerProfile?.Save();
+
+    /// <summary>Counts a stat for the character: always under Any, and under Pure while the character can get
+    /// achievements on a pure world. Then the achievements are checked.</summary>
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+    {
+        void Add(DifficultyRequirement d) => m_playerProfile.m_playerStats[(int)d].m_stats[stat] = m_playerProfile.GetStat(stat, d) + amount;
+        Add(DifficultyRequirement.Any);
+        if (Achievements.CanGetAchievements(false) && Achievements.IsPureWorld()) Add(DifficultyRequirement.Pure);
+        if (Achievements.m_instance) Achievements.m_instance.CheckAchievements();
+    }
 }

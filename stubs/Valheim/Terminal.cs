@@ -29,7 +29,7 @@ public class Terminal : MonoBehaviour
     {
         string[] words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
-        if (commands.TryGetValue(words[0].ToLower(), out ConsoleCommand command)) command.RunAction(new ConsoleEventArgs(text, this));
+        if (commands.TryGetValue(words[0].ToLower(), out ConsoleCommand command)) { Record(command); command.RunAction(new ConsoleEventArgs(text, this)); }
         else if (!silentFail) AddString("Unknown command: " + words[0]);
     }
 
@@ -47,7 +47,7 @@ public class Terminal : MonoBehaviour
         private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null,
+            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool onlyInWorld = false, ConsoleOptionsFetcher optionsFetcher = null,
             bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
             : this(command, description, isCheat, isNetwork, onlyServer, isSecret, onlyAdmin, optionsFetcher)
         {
@@ -115,6 +115,18 @@ public class Terminal : MonoBehaviour
             Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out int v) ? v : defaultValue;
         public float TryParameterFloat(int parameterIndex, float defaultValue = 1f) =>
             Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
+    }
+
+    /// <summary>The character remembers each command it used; a cheat marks the character and the world as cheated.</summary>
+    private static void Record(ConsoleCommand command)
+    {
+        PlayerProfile profile = Game.instance ? Game.instance.GetPlayerProfile() : null;
+        if (profile == null) return;
+        Dictionary<string, float> known = profile.m_playerStats[0].m_knownCommands;
+        known[command.Command] = (known.TryGetValue(command.Command, out float times) ? times : 0f) + 1f;
+        if (!command.IsCheat) return;
+        profile.m_usedCheats = true;
+        if (ZNet.instance) ZNet.instance.GetWorld().m_cheated = true;
     }
 }
 
