@@ -1,7 +1,11 @@
 // Console commands that let a person at the host act in the stand-in world: wait, place things,
 // look at the local player's inventory.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Host
@@ -24,6 +28,70 @@ namespace Host
                 foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d))
                     args.Context.AddString($"{Utils.GetPrefabName(drop.gameObject)} x{drop.m_itemData.m_stack} at {Vector3.Distance(drop.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m");
             });
+            new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
+            new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
+            new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
+            {
+                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && (v.GetComponent<Smelter>() || v.GetComponent<CookingStation>() || v.GetComponent<Fireplace>())))
+                {
+                    ZDO zdo = view.GetZDO();
+                    string slots = string.Join(" ", Enumerable.Range(0, view.GetComponent<CookingStation>() ? view.GetComponent<CookingStation>().m_slots.Length : 0).Select(i => $"[{zdo.GetString("slot" + i)}:{zdo.GetInt("slotstatus" + i)}]"));
+                    args.Context.AddString($"{view.GetPrefabName()} owner {zdo.GetOwner()}: queued {zdo.GetInt("queued")} {string.Join(",", Enumerable.Range(0, zdo.GetInt("queued")).Select(i => zdo.GetString("item" + i)))} fuel {zdo.GetFloat("fuel").ToString("F1", CultureInfo.InvariantCulture)} {slots}");
+                }
+            });
+            new Terminal.ConsoleCommand("ward", "[on|off|permit ID|radius R] - switch the nearest ward, permit a player on it or set its radius", args =>
+            {
+                PrivateArea ward = Nearest<PrivateArea>();
+                if (ward == null) { args.Context.AddString("No ward"); return; }
+                if (args.Length > 1 && (args[1] == "on" || args[1] == "off")) ward.SetEnabled(args[1] == "on");
+                if (args.Length > 2 && args[1] == "permit") ward.AddPermitted(long.Parse(args[2]));
+                if (args.Length > 2 && args[1] == "radius") ward.m_radius = float.Parse(args[2], CultureInfo.InvariantCulture);
+                args.Context.AddString($"ward enabled {ward.IsEnabled()} radius {ward.m_radius}");
+            });
+            new Terminal.ConsoleCommand("peer", "[uid] - connect peer uid; the following lines and frames run as it", args =>
+            {
+                ZNet.instance.AddPeer(args.TryParameterInt(1, 2));
+                ZNet.ActAs(args.TryParameterInt(1, 2));
+                args.Context.AddString("Acting as peer " + ZNet.GetUID());
+            });
+            new Terminal.ConsoleCommand("reload", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
+            {
+                List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
+                foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
+                foreach (ZDO zdo in zdos) ZNetScene.instance.CreateObject(zdo);
+                args.Context.AddString($"Reloaded {zdos.Count} objects");
+            });
+            new Terminal.ConsoleCommand("config", "[guid] [section] [key] [value] - change a loaded plugin's setting, as a configuration manager does", args =>
+            {
+                BaseUnityPlugin plugin = args.Length > 4 && Chainloader.PluginInfos.TryGetValue(args[1], out PluginInfo info) ? info.Instance : null;
+                if (plugin == null || !plugin.Config.TryGetValue(new ConfigDefinition(args[2], args[3]), out ConfigEntryBase entry)) { args.Context.AddString("No such setting"); return; }
+                entry.SetSerializedValue(args[4]);
+                args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
+            });
+        }
+
+        private static T Nearest<T>() where T : Component =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+
+        private static void Place(Terminal.ConsoleEventArgs args)
+        {
+            GameObject prefab = args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null || !prefab.GetComponent<Piece>()) { args.Context.AddString("Missing piece " + (args.Length > 1 ? args[1] : "")); return; }
+            Transform player = Player.m_localPlayer.transform;
+            GameObject go = Object.Instantiate(prefab, player.position + player.forward * args.TryParameterFloat(2, 2f), Quaternion.identity);
+            go.GetComponent<Piece>().SetCreator(args.Length > 3 ? long.Parse(args[3]) : Player.m_localPlayer.GetPlayerID());
+            if (go.GetComponent<PrivateArea>() is PrivateArea ward) ward.SetEnabled(true);
+            args.Context.AddString($"Placed {Utils.GetPrefabName(go)} at {go.transform.position}");
+        }
+
+        private static void Chest(Terminal.ConsoleEventArgs args)
+        {
+            Container chest = Nearest<Container>();
+            if (chest == null) { args.Context.AddString("No chest"); return; }
+            if (args.Length > 1 && (args[1] == "private" || args[1] == "public")) chest.m_privacy = args[1] == "private" ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;
+            else if (args.Length > 1 && ObjectDB.instance.GetItemPrefab(args[1]) is GameObject item) chest.GetInventory().AddItem(item, args.TryParameterInt(2, 1));
+            string items = string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Utils.GetPrefabName(i.m_dropPrefab)} x{i.m_stack}"));
+            args.Context.AddString($"{Utils.GetPrefabName(chest.gameObject)} ({chest.m_privacy}, owner {chest.m_nview.GetZDO().GetOwner()}): {items}");
         }
 
         private static void Spawn(Terminal.ConsoleEventArgs args)

@@ -56,7 +56,8 @@ public class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanPickup(bool autoPickupDelay = true) => m_nview && m_nview.IsValid();
 
-    public static void SaveToZDO(ItemData item, ZDO zdo)
+    /// <summary>version: the item data format; -1 writes the current one, the only one the stand-in has.</summary>
+    public static void SaveToZDO(ItemData item, ZDO zdo, int version = -1)
     {
         zdo.Set("stack", item.m_stack);
         zdo.Set("durability", item.m_durability);
@@ -73,6 +74,11 @@ public class ItemDrop : MonoBehaviour
             zdo.Set("data_" + i, pair.Key);
             zdo.Set("data__" + i++, pair.Value);
         }
+        var blob = new ZPackage();
+        blob.Write(item.m_stack); blob.Write(item.m_durability); blob.Write(item.m_quality); blob.Write(item.m_variant); blob.Write(item.m_crafterID);
+        blob.Write(item.m_crafterName); blob.Write(item.m_worldLevel); blob.Write(item.m_pickedUp); blob.Write(item.m_cheated);
+        foreach (var pair in item.m_customData) { blob.Write(pair.Key); blob.Write(pair.Value); }
+        zdo.Set("itemData", blob.GetArray());
     }
 
     public static void LoadFromZDO(ItemData item, ZDO zdo)
@@ -128,6 +134,7 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material
             && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Trophy;
         public override string ToString() => $"{m_shared.m_name} x{m_stack}";
+        public bool m_cheated;
     }
 
     public enum ItemType
@@ -149,6 +156,29 @@ public class ItemDrop : MonoBehaviour
         public bool m_teleportable = true;
         public int m_value;
         public Sprite[] m_icons = Array.Empty<Sprite>();
+    }
+
+    private void Start() => InvokeRepeating(nameof(SlowUpdate), 1f, 1f);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SlowUpdate()
+    {
+        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) AutoStackItems();
+    }
+
+    /// <summary>Merges drops of the same item lying within 2 m into this one while the stack has room.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AutoStackItems()
+    {
+        foreach (ItemDrop other in s_instances.ToList())
+        {
+            if (other == this || !other || !other.m_nview || !other.m_nview.IsOwner() || Utils.GetPrefabName(other.gameObject) != Utils.GetPrefabName(gameObject)
+                || other.m_itemData.m_quality != m_itemData.m_quality || m_itemData.m_stack + other.m_itemData.m_stack > m_itemData.m_shared.m_maxStackSize
+                || Vector3.Distance(other.transform.position, transform.position) > 2f) continue;
+            m_itemData.m_stack += other.m_itemData.m_stack;
+            other.m_nview.Destroy();
+            Save();
+        }
     }
 }
 

@@ -45,7 +45,7 @@ public static class StringExtensionMethods
 
 public partial class ZDO
 {
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private long m_owner;
     private int m_prefab;
     private Vector3 m_position;
@@ -63,18 +63,18 @@ public partial class ZDO
 
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((typeof(T), hash), out object v) && v is T t ? t : defaultValue;
 
-    private void SetValue(int hash, object value)
+    private void SetValue<T>(int hash, T value)
     {
-        if (m_values.TryGetValue(hash, out object old) && Equals(old, value)) return;
-        m_values[hash] = value;
+        if (m_values.TryGetValue((typeof(T), hash), out object old) && Equals(old, value)) return;
+        m_values[(typeof(T), hash)] = value;
         DataRevision++;
     }
 
-    private bool Remove(int hash)
+    private bool Remove<T>(int hash)
     {
-        if (!m_values.Remove(hash)) return false;
+        if (!m_values.Remove((typeof(T), hash))) return false;
         DataRevision++;
         return true;
     }
@@ -126,10 +126,10 @@ public partial class ZDO
         return user == 0L || id == 0u ? ZDOID.None : new ZDOID(user, id);
     }
 
-    public bool RemoveInt(int hash) => Remove(hash);
-    public bool RemoveFloat(int hash) => Remove(hash);
-    public bool RemoveLong(int hash) => Remove(hash);
-    public bool RemoveVec3(int hash) => Remove(hash);
+    public bool RemoveInt(int hash) => Remove<int>(hash);
+    public bool RemoveFloat(int hash) => Remove<float>(hash);
+    public bool RemoveLong(int hash) => Remove<long>(hash);
+    public bool RemoveVec3(int hash) => Remove<Vector3>(hash);
 
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
@@ -311,7 +311,7 @@ public class ZRoutedRpc
     internal static void Deliver(long target, long sender, Delegate f, object[] parameters)
     {
         long previous = ZNet.ActAs(target);
-        try { f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray()); }
+        try { f.DynamicInvoke(new object[] { sender }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray()); }
         catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
         finally { ZNet.ActAs(previous); }
     }
