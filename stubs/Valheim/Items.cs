@@ -158,15 +158,20 @@ public class ItemDrop : MonoBehaviour
         public Sprite[] m_icons = Array.Empty<Sprite>();
     }
 
-    private void Start() => InvokeRepeating(nameof(SlowUpdate), 1f, 1f);
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SlowUpdate()
+    private void Start()
     {
+        InvokeRepeating(nameof(SlowUpdate), 1f, 1f);
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) AutoStackItems();
     }
 
-    /// <summary>Merges drops of the same item lying within 2 m into this one while the stack has room.</summary>
+    /// <summary>Once a second the owner records where the drop lies.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SlowUpdate()
+    {
+        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+    }
+
+    /// <summary>When a drop lands, the drops of the same item lying within 2 m merge into it while its stack has room.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AutoStackItems()
     {
