@@ -82,5 +82,7 @@ public static partial class StandInGame
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
+        yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
+        foreach (GameObject prefab in StationPrefabs()) yield return prefab;
     }
 }
