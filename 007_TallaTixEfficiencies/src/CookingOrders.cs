@@ -366,7 +366,7 @@ namespace TallaTix.Efficiencies
                 source = inventory;
                 cheated = found.m_cheated;
                 // A tier above 1 banks extra loads for this ingredient.
-                int tier = ForgeRules.Tier(level, 25, Random.value);
+                int tier = ForgeRules.Tier(level, 25, Random.value, 100f, 50f, 25f);
                 saved = tier > 1;
                 credits = tier;
                 data.Set(CreditCheat + suffix, cheated);
@@ -397,7 +397,7 @@ namespace TallaTix.Efficiencies
             // of zero means no batch, so the vanilla timer and burning apply.
             data.Set(rack.BatchKeys[slot],
                     level * 10 + (roll
-                ? ForgeRules.Tier(level, 50, Random.value)
+                ? ForgeRules.Tier(level, 50, Random.value, 100f, 50f, 25f)
                 : 1));
             // Credits count the loads still owed by one taken ingredient. A tier of 3 stores 3
             // minus this load, which leaves 2 loads that skip the chest.

@@ -91,7 +91,7 @@ internal static class FarmPlot
 	public static (bool digOnly, bool spent, int rest) UseSeed(int rank, int remaining, double roll)
 	{
 		// A reserve above zero is used before the rank is rolled again.
-		var cells = remaining > 0 ? remaining : ForgeRules.Tier(rank, 25, roll);
+		var cells = remaining > 0 ? remaining : ForgeRules.Tier(rank, 25, roll, 100f, 50f, 25f);
 		// Example: reserve 3 gives (false, true, 2). A rolled 1 with no reserve gives (true,
 		// false, 0).
 		return (cells <= 1, remaining > 0 || cells > 1, cells - 1);

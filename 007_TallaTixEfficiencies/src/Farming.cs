@@ -347,7 +347,7 @@ static class Farming
     [HarmonyPatch(typeof(Player),nameof(Player.RaiseSkill),new Type[]{typeof(Skills.SkillType),typeof(float)})]
     static class Training {static void Prefix(Player __instance,Skills.SkillType skill,ref float value){if(__instance!=Player.m_localPlayer || skill!=Skill || value<=0) return;var skills=Gathering.skillRecord(__instance.GetSkills(),Skill);value=ForgeRules.TrainingXp((int)skills.m_level,Gathering.requiredXp(skills),value*.5f);}}
     static int Level(Player p) {return Mathf.Clamp(Mathf.FloorToInt(Gathering.skillRecord(p.GetSkills(),Skill).m_level),1,100);}
-    static int Roll(int rank,int unlock){return Tier(rank,unlock,UnityEngine.Random.value);}
+    static int Roll(int rank,int unlock){return Tier(rank,unlock,UnityEngine.Random.value,100f,50f,25f);}
     static void Stamp(Plant plant,Player p,int rank,bool saved)
     {
         var view=plant.GetComponent<ZNetView>();if(!view || !view.IsValid() || !view.IsOwner()) return;

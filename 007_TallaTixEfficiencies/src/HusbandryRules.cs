@@ -16,7 +16,7 @@ internal static class HusbandryRules
     /// </summary>
     internal static bool ConfirmedMeal(long previous, long current) { return current > previous; }
     internal static int Limit(int original, int rank, int extra)
-    { return original + (int)Math.Ceiling(Math.Min(10, Math.Max(0, extra)) * ForgeRules.Chance(rank, 25) / 100f); }
+    { return original + (int)Math.Ceiling(Math.Min(10, Math.Max(0, extra)) * ForgeRules.Chance(rank, 25, 100f) / 100f); }
     internal static int BirthLevel(int inherited, int rank, int chance, double roll)
     {
         // Only levels 1 and 2 can rise. chance is clamped to 0..25.

@@ -361,7 +361,7 @@ internal static class Mining
     /// Adds one extra copy of each ore drop per 50 levels, plus a chance for one more copy from
     /// the remaining levels.
     /// </summary>
-    [HarmonyPatch(typeof(DropTable), nameof(DropTable.GetDropList), Type.EmptyTypes)]
+    [HarmonyPatch(typeof(DropTable), nameof(DropTable.GetDropList), new Type[0])]
     private static class OreYield
     {
         private static void Postfix(DropTable __instance, List<GameObject> __result)

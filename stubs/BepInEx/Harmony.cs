@@ -11,5 +11,13 @@ namespace HarmonyLib
 
         /// <summary>Removes this instance's own patches, never another owner's.</summary>
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+
+        /// <summary>The fork's Patch with an IL manipulator as sixth patch kind; Lib.Harmony has none, so only null is taken.</summary>
+        public static System.Reflection.MethodInfo Patch(this Harmony harmony, System.Reflection.MethodBase original, HarmonyMethod prefix, HarmonyMethod postfix,
+            HarmonyMethod transpiler, HarmonyMethod finalizer, HarmonyMethod ilmanipulator)
+        {
+            if (ilmanipulator != null) throw new NotSupportedException("IL manipulators are not supported.");
+            return harmony.Patch(original, prefix, postfix, transpiler, finalizer);
+        }
     }
 }

@@ -10,6 +10,12 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { }
+        public TextureWrapMode wrapMode { get; set; }
+        private Color32[] m_pixels;
+        public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
+        public Color32[] GetPixels32() => m_pixels ?? new Color32[width * height];
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class Sprite : Object

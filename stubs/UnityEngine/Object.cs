@@ -58,6 +58,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, null, null, parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, null, null, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
@@ -102,9 +103,10 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            m_components.Add(new Transform { m_gameObject = this });
+            bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            m_components.Add(rect ? new RectTransform { m_gameObject = this } : new Transform { m_gameObject = this });
             s_all.Add(this);
-            foreach (Type type in components) AddComponent(type);
+            foreach (Type type in components) if (type != typeof(RectTransform)) AddComponent(type);
         }
 
         public Transform transform => (Transform)m_components[0];

@@ -88,6 +88,8 @@ namespace UnityEngine
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = AllLayers) => OverlapSphere(position, radius, layerMask).Length > 0;
 
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask);
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
             hitInfo = default;
@@ -112,6 +114,8 @@ namespace UnityEngine
             }
             return found;
         }
+
+        public static bool queriesHitTriggers { get; set; } = true;
     }
 
     public struct RaycastHit
@@ -122,5 +126,15 @@ namespace UnityEngine
         public Collider collider;
         public Transform transform => collider ? collider.transform : null;
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>What a collision reports: the other collider and the speed they met at.</summary>
+    public class Collision
+    {
+        public Collider collider { get; set; }
+        public Vector3 relativeVelocity { get; set; }
     }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
@@ -15,11 +15,12 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     public int m_level = 1;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         s_characters.Add(this);
+        if (m_nview && m_nview.GetZDO() != null) RegisterRPCs();
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -28,7 +29,7 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public void SetHealth(float health) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health); }
-    public float GetMaxHealth() => m_health;
+    public float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
     public virtual bool IsDead() => GetHealth() <= 0f;
     public float GetRadius() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.radius : 0.5f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
@@ -37,11 +38,11 @@ public class Character : MonoBehaviour
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -63,7 +64,7 @@ public class Humanoid : Character
     }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -72,7 +73,7 @@ public class Player : Humanoid
     public string m_playerName = "Stranger";
     public long m_playerID;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);

@@ -18,7 +18,7 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => $"({x}, {y})";
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
@@ -101,7 +101,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    public class ItemData
+    public partial class ItemData
     {
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -128,7 +128,6 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material
             && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Trophy;
         public override string ToString() => $"{m_shared.m_name} x{m_stack}";
-    }
 
     public enum ItemType
     {
@@ -137,7 +136,7 @@ public class ItemDrop : MonoBehaviour
         Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
     }
 
-    public class SharedData
+    public partial class SharedData
     {
         public string m_name = "";
         public string m_description = "";
@@ -150,9 +149,10 @@ public class ItemDrop : MonoBehaviour
         public int m_value;
         public Sprite[] m_icons = Array.Empty<Sprite>();
     }
+    }
 }
 
-public class Inventory
+public partial class Inventory
 {
     public string m_name;
     public int m_width;
@@ -174,9 +174,9 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public int CountItems(string name, int quality = -1) =>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
+    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
@@ -243,7 +243,7 @@ public class Inventory
         return true;
     }
 
-    public void RemoveItem(string name, int amount, int itemQuality = -1)
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
         {
@@ -258,10 +258,8 @@ public class Inventory
 
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public void Changed() => Changed(true, true);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed(bool updateWeight, bool updateSlots) => m_onChanged?.Invoke();
+    public void Changed(bool updateWeight = true, bool updateSlots = true) => m_onChanged?.Invoke();
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_stack < a.m_shared.m_maxStackSize && a.m_shared.m_maxStackSize > 1;
@@ -285,6 +283,7 @@ public class Inventory
             pkg.Write(item.m_pickedUp);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+            pkg.Write(item.m_cheated);
         }
     }
 
@@ -294,22 +293,20 @@ public class Inventory
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(pkg.ReadString());
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = pkg.ReadInt();
-            item.m_durability = pkg.ReadSingle();
-            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
-            item.m_equipped = pkg.ReadBool();
-            item.m_quality = pkg.ReadInt();
-            item.m_variant = pkg.ReadInt();
-            item.m_crafterID = pkg.ReadLong();
-            item.m_crafterName = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
+            int prefab = pkg.ReadString().GetStableHashCode();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            int x = pkg.ReadInt(), y = pkg.ReadInt();
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            int worldLevel = pkg.ReadInt();
+            bool pickedUp = pkg.ReadBool();
+            var customData = new Dictionary<string, string>();
             int data = pkg.ReadInt();
-            for (int d = 0; d < data; d++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            m_inventory.Add(item);
+            for (int d = 0; d < data; d++) customData[pkg.ReadString()] = pkg.ReadString();
+            AddItem(prefab, stack, durability, x, y, equipped, quality, variant, crafterID, crafterName, customData, worldLevel, pickedUp, pkg.ReadBool());
         }
         Changed(false, false);
     }

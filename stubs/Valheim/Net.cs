@@ -153,7 +153,7 @@ public partial class ZDO
 }
 
 /// <summary>The table of every ZDO in the world.</summary>
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -233,7 +233,7 @@ public class ZPackage
 }
 
 /// <summary>The session: this process is the server, and every peer is an id in it.</summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
@@ -283,7 +283,7 @@ public class ZNet : MonoBehaviour
     public void SetNetTime(double time) => m_netTime = time - Time.time;
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
@@ -318,7 +318,7 @@ public class ZRoutedRpc
 }
 
 /// <summary>Joins a scene object to its ZDO and carries the object's RPCs.</summary>
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     internal static ZDO s_nextZDO;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -61,12 +61,12 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
@@ -74,13 +74,13 @@ public class ObjectDB : MonoBehaviour
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
@@ -99,7 +99,7 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => true;
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab's name: an instance's name without "(Clone)".</summary>
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
@@ -113,7 +113,7 @@ public static class Utils
     public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
@@ -131,10 +131,10 @@ public class Piece : MonoBehaviour
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static bool isModded;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's ZDO key table: each s_X is the stable hash of "X", so the string key
 // "X" and ZDOVars.s_X address the same entry.
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_cheatedQueued = "cheatedQueued".GetStableHashCode();
     public static readonly int s_content = "content".GetStableHashCode();

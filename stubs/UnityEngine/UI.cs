@@ -1,0 +1,123 @@
+// Stand-in for the engine's UI: rect transforms, fonts, events, and the UI widgets (image, text,
+// button, toggle, input field, layout group) and TextMesh Pro's text, holding their state.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; }
+        public Vector2 anchorMax { get; set; }
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+    }
+
+    public class Font : Object { }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in m_calls.ToArray()) call(arg0); }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    using UnityEngine.Events;
+
+    public class Graphic : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+        public bool preserveAspect { get; set; }
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; }
+        public int resizeTextMaxSize { get; set; }
+        public bool supportRichText { get; set; } = true;
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        /// <summary>A click: runs the listeners when the button can be pressed.</summary>
+        public void Press() { if (interactable && isActiveAndEnabled) onClick.Invoke(); }
+    }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        private bool m_isOn;
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
+    }
+
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public class OnChangeEvent : UnityEvent<string> { }
+        private string m_text = "";
+        public ContentType contentType { get; set; }
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public string text { get => m_text; set { if (m_text == value) return; m_text = value ?? ""; if (textComponent) textComponent.text = m_text; onValueChanged.Invoke(m_text); } }
+    }
+
+    public abstract class LayoutGroup : MonoBehaviour { }
+}
+
+namespace TMPro
+{
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        public string text { get; set; } = "";
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+}
