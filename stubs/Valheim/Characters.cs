@@ -1,6 +1,7 @@
 // Stand-in for the game's creatures and players: Character, Humanoid (carries an Inventory and
 // picks items up) and Player (the local player, its frame and auto pickup).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -35,6 +36,7 @@ public class Character : MonoBehaviour
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     public string GetHoverName() => m_name;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
 
 public class Humanoid : Character
@@ -60,6 +62,52 @@ public class Humanoid : Character
         if (!m_inventory.AddItem(drop.m_itemData)) return false;
         if (drop.m_nview) drop.m_nview.Destroy(); else Destroy(go);
         return true;
+    }
+
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_rightItem;
+
+    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_leftItem == item || m_rightItem == item);
+    public virtual GameObject GetHoverObject() => null;
+
+    /// <summary>A shield goes to the left hand, other equipment to the right. The left item's prefab
+    /// hash is kept in the ZDO, where every peer sees what the character holds.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!item.IsEquipable()) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { UnequipItem(m_leftItem); m_leftItem = item; }
+        else { UnequipItem(m_rightItem); m_rightItem = item; }
+        item.m_equipped = true;
+        ShowLeftItem();
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        ShowLeftItem();
+    }
+
+    private void ShowLeftItem()
+    {
+        if (m_nview && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_leftItem, m_leftItem?.m_dropPrefab ? Utils.GetPrefabName(m_leftItem.m_dropPrefab).GetStableHashCode() : 0);
+    }
+
+    /// <summary>Uses an item from the hotbar on the object looked at; if that takes no item, equips or
+    /// unequips it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        GameObject hover = GetHoverObject();
+        Interactable target = hover && !fromInventoryGui ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
     }
 }
 
@@ -113,5 +161,54 @@ public class Player : Humanoid
             if (num < 0.3f) { Pickup(item.gameObject); continue; }
             item.transform.position = item.transform.position + Vector3.Normalize(pos - item.transform.position) * Math.Min(15f, arrivalSpeed) * dt;
         }
+    }
+
+    public GameObject m_hovering;
+    public bool m_teleporting;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot;
+
+    public override GameObject GetHoverObject() => m_hovering;
+
+    /// <summary>Uses the object: the first Interactable on it or its parents.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Starts a teleport; the player lands at the target in the next frame.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting()) return false;
+        m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        StartCoroutine(Land());
+        return true;
+    }
+
+    private IEnumerator Land()
+    {
+        yield return null;
+        transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        m_teleporting = false;
+    }
+
+    /// <summary>Builds a piece: takes its resources from the inventory, unless some are missing, and
+    /// places it as built by this player.</summary>
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        if (piece.m_resources.Any(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
+        foreach (Piece.Requirement r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID());
+        return true;
     }
 }

@@ -128,20 +128,20 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material
             && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Trophy;
         public override string ToString() => $"{m_shared.m_name} x{m_stack}";
-    }
 
-    public enum ItemType
-    {
-        None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-        Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-        Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
+        public enum ItemType
+        {
+            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
+            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
+            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
+        }
     }
 
     public class SharedData
     {
         public string m_name = "";
         public string m_description = "";
-        public ItemType m_itemType = ItemType.Material;
+        public ItemData.ItemType m_itemType = ItemData.ItemType.Material;
         public int m_maxStackSize = 1;
         public int m_maxQuality = 1;
         public float m_maxDurability = 100f;
@@ -149,6 +149,7 @@ public class ItemDrop : MonoBehaviour
         public bool m_teleportable = true;
         public int m_value;
         public Sprite[] m_icons = Array.Empty<Sprite>();
+        public PieceTable m_buildPieces;
     }
 }
 

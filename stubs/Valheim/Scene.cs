@@ -59,6 +59,14 @@ public class ZNetScene : MonoBehaviour
         if (view && view.GetZDO() != null) view.Destroy();
         else UnityEngine.Object.Destroy(go);
     }
+
+    /// <summary>Creates the objects of ZDOs that have none, as the game does in the loaded area.</summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.All())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -72,6 +80,8 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public ItemDrop GetItemByName(string sharedName) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+
+    public List<Recipe> m_recipes = new List<Recipe>();
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -129,6 +139,17 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+
+    public string m_description = "";
+    public Requirement[] m_resources = Array.Empty<Requirement>();
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+    }
 }
 
 public class Game : MonoBehaviour

@@ -32,6 +32,8 @@ public static partial class StandInGame
         }
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
+        s_main.AddComponent<MessageHud>();
+        s_main.AddComponent<Minimap>();
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
         player.m_playerID = ServerUid * 1000 + 1;
@@ -62,7 +64,7 @@ public static partial class StandInGame
     }
 
     /// <summary>Makes an item prefab with its shared data.</summary>
-    public static GameObject Item(string name, string sharedName, int maxStack, ItemDrop.ItemType type = ItemDrop.ItemType.Material, float weight = 1f)
+    public static GameObject Item(string name, string sharedName, int maxStack, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, float weight = 1f)
     {
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
         go.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
@@ -80,6 +82,7 @@ public static partial class StandInGame
         yield return Item("Wood", "$item_wood", 50);
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
-        yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemType.Material, 0.01f);
+        yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
+        foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
     }
 }
