@@ -50,15 +50,6 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => sharedMaterial == null ? new Material[0] : new[] { sharedMaterial }; set => sharedMaterial = value != null && value.Length > 0 ? value[0] : null; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-    }
-
     public class MeshRenderer : Renderer { }
 
     public class SpriteRenderer : Renderer
@@ -68,26 +59,6 @@ namespace UnityEngine
     }
 
     public enum LineTextureMode { Stretch, Tile }
-
-    public class LineRenderer : Renderer
-    {
-        private Vector3[] m_positions = new Vector3[0];
-        public int positionCount { get => m_positions.Length; set => System.Array.Resize(ref m_positions, value); }
-        public bool useWorldSpace { get; set; } = true;
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public Vector2 textureScale { get; set; } = Vector2.one;
-        public bool generateLightingData { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
-        public void SetPositions(Vector3[] positions) { m_positions = (Vector3[])positions.Clone(); }
-    }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }

@@ -7,121 +7,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Container : MonoBehaviour
-{
-    public enum PrivacySetting { Private, Group, Public }
-
-    public string m_name = "Chest";
-    public int m_width = 3;
-    public int m_height = 2;
-    public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuardStone = true;
-    public bool m_autoDestroyEmpty;
-    public Vagon m_wagon;
-    public ZNetView m_rootObjectOverride;
-    public ZNetView m_nview;
-    public Inventory m_inventory;
-    private uint m_lastRevision = uint.MaxValue;
-    private bool m_inUse;
-    private bool m_loading;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
-    {
-        m_nview = m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>();
-        if (!m_nview || m_nview.GetZDO() == null) return;
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
-        m_inventory.m_onChanged = OnContainerChanged;
-        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
-        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
-        Load();
-    }
-
-    private void Update()
-    {
-        if (m_nview && m_nview.IsValid()) CheckForChanges();
-    }
-
-    public Inventory GetInventory() => m_inventory;
-    public bool IsInUse() => m_inUse;
-    public bool IsOwner() => m_nview && m_nview.IsOwner();
-
-    /// <summary>A player opens (true) or closes (false) the chest.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetInUse(bool inUse)
-    {
-        if (!m_nview.IsValid() || m_inUse == inUse) return;
-        m_inUse = inUse;
-        if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
-        if (!inUse) Save();
-    }
-
-    /// <summary>Whether that player may open the chest: public chests and the builder's own.</summary>
-    public bool CheckAccess(long playerID)
-    {
-        Piece piece = GetComponent<Piece>();
-        return m_privacy != PrivacySetting.Private || !piece || piece.GetCreator() == playerID;
-    }
-
-    /// <summary>Reads the inventory from the ZDO when it changed; true when it did.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Load()
-    {
-        ZDO zdo = m_nview.GetZDO();
-        if (zdo.DataRevision == m_lastRevision) return false;
-        byte[] items = zdo.GetByteArray(ZDOVars.s_items);
-        m_loading = true;
-        try { if (items != null) m_inventory.Load(new ZPackage(items)); }
-        finally { m_loading = false; }
-        m_lastRevision = zdo.DataRevision;
-        return true;
-    }
-
-    public void Save()
-    {
-        if (!m_nview || !m_nview.IsValid()) return;
-        var pkg = new ZPackage();
-        m_inventory.Save(pkg);
-        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
-        m_lastRevision = m_nview.GetZDO().DataRevision;
-    }
-
-    private void OnContainerChanged()
-    {
-        if (!m_loading && IsOwner()) Save();
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckForChanges()
-    {
-        if (m_nview.IsValid()) Load();
-    }
-
-    /// <summary>Quick stack: the player asks the owner, who grants it when nobody has the chest open.</summary>
-    public void StackAll(Player player) => m_nview.InvokeRPC("RPC_RequestStack", player.GetPlayerID());
-
-    private void RPC_RequestStack(long uid, long playerID)
-    {
-        if (!m_nview.IsOwner()) return;
-        bool granted = !IsInUse() && CheckAccess(playerID);
-        m_nview.InvokeRPC(uid, "RPC_StackResponse", granted);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_StackResponse(long uid, bool granted)
-    {
-        Player player = Player.m_localPlayer;
-        if (!granted || !player) return;
-        Inventory from = player.GetInventory();
-        foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
-            if (!item.m_equipped && m_inventory.ContainsItemByName(item.m_shared.m_name) && m_inventory.CanAddItem(item))
-            {
-                m_inventory.AddItem(item.Clone());
-                from.RemoveItem(item);
-            }
-    }
-}
-
 /// <summary>A cart; the chest on it moves with it.</summary>
 public class Vagon : MonoBehaviour
 {
@@ -280,7 +165,6 @@ public partial class ItemDrop
         public bool m_useDurability;
         public bool m_questItem;
         public string m_dlc = "";
-        public PieceTable m_buildPieces;
         public Skills.SkillType m_skillType;
 
         public SharedData Clone() => (SharedData)MemberwiseClone();

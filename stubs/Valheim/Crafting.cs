@@ -27,24 +27,8 @@ public class DLCMan : MonoBehaviour
 
 public partial class Piece
 {
-    [Serializable]
-    public class Requirement
-    {
-        public ItemDrop m_resItem;
-        public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public int m_extraAmountOnlyOneIngredient;
-        public bool m_recover = true;
-        public bool m_upgraderResource;
-
-        /// <summary>The amount for crafting at that quality (0 or 1: the base amount; higher: the upgrade amount).</summary>
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-    }
-
-    public string m_description = "";
     public Sprite m_icon;
     public bool m_enabled = true;
-    public Requirement[] m_resources = new Requirement[0];
     public bool m_cultivatedGroundOnly;
     public Heightmap.Biome m_onlyInBiome;
 
@@ -53,47 +37,8 @@ public partial class Piece
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 }
 
-/// <summary>A build tool's list of pieces.</summary>
-public class PieceTable : MonoBehaviour
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
-}
-
-public class Recipe : ScriptableObject
-{
-    public ItemDrop m_item;
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
-    public bool m_noCraftOnlyUpgrade;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public int GetRequiredStationLevel(int quality) => Math.Max(1, m_minStationLevel) + quality - 1;
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
-
-    /// <summary>Items one craft gives. A recipe that takes any one ingredient gives more for a better one.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
-    {
-        need = 0;
-        singleReqItem = null;
-        int amount = m_amount;
-        Player player = Player.m_localPlayer;
-        if (m_requireOnlyOneIngredient && player)
-        {
-            singleReqItem = player.GetFirstRequiredItem(player.GetInventory(), this, quality, out need, out int extra, craftMultiplier);
-            if (singleReqItem != null) amount += Mathf.CeilToInt((singleReqItem.m_quality - 1) * m_amount * m_qualityResultAmountMultiplier) + extra;
-        }
-        return amount * craftMultiplier;
-    }
-}
-
 public partial class ObjectDB
 {
-    public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
@@ -360,7 +305,6 @@ public partial class Player
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public bool m_noPlacementCost;
     public CraftingStation m_currentStation;
-    public GameObject m_hovering;
     public Piece m_buildPiece;
     public Vector3 m_placementPoint;
     public Quaternion m_placementRotation = Quaternion.identity;
@@ -370,7 +314,6 @@ public partial class Player
     public bool NoCostCheat() => m_noPlacementCost;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-    public GameObject GetHoverObject() => m_hovering;
 
     /// <summary>Whether the player's own input is free for the game (no console, no menu).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -445,6 +388,19 @@ public partial class Player
         if (TryPlacePiece(piece)) ConsumeResources(piece.m_resources, 0, -1, 1);
     }
 
+    /// <summary>The player's build action: chooses the piece, aims at the point and presses place; returns the piece built.</summary>
+    public GameObject Build(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        m_placed = null;
+        m_buildPiece = piece;
+        m_placementPoint = pos;
+        m_placementRotation = rot;
+        m_placePressed = true;
+        UpdatePlacement(true, Time.deltaTime);
+        m_buildPiece = null;
+        return m_placed;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
@@ -459,7 +415,7 @@ public partial class Player
 
     /// <summary>Puts a copy of the piece into the world, built by this player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack = true)
     {
         m_placed = Instantiate(piece.gameObject, pos, rot);
         Piece placed = m_placed.GetComponent<Piece>();

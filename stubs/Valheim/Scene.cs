@@ -59,6 +59,14 @@ public partial class ZNetScene : MonoBehaviour
         if (view && view.GetZDO() != null) view.Destroy();
         else UnityEngine.Object.Destroy(go);
     }
+
+    /// <summary>Creates the objects of ZDOs that have none, as the game does in the loaded area.</summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.All())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+    }
 }
 
 public partial class ObjectDB : MonoBehaviour
@@ -72,6 +80,8 @@ public partial class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public ItemDrop GetItemByName(string sharedName) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+
+    public List<Recipe> m_recipes = new List<Recipe>();
 }
 
 public partial class ZoneSystem : MonoBehaviour
@@ -129,6 +139,22 @@ public partial class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+
+    public string m_description = "";
+    public Requirement[] m_resources = Array.Empty<Requirement>();
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
+
+        /// <summary>The amount for crafting at that quality (0 or 1: the base amount; higher: the upgrade amount).</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
 }
 
 public partial class Game : MonoBehaviour

@@ -34,6 +34,7 @@ public static partial class StandInGame
         s_main.AddComponent<Console>();
         s_main.AddComponent<MessageHud>();
         s_main.AddComponent<InventoryGui>();
+        s_main.AddComponent<Minimap>();
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
         player.m_playerID = ServerUid * 1000 + 1;
@@ -83,5 +84,6 @@ public static partial class StandInGame
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
+        foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
     }
 }

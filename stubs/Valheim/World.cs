@@ -386,53 +386,6 @@ public class Ship : MonoBehaviour
     public float GetWindAngle() => -Heading(transform.forward, EnvMan.instance.GetWindDir());
 }
 
-public class Minimap : MonoBehaviour
-{
-    public static Minimap instance;
-    public float m_pixelSize = 64f;
-    public int m_textureSize = 256;
-    public Texture2D m_fogTexture;
-    public bool m_hasGenerated = true;
-    private bool[] m_explored;
-    private bool[] m_exploredOthers;
-
-    private void Awake()
-    {
-        instance = this;
-        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
-        m_explored = new bool[m_textureSize * m_textureSize];
-        m_exploredOthers = new bool[m_textureSize * m_textureSize];
-    }
-
-    /// <summary>Reveals the map pixels within radius of the point.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Explore(Vector3 p, float radius)
-    {
-        int r = Mathf.CeilToInt(radius / m_pixelSize);
-        int cx = Mathf.RoundToInt(p.x / m_pixelSize) + m_textureSize / 2, cy = Mathf.RoundToInt(p.z / m_pixelSize) + m_textureSize / 2;
-        bool changed = false;
-        for (int y = cy - r; y <= cy + r; y++)
-            for (int x = cx - r; x <= cx + r; x++)
-                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r) changed |= Explore(x, y);
-        if (changed) m_fogTexture.Apply();
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Explore(int x, int y)
-    {
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || m_explored[y * m_textureSize + x]) return false;
-        return m_explored[y * m_textureSize + x] = true;
-    }
-
-    public bool ExploreOthers(int x, int y)
-    {
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || m_exploredOthers[y * m_textureSize + x]) return false;
-        return m_exploredOthers[y * m_textureSize + x] = true;
-    }
-
-    public bool IsExplored(int x, int y) => m_explored[y * m_textureSize + x] || m_exploredOthers[y * m_textureSize + x];
-}
-
 public partial class ZNet
 {
     public long m_worldUID = 42L;

@@ -8,7 +8,6 @@ public static partial class ZDOVars
     public static readonly int s_product = "product".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();

@@ -1,4 +1,5 @@
-// Stand-in for the library mod's configuration types of skills, items and their recipes.
+// Stand-in for the library mod's skill settings, the configuration manager's setting tags, and
+// two namespaces the code imports.
 using UnityEngine;
 
 namespace Jotunn.Configs
@@ -10,28 +11,6 @@ namespace Jotunn.Configs
         public string Description { get; set; }
         public Sprite Icon { get; set; }
         public float IncreaseStep { get; set; } = 1f;
-    }
-
-    public class RequirementConfig
-    {
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
-        {
-            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
-        }
-
-        public string Item { get; set; }
-        public int Amount { get; set; }
-        public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
-    }
-
-    public class ItemConfig
-    {
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public string CraftingStation { get; set; }
-        public int MinStationLevel { get; set; } = 1;
-        public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
     }
 }
 
