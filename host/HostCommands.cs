@@ -37,23 +37,6 @@ namespace Host
                 args.Context.AddString($"{stat} {Game.instance.GetPlayerProfile().GetStat(stat, DifficultyRequirement.Any)}");
             });
             new Terminal.ConsoleCommand("achievements", "[row] - open the achievements panel; with a row number, click that row and show the details", OpenAchievements);
-        }
-
-        private static void OpenAchievements(Terminal.ConsoleEventArgs args)
-        {
-            AchievementsGui gui = InventoryGui.instance.m_achievementsPanel;
-            if (args.Length < 2)
-            {
-                InventoryGui.instance.UpdateAchievementsList();
-                for (int i = 0; i < gui.m_achievementsList.Count; i++)
-                    args.Context.AddString($"{i + 1}. " + string.Join(" - ", gui.m_achievementsList[i].GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
-                return;
-            }
-            int row = args.TryParameterInt(1, 0) - 1;
-            if (row < 0 || row >= gui.m_achievementsList.Count) { args.Context.AddString("No such row; 'achievements' lists them."); return; }
-            gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
-                args.Context.AddString(text.text);
             new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
             new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
             new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
@@ -80,7 +63,7 @@ namespace Host
                 ZNet.ActAs(args.TryParameterInt(1, 2));
                 args.Context.AddString("Acting as peer " + ZNet.GetUID());
             });
-            new Terminal.ConsoleCommand("reload", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
+            new Terminal.ConsoleCommand("reloadobjects", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
             {
                 List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
                 foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
@@ -94,6 +77,59 @@ namespace Host
                 entry.SetSerializedValue(args[4]);
                 args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
             });
+            new Terminal.ConsoleCommand("tame", "- tame the animals within 10 m", args =>
+            {
+                foreach (Tameable animal in Object.FindObjectsOfType<Tameable>().Where(t => Vector3.Distance(t.transform.position, Player.m_localPlayer.transform.position) < 10f))
+                {
+                    animal.Tame();
+                    args.Context.AddString("Tamed " + animal.GetHoverName());
+                }
+            }, isCheat: true);
+            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of the prefab", Hover);
+            new Terminal.ConsoleCommand("interact", "[alt] - use what the player looks at (alt: with the alternative key held)", args =>
+                args.Context.AddString(Player.m_localPlayer.Interact(Player.m_localPlayer.m_hovering, false, args.Length > 1 && args[1] == "alt") ? "Done" : "Nothing happens"));
+            new Terminal.ConsoleCommand("use", "[item] - use an item of the inventory (prefab name) on what the player looks at, or equip it", Use);
+            new Terminal.ConsoleCommand("walk", "[metres] - walk straight ahead", args =>
+            {
+                Transform player = Player.m_localPlayer.transform;
+                player.position += player.forward * args.TryParameterFloat(1, 1f);
+                args.Context.AddString($"At {player.position}");
+            });
+            new Terminal.ConsoleCommand("enter", "- walk into the portal the player looks at", args =>
+            {
+                GameObject hovering = Player.m_localPlayer.m_hovering;
+                TeleportWorld portal = hovering ? hovering.GetComponentInParent<TeleportWorld>() : null;
+                if (portal) portal.Teleport(Player.m_localPlayer);
+                else args.Context.AddString("No portal in sight");
+            });
+            new Terminal.ConsoleCommand("build", "[piece] [distance] - build a piece of a tool's build menu in front of the player", Build);
+            new Terminal.ConsoleCommand("pins", "- list the pins on the map", args =>
+            {
+                foreach (Minimap.PinData pin in Minimap.instance.m_pins) args.Context.AddString($"{pin.m_name} at {pin.m_pos}");
+            });
+            new Terminal.ConsoleCommand("lines", "- list the lines drawn", args =>
+            {
+                foreach (LineRenderer line in Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled))
+                    args.Context.AddString($"Line from {line.GetPosition(0)} to {line.GetPosition(line.positionCount - 1)}");
+            });
+            new Terminal.ConsoleCommand("language", "[name] - choose the game's language", args => Localization.instance.SetupLanguage(args.Length > 1 ? args[1] : "English"));
+        }
+
+        private static void OpenAchievements(Terminal.ConsoleEventArgs args)
+        {
+            AchievementsGui gui = InventoryGui.instance.m_achievementsPanel;
+            if (args.Length < 2)
+            {
+                InventoryGui.instance.UpdateAchievementsList();
+                for (int i = 0; i < gui.m_achievementsList.Count; i++)
+                    args.Context.AddString($"{i + 1}. " + string.Join(" - ", gui.m_achievementsList[i].GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
+                return;
+            }
+            int row = args.TryParameterInt(1, 0) - 1;
+            if (row < 0 || row >= gui.m_achievementsList.Count) { args.Context.AddString("No such row; 'achievements' lists them."); return; }
+            gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
+                args.Context.AddString(text.text);
         }
 
         private static T Nearest<T>() where T : Component =>
@@ -118,6 +154,35 @@ namespace Host
             else if (args.Length > 1 && ObjectDB.instance.GetItemPrefab(args[1]) is GameObject item) chest.GetInventory().AddItem(item, args.TryParameterInt(2, 1));
             string items = string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Utils.GetPrefabName(i.m_dropPrefab)} x{i.m_stack}"));
             args.Context.AddString($"{Utils.GetPrefabName(chest.gameObject)} ({chest.m_privacy}, owner {chest.m_nview.GetZDO().GetOwner()}): {items}");
+        }
+
+        private static void Hover(Terminal.ConsoleEventArgs args)
+        {
+            Vector3 from = Player.m_localPlayer.transform.position;
+            ZNetView target = Object.FindObjectsOfType<ZNetView>().Where(v => args.Length > 1 && v.GetPrefabName() == args[1])
+                .OrderBy(v => Vector3.Distance(v.transform.position, from)).FirstOrDefault();
+            Player.m_localPlayer.m_hovering = target ? target.gameObject : null;
+            Hoverable hoverable = target ? target.GetComponentInParent<Hoverable>() : null;
+            args.Context.AddString(!target ? "Nothing in sight" : hoverable != null ? hoverable.GetHoverText() : target.GetPrefabName());
+        }
+
+        private static void Use(Terminal.ConsoleEventArgs args)
+        {
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(i => args.Length > 1 && i.m_dropPrefab && i.m_dropPrefab.name == args[1]);
+            if (item == null) { args.Context.AddString("No such item"); return; }
+            player.UseItem(player.GetInventory(), item, false);
+            if (item.IsEquipable()) args.Context.AddString($"{Utils.GetPrefabName(item.m_dropPrefab)} {(item.m_equipped ? "equipped" : "not equipped")}");
+        }
+
+        private static void Build(Terminal.ConsoleEventArgs args)
+        {
+            Piece piece = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces).Where(t => t)
+                .SelectMany(t => t.m_pieces).Where(p => args.Length > 1 && p.name == args[1]).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+            if (!piece) { args.Context.AddString("No tool builds " + (args.Length > 1 ? args[1] : "")); return; }
+            Transform player = Player.m_localPlayer.transform;
+            Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);
+            args.Context.AddString(Player.m_localPlayer.Build(piece, at, player.rotation) ? $"Built {piece.name} at {at}" : "Missing resources for " + piece.name);
         }
 
         private static void Spawn(Terminal.ConsoleEventArgs args)

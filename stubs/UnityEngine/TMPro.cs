@@ -8,10 +8,9 @@ namespace TMPro
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
     public enum TextAlignmentOptions { TopLeft = 257, Center = 514, Left = 513 }
 
-    public class TMP_Text : MonoBehaviour
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
         public float fontSize { get; set; } = 18f;
         public bool enableAutoSizing { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
@@ -19,4 +18,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
         public bool richText { get; set; } = true;
     }
+
+    public class TextMeshProUGUI : TMP_Text { }
 }

@@ -1,12 +1,13 @@
 // Stand-in for the game's creatures and players: Character, Humanoid (carries an Inventory and
 // picks items up) and Player (the local player, its frame and auto pickup).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
@@ -15,11 +16,12 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     public int m_level = 1;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         s_characters.Add(this);
+        if (m_nview && m_nview.GetZDO() != null) RegisterRPCs();
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -28,20 +30,21 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public void SetHealth(float health) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health); }
-    public float GetMaxHealth() => m_health;
+    public float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
     public virtual bool IsDead() => GetHealth() <= 0f;
     public float GetRadius() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.radius : 0.5f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     public string GetHoverName() => m_name;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -61,9 +64,55 @@ public class Humanoid : Character
         if (drop.m_nview) drop.m_nview.Destroy(); else Destroy(go);
         return true;
     }
+
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_rightItem;
+
+    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_leftItem == item || m_rightItem == item);
+    public virtual GameObject GetHoverObject() => null;
+
+    /// <summary>A shield goes to the left hand, other equipment to the right. The left item's prefab
+    /// hash is kept in the ZDO, where every peer sees what the character holds.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!item.IsEquipable()) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { UnequipItem(m_leftItem); m_leftItem = item; }
+        else { UnequipItem(m_rightItem); m_rightItem = item; }
+        item.m_equipped = true;
+        ShowLeftItem();
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        ShowLeftItem();
+    }
+
+    private void ShowLeftItem()
+    {
+        if (m_nview && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_leftItem, m_leftItem?.m_dropPrefab ? Utils.GetPrefabName(m_leftItem.m_dropPrefab).GetStableHashCode() : 0);
+    }
+
+    /// <summary>Uses an item from the hotbar on the object looked at; if that takes no item, equips or
+    /// unequips it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        GameObject hover = GetHoverObject();
+        Interactable target = hover && !fromInventoryGui ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
+    }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -72,7 +121,7 @@ public class Player : Humanoid
     public string m_playerName = "Stranger";
     public long m_playerID;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
@@ -134,5 +183,44 @@ public class Player : Humanoid
                 (pieces[i].m_comfortGroup == Piece.ComfortGroup.None || pieces[i].m_comfortGroup != pieces[i - 1].m_comfortGroup))
                 comfort += pieces[i].GetComfort();
         return comfort;
+    }
+
+    public GameObject m_hovering;
+    public bool m_teleporting;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot;
+
+    public override GameObject GetHoverObject() => m_hovering;
+
+    /// <summary>Uses the object: the first Interactable on it or its parents.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Starts a teleport; the player lands at the target in the next frame.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting()) return false;
+        m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        StartCoroutine(Land());
+        return true;
+    }
+
+    private IEnumerator Land()
+    {
+        yield return null;
+        transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        m_teleporting = false;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's localization: the translations of the language set up, and Localize,
-// which replaces each $token in a text with its translation ([token] when there is none) and
-// caches the result.
+// which replaces each $token in a text with its translation ([token] when there is none) and $1,
+// $2... with the words the caller passes, and caches the result.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -23,22 +23,27 @@ public class Localization
         SetupLanguage(language);
     }
 
+    public string GetSelectedLanguage() => m_language;
+
+    /// <summary>Selects a language and fills the table with its words.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupLanguage(string language)
+    public bool SetupLanguage(string language)
     {
         m_language = language;
         m_translations.Clear();
         if (m_languages.TryGetValue(language, out var translations))
             foreach (var pair in translations) m_translations[pair.Key] = pair.Value;
         m_cache.EvictAll();
+        return true;
     }
 
-    public string Localize(string text)
+    public string Localize(string text, params string[] words)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        if (m_cache.TryGet(text, out string done)) return done;
-        string result = Regex.Replace(text, @"\$([\w.]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t : "[" + m.Groups[1].Value + "]");
-        m_cache.Put(text, result);
+        if (words.Length == 0 && m_cache.TryGet(text, out string done)) return done;
+        string result = Regex.Replace(text, @"\$([A-Za-z_][\w.]*)", m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t : "[" + m.Groups[1].Value + "]");
+        for (int i = 0; i < words.Length; i++) result = result.Replace("$" + (i + 1), Localize(words[i]));
+        if (words.Length == 0) m_cache.Put(text, result);
         return result;
     }
 
@@ -49,4 +54,10 @@ public class Localization
         public void Put(string key, string value) => m_entries[key] = value;
         public void EvictAll() => m_entries.Clear();
     }
+}
+
+public partial class Player
+{
+    /// <summary>The loaded player with that id, or null.</summary>
+    public static Player GetPlayer(long playerID) => s_players.Find(p => p && p.GetPlayerID() == playerID);
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -59,14 +59,22 @@ public class ZNetScene : MonoBehaviour
         if (view && view.GetZDO() != null) view.Destroy();
         else UnityEngine.Object.Destroy(go);
     }
+
+    /// <summary>Creates the objects of ZDOs that have none, as the game does in the loaded area.</summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.All())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+    }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
@@ -80,13 +88,13 @@ public class ObjectDB : MonoBehaviour
         ZNetScene.instance ? ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
@@ -109,7 +117,7 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab's name: an instance's name without "(Clone)".</summary>
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
@@ -123,7 +131,7 @@ public static class Utils
     public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
@@ -152,9 +160,24 @@ public class Piece : MonoBehaviour
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
         pieces.AddRange(s_allPieces.Where(piece => piece && piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, p) < radius));
+    public string m_description = "";
+    public Requirement[] m_resources = Array.Empty<Requirement>();
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
+
+        /// <summary>The amount for crafting at that quality (0 or 1: the base amount; higher: the upgrade amount).</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static bool isModded;

@@ -32,6 +32,9 @@ public static partial class StandInGame
         }
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
+        s_main.AddComponent<MessageHud>();
+        s_main.AddComponent<InventoryGui>();
+        s_main.AddComponent<Minimap>();
         LoadCharacter(playerName);
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
@@ -68,7 +71,7 @@ public static partial class StandInGame
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
         go.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
         ItemDrop.ItemData data = go.GetComponent<ItemDrop>().m_itemData;
-        data.m_shared = new ItemDrop.SharedData { m_name = sharedName, m_maxStackSize = maxStack, m_itemType = type, m_weight = weight };
+        data.m_shared = new ItemDrop.ItemData.SharedData { m_name = sharedName, m_maxStackSize = maxStack, m_itemType = type, m_weight = weight };
         data.m_dropPrefab = go;
         return go;
     }
@@ -84,5 +87,6 @@ public static partial class StandInGame
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         foreach (GameObject prefab in StationPrefabs()) yield return prefab;
+        foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
     }
 }
