@@ -1,6 +1,6 @@
 // Stand-in for the game's storage: Container (a chest whose inventory lives in its ZDO, opened by
-// one player at a time, with quick stacking), wards (PrivateArea), carts and tombstones, and the
-// inventory and item calls that storage and stations use.
+// one player at a time, with quick stacking), carts and tombstones, and the inventory and item
+// calls that storage and stations use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,38 +16,6 @@ public class Vagon : MonoBehaviour
 
 /// <summary>The grave a dead player's items lie in.</summary>
 public class TombStone : MonoBehaviour { }
-
-/// <summary>A ward: inside its radius only its builder and the players it permits may use things.</summary>
-public class PrivateArea : MonoBehaviour
-{
-    public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    public float m_radius = 10f;
-    public bool m_enabledByDefault = true;
-    public List<long> m_permitted = new List<long>();
-    public Piece m_piece;
-
-    private void Awake() { m_piece = GetComponent<Piece>(); m_allAreas.Add(this); }
-    private void OnDestroy() => m_allAreas.Remove(this);
-
-    public bool IsEnabled() => m_enabledByDefault;
-    public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
-    public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
-
-    /// <summary>Whether the local player may act at the point: no enabled ward there, or one that lets them.</summary>
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
-    {
-        Player player = Player.m_localPlayer;
-        long id = player ? player.GetPlayerID() : 0L;
-        bool inside = false;
-        foreach (PrivateArea area in m_allAreas.Where(a => a && a.IsEnabled() && a.IsInside(point, radius)))
-        {
-            inside = true;
-            if (area.m_piece && area.m_piece.GetCreator() == id || area.IsPermitted(id)) return true;
-        }
-        if (inside && flash && player) player.Message(MessageHud.MessageType.Center, "$msg_privatezone");
-        return !inside;
-    }
-}
 
 public partial class Inventory
 {
@@ -120,15 +88,6 @@ public partial class Inventory
 
 public partial class ItemDrop
 {
-    private void Start() => InvokeRepeating(nameof(SlowUpdate), 1f, 1f);
-
-    /// <summary>The drop's once-a-second upkeep: a drop that another peer owns reloads its data.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SlowUpdate()
-    {
-        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) Load();
-    }
-
     /// <summary>The stand-in world has no tar pits.</summary>
     public bool InTar() => false;
 
@@ -151,8 +110,6 @@ public partial class ItemDrop
 
     public partial class ItemData
     {
-        public bool m_cheated;
-
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_worldLevel == other.m_worldLevel;
 
@@ -165,7 +122,6 @@ public partial class ItemDrop
         public bool m_useDurability;
         public bool m_questItem;
         public string m_dlc = "";
-        public Skills.SkillType m_skillType;
 
         public SharedData Clone() => (SharedData)MemberwiseClone();
     }

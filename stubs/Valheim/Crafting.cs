@@ -1,6 +1,7 @@
 // Stand-in for the game's crafting and building: recipes and their requirements, crafting
 // stations, build tables, the inventory window (chest open/close, moving items, the crafting
-// timer and DoCrafting), popups, and the player's requirement, payment and placement calls.
+// timer and DoCrafting, the achievements list), popups, and the player's requirement, payment and
+// placement calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,12 +10,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum GlobalKeys { NoWorkbench = 24, NoBuildCost = 25 }
-
 public partial class ZoneSystem
 {
-    public readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
-    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
+    public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.ContainsKey(key);
 }
 
 public class DLCMan : MonoBehaviour
@@ -160,6 +158,7 @@ public class InventoryGui : MonoBehaviour
     public float m_craftTimer = -1f;
     private bool m_visible;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
@@ -293,6 +292,28 @@ public class InventoryGui : MonoBehaviour
         }
         Game.instance.IncrementPlayerStat(PlayerStatType.Crafts, amount);
         Game.instance.GetPlayerProfile().IncrementStatItemCraft(m_craftRecipe.m_item.m_itemData.m_shared.m_name, total);
+    }
+
+    public AchievementsGui m_achievementsPanel;
+
+    /// <summary>Fills the achievements list, as when the player opens the achievements tab.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateAchievementsList()
+    {
+        AchievementsGui gui = m_achievementsPanel;
+        foreach (GameObject old in gui.m_achievementsList) Destroy(old);
+        gui.m_achievementsList.Clear();
+        foreach (Achievement achievement in Achievements.m_instance.m_achievements)
+        {
+            if (achievement.m_isSecret && !achievement.m_unlocked) continue;
+            GameObject row = Instantiate(gui.m_achievementPrefab, gui.m_achievementsListRoot);
+            row.SetActive(true);
+            row.transform.Find("name").GetComponent<TMP_Text>().text = Localization.instance.Localize(achievement.m_name);
+            row.transform.Find("description").GetComponent<TMP_Text>().text = Localization.instance.Localize(achievement.m_description);
+            bool clickable = achievement.m_clickable;
+            row.AddComponent<Button>().onClick.AddListener(() => gui.OnOpenAchievementDetails(achievement, clickable));
+            gui.m_achievementsList.Add(row);
+        }
     }
 }
 

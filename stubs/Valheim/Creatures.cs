@@ -361,7 +361,6 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public HitData.DamageTypes m_damages;
-            public int m_toolTier;
         }
     }
 }

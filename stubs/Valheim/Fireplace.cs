@@ -1,5 +1,5 @@
 // Stand-in for the game's fires: a fire that can be refilled burns one unit of its "fuel" every
-// m_secPerFuel seconds, unless its fuel is infinite.
+// m_secPerFuel seconds, unless its fuel is infinite; it burns while it has fuel.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -25,4 +25,7 @@ public class Fireplace : MonoBehaviour
         if (!m_nview.IsValid() || !m_nview.IsOwner() || m_infiniteFuel) return;
         m_nview.GetZDO().Set(ZDOVars.s_fuel, Math.Max(0f, m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) - 1f / m_secPerFuel));
     }
+
+    /// <summary>A fire burns while it has fuel, or always when its fuel is infinite.</summary>
+    public bool IsBurning() => m_infiniteFuel || m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f;
 }

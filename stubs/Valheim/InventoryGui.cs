@@ -1,41 +1,13 @@
-// Stand-in for the game's inventory screen and its achievements panel: a list of achievement rows
-// (secret ones hidden until unlocked); clicking a row opens the details sheet with a row for each
-// stat requirement, its name and numbers hidden until it is met. A second click closes the sheet.
+// Stand-in for the achievements panel of the game's inventory screen (InventoryGui, in Crafting.cs,
+// fills its list): achievement rows (secret ones hidden until unlocked); clicking a row opens the
+// details sheet with a row for each stat requirement, its name and numbers hidden until it is met.
+// A second click closes the sheet.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-
-public class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    public AchievementsGui m_achievementsPanel;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { instance = this; }
-
-    /// <summary>Fills the achievements list, as when the player opens the achievements tab.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateAchievementsList()
-    {
-        AchievementsGui gui = m_achievementsPanel;
-        foreach (GameObject old in gui.m_achievementsList) Destroy(old);
-        gui.m_achievementsList.Clear();
-        foreach (Achievement achievement in Achievements.m_instance.m_achievements)
-        {
-            if (achievement.m_isSecret && !achievement.m_unlocked) continue;
-            GameObject row = Instantiate(gui.m_achievementPrefab, gui.m_achievementsListRoot);
-            row.SetActive(true);
-            row.transform.Find("name").GetComponent<TMP_Text>().text = Localization.instance.Localize(achievement.m_name);
-            row.transform.Find("description").GetComponent<TMP_Text>().text = Localization.instance.Localize(achievement.m_description);
-            bool clickable = achievement.m_clickable;
-            row.AddComponent<Button>().onClick.AddListener(() => gui.OnOpenAchievementDetails(achievement, clickable));
-            gui.m_achievementsList.Add(row);
-        }
-    }
-}
 
 public class AchievementsGui : MonoBehaviour
 {

@@ -144,7 +144,6 @@ public partial class ItemDrop : MonoBehaviour
 
         /// <summary>Set on an item that a cheat made; carrying one counts against achievements.</summary>
         public bool m_cheated;
-    }
 
     public partial class SharedData
     {
@@ -162,6 +161,7 @@ public partial class ItemDrop : MonoBehaviour
         public int m_toolTier;
         public PieceTable m_buildPieces;
     }
+    }
 
     private void Start()
     {
@@ -169,11 +169,13 @@ public partial class ItemDrop : MonoBehaviour
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) AutoStackItems();
     }
 
-    /// <summary>Once a second the owner records where the drop lies.</summary>
+    /// <summary>Once a second the owner records where the drop lies; a drop that another peer owns reloads its data.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlowUpdate()
     {
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        if (!m_nview || !m_nview.IsValid()) return;
+        if (m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        else Load();
     }
 
     /// <summary>When a drop lands, the drops of the same item lying within 2 m merge into it while its stack has room.</summary>

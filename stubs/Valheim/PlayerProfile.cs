@@ -1,6 +1,7 @@
 // Stand-in for the game's character profile: the character's stats, counted per difficulty
 // (PlayerProfile.m_playerStats is indexed by DifficultyRequirement), the commands it used and its
-// cheat marks, saved to and loaded from a text file under the game's data folder.
+// cheat marks, saved to and loaded from a text file under the game's data folder; and the items it
+// crafted and picked, counted by name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,7 +12,7 @@ using UnityEngine;
 public enum PlayerStatType
 {
     Null, Deaths, Jumps, Builds, EnemyKills, BossKills, TreeChops, PickableMushroom, PickableItem, PickableFlower,
-    DaysInRow, DaysInRowMax,
+    DaysInRow, DaysInRowMax, Crafts, Cooked,
 }
 
 public class PlayerProfile
@@ -64,4 +65,12 @@ public class PlayerProfile
             }
         return profile;
     }
+
+    /// <summary>Set while the game lets cheats pass: what a player makes is then not marked as cheated.</summary>
+    public static bool s_bypassCheatChecks;
+    public readonly Dictionary<string, float> m_itemCraftStats = new Dictionary<string, float>();
+    public readonly Dictionary<string, float> m_pickableStats = new Dictionary<string, float>();
+
+    public void IncrementStatItemCraft(string item, float amount = 1f, bool skipPlatform = false) => m_itemCraftStats[item] = m_itemCraftStats.GetValueOrDefault(item) + amount;
+    public void IncrementStatPickable(string item, float amount = 1f, bool skipPlatform = false) => m_pickableStats[item] = m_pickableStats.GetValueOrDefault(item) + amount;
 }

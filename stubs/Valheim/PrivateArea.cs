@@ -1,19 +1,28 @@
 // Stand-in for the game's wards: an enabled ward guards the ground within m_radius of it, and
-// permits its builder and the players added to its list (kept in its ZDO).
+// permits its builder and the players added to its list (kept in its ZDO). CheckAccess tells whether
+// the local player may act at a point.
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class PrivateArea : MonoBehaviour
 {
+    public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
     public ZNetView m_nview;
+    public Piece m_piece;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        m_allAreas.Add(this);
         InvokeRepeating(nameof(UpdateStatus), 0f, 1f);
     }
+
+    private void OnDestroy() => m_allAreas.Remove(this);
 
     /// <summary>The game refreshes the ward's look here; the stand-in has no look.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,5 +47,20 @@ public class PrivateArea : MonoBehaviour
         int count = zdo.GetInt("permitted");
         zdo.Set("pu_id" + count, playerID);
         zdo.Set("permitted", count + 1);
+    }
+
+    /// <summary>Whether the local player may act at the point: no enabled ward there, or one that lets them.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        Player player = Player.m_localPlayer;
+        long id = player ? player.GetPlayerID() : 0L;
+        bool inside = false;
+        foreach (PrivateArea area in m_allAreas.Where(a => a && a.IsEnabled() && a.IsInside(point, radius)))
+        {
+            inside = true;
+            if (area.IsPermitted(id)) return true;
+        }
+        if (inside && flash && player) player.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+        return !inside;
     }
 }

@@ -193,7 +193,7 @@ public partial class Game : MonoBehaviour
 
     /// <summary>Counts a stat for the character: always under Any, and under Pure while the character can get
     /// achievements on a pure world. Then the achievements are checked.</summary>
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool skipPlatform = false)
     {
         void Add(DifficultyRequirement d) => m_playerProfile.m_playerStats[(int)d].m_stats[stat] = m_playerProfile.GetStat(stat, d) + amount;
         Add(DifficultyRequirement.Any);

@@ -32,8 +32,6 @@ public static partial class StandInGame
         }
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
-        s_main.AddComponent<MessageHud>();
-        s_main.AddComponent<InventoryGui>();
         s_main.AddComponent<Minimap>();
         LoadCharacter(playerName);
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
@@ -84,7 +82,6 @@ public static partial class StandInGame
         yield return Item("Wood", "$item_wood", 50);
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
-        yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         foreach (GameObject prefab in StationPrefabs()) yield return prefab;
         foreach (GameObject prefab in TamingPrefabs()) yield return prefab;

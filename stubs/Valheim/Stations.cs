@@ -1,7 +1,7 @@
 // Stand-in for the game's production stations: Beehive (fills over time, emptied by a player),
 // Smelter (ore queue, fuel, one product per m_secPerProduct seconds), CookingStation (slots that
 // cook and burn, fire or fuel) and Fermenter (one batch that ages, then is tapped), with the
-// game-wide drop scaling, player profile statistics and cheat marks they use.
+// game-wide drop scaling and cheat marks they use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,6 @@ public partial class Game
     public static bool m_noMap;
     public float m_resourceRate = 1f;
     public float m_worldLevelMineHPMultiplier = 1f;
-    public PlayerProfile m_playerProfile = new PlayerProfile();
 
     /// <summary>An amount of a dropped resource scaled by the world's resource rate.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -23,24 +22,6 @@ public partial class Game
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int ScaleDrops(GameObject drop, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));
-
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool skipPlatform = false) => m_playerProfile.IncrementStat(stat, amount);
-}
-
-public enum PlayerStatType { Null = 0, Crafts, Builds, Cooked, Harvested, Pickable }
-
-/// <summary>The local player's saved profile: its statistics.</summary>
-public class PlayerProfile
-{
-    public static bool s_bypassCheatChecks;
-    public readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
-    public readonly Dictionary<string, float> m_itemCraftStats = new Dictionary<string, float>();
-    public readonly Dictionary<string, float> m_pickableStats = new Dictionary<string, float>();
-
-    public void IncrementStat(PlayerStatType stat, float amount = 1f) => m_stats[stat] = m_stats.GetValueOrDefault(stat) + amount;
-    public void IncrementStatItemCraft(string item, float amount = 1f, bool skipPlatform = false) => m_itemCraftStats[item] = m_itemCraftStats.GetValueOrDefault(item) + amount;
-    public void IncrementStatPickable(string item, float amount = 1f, bool skipPlatform = false) => m_pickableStats[item] = m_pickableStats.GetValueOrDefault(item) + amount;
 }
 
 /// <summary>Marks on objects made from things a player spawned with cheats.</summary>
@@ -282,6 +263,7 @@ public class Smelter : MonoBehaviour
         ItemDrop drop = Instantiate(conversion.m_to.gameObject, StationClock.Around(m_outputPoint, transform), Quaternion.identity).GetComponent<ItemDrop>();
         drop.m_itemData.m_stack = stack;
         drop.Save();
+        ItemDrop.OnCreateNew(drop, m_nview.GetZDO().GetBool(ZDOVars.s_cheatedQueued));
     }
 
     /// <summary>Once a second on the owner: each second of world time with ore queued (and fuel, if it burns fuel) bakes one
@@ -312,13 +294,6 @@ public class Smelter : MonoBehaviour
     }
 }
 
-/// <summary>A fire; it burns while it has fuel.</summary>
-public class Fireplace : MonoBehaviour
-{
-    public float m_fuel = 1f;
-    public bool IsBurning() => m_fuel > 0f;
-}
-
 public class CookingStation : MonoBehaviour
 {
     [Serializable]
@@ -346,6 +321,7 @@ public class CookingStation : MonoBehaviour
     public PlayerStatType m_cookStat = PlayerStatType.Cooked;
     public bool m_recordCrafter;
     public bool m_spawnFullDurability;
+    public Transform m_spawnPoint;
     public ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -364,10 +340,11 @@ public class CookingStation : MonoBehaviour
 
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
 
-    /// <summary>A fire burns under the station: its own fuel, or a burning fire place right below it.</summary>
+    /// <summary>A fire burns under the station: its own fuel, or a burning fire place right below it; a station
+    /// that needs no fire always cooks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsFireLit() => m_useFuel ? GetFuel() > 0f
-        : Physics.OverlapSphere(transform.position, m_fireCheckRadius + 1f).Any(c => c.GetComponentInParent<Fireplace>() is Fireplace f && f.IsBurning());
+        : !m_requireFire || Physics.OverlapSphere(transform.position, m_fireCheckRadius + 1f).Any(c => c.GetComponentInParent<Fireplace>() is Fireplace f && f.IsBurning());
 
     public string HoverText() =>
         Localization.instance.Localize(m_name + (m_useFuel ? $" ({Mathf.CeilToInt(GetFuel())}/{m_maxFuel})" : "") + "\n[$KEY_Use] $piece_cstand_cook");
@@ -376,7 +353,7 @@ public class CookingStation : MonoBehaviour
     {
         ZDO zdo = m_nview.GetZDO();
         itemName = zdo.GetString("slot" + slot);
-        cookedTime = zdo.GetFloat("slotcook" + slot);
+        cookedTime = zdo.GetFloat("slot" + slot);
         status = (Status)zdo.GetInt("slotstatus" + slot);
         cheated = zdo.GetBool(ZDOVars.s_cheatedQueued + slot);
     }
@@ -386,7 +363,7 @@ public class CookingStation : MonoBehaviour
     {
         ZDO zdo = m_nview.GetZDO();
         zdo.Set("slot" + slot, itemName);
-        zdo.Set("slotcook" + slot, cookedTime);
+        zdo.Set("slot" + slot, cookedTime);
         zdo.Set("slotstatus" + slot, (int)status);
         zdo.Set(ZDOVars.s_cheatedQueued + slot, cheated);
     }
@@ -413,7 +390,7 @@ public class CookingStation : MonoBehaviour
     }
 
     /// <summary>Once a second on the owner: items over a fire cook for the seconds that passed; a done item that stays on
-    /// twice its cooking time burns.</summary>
+    /// twice its cooking time burns. Fuel burns while something cooks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCooking()
     {
@@ -433,8 +410,15 @@ public class CookingStation : MonoBehaviour
             else
                 SetSlot(i, itemName, cookedTime, status, cheated);
         }
-        if (m_useFuel && fire) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, GetFuel() - dt / m_secPerFuel));
+        if (m_useFuel && fire && IsCooking()) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, GetFuel() - dt / m_secPerFuel));
     }
+
+    /// <summary>Whether a slot holds an item that still cooks: raw, or done and able to burn.</summary>
+    private bool IsCooking() => Enumerable.Range(0, m_slots.Length).Any(i =>
+    {
+        GetSlot(i, out string itemName, out _, out Status status, out _);
+        return itemName != "" && (status == Status.NotDone || status == Status.Done && m_canOvercookItems && m_overCookedItem);
+    });
 }
 
 public class Fermenter : MonoBehaviour

@@ -7,4 +7,4 @@ public class World
     public World(string name) { m_name = name; }
 }
 
-public enum GlobalKeys { NoMap, PlayerDamage, EnemyDamage, ResourceRate }
+public enum GlobalKeys { NoMap, PlayerDamage, EnemyDamage, ResourceRate, NoWorkbench = 24, NoBuildCost = 25 }

@@ -225,6 +225,8 @@ public class TreeBase : MonoBehaviour, IDestructible
         if (m_stubPrefab)
             Instantiate(m_stubPrefab, transform.position, transform.rotation).GetComponent<ZNetView>().SetLocalScale(transform.localScale);
     }
+
+    public PlayerStatType m_treeStatType = PlayerStatType.TreeChops;
 }
 
 public class TreeLog : MonoBehaviour, IDestructible
