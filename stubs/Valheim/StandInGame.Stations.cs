@@ -19,10 +19,14 @@ public static partial class StandInGame
 
         GameObject smelter = Prefab("smelter", typeof(ZNetView), typeof(Piece), typeof(Smelter));
         smelter.GetComponent<Smelter>().m_fuelItem = items["Coal"];
+        smelter.GetComponent<Smelter>().m_fuelPerProduct = 1;
+        smelter.GetComponent<Smelter>().m_secPerProduct = 10f;
         smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items["CopperOre"], m_to = items["Copper"] });
         yield return smelter;
 
         GameObject kiln = Prefab("kiln", typeof(ZNetView), typeof(Piece), typeof(Smelter));
+        kiln.GetComponent<Smelter>().m_maxFuel = 0;
+        kiln.GetComponent<Smelter>().m_secPerProduct = 10f;
         foreach (string wood in new[] { "Wood", "FineWood", "RoundLog" })
             kiln.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items[wood], m_to = items["Coal"] });
         yield return kiln;
@@ -39,6 +43,7 @@ public static partial class StandInGame
         CookingStation forging = foundry.GetComponent<CookingStation>();
         forging.m_slots = new[] { Slot(foundry, 0), Slot(foundry, 1) };
         forging.m_conversion.Add(new CookingStation.ItemConversion { m_from = items["IronScrap"], m_to = items["Iron"] });
+        forging.m_requireFire = false;
         forging.m_canOvercookItems = true;
         forging.m_overCookedItem = items["Slag"];
         yield return foundry;
