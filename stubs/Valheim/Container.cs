@@ -33,9 +33,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
     public bool CheckAccess(long playerID) => m_privacy != PrivacySetting.Private || m_piece && m_piece.GetCreator() == playerID;
-    public bool IsInUse() => m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inUse);
+    public bool IsInUse() => m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) != 0;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetInUse(bool inUse) { if (m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse); }
+    public void SetInUse(bool inUse) { if (m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
 

@@ -1,6 +1,6 @@
 // Stand-in for the game's station, chest and ward prefabs and the ores, fuels and products they
-// take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires,
-// a wooden chest and a ward.
+// take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires and a
+// ward (the wooden chest is in StandInGame.Taming.cs).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -55,7 +55,6 @@ public static partial class StandInGame
             yield return fire;
         }
 
-        yield return Prefab("piece_chest_wood", typeof(ZNetView), typeof(Piece), typeof(Container));
         yield return Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
     }
 

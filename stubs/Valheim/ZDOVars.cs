@@ -7,7 +7,7 @@ public static partial class ZDOVars
     public static readonly int s_follow = "follow".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_inUse = "inUse".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
