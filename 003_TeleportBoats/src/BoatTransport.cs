@@ -534,9 +534,9 @@ internal static class BoatTransport
     public static bool IsCurrentShortcutTarget(
         Player? player,
         Ship? boat,
-        TeleportWorld? portal,
-        Teleport? dungeon,
-        BoatTransitionKind transition
+        TeleportWorld? portal = null,
+        Teleport? dungeon = null,
+        BoatTransitionKind transition = BoatTransitionKind.Portal
     )
     {
         if (
@@ -849,13 +849,13 @@ internal static class BoatTransport
             true,
             true,
             found,
-            action != BoatArrivalAction.None
+            action != BoatArrivalAction.Skip
         );
 
         // The record must be owned at this very moment; if the claim above has not taken effect,
         // nothing is written.
         if (
-            pending.Completion.ShouldMoveBoat
+            pending.Completion.Value.ShouldMoveBoat
             && sourceRecord is { } arrivalRecord
             && arrivalRecord.IsOwner()
         )
@@ -888,13 +888,13 @@ internal static class BoatTransport
             sourceRecord == null,
             sourceRecord != null && !sourceOwnedAtWrite,
             !pending.SourceUnoccupied || (liveBoat != null && HasPlayersAboard(liveBoat)),
-            pending.Completion.ShouldMoveBoat && !pending.WriteVerified
+            pending.Completion.Value.ShouldMoveBoat && !pending.WriteVerified
         );
         FinishPending(
-            pending.Completion.ShouldMoveBoat
+            pending.Completion.Value.ShouldMoveBoat
                 ? "write-unverified-or-occupied"
                 : found
-                ? pending.Completion.Outcome.ToString()
+                ? pending.Completion.Value.Outcome.ToString()
                 : placementOutcome,
             player
         );

@@ -18,7 +18,7 @@ namespace TeleportBoats
 {
     [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency("elg.QuickTeleport", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("blaxxun.TargetPortal", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("org.bepinex.plugins.targetportal", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class TeleportBoatsPlugin : BaseUnityPlugin
     {
         private static readonly object UiGate = new object();

@@ -32,6 +32,8 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2f, height, radius * 2f));
+        /// <summary>The capsule's axis: 0 is X, 1 is Y (upright, the only one these bounds describe), 2 is Z.</summary>
+        public int direction { get; set; } = 1;
     }
 
     public class Rigidbody : Component
@@ -46,6 +48,11 @@ namespace UnityEngine
         public void MovePosition(Vector3 p) => position = p;
         public void MoveRotation(Quaternion r) => rotation = r;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => linearVelocity += mode == ForceMode.VelocityChange ? force : force / mass;
+        /// <summary>A body sleeps while it does not move; waking it lets it move again.</summary>
+        public bool IsSleeping() => m_sleeping;
+        public void Sleep() => m_sleeping = true;
+        public void WakeUp() => m_sleeping = false;
+        private bool m_sleeping;
     }
 
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
@@ -87,6 +94,20 @@ namespace UnityEngine
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = AllLayers) => OverlapSphere(position, radius, layerMask).Length > 0;
+
+        /// <summary>Colliders whose bounds meet the box; a turned box is taken as the axis-aligned box around it.</summary>
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x,
+                    (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            return All(layerMask).Where(c => !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) && c.bounds.Intersects(box)).ToArray();
+        }
+
+        /// <summary>Transforms are read directly by every query, so there is nothing to push.</summary>
+        public static void SyncTransforms() { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {

@@ -114,4 +114,34 @@ public class Player : Humanoid
             item.transform.position = item.transform.position + Vector3.Normalize(pos - item.transform.position) * Math.Min(15f, arrivalSpeed) * dt;
         }
     }
+
+    /// <summary>What the player looks at; the host or a test points it.</summary>
+    public GameObject m_hovering;
+    public float m_teleportDuration = 1f;
+    private bool m_teleporting;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot;
+
+    /// <summary>Dungeon interiors lie far above the world.</summary>
+    public bool InInterior() => transform.position.y > 3000f;
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Starts a teleport: the player arrives at pos, facing rot, once the fade is over.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting() || IsDead()) return false;
+        m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        Invoke(nameof(ArriveFromTeleport), m_teleportDuration);
+        return true;
+    }
+
+    private void ArriveFromTeleport()
+    {
+        transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().SetPosition(m_teleportTargetPos);
+        m_teleporting = false;
+    }
 }

@@ -313,4 +313,7 @@ public class Inventory
         }
         Changed(false, false);
     }
+
+    /// <summary>Whether the contents may pass a portal: always with allowAllItems, else only teleportable items.</summary>
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || m_inventory.All(i => i.m_shared.m_teleportable);
 }

@@ -97,6 +97,20 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector3 point) => true;
+
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The ground under p: the top of a collider on the "terrain" layer there (a lake bed), else the flat ground.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("terrain"))
+            ? hit.point.y : GetGroundHeight(p);
+        return true;
+    }
+
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 }
 
 public static class Utils

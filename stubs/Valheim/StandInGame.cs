@@ -81,5 +81,6 @@ public static partial class StandInGame
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemType.Material, 0.01f);
+        foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
     }
 }
