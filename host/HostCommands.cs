@@ -24,6 +24,30 @@ namespace Host
                 foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d))
                     args.Context.AddString($"{Utils.GetPrefabName(drop.gameObject)} x{drop.m_itemData.m_stack} at {Vector3.Distance(drop.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m");
             });
+            new Terminal.ConsoleCommand("key", "[key] [down|up] - hold or release a key (Unity key names, e.g. LeftShift, B)", args =>
+            {
+                if (args.Length < 3 || !System.Enum.TryParse(args[1], true, out KeyCode key)) { args.Context.AddString("Usage: key KEY down|up"); return; }
+                Input.SetKey(key, args[2] != "up");
+            });
+            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of that prefab and show its hover text", args =>
+            {
+                Player player = Player.m_localPlayer;
+                GameObject target = args.Length > 1 ? Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.gameObject)
+                    .Concat(Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).Select(t => t.gameObject))
+                    .Where(g => Utils.GetPrefabName(g) == args[1])
+                    .OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault() : null;
+                player.m_hovering = target;
+                if (target == null) { args.Context.AddString("Looking at nothing"); return; }
+                string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText() ?? target.name;
+                args.Context.AddString("Looking at " + text);
+            });
+            new Terminal.ConsoleCommand("ships", "- list the ships and where they are", args =>
+            {
+                Vector3 from = Player.m_localPlayer.transform.position;
+                args.Context.AddString($"You are at {from}");
+                foreach (Ship ship in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                    args.Context.AddString($"{Utils.GetPrefabName(ship.gameObject)} at {ship.transform.position}, {Vector3.Distance(ship.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m away");
+            });
         }
 
         private static void Spawn(Terminal.ConsoleEventArgs args)
