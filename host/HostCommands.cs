@@ -41,6 +41,21 @@ namespace Host
                 string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText() ?? target.name;
                 args.Context.AddString("Looking at " + text);
             });
+            new Terminal.ConsoleCommand("click", "[text] - click the button with that text on screen", args => GUI.Click(Rest(args)));
+            new Terminal.ConsoleCommand("type", "[text] - type into the text area on screen (\\n for a new line)", args => GUI.Type(Rest(args).Replace("\\n", "\n")));
+            new Terminal.ConsoleCommand("screen", "- show the texts on screen", args =>
+            {
+                GUI.Drawn.Clear();
+                GameHost.Run(GameHost.FrameStep);
+                foreach (string text in GUI.Drawn) args.Context.AddString("| " + text.Replace("\n", "\n| "));
+            });
+            new Terminal.ConsoleCommand("config", "[key] - draw a setting's row in the configuration manager (its button takes a click)", args =>
+            {
+                var entry = BepInEx.Bootstrap.Chainloader.Plugins.SelectMany(p => p.Config.Values).FirstOrDefault(e => e.Definition.Key == Rest(args));
+                object drawer = entry?.Description.Tags.Select(t => t.GetType().GetField("CustomDrawer")?.GetValue(t)).FirstOrDefault(d => d != null);
+                if (drawer is System.Action<BepInEx.Configuration.ConfigEntryBase> draw) draw(entry);
+                else args.Context.AddString(entry == null ? "No such setting" : $"{entry.Definition.Key} = {entry.GetSerializedValue()}");
+            });
             new Terminal.ConsoleCommand("ships", "- list the ships and where they are", args =>
             {
                 Vector3 from = Player.m_localPlayer.transform.position;
@@ -49,6 +64,8 @@ namespace Host
                     args.Context.AddString($"{Utils.GetPrefabName(ship.gameObject)} at {ship.transform.position}, {Vector3.Distance(ship.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m away");
             });
         }
+
+        private static string Rest(Terminal.ConsoleEventArgs args) => args.FullLine.Length > args[0].Length ? args.FullLine.Substring(args[0].Length).Trim() : "";
 
         private static void Spawn(Terminal.ConsoleEventArgs args)
         {

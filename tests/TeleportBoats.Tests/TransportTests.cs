@@ -50,6 +50,35 @@ public class TransportTests : BoatTest
     }
 
     [Fact]
+    public void WithTargetPortalLoadedItsPickerOpensAndTheBoatFollowsThePlayersChoice()
+    {
+        GameHost.Load(typeof(TargetPortal.Map).Assembly);
+        Load();
+        var (boat, portal) = PortalScene();
+        TeleportWorld north = Spawn("portal_wood", Far + new Vector3(200f, 0f, 0f)).GetComponent<TeleportWorld>();
+        north.SetText("north");
+        Spawn("Lake", north.transform.position + new Vector3(0f, 0f, 45f));
+
+        PressHotkey();
+        Assert.True(TargetPortal.Map.Teleporting);
+        GameHost.Type("portalmap close");
+        GameHost.Run(0.1f);
+        portal.Teleport(Player);
+        GameHost.Run(2f);
+        Assert.Equal(Far.z + 1f, Player.transform.position.z, 3);
+        Assert.Equal(20f, boat.transform.position.z);
+
+        Player.transform.position = Home;
+        PressHotkey();
+        Assert.False(Player.IsTeleporting());
+        GameHost.Type("portalmap north");
+        GameHost.Run(2f);
+        Assert.Equal(200f, Player.transform.position.x, 3);
+        Assert.Equal(200f, boat.transform.position.x, 3);
+        Assert.Single(Messages(MessageHud.MessageType.TopLeft));
+    }
+
+    [Fact]
     public void WithoutWaterOrRoomAtTheDestinationTheBoatStaysBehindWithTheReason()
     {
         // A small landing radius: with the default one the search spends its whole budget, which counts as no room.
