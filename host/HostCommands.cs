@@ -37,23 +37,6 @@ namespace Host
                 args.Context.AddString($"{stat} {Game.instance.GetPlayerProfile().GetStat(stat, DifficultyRequirement.Any)}");
             });
             new Terminal.ConsoleCommand("achievements", "[row] - open the achievements panel; with a row number, click that row and show the details", OpenAchievements);
-        }
-
-        private static void OpenAchievements(Terminal.ConsoleEventArgs args)
-        {
-            AchievementsGui gui = InventoryGui.instance.m_achievementsPanel;
-            if (args.Length < 2)
-            {
-                InventoryGui.instance.UpdateAchievementsList();
-                for (int i = 0; i < gui.m_achievementsList.Count; i++)
-                    args.Context.AddString($"{i + 1}. " + string.Join(" - ", gui.m_achievementsList[i].GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
-                return;
-            }
-            int row = args.TryParameterInt(1, 0) - 1;
-            if (row < 0 || row >= gui.m_achievementsList.Count) { args.Context.AddString("No such row; 'achievements' lists them."); return; }
-            gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
-                args.Context.AddString(text.text);
             new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
             new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
             new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
@@ -94,6 +77,23 @@ namespace Host
                 entry.SetSerializedValue(args[4]);
                 args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
             });
+        }
+
+        private static void OpenAchievements(Terminal.ConsoleEventArgs args)
+        {
+            AchievementsGui gui = InventoryGui.instance.m_achievementsPanel;
+            if (args.Length < 2)
+            {
+                InventoryGui.instance.UpdateAchievementsList();
+                for (int i = 0; i < gui.m_achievementsList.Count; i++)
+                    args.Context.AddString($"{i + 1}. " + string.Join(" - ", gui.m_achievementsList[i].GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
+                return;
+            }
+            int row = args.TryParameterInt(1, 0) - 1;
+            if (row < 0 || row >= gui.m_achievementsList.Count) { args.Context.AddString("No such row; 'achievements' lists them."); return; }
+            gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
+                args.Context.AddString(text.text);
         }
 
         private static T Nearest<T>() where T : Component =>
