@@ -1,24 +1,7 @@
-// Stand-in for the game's HUD and windows that take the keyboard: MessageHud shows messages (each
-// is kept and written to standard output), Chat is the chat window, Menu the pause menu.
+// Stand-in for the game's windows that take the keyboard: Chat is the chat window, Menu the pause
+// menu.
 using System.Collections.Generic;
 using UnityEngine;
-
-public class MessageHud : MonoBehaviour
-{
-    public enum MessageType { TopLeft = 1, Center = 2 }
-
-    private static MessageHud s_instance;
-    /// <summary>The messages shown so far, oldest first.</summary>
-    public readonly List<(MessageType type, string text)> m_messages = new List<(MessageType, string)>();
-
-    public static MessageHud instance => s_instance ? s_instance : s_instance = new GameObject("MessageHud").AddComponent<MessageHud>();
-
-    public void ShowMessage(MessageType type, string text)
-    {
-        m_messages.Add((type, text));
-        System.Console.WriteLine($"[HUD {type}] {text}");
-    }
-}
 
 public class Chat : Terminal
 {

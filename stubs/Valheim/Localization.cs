@@ -1,24 +1,66 @@
-// Stand-in for the game's localization: $tokens in a text are replaced by the words registered for
-// them (tokens without a word stay as they are), and $1, $2... by the given arguments.
+// Stand-in for the game's localization: the translations of the language set up, and Localize,
+// which replaces each $token in a text with its translation ([token] when there is none) and
+// caches the result.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 public class Localization
 {
-    private static Localization s_instance;
-    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
+    public static Localization m_instance;
+    public static Localization instance => m_instance ?? new Localization();
 
-    public static Localization instance => s_instance ??= new Localization();
+    /// <summary>The game's language files: each language's translations by key.</summary>
+    public static readonly Dictionary<string, Dictionary<string, string>> m_languages = new Dictionary<string, Dictionary<string, string>>();
 
-    public void AddWord(string key, string text) => m_words[key] = text;
+    public Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    public Cache m_cache = new Cache();
+    public string m_language;
 
-    public string Localize(string text) =>
-        Regex.Replace(text ?? "", @"\$([A-Za-z_][\w]*)", m => m_words.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
+    public Localization(string language = "English")
+    {
+        m_instance = this;
+        SetupLanguage(language);
+    }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupLanguage(string language)
+    {
+        m_language = language;
+        m_translations.Clear();
+        if (m_languages.TryGetValue(language, out var translations))
+            foreach (var pair in translations) m_translations[pair.Key] = pair.Value;
+        m_cache.EvictAll();
+    }
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return "";
+        if (m_cache.TryGet(text, out string done)) return done;
+        string result = Regex.Replace(text, @"\$([\w.]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t : "[" + m.Groups[1].Value + "]");
+        m_cache.Put(text, result);
+        return result;
+    }
+
+    public void AddWord(string key, string text)
+    {
+        m_translations[key] = text;
+        m_cache.EvictAll();
+    }
+
+    /// <summary>Localizes the text, then puts the localized words in place of $1, $2...</summary>
     public string Localize(string text, params string[] words)
     {
         string result = Localize(text);
         for (int i = words.Length - 1; i >= 0; i--) result = result.Replace("$" + (i + 1), Localize(words[i]));
         return result;
+    }
+
+    public class Cache
+    {
+        private readonly Dictionary<string, string> m_entries = new Dictionary<string, string>();
+        public bool TryGet(string key, out string value) => m_entries.TryGetValue(key, out value);
+        public void Put(string key, string value) => m_entries[key] = value;
+        public void EvictAll() => m_entries.Clear();
     }
 }

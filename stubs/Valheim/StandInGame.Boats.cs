@@ -1,4 +1,4 @@
-// Stand-in prefabs for boats, portals and water: a Karve (hull, deck, ladder, storage), a wooden
+// Stand-in prefabs for boats, portals and water: a Karve (hull, deck, ladder, its storage), a wooden
 // portal with its entry trigger, a dungeon entrance, a lake (water over a lake bed) and an ore that
 // may not pass a portal.
 using System.Collections.Generic;
@@ -17,14 +17,13 @@ public static partial class StandInGame
 
     private static IEnumerable<GameObject> BoatPrefabs()
     {
-        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Rigidbody), typeof(Ship));
+        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Rigidbody), typeof(Ship), typeof(Container));
         Child(karve, "hull", new Vector3(0f, 0.25f, 0f), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(3f, 1.5f, 9f);
         var deck = Child(karve, "deck", new Vector3(0f, 1.5f, 0f), typeof(BoxCollider)).GetComponent<BoxCollider>();
         deck.size = new Vector3(3f, 2f, 9f);
         deck.isTrigger = true;
         Child(karve, "ladder", new Vector3(1.6f, 0.5f, -2f), typeof(Ladder));
         karve.GetComponent<Ship>().m_rudderObject = Child(karve, "rudder", new Vector3(0f, 0.5f, -4.5f));
-        Child(karve, "storage", new Vector3(0f, 1f, -3f), typeof(Container));
         yield return karve;
 
         GameObject portal = Prefab("portal_wood", typeof(ZNetView), typeof(BoxCollider), typeof(TeleportWorld));

@@ -82,7 +82,7 @@ public abstract class BoatTest : HostTest
     }
 
     protected static string[] Messages(MessageHud.MessageType type) =>
-        MessageHud.instance.m_messages.Where(m => m.type == type).Select(m => m.text).ToArray();
+        MessageHud.instance.m_shown.Where(m => m.type == type).Select(m => m.text).ToArray();
 
     public override void Dispose()
     {
