@@ -85,6 +85,7 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;

@@ -199,6 +199,13 @@ public class ConfigTests : BoatTest
         Assert.Contains("UI configuration saved: scope=Server.", Log);
         Assert.Equal("Portal \"\"", portal.GetHoverText());
 
+        ModuleConfigurationCandidate mine = Ui(plugin, "Read", "Player").View.Candidate;
+        mine.Yaml = mine.Yaml.Replace("Enabled: true", "Enabled: false");
+        mine.Cfg["Controls/Teleport Boat Hotkey"] = "F";
+        Assert.True(Ui(plugin, "Commit", "Player", mine).Ok);
+        Assert.Contains("Teleport Boat Hotkey = F", File.ReadAllText(Cfg));
+        Assert.DoesNotContain("Enabled: true", File.ReadAllText(PlayerYaml));
+
         Edit(ServerYaml, "SearchRadius: 15", "SearchRadius: 20");
         draft.Cfg["General/Enable Mod"] = "true";
         Assert.StartsWith("The configuration changed since it was read.", Ui(plugin, "Commit", "Server", draft).Error);
