@@ -55,7 +55,7 @@ public class ConfigTests : BoatTest
     [Fact]
     public void AClientTakesTheServersPolicyAndLockedSettings()
     {
-        Load();
+        var plugin = Load();
         var (_, portal) = PortalScene();
         ZNet.instance.m_isServer = false;
         void FromServer(string id, string text) => ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), SyncRpc, id, text);
@@ -72,9 +72,8 @@ public class ConfigTests : BoatTest
         FromServer("General.Enable Mod", "false");
         Assert.DoesNotContain(Hint, portal.GetHoverText());
         SetCfg("Enable Mod", "true");
-        Frame.Step();
-        Assert.True(Until(() => Log.Contains("Enable Mod") || !File.ReadAllText(Cfg).Contains("Enable Mod = false")));
-        GameHost.Run(0.5f);
+        SetCfg("Log Boat Teleport Destination", "true");
+        Assert.True(Until(() => (bool)plugin.Config.Values.Single(e => e.Definition.Key == "Log Boat Teleport Destination").BoxedValue));
         Assert.DoesNotContain(Hint, portal.GetHoverText());
 
         FromServer("General.Force Server Config", "Off");
