@@ -63,7 +63,7 @@ namespace Host
                 ZNet.ActAs(args.TryParameterInt(1, 2));
                 args.Context.AddString("Acting as peer " + ZNet.GetUID());
             });
-            new Terminal.ConsoleCommand("reloadobjects", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
+            new Terminal.ConsoleCommand("revisit", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
             {
                 List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
                 foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
@@ -85,7 +85,6 @@ namespace Host
                     args.Context.AddString("Tamed " + animal.GetHoverName());
                 }
             }, isCheat: true);
-            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of the prefab", Hover);
             new Terminal.ConsoleCommand("interact", "[alt] - use what the player looks at (alt: with the alternative key held)", args =>
                 args.Context.AddString(Player.m_localPlayer.Interact(Player.m_localPlayer.m_hovering, false, args.Length > 1 && args[1] == "alt") ? "Done" : "Nothing happens"));
             new Terminal.ConsoleCommand("use", "[item] - use an item of the inventory (prefab name) on what the player looks at, or equip it", Use);
@@ -113,6 +112,46 @@ namespace Host
                     args.Context.AddString($"Line from {line.GetPosition(0)} to {line.GetPosition(line.positionCount - 1)}");
             });
             new Terminal.ConsoleCommand("language", "[name] - choose the game's language", args => Localization.instance.SetupLanguage(args.Length > 1 ? args[1] : "English"));
+            new Terminal.ConsoleCommand("key", "[key] [down|up] - hold or release a key (Unity key names, e.g. LeftShift, B)", args =>
+            {
+                if (args.Length < 3 || !System.Enum.TryParse(args[1], true, out KeyCode key)) { args.Context.AddString("Usage: key KEY down|up"); return; }
+                Input.SetKey(key, args[2] != "up");
+            });
+            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of that prefab and show its hover text", args =>
+            {
+                Player player = Player.m_localPlayer;
+                GameObject target = args.Length > 1 ? Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.gameObject)
+                    .Concat(Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).Select(t => t.gameObject))
+                    .Where(g => Utils.GetPrefabName(g) == args[1])
+                    .OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault() : null;
+                player.m_hovering = target;
+                if (target == null) { args.Context.AddString("Looking at nothing"); return; }
+                string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText()
+                    ?? target.GetComponentInParent<Hoverable>()?.GetHoverText() ?? target.name;
+                args.Context.AddString("Looking at " + text);
+            });
+            new Terminal.ConsoleCommand("click", "[text] - click the button with that text on screen", args => GUI.Click(Rest(args)));
+            new Terminal.ConsoleCommand("type", "[text] - type into the text area on screen (\\n for a new line)", args => GUI.Type(Rest(args).Replace("\\n", "\n")));
+            new Terminal.ConsoleCommand("screen", "- show the texts on screen", args =>
+            {
+                GUI.Drawn.Clear();
+                GameHost.Run(GameHost.FrameStep);
+                foreach (string text in GUI.Drawn) args.Context.AddString("| " + text.Replace("\n", "\n| "));
+            });
+            new Terminal.ConsoleCommand("configbutton", "[key] - draw a setting's row in the configuration manager (its button takes a click)", args =>
+            {
+                var entry = BepInEx.Bootstrap.Chainloader.Plugins.SelectMany(p => p.Config.Values).FirstOrDefault(e => e.Definition.Key == Rest(args));
+                object drawer = entry?.Description.Tags.Select(t => t.GetType().GetField("CustomDrawer")?.GetValue(t)).FirstOrDefault(d => d != null);
+                if (drawer is System.Action<BepInEx.Configuration.ConfigEntryBase> draw) draw(entry);
+                else args.Context.AddString(entry == null ? "No such setting" : $"{entry.Definition.Key} = {entry.GetSerializedValue()}");
+            });
+            new Terminal.ConsoleCommand("ships", "- list the ships and where they are", args =>
+            {
+                Vector3 from = Player.m_localPlayer.transform.position;
+                args.Context.AddString($"You are at {from}");
+                foreach (Ship ship in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                    args.Context.AddString($"{Utils.GetPrefabName(ship.gameObject)} at {ship.transform.position}, {Vector3.Distance(ship.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m away");
+            });
         }
 
         private static void OpenAchievements(Terminal.ConsoleEventArgs args)
@@ -156,16 +195,6 @@ namespace Host
             args.Context.AddString($"{Utils.GetPrefabName(chest.gameObject)} ({chest.m_privacy}, owner {chest.m_nview.GetZDO().GetOwner()}): {items}");
         }
 
-        private static void Hover(Terminal.ConsoleEventArgs args)
-        {
-            Vector3 from = Player.m_localPlayer.transform.position;
-            ZNetView target = Object.FindObjectsOfType<ZNetView>().Where(v => args.Length > 1 && v.GetPrefabName() == args[1])
-                .OrderBy(v => Vector3.Distance(v.transform.position, from)).FirstOrDefault();
-            Player.m_localPlayer.m_hovering = target ? target.gameObject : null;
-            Hoverable hoverable = target ? target.GetComponentInParent<Hoverable>() : null;
-            args.Context.AddString(!target ? "Nothing in sight" : hoverable != null ? hoverable.GetHoverText() : target.GetPrefabName());
-        }
-
         private static void Use(Terminal.ConsoleEventArgs args)
         {
             Player player = Player.m_localPlayer;
@@ -184,6 +213,8 @@ namespace Host
             Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);
             args.Context.AddString(Player.m_localPlayer.Build(piece, at, player.rotation) ? $"Built {piece.name} at {at}" : "Missing resources for " + piece.name);
         }
+
+        private static string Rest(Terminal.ConsoleEventArgs args) => args.FullLine.Length > args[0].Length ? args.FullLine.Substring(args[0].Length).Trim() : "";
 
         private static void Spawn(Terminal.ConsoleEventArgs args)
         {

@@ -134,6 +134,7 @@ public partial class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
@@ -185,7 +186,9 @@ public partial class Player : Humanoid
         return comfort;
     }
 
+    /// <summary>What the player looks at; the host or a test points it.</summary>
     public GameObject m_hovering;
+    public float m_teleportDuration = 1f;
     public bool m_teleporting;
     public Vector3 m_teleportTargetPos;
     public Quaternion m_teleportTargetRot;
@@ -204,23 +207,26 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
+    /// <summary>Dungeon interiors lie far above the world.</summary>
+    public bool InInterior() => transform.position.y > 3000f;
     public bool IsTeleporting() => m_teleporting;
 
-    /// <summary>Starts a teleport; the player lands at the target in the next frame.</summary>
+    /// <summary>Starts a teleport: the player arrives at pos, facing rot, once the fade is over.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
-        if (IsTeleporting()) return false;
+        if (IsTeleporting() || IsDead()) return false;
         m_teleporting = true;
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;
-        StartCoroutine(Land());
+        Invoke(nameof(ArriveFromTeleport), m_teleportDuration);
         return true;
     }
 
-    private IEnumerator Land()
+    private void ArriveFromTeleport()
     {
-        yield return null;
         transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().SetPosition(m_teleportTargetPos);
         m_teleporting = false;
     }
 }

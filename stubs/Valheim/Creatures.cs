@@ -157,11 +157,9 @@ public partial class Player
     public float m_buildStamina = 10f;
     public string m_guardianPower = "";
     public VisEquipment m_visEquipment;
-    public bool m_inInterior;
 
     public VisEquipment GetVisEquipment() => m_visEquipment;
     public bool IsOnGround() => true;
-    public bool InInterior() => m_inInterior;
     public string GetGuardianPowerName() => m_guardianPower;
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange) =>

@@ -37,13 +37,26 @@ public class Localization
         return true;
     }
 
-    public string Localize(string text, params string[] words)
+    public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        if (words.Length == 0 && m_cache.TryGet(text, out string done)) return done;
+        if (m_cache.TryGet(text, out string done)) return done;
         string result = Regex.Replace(text, @"\$([A-Za-z_][\w.]*)", m => m_translations.TryGetValue(m.Groups[1].Value, out string t) ? t : "[" + m.Groups[1].Value + "]");
-        for (int i = 0; i < words.Length; i++) result = result.Replace("$" + (i + 1), Localize(words[i]));
-        if (words.Length == 0) m_cache.Put(text, result);
+        m_cache.Put(text, result);
+        return result;
+    }
+
+    public void AddWord(string key, string text)
+    {
+        m_translations[key] = text;
+        m_cache.EvictAll();
+    }
+
+    /// <summary>Localizes the text, then puts the localized words in place of $1, $2...</summary>
+    public string Localize(string text, params string[] words)
+    {
+        string result = Localize(text);
+        for (int i = words.Length - 1; i >= 0; i--) result = result.Replace("$" + (i + 1), Localize(words[i]));
         return result;
     }
 

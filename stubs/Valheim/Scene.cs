@@ -115,6 +115,19 @@ public partial class ZoneSystem : MonoBehaviour
     /// <summary>The world's global keys (its modifiers), with their values.</summary>
     public Dictionary<GlobalKeys, string> m_globalKeys = new Dictionary<GlobalKeys, string>();
     public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
+
+    /// <summary>The ground under p: the top of a collider on the "terrain" layer there (a lake bed), else the flat ground.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("terrain"))
+            ? hit.point.y : GetGroundHeight(p);
+        return true;
+    }
+
+    /// <summary>A global key by its name, in any case ("noportals").</summary>
+    public bool GetGlobalKey(string name) => Enum.TryParse(name, true, out GlobalKeys key) && m_globalKeys.ContainsKey(key);
+    public void SetGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys[key] = ""; }
+    public void RemoveGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys.Remove(key); }
 }
 
 public static partial class Utils

@@ -1,6 +1,6 @@
 // Stand-in for the game's station, chest and ward prefabs and the ores, fuels and products they
 // take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires and a
-// ward (the wooden chest is in StandInGame.Taming.cs).
+// ward (the wooden chest is in StandInGame.Taming.cs). Copper ore may not pass a portal.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,6 +15,7 @@ public static partial class StandInGame
             items[name] = item.GetComponent<ItemDrop>();
             yield return item;
         }
+        items["CopperOre"].m_itemData.m_shared.m_teleportable = false;
         items["Wood"] = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
 
         GameObject smelter = Prefab("smelter", typeof(ZNetView), typeof(Piece), typeof(Smelter));

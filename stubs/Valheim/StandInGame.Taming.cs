@@ -1,5 +1,6 @@
 // Stand-in prefabs for taming, building and travel: tameable animals (the Lox with a saddle), the
-// hammer and its build menu, a pole, a chest, a portal, and the items and materials they take.
+// hammer and its build menu, a pole, a chest, and the items and materials they take (the portal is
+// in StandInGame.Boats.cs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -28,15 +29,6 @@ public static partial class StandInGame
 
         yield return PiecePrefab("wood_pole", "$piece_woodpole");
         yield return PiecePrefab("piece_chest_wood", "$piece_chestwood", typeof(Container));
-        GameObject portal = PiecePrefab("portal_wood", "$piece_portal", typeof(TeleportWorld));
-        var opening = new GameObject("trigger");
-        opening.transform.SetParent(portal.transform, false);
-        var box = opening.AddComponent<BoxCollider>();
-        box.isTrigger = true;
-        box.size = new Vector3(2f, 2.5f, 0.5f);
-        box.center = new Vector3(0f, 1.25f, 0f);
-        opening.AddComponent<TeleportWorldTrigger>();
-        yield return portal;
     }
 
     private static GameObject Animal(string name, float radius, float height)

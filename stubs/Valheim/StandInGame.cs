@@ -1,6 +1,6 @@
 // Stand-in for the game's world load: builds the game's main scene objects (session, object
-// store, prefabs, zones, console) and spawns the local player, as the game has them once a
-// world is loaded. Shutdown tears it all down again.
+// store, prefabs, zones, console, map, weather) and spawns the local player, as the game has them
+// once a world is loaded. Shutdown tears it all down again.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,6 +33,7 @@ public static partial class StandInGame
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
         s_main.AddComponent<Minimap>();
+        s_main.AddComponent<EnvMan>();
         LoadCharacter(playerName);
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
@@ -85,5 +86,6 @@ public static partial class StandInGame
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         foreach (GameObject prefab in StationPrefabs()) yield return prefab;
         foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
+        foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
     }
 }

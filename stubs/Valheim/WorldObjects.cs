@@ -344,7 +344,11 @@ public class Ship : MonoBehaviour
     }
 
     private void OnDestroy() => s_currentShips.Remove(this);
-    private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
+    private void FixedUpdate()
+    {
+        UpdateDeck();
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
 
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
     public static Ship GetLocalShip() => s_currentShips.FirstOrDefault(s => s && Player.m_localPlayer && s.IsPlayerInBoat(Player.m_localPlayer));
@@ -386,6 +390,21 @@ public class Ship : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngle() => -Heading(transform.forward, EnvMan.instance.GetWindDir());
+
+    public GameObject m_rudderObject;
+
+    /// <summary>The engine's trigger events of the deck (the ship's enabled trigger collider): players who step on or off it.</summary>
+    private void UpdateDeck()
+    {
+        m_players.RemoveAll(p => !p);
+        Collider deck = GetComponentsInChildren<Collider>().FirstOrDefault(c => c.isTrigger && c.enabled);
+        foreach (Player player in Player.s_players.Where(p => p && p.GetComponent<Collider>()).ToList())
+        {
+            bool aboard = deck != null && deck.bounds.Contains(player.transform.position);
+            if (aboard && !m_players.Contains(player)) OnTriggerEnter(player.GetComponent<Collider>());
+            else if (!aboard && m_players.Contains(player)) OnTriggerExit(player.GetComponent<Collider>());
+        }
+    }
 }
 
 public partial class ZNet
