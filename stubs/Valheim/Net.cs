@@ -326,10 +326,12 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
+        // a copy of a prefab gets an RPC table of its own, not the prefab's
+        m_functions = new Dictionary<int, Delegate>();
         if (s_nextZDO != null) { m_zdo = s_nextZDO; s_nextZDO = null; }
         else if (ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
