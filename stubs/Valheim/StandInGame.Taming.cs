@@ -21,7 +21,7 @@ public static partial class StandInGame
         yield return table;
         yield return hammer;
         yield return Item("Club", "$item_club", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        yield return Item("SaddleLox", "$item_saddlelox", 1, ItemDrop.ItemData.ItemType.Utility);
+        yield return Item("SaddleLox", "$item_saddlelox", 1);
         yield return Item("LeatherScraps", "$item_leatherscraps", 50);
         yield return Item("Silver", "$item_silver", 30);
         yield return Item("BlackMetal", "$item_blackmetal", 30);
