@@ -1,7 +1,11 @@
 // Console commands that let a person at the host act in the stand-in world: wait, place things,
 // look at the local player's inventory.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Host
@@ -24,7 +28,193 @@ namespace Host
                 foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d))
                     args.Context.AddString($"{Utils.GetPrefabName(drop.gameObject)} x{drop.m_itemData.m_stack} at {Vector3.Distance(drop.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m");
             });
+            new Terminal.ConsoleCommand("reload", "- leave the world and load it again, as from the main menu (world-load code runs again)", args =>
+                StandInGame.Start(Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : "Stranger"));
+            new Terminal.ConsoleCommand("stat", "[stat] [amount] - count a player stat, as playing does", args =>
+            {
+                if (args.Length < 2 || !System.Enum.TryParse(args[1], true, out PlayerStatType stat)) { args.Context.AddString("Stats: " + string.Join(", ", System.Enum.GetNames(typeof(PlayerStatType)))); return; }
+                Game.instance.IncrementPlayerStat(stat, args.TryParameterFloat(2, 1f));
+                args.Context.AddString($"{stat} {Game.instance.GetPlayerProfile().GetStat(stat, DifficultyRequirement.Any)}");
+            });
+            new Terminal.ConsoleCommand("achievements", "[row] - open the achievements panel; with a row number, click that row and show the details", OpenAchievements);
+            new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
+            new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
+            new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
+            {
+                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && (v.GetComponent<Smelter>() || v.GetComponent<CookingStation>() || v.GetComponent<Fireplace>())))
+                {
+                    ZDO zdo = view.GetZDO();
+                    string slots = string.Join(" ", Enumerable.Range(0, view.GetComponent<CookingStation>() ? view.GetComponent<CookingStation>().m_slots.Length : 0).Select(i => $"[{zdo.GetString("slot" + i)}:{zdo.GetInt("slotstatus" + i)}]"));
+                    args.Context.AddString($"{view.GetPrefabName()} owner {zdo.GetOwner()}: queued {zdo.GetInt("queued")} {string.Join(",", Enumerable.Range(0, zdo.GetInt("queued")).Select(i => zdo.GetString("item" + i)))} fuel {zdo.GetFloat("fuel").ToString("F1", CultureInfo.InvariantCulture)} {slots}");
+                }
+            });
+            new Terminal.ConsoleCommand("ward", "[on|off|permit ID|radius R] - switch the nearest ward, permit a player on it or set its radius", args =>
+            {
+                PrivateArea ward = Nearest<PrivateArea>();
+                if (ward == null) { args.Context.AddString("No ward"); return; }
+                if (args.Length > 1 && (args[1] == "on" || args[1] == "off")) ward.SetEnabled(args[1] == "on");
+                if (args.Length > 2 && args[1] == "permit") ward.AddPermitted(long.Parse(args[2]));
+                if (args.Length > 2 && args[1] == "radius") ward.m_radius = float.Parse(args[2], CultureInfo.InvariantCulture);
+                args.Context.AddString($"ward enabled {ward.IsEnabled()} radius {ward.m_radius}");
+            });
+            new Terminal.ConsoleCommand("peer", "[uid] - connect peer uid; the following lines and frames run as it", args =>
+            {
+                ZNet.instance.AddPeer(args.TryParameterInt(1, 2));
+                ZNet.ActAs(args.TryParameterInt(1, 2));
+                args.Context.AddString("Acting as peer " + ZNet.GetUID());
+            });
+            new Terminal.ConsoleCommand("revisit", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
+            {
+                List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
+                foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
+                foreach (ZDO zdo in zdos) ZNetScene.instance.CreateObject(zdo);
+                args.Context.AddString($"Reloaded {zdos.Count} objects");
+            });
+            new Terminal.ConsoleCommand("config", "[guid] [section] [key] [value] - change a loaded plugin's setting, as a configuration manager does", args =>
+            {
+                BaseUnityPlugin plugin = args.Length > 4 && Chainloader.PluginInfos.TryGetValue(args[1], out PluginInfo info) ? info.Instance : null;
+                if (plugin == null || !plugin.Config.TryGetValue(new ConfigDefinition(args[2], args[3]), out ConfigEntryBase entry)) { args.Context.AddString("No such setting"); return; }
+                entry.SetSerializedValue(args[4]);
+                args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
+            });
+            new Terminal.ConsoleCommand("tame", "- tame the animals within 10 m", args =>
+            {
+                foreach (Tameable animal in Object.FindObjectsOfType<Tameable>().Where(t => Vector3.Distance(t.transform.position, Player.m_localPlayer.transform.position) < 10f))
+                {
+                    animal.Tame();
+                    args.Context.AddString("Tamed " + animal.GetHoverName());
+                }
+            }, isCheat: true);
+            new Terminal.ConsoleCommand("interact", "[alt] - use what the player looks at (alt: with the alternative key held)", args =>
+                args.Context.AddString(Player.m_localPlayer.Interact(Player.m_localPlayer.m_hovering, false, args.Length > 1 && args[1] == "alt") ? "Done" : "Nothing happens"));
+            new Terminal.ConsoleCommand("use", "[item] - use an item of the inventory (prefab name) on what the player looks at, or equip it", Use);
+            new Terminal.ConsoleCommand("walk", "[metres] - walk straight ahead", args =>
+            {
+                Transform player = Player.m_localPlayer.transform;
+                player.position += player.forward * args.TryParameterFloat(1, 1f);
+                args.Context.AddString($"At {player.position}");
+            });
+            new Terminal.ConsoleCommand("enter", "- walk into the portal the player looks at", args =>
+            {
+                GameObject hovering = Player.m_localPlayer.m_hovering;
+                TeleportWorld portal = hovering ? hovering.GetComponentInParent<TeleportWorld>() : null;
+                if (portal) portal.Teleport(Player.m_localPlayer);
+                else args.Context.AddString("No portal in sight");
+            });
+            new Terminal.ConsoleCommand("build", "[piece] [distance] - build a piece of a tool's build menu in front of the player", Build);
+            new Terminal.ConsoleCommand("pins", "- list the pins on the map", args =>
+            {
+                foreach (Minimap.PinData pin in Minimap.instance.m_pins) args.Context.AddString($"{pin.m_name} at {pin.m_pos}");
+            });
+            new Terminal.ConsoleCommand("lines", "- list the lines drawn", args =>
+            {
+                foreach (LineRenderer line in Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled))
+                    args.Context.AddString($"Line from {line.GetPosition(0)} to {line.GetPosition(line.positionCount - 1)}");
+            });
+            new Terminal.ConsoleCommand("language", "[name] - choose the game's language", args => Localization.instance.SetupLanguage(args.Length > 1 ? args[1] : "English"));
+            new Terminal.ConsoleCommand("key", "[key] [down|up] - hold or release a key (Unity key names, e.g. LeftShift, B)", args =>
+            {
+                if (args.Length < 3 || !System.Enum.TryParse(args[1], true, out KeyCode key)) { args.Context.AddString("Usage: key KEY down|up"); return; }
+                Input.SetKey(key, args[2] != "up");
+            });
+            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of that prefab and show its hover text", args =>
+            {
+                Player player = Player.m_localPlayer;
+                GameObject target = args.Length > 1 ? Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.gameObject)
+                    .Concat(Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).Select(t => t.gameObject))
+                    .Where(g => Utils.GetPrefabName(g) == args[1])
+                    .OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault() : null;
+                player.m_hovering = target;
+                if (target == null) { args.Context.AddString("Looking at nothing"); return; }
+                string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText()
+                    ?? target.GetComponentInParent<Hoverable>()?.GetHoverText() ?? target.name;
+                args.Context.AddString("Looking at " + text);
+            });
+            new Terminal.ConsoleCommand("click", "[text] - click the button with that text on screen", args => GUI.Click(Rest(args)));
+            new Terminal.ConsoleCommand("type", "[text] - type into the text area on screen (\\n for a new line)", args => GUI.Type(Rest(args).Replace("\\n", "\n")));
+            new Terminal.ConsoleCommand("screen", "- show the texts on screen", args =>
+            {
+                GUI.Drawn.Clear();
+                GameHost.Run(GameHost.FrameStep);
+                foreach (string text in GUI.Drawn) args.Context.AddString("| " + text.Replace("\n", "\n| "));
+            });
+            new Terminal.ConsoleCommand("configbutton", "[key] - draw a setting's row in the configuration manager (its button takes a click)", args =>
+            {
+                var entry = BepInEx.Bootstrap.Chainloader.Plugins.SelectMany(p => p.Config.Values).FirstOrDefault(e => e.Definition.Key == Rest(args));
+                object drawer = entry?.Description.Tags.Select(t => t.GetType().GetField("CustomDrawer")?.GetValue(t)).FirstOrDefault(d => d != null);
+                if (drawer is System.Action<BepInEx.Configuration.ConfigEntryBase> draw) draw(entry);
+                else args.Context.AddString(entry == null ? "No such setting" : $"{entry.Definition.Key} = {entry.GetSerializedValue()}");
+            });
+            new Terminal.ConsoleCommand("ships", "- list the ships and where they are", args =>
+            {
+                Vector3 from = Player.m_localPlayer.transform.position;
+                args.Context.AddString($"You are at {from}");
+                foreach (Ship ship in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                    args.Context.AddString($"{Utils.GetPrefabName(ship.gameObject)} at {ship.transform.position}, {Vector3.Distance(ship.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m away");
+            });
         }
+
+        private static void OpenAchievements(Terminal.ConsoleEventArgs args)
+        {
+            AchievementsGui gui = InventoryGui.instance.m_achievementsPanel;
+            if (args.Length < 2)
+            {
+                InventoryGui.instance.UpdateAchievementsList();
+                for (int i = 0; i < gui.m_achievementsList.Count; i++)
+                    args.Context.AddString($"{i + 1}. " + string.Join(" - ", gui.m_achievementsList[i].GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
+                return;
+            }
+            int row = args.TryParameterInt(1, 0) - 1;
+            if (row < 0 || row >= gui.m_achievementsList.Count) { args.Context.AddString("No such row; 'achievements' lists them."); return; }
+            gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
+                args.Context.AddString(text.text);
+        }
+
+        private static T Nearest<T>() where T : Component =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+
+        private static void Place(Terminal.ConsoleEventArgs args)
+        {
+            GameObject prefab = args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null || !prefab.GetComponent<Piece>()) { args.Context.AddString("Missing piece " + (args.Length > 1 ? args[1] : "")); return; }
+            Transform player = Player.m_localPlayer.transform;
+            GameObject go = Object.Instantiate(prefab, player.position + player.forward * args.TryParameterFloat(2, 2f), Quaternion.identity);
+            go.GetComponent<Piece>().SetCreator(args.Length > 3 ? long.Parse(args[3]) : Player.m_localPlayer.GetPlayerID());
+            if (go.GetComponent<PrivateArea>() is PrivateArea ward) ward.SetEnabled(true);
+            args.Context.AddString($"Placed {Utils.GetPrefabName(go)} at {go.transform.position}");
+        }
+
+        private static void Chest(Terminal.ConsoleEventArgs args)
+        {
+            Container chest = Nearest<Container>();
+            if (chest == null) { args.Context.AddString("No chest"); return; }
+            if (args.Length > 1 && (args[1] == "private" || args[1] == "public")) chest.m_privacy = args[1] == "private" ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;
+            else if (args.Length > 1 && ObjectDB.instance.GetItemPrefab(args[1]) is GameObject item) chest.GetInventory().AddItem(item, args.TryParameterInt(2, 1));
+            string items = string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Utils.GetPrefabName(i.m_dropPrefab)} x{i.m_stack}"));
+            args.Context.AddString($"{Utils.GetPrefabName(chest.gameObject)} ({chest.m_privacy}, owner {chest.m_nview.GetZDO().GetOwner()}): {items}");
+        }
+
+        private static void Use(Terminal.ConsoleEventArgs args)
+        {
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(i => args.Length > 1 && i.m_dropPrefab && i.m_dropPrefab.name == args[1]);
+            if (item == null) { args.Context.AddString("No such item"); return; }
+            player.UseItem(player.GetInventory(), item, false);
+            if (item.IsEquipable()) args.Context.AddString($"{Utils.GetPrefabName(item.m_dropPrefab)} {(item.m_equipped ? "equipped" : "not equipped")}");
+        }
+
+        private static void Build(Terminal.ConsoleEventArgs args)
+        {
+            Piece piece = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces).Where(t => t)
+                .SelectMany(t => t.m_pieces).Where(p => args.Length > 1 && p.name == args[1]).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+            if (!piece) { args.Context.AddString("No tool builds " + (args.Length > 1 ? args[1] : "")); return; }
+            Transform player = Player.m_localPlayer.transform;
+            Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);
+            args.Context.AddString(Player.m_localPlayer.Build(piece, at, player.rotation) ? $"Built {piece.name} at {at}" : "Missing resources for " + piece.name);
+        }
+
+        private static string Rest(Terminal.ConsoleEventArgs args) => args.FullLine.Length > args[0].Length ? args.FullLine.Substring(args[0].Length).Trim() : "";
 
         private static void Spawn(Terminal.ConsoleEventArgs args)
         {

@@ -18,7 +18,7 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => $"({x}, {y})";
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
@@ -56,7 +56,8 @@ public class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanPickup(bool autoPickupDelay = true) => m_nview && m_nview.IsValid();
 
-    public static void SaveToZDO(ItemData item, ZDO zdo)
+    /// <summary>version: the item data format; -1 writes the current one, the only one the stand-in has.</summary>
+    public static void SaveToZDO(ItemData item, ZDO zdo, int version = -1)
     {
         zdo.Set("stack", item.m_stack);
         zdo.Set("durability", item.m_durability);
@@ -73,6 +74,11 @@ public class ItemDrop : MonoBehaviour
             zdo.Set("data_" + i, pair.Key);
             zdo.Set("data__" + i++, pair.Value);
         }
+        var blob = new ZPackage();
+        blob.Write(item.m_stack); blob.Write(item.m_durability); blob.Write(item.m_quality); blob.Write(item.m_variant); blob.Write(item.m_crafterID);
+        blob.Write(item.m_crafterName); blob.Write(item.m_worldLevel); blob.Write(item.m_pickedUp); blob.Write(item.m_cheated);
+        foreach (var pair in item.m_customData) { blob.Write(pair.Key); blob.Write(pair.Value); }
+        zdo.Set("itemData", blob.GetArray());
     }
 
     public static void LoadFromZDO(ItemData item, ZDO zdo)
@@ -101,7 +107,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    public class ItemData
+    public partial class ItemData
     {
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -128,20 +134,22 @@ public class ItemDrop : MonoBehaviour
         public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material
             && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Trophy;
         public override string ToString() => $"{m_shared.m_name} x{m_stack}";
-    }
 
-    public enum ItemType
-    {
-        None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-        Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-        Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
-    }
+        public enum ItemType
+        {
+            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
+            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
+            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
+        }
 
-    public class SharedData
+        /// <summary>Set on an item that a cheat made; carrying one counts against achievements.</summary>
+        public bool m_cheated;
+
+    public partial class SharedData
     {
         public string m_name = "";
         public string m_description = "";
-        public ItemType m_itemType = ItemType.Material;
+        public ItemData.ItemType m_itemType = ItemData.ItemType.Material;
         public int m_maxStackSize = 1;
         public int m_maxQuality = 1;
         public float m_maxDurability = 100f;
@@ -149,10 +157,44 @@ public class ItemDrop : MonoBehaviour
         public bool m_teleportable = true;
         public int m_value;
         public Sprite[] m_icons = Array.Empty<Sprite>();
+        public Skills.SkillType m_skillType;
+        public int m_toolTier;
+        public PieceTable m_buildPieces;
+    }
+    }
+
+    private void Start()
+    {
+        InvokeRepeating(nameof(SlowUpdate), 1f, 1f);
+        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) AutoStackItems();
+    }
+
+    /// <summary>Once a second the owner records where the drop lies; a drop that another peer owns reloads its data.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SlowUpdate()
+    {
+        if (!m_nview || !m_nview.IsValid()) return;
+        if (m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        else Load();
+    }
+
+    /// <summary>When a drop lands, the drops of the same item lying within 2 m merge into it while its stack has room.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AutoStackItems()
+    {
+        foreach (ItemDrop other in s_instances.ToList())
+        {
+            if (other == this || !other || !other.m_nview || !other.m_nview.IsOwner() || Utils.GetPrefabName(other.gameObject) != Utils.GetPrefabName(gameObject)
+                || other.m_itemData.m_quality != m_itemData.m_quality || m_itemData.m_stack + other.m_itemData.m_stack > m_itemData.m_shared.m_maxStackSize
+                || Vector3.Distance(other.transform.position, transform.position) > 2f) continue;
+            m_itemData.m_stack += other.m_itemData.m_stack;
+            other.m_nview.Destroy();
+            Save();
+        }
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     public string m_name;
     public int m_width;
@@ -174,9 +216,9 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public int CountItems(string name, int quality = -1) =>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
+    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
@@ -243,7 +285,7 @@ public class Inventory
         return true;
     }
 
-    public void RemoveItem(string name, int amount, int itemQuality = -1)
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
         {
@@ -258,10 +300,8 @@ public class Inventory
 
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public void Changed() => Changed(true, true);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed(bool updateWeight, bool updateSlots) => m_onChanged?.Invoke();
+    public void Changed(bool updateWeight = true, bool updateSlots = true) => m_onChanged?.Invoke();
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_stack < a.m_shared.m_maxStackSize && a.m_shared.m_maxStackSize > 1;
@@ -285,6 +325,7 @@ public class Inventory
             pkg.Write(item.m_pickedUp);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+            pkg.Write(item.m_cheated);
         }
     }
 
@@ -294,23 +335,24 @@ public class Inventory
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(pkg.ReadString());
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = pkg.ReadInt();
-            item.m_durability = pkg.ReadSingle();
-            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
-            item.m_equipped = pkg.ReadBool();
-            item.m_quality = pkg.ReadInt();
-            item.m_variant = pkg.ReadInt();
-            item.m_crafterID = pkg.ReadLong();
-            item.m_crafterName = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
+            int prefab = pkg.ReadString().GetStableHashCode();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            int x = pkg.ReadInt(), y = pkg.ReadInt();
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            int worldLevel = pkg.ReadInt();
+            bool pickedUp = pkg.ReadBool();
+            var customData = new Dictionary<string, string>();
             int data = pkg.ReadInt();
-            for (int d = 0; d < data; d++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            m_inventory.Add(item);
+            for (int d = 0; d < data; d++) customData[pkg.ReadString()] = pkg.ReadString();
+            AddItem(prefab, stack, durability, x, y, equipped, quality, variant, crafterID, crafterName, customData, worldLevel, pickedUp, pkg.ReadBool());
         }
         Changed(false, false);
     }
+
+    /// <summary>Whether the contents may pass a portal: always with allowAllItems, else only teleportable items.</summary>
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || m_inventory.All(i => i.m_shared.m_teleportable);
 }

@@ -45,7 +45,7 @@ public static class StringExtensionMethods
 
 public partial class ZDO
 {
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private long m_owner;
     private int m_prefab;
     private Vector3 m_position;
@@ -63,18 +63,18 @@ public partial class ZDO
 
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
-    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((typeof(T), hash), out object v) && v is T t ? t : defaultValue;
 
-    private void SetValue(int hash, object value)
+    private void SetValue<T>(int hash, T value)
     {
-        if (m_values.TryGetValue(hash, out object old) && Equals(old, value)) return;
-        m_values[hash] = value;
+        if (m_values.TryGetValue((typeof(T), hash), out object old) && Equals(old, value)) return;
+        m_values[(typeof(T), hash)] = value;
         DataRevision++;
     }
 
-    private bool Remove(int hash)
+    private bool Remove<T>(int hash)
     {
-        if (!m_values.Remove(hash)) return false;
+        if (!m_values.Remove((typeof(T), hash))) return false;
         DataRevision++;
         return true;
     }
@@ -126,10 +126,10 @@ public partial class ZDO
         return user == 0L || id == 0u ? ZDOID.None : new ZDOID(user, id);
     }
 
-    public bool RemoveInt(int hash) => Remove(hash);
-    public bool RemoveFloat(int hash) => Remove(hash);
-    public bool RemoveLong(int hash) => Remove(hash);
-    public bool RemoveVec3(int hash) => Remove(hash);
+    public bool RemoveInt(int hash) => Remove<int>(hash);
+    public bool RemoveFloat(int hash) => Remove<float>(hash);
+    public bool RemoveLong(int hash) => Remove<long>(hash);
+    public bool RemoveVec3(int hash) => Remove<Vector3>(hash);
 
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
@@ -153,7 +153,7 @@ public partial class ZDO
 }
 
 /// <summary>The table of every ZDO in the world.</summary>
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -233,7 +233,7 @@ public class ZPackage
 }
 
 /// <summary>The session: this process is the server, and every peer is an id in it.</summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
@@ -281,9 +281,12 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime(2024, 1, 1).AddSeconds(GetTimeSeconds());
     public float GetWrappedDayTimeSeconds() => (float)(GetTimeSeconds() % 1800.0);
     public void SetNetTime(double time) => m_netTime = time - Time.time;
+
+    public World m_world = new World("Stand-in world");
+    public World GetWorld() => m_world;
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
@@ -311,14 +314,14 @@ public class ZRoutedRpc
     internal static void Deliver(long target, long sender, Delegate f, object[] parameters)
     {
         long previous = ZNet.ActAs(target);
-        try { f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray()); }
+        try { f.DynamicInvoke(new object[] { sender }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray()); }
         catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
         finally { ZNet.ActAs(previous); }
     }
 }
 
 /// <summary>Joins a scene object to its ZDO and carries the object's RPCs.</summary>
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     internal static ZDO s_nextZDO;
@@ -326,10 +329,12 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
+        // a copy of a prefab gets an RPC table of its own, not the prefab's
+        m_functions = new Dictionary<int, Delegate>();
         if (s_nextZDO != null) { m_zdo = s_nextZDO; s_nextZDO = null; }
         else if (ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -59,28 +59,42 @@ public class ZNetScene : MonoBehaviour
         if (view && view.GetZDO() != null) view.Destroy();
         else UnityEngine.Object.Destroy(go);
     }
+
+    /// <summary>Creates the objects of ZDOs that have none, as the game does in the loaded area.</summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.All())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+    }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public ItemDrop GetItemByName(string sharedName) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+
+    public List<Recipe> m_recipes = new List<Recipe>();
+
+    /// <summary>Every piece prefab the player can build (the stand-in hides none).</summary>
+    public List<Piece> GetAllBuildPieces(bool includeHidden = false) =>
+        ZNetScene.instance ? ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
@@ -97,9 +111,26 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector3 point) => true;
+
+    /// <summary>The world's global keys (its modifiers), with their values.</summary>
+    public Dictionary<GlobalKeys, string> m_globalKeys = new Dictionary<GlobalKeys, string>();
+    public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
+
+    /// <summary>The ground under p: the top of a collider on the "terrain" layer there (a lake bed), else the flat ground.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("terrain"))
+            ? hit.point.y : GetGroundHeight(p);
+        return true;
+    }
+
+    /// <summary>A global key by its name, in any case ("noportals").</summary>
+    public bool GetGlobalKey(string name) => Enum.TryParse(name, true, out GlobalKeys key) && m_globalKeys.ContainsKey(key);
+    public void SetGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys[key] = ""; }
+    public void RemoveGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys.Remove(key); }
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab's name: an instance's name without "(Clone)".</summary>
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
@@ -113,7 +144,7 @@ public static class Utils
     public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
@@ -129,12 +160,57 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+
+    [Flags] public enum UsageTagFlags { Hearth = 1, Sleeping = 2 }
+    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public UsageTagFlags m_usage;
+    public int m_comfort;
+    public ComfortGroup m_comfortGroup;
+    /// <summary>Pieces of each usage tag around the player, counted when a piece is placed; null until then.</summary>
+    public static int[] m_tagStats;
+
+    public int GetComfort() => m_comfort;
+
+    public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
+        pieces.AddRange(s_allPieces.Where(piece => piece && piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, p) < radius));
+    public string m_description = "";
+    public Requirement[] m_resources = Array.Empty<Requirement>();
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
+
+        /// <summary>The amount for crafting at that quality (0 or 1: the base amount; higher: the upgrade amount).</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static bool isModded;
 
-    private void Awake() { instance = this; }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake() { instance = this; }
+
+    public PlayerProfile m_playerProfile;
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>The character is saved when it leaves the world.</summary>
+    private void OnDestroy() => m_playerProfile?.Save();
+
+    /// <summary>Counts a stat for the character: always under Any, and under Pure while the character can get
+    /// achievements on a pure world. Then the achievements are checked.</summary>
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool skipPlatform = false)
+    {
+        void Add(DifficultyRequirement d) => m_playerProfile.m_playerStats[(int)d].m_stats[stat] = m_playerProfile.GetStat(stat, d) + amount;
+        Add(DifficultyRequirement.Any);
+        if (Achievements.CanGetAchievements(false) && Achievements.IsPureWorld()) Add(DifficultyRequirement.Pure);
+        if (Achievements.m_instance) Achievements.m_instance.CheckAchievements();
+    }
 }

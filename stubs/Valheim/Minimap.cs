@@ -1,0 +1,73 @@
+// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Minimap : MonoBehaviour
+{
+    public enum PinType { Icon0 }
+
+    public class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+    }
+
+    public static Minimap instance;
+    public List<PinData> m_pins = new List<PinData>();
+
+    private void Awake() => instance = this;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    public float m_pixelSize = 64f;
+    public int m_textureSize = 256;
+    public Texture2D m_fogTexture;
+    public bool m_hasGenerated = true;
+    private bool[] m_explored;
+    private bool[] m_exploredOthers;
+
+    private bool[] Explored(ref bool[] pixels)
+    {
+        if (pixels == null) { pixels = new bool[m_textureSize * m_textureSize]; m_fogTexture ??= new Texture2D(m_textureSize, m_textureSize); }
+        return pixels;
+    }
+
+    /// <summary>Reveals the map pixels within radius of the point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Explore(Vector3 p, float radius)
+    {
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        int cx = Mathf.RoundToInt(p.x / m_pixelSize) + m_textureSize / 2, cy = Mathf.RoundToInt(p.z / m_pixelSize) + m_textureSize / 2;
+        bool changed = false;
+        for (int y = cy - r; y <= cy + r; y++)
+            for (int x = cx - r; x <= cx + r; x++)
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r) changed |= Explore(x, y);
+        if (changed) m_fogTexture.Apply();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Explore(int x, int y)
+    {
+        bool[] pixels = Explored(ref m_explored);
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
+        return pixels[y * m_textureSize + x] = true;
+    }
+
+    public bool ExploreOthers(int x, int y)
+    {
+        bool[] pixels = Explored(ref m_exploredOthers);
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
+        return pixels[y * m_textureSize + x] = true;
+    }
+}
