@@ -68,6 +68,22 @@ public sealed class InstallTests : UpdaterTest
     }
 
     [Fact]
+    public void ClosingTheWindowWhileWaitingCancelsTheInstallAndKeepsTheWindow()
+    {
+        using (var game = new Game())
+        using (var updater = SetUp())
+        {
+            updater.Click("Install latest Wayfinder");
+            updater.WaitLog("Valheim is running.");
+            updater.Window.BeginInvoke(new System.Action(updater.Window.Close));
+            updater.WaitLog("Finishing or cancelling safely before closing this window.");
+            updater.WaitLog("Update cancelled.");
+            Assert.False(updater.Window.IsDisposed);
+        }
+        Assert.Equal("1.8.20", Machine.PluginVersion(profile));
+    }
+
+    [Fact]
     public void InstallGoesOnOnceValheimCloses()
     {
         using (var game = new Game())
