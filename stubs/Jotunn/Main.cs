@@ -20,11 +20,16 @@ namespace Jotunn
         /// <summary>The world is loaded before the first frame, so its prefabs are there now.</summary>
         private void Start()
         {
-            if (!GUIManager.CustomGUIFront) GUIManager.CustomGUIFront = new UnityEngine.GameObject("CustomGUIFront", typeof(UnityEngine.RectTransform));
             PrefabManager.Instance.VanillaPrefabsAvailable();
             ItemManager.Instance.ItemsRegistered();
         }
 
-        private void OnDestroy() => m_harmony.UnpatchSelf();
+        /// <summary>The library closes with the game: its patches go, and its events keep no handlers.</summary>
+        private void OnDestroy()
+        {
+            m_harmony.UnpatchSelf();
+            PrefabManager.Instance.Clear();
+            ItemManager.Instance.Clear();
+        }
     }
 }

@@ -85,5 +85,6 @@ public static partial class StandInGame
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
+        foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
     }
 }

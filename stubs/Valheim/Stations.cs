@@ -25,6 +25,15 @@ public partial class Game
     public int ScaleDrops(GameObject drop, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>The local player comes into the world at the point (after loading or dying).</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        Player player = Player.m_localPlayer;
+        player.transform.position = spawnPoint;
+        player.OnSpawned();
+        return player;
+    }
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool skipPlatform = false) => m_playerProfile.IncrementStat(stat, amount);
 }
 
@@ -65,7 +74,7 @@ internal static class StationClock
         (point ? point.position : fallback.position + fallback.forward) + new Vector3(UnityEngine.Random.Range(-0.3f, 0.3f), 0.5f, UnityEngine.Random.Range(-0.3f, 0.3f));
 }
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "$piece_beehive";
     public ItemDrop m_honeyItem;
@@ -99,6 +108,8 @@ public class Beehive : MonoBehaviour
     }
 
     public string GetHoverText() => Localization.instance.Localize($"{m_name} ( {m_honeyItem.m_itemData.m_shared.m_name} x {GetHoneyLevel()} )");
+    public string GetHoverName() => m_name;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     /// <summary>On the owner: drops the stored units, each scaled by the world's resource rate, and empties the hive.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -141,7 +152,7 @@ public class Beehive : MonoBehaviour
     public float GetCover() => Physics.Raycast(transform.position + Vector3.up * 2f, Vector3.up, out _, 30f) ? 1f : 0f;
 }
 
-public class Smelter : MonoBehaviour
+public class Smelter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -180,6 +191,14 @@ public class Smelter : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFuel(float fuel) => m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
+
+    public string GetHoverText() => OnHoverAddOre() + (m_maxFuel > 0 ? "\n" + OnHoverAddFuel() : "");
+    public string GetHoverName() => m_name;
+
+    /// <summary>Use: puts one ore in. Using an item: fuel goes in as fuel, anything else as ore.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && OnAddOre(user, null);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) =>
+        m_fuelItem && item.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name ? OnAddFuel(user, item) : OnAddOre(user, item);
 
     public string OnHoverAddOre() =>
         Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[$KEY_Use] $piece_smelter_add");

@@ -8,8 +8,17 @@ namespace Jotunn.Managers
     public class GUIManager
     {
         public static GUIManager Instance { get; } = new GUIManager();
-        /// <summary>The canvas in front of the game's own GUI; made when a world has loaded.</summary>
-        public static GameObject CustomGUIFront { get; internal set; }
+        private static GameObject s_front;
+
+        /// <summary>The canvas in front of the game's own GUI, there while a world is loaded.</summary>
+        public static GameObject CustomGUIFront
+        {
+            get
+            {
+                if (!s_front && Game.instance) s_front = new GameObject("CustomGUIFront", typeof(RectTransform));
+                return s_front;
+            }
+        }
         public static bool InputBlocked { get; private set; }
         public Font AveriaSerifBold { get; } = new Font { name = "AveriaSerifLibre-Bold" };
 

@@ -12,6 +12,7 @@ namespace Jotunn.Managers
         public static event System.Action OnItemsRegistered;
 
         internal void ItemsRegistered() => PrefabManager.SafeInvoke(OnItemsRegistered);
+        internal void Clear() => OnItemsRegistered = null;
 
         public bool AddItem(CustomItem customItem)
         {

@@ -14,6 +14,7 @@ namespace Jotunn.Managers
         public static event Action OnVanillaPrefabsAvailable;
 
         internal void VanillaPrefabsAvailable() => SafeInvoke(OnVanillaPrefabsAvailable);
+        internal void Clear() => OnVanillaPrefabsAvailable = null;
 
         /// <summary>Runs each handler of an event; one that throws is logged and the others still run.</summary>
         internal static void SafeInvoke(Action handlers)
