@@ -57,7 +57,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_autoDestroyEmpty;
     public Vagon m_wagon;
     public ZNetView m_rootObjectOverride;
-    private uint m_lastRevision = uint.MaxValue;
+    private byte[] m_lastItems;
     private bool m_loading;
 
     private void Update()
@@ -67,17 +67,16 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool IsOwner() => m_nview && m_nview.IsOwner();
 
-    /// <summary>Reads the inventory from the ZDO when it changed; true when it did.</summary>
+    /// <summary>Reads the inventory from the ZDO when its stored items changed; true when they did.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Load()
     {
-        ZDO zdo = m_nview.GetZDO();
-        if (zdo.DataRevision == m_lastRevision) return false;
-        byte[] items = zdo.GetByteArray(ZDOVars.s_items);
+        byte[] items = m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
+        if (items == m_lastItems) return false;
         m_loading = true;
         try { if (items != null) m_inventory.Load(new ZPackage(items)); }
         finally { m_loading = false; }
-        m_lastRevision = zdo.DataRevision;
+        m_lastItems = items;
         return true;
     }
 
@@ -87,8 +86,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (!m_nview || !m_nview.IsValid()) return;
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
-        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
-        m_lastRevision = m_nview.GetZDO().DataRevision;
+        m_lastItems = pkg.GetArray();
+        m_nview.GetZDO().Set(ZDOVars.s_items, m_lastItems);
     }
 
     private void OnContainerChanged()

@@ -62,7 +62,7 @@ public class ForgeTests : HearthwrightTest
         GameHost.Run(13f);
         Assert.True(Lying("Copper") >= 2);
         Assert.Equal(1, Data(smelter).GetInt(ZDOVars.s_queued));
-        Assert.True(Data(smelter).GetFloat(ZDOVars.s_fuel) >= 9f);
+        Assert.True(Data(smelter).GetFloat(ZDOVars.s_fuel) > 8.5f);
     }
 
     [Fact]

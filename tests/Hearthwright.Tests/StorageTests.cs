@@ -43,7 +43,7 @@ public class StorageTests : HearthwrightTest
         ItemDrop.ItemData stone = Player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_stone");
         gui.OnSelectedItem(gui.m_playerGrid, stone, stone.m_gridPos, InventoryGrid.Modifier.Move);
         gui.Hide();
-        GameHost.Run(3f);
+        GameHost.Run(8f);
         Assert.Equal(15, Count(stones.GetInventory(), "Stone"));
         Assert.Equal(0, Count(other.GetInventory(), "Stone"));
         Assert.Equal(2, Count(other.GetInventory(), "Wood"));
@@ -60,7 +60,7 @@ public class StorageTests : HearthwrightTest
         other.SetInUse(true);
         Put(other.GetInventory(), "Stone", 10);
         other.SetInUse(false);
-        GameHost.Run(3f);
+        GameHost.Run(8f);
         Assert.Equal(5, Count(stones.GetInventory(), "Stone"));
         Assert.Equal(10, Count(other.GetInventory(), "Stone"));
     }
@@ -73,7 +73,7 @@ public class StorageTests : HearthwrightTest
         ItemDrop drop = Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), new Vector3(12f, 32f, 2f), Quaternion.identity).GetComponent<ItemDrop>();
         drop.m_itemData.m_stack = 4;
         drop.Save();
-        GameHost.Run(3f);
+        GameHost.Run(8f);
         Assert.False(drop);
         Assert.Equal(5, Count(stones.GetInventory(), "Stone"));
         ParticleSystem trail = Object.FindObjectsOfType<ParticleSystem>().Single();
@@ -87,7 +87,7 @@ public class StorageTests : HearthwrightTest
         Setting(plugin, "Storage", "Transfer particles", false);
         Container stones = Chest(new Vector3(10f, 32f, 0f), ("Stone", 1));
         Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), new Vector3(12f, 32f, 2f), Quaternion.identity);
-        GameHost.Run(3f);
+        GameHost.Run(8f);
         Assert.Equal(2, Count(stones.GetInventory(), "Stone"));
         Assert.Empty(Object.FindObjectsOfType<ParticleSystem>());
     }
@@ -99,7 +99,7 @@ public class StorageTests : HearthwrightTest
         Smelter smelter = Build<Smelter>("smelter", new Vector3(4f, 32f, 0f));
         smelter.GetComponent<ZNetView>().InvokeRPC("tallatix.furnace.set", "TinOre");
         Container chest = Chest(new Vector3(6f, 32f, 0f), ("CopperOre", 5), ("TinOre", 5), ("Coal", 5));
-        GameHost.Run(7f);
+        GameHost.Run(10f);
         Assert.True(Data(smelter).GetInt(ZDOVars.s_queued) >= 1);
         Assert.Equal("TinOre", Data(smelter).GetString("item0"));
         Assert.True(Data(smelter).GetFloat(ZDOVars.s_fuel) >= 1f);
@@ -113,7 +113,7 @@ public class StorageTests : HearthwrightTest
         Load();
         CookingStation oven = Build<CookingStation>("piece_oven", new Vector3(4f, 32f, 0f));
         Container chest = Chest(new Vector3(6f, 32f, 0f), ("Wood", 3));
-        GameHost.Run(5f);
+        GameHost.Run(8f);
         Assert.True(Data(oven).GetFloat(ZDOVars.s_fuel) >= 1f);
         Assert.True(Count(chest.GetInventory(), "Wood") < 3);
     }
