@@ -60,6 +60,57 @@ namespace Host
                     args.Context.AddString($"Line from {line.GetPosition(0)} to {line.GetPosition(line.positionCount - 1)}");
             });
             new Terminal.ConsoleCommand("language", "[name] - choose the game's language", args => Localization.instance.SetupLanguage(args.Length > 1 ? args[1] : "English"));
+            new Terminal.ConsoleCommand("contents", "- list the items in the chest the player looks at", args =>
+            {
+                Container chest = Player.m_localPlayer.m_hovering ? Player.m_localPlayer.m_hovering.GetComponentInParent<Container>() : null;
+                if (!chest) { args.Context.AddString("No chest in sight"); return; }
+                foreach (ItemDrop.ItemData item in chest.GetInventory().GetAllItems()) args.Context.AddString($"{item.m_shared.m_name} x{item.m_stack}");
+                args.Context.AddString($"{chest.GetInventory().NrOfItems()} stacks");
+            });
+            new Terminal.ConsoleCommand("open", "- open the chest the player looks at in the inventory window", args =>
+            {
+                Container chest = Player.m_localPlayer.m_hovering ? Player.m_localPlayer.m_hovering.GetComponentInParent<Container>() : null;
+                if (chest) InventoryGui.instance.Show(chest);
+                args.Context.AddString(chest ? "Opened " + chest.m_name : "No chest in sight");
+            });
+            new Terminal.ConsoleCommand("close", "- close the inventory window", args => InventoryGui.instance.Hide());
+            new Terminal.ConsoleCommand("store", "[item] - move the stack of the item (prefab name) into the open chest, as a ctrl-click does", args =>
+            {
+                InventoryGui gui = InventoryGui.instance;
+                ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => args.Length > 1 && i.m_dropPrefab && i.m_dropPrefab.name == args[1]);
+                if (item == null || !gui.m_currentContainer) { args.Context.AddString("No such item or no chest open"); return; }
+                gui.OnSelectedItem(gui.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Move);
+            });
+            new Terminal.ConsoleCommand("raiseskill", "[skill] [amount] - raise a skill (its name as the skills window shows it) by levels", args =>
+            {
+                Skills skills = Player.m_localPlayer.GetSkills();
+                Skills.SkillDef def = skills.m_skills.FirstOrDefault(d => args.Length > 1 && Localization.instance.Localize("$skill_" + d.m_skill.ToString().ToLower()).Replace(" ", "") == args[1]);
+                if (def == null) { args.Context.AddString("No skill " + (args.Length > 1 ? args[1] : "")); return; }
+                Skills.Skill skill = skills.GetSkill(def.m_skill);
+                skill.m_level = Mathf.Clamp(skill.m_level + args.TryParameterFloat(2, 1f), 0f, 100f);
+                args.Context.AddString($"{args[1]} {skill.m_level}");
+            }, isCheat: true);
+            new Terminal.ConsoleCommand("respawn", "- the player spawns again where it stands", args => Game.instance.SpawnPlayer(Player.m_localPlayer.transform.position));
+            new Terminal.ConsoleCommand("skills", "- show the skills window", args =>
+            {
+                SkillsDialog dialog = Object.FindObjectOfType<SkillsDialog>() ?? new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
+                dialog.Setup(Player.m_localPlayer);
+                foreach (string line in dialog.m_lines) args.Context.AddString(line);
+            });
+            new Terminal.ConsoleCommand("key", "[key] [down|up] - hold or release a key", args =>
+            {
+                if (args.Length > 2 && System.Enum.TryParse(args[1], out KeyCode key)) Input.SetKey(key, args[2] == "down");
+                else args.Context.AddString("key KEY down|up");
+            });
+            new Terminal.ConsoleCommand("press", "[caption] - press the on-screen button with that caption", args =>
+            {
+                string caption = args.FullLine.Substring(args.FullLine.IndexOf(' ') + 1);
+                UnityEngine.UI.Button button = Object.FindObjectsOfType<UnityEngine.UI.Button>()
+                    .FirstOrDefault(b => b.GetComponentInChildren<UnityEngine.UI.Text>() is UnityEngine.UI.Text text && text.text == caption);
+                if (button) button.Press();
+                else args.Context.AddString("No button " + caption + "; on screen: " + string.Join(", ", Object.FindObjectsOfType<UnityEngine.UI.Button>()
+                    .Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>()).Where(t => t).Select(t => t.text)));
+            });
         }
 
         private static void Hover(Terminal.ConsoleEventArgs args)
