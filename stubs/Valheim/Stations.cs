@@ -200,6 +200,7 @@ public class Smelter : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) =>
         m_fuelItem && item.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name ? OnAddFuel(user, item) : OnAddOre(user, item);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddOre() =>
         Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[$KEY_Use] $piece_smelter_add");
 
@@ -388,6 +389,7 @@ public class CookingStation : MonoBehaviour
     public bool IsFireLit() => m_useFuel ? GetFuel() > 0f
         : Physics.OverlapSphere(transform.position, m_fireCheckRadius + 1f).Any(c => c.GetComponentInParent<Fireplace>() is Fireplace f && f.IsBurning());
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string HoverText() =>
         Localization.instance.Localize(m_name + (m_useFuel ? $" ({Mathf.CeilToInt(GetFuel())}/{m_maxFuel})" : "") + "\n[$KEY_Use] $piece_cstand_cook");
 
@@ -506,6 +508,7 @@ public class Fermenter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlowUpdate() => UpdateCover(2f);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + (IsReady() ? "\n[$KEY_Use] $piece_fermenter_tap" : ""));
 
     /// <summary>A player puts a mead base in: only under a roof and into an empty fermenter.</summary>
