@@ -135,7 +135,8 @@ namespace Host
         private static void Build(Terminal.ConsoleEventArgs args)
         {
             Piece piece = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces).Where(t => t)
-                .SelectMany(t => t.m_pieces).Where(p => args.Length > 1 && p.name == args[1]).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+                .SelectMany(t => t.m_pieces).Where(p => args.Length > 1 && p.name == args[1]).Select(p => p.GetComponent<Piece>()).FirstOrDefault()
+                ?? (args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1])?.GetComponent<Piece>() : null);
             if (!piece) { args.Context.AddString("No tool builds " + (args.Length > 1 ? args[1] : "")); return; }
             Transform player = Player.m_localPlayer.transform;
             Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);

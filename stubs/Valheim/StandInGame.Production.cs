@@ -1,6 +1,5 @@
 // Stand-in prefabs for production and storage: hive and nest with honey and feathers, the
-// smelter, charcoal kiln, spinning wheel and oven with their ores, fuels and products; the
-// vanilla pieces are in the hammer's build menu.
+// smelter, charcoal kiln, spinning wheel and oven with their ores, fuels and products.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -40,10 +39,6 @@ public static partial class StandInGame
         cooking.m_slots = new[] { oven.transform };
         yield return oven;
 
-        PieceTable hammer = ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<PieceTable>()).FirstOrDefault(t => t);
-        if (hammer)
-            hammer.m_pieces.AddRange(new[] { "piece_chest_wood", "piece_beehive", "piece_chicken_nest", "smelter", "charcoal_kiln", "piece_spinningwheel", "piece_oven" }
-                .Select(ZNetScene.instance.GetPrefab).Where(p => p));
 
         GameObject Furnace(string name, string pieceName, GameObject fuel, params (string from, string to)[] conversions)
         {
