@@ -1,6 +1,7 @@
 // Stand-in for the game's station, chest and ward prefabs and the ores, fuels and products they
-// take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires and a
-// ward (the wooden chest is in StandInGame.Taming.cs). Copper ore may not pass a portal.
+// take and make (each with its icon): smelter and charcoal kiln, the oven and the FrostFoundry
+// (cooking stations), fires and a ward (the wooden chest is in StandInGame.Taming.cs; hives and the
+// spinning wheel in StandInGame.Production.cs). Copper ore may not pass a portal.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,32 +10,33 @@ public static partial class StandInGame
     private static IEnumerable<GameObject> StationPrefabs()
     {
         var items = new Dictionary<string, ItemDrop>();
-        foreach (string name in new[] { "CopperOre", "Copper", "Coal", "FineWood", "RoundLog", "IronScrap", "Iron", "Slag", "BreadDough", "Bread" })
+        foreach (string name in new[] { "CopperOre", "Copper", "TinOre", "Tin", "Coal", "FineWood", "RoundLog", "IronScrap", "Iron", "Slag", "BreadDough", "Bread" })
         {
-            GameObject item = Item(name, "$item_" + name.ToLowerInvariant(), 50);
+            GameObject item = WithIcon(Item(name, "$item_" + name.ToLowerInvariant(), 50));
             items[name] = item.GetComponent<ItemDrop>();
             yield return item;
         }
         items["CopperOre"].m_itemData.m_shared.m_teleportable = false;
         items["Wood"] = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
 
-        GameObject smelter = Prefab("smelter", typeof(ZNetView), typeof(Piece), typeof(Smelter));
+        GameObject smelter = Station("smelter", "$piece_smelter", typeof(Smelter));
         smelter.GetComponent<Smelter>().m_fuelItem = items["Coal"];
-        smelter.GetComponent<Smelter>().m_fuelPerProduct = 1;
-        smelter.GetComponent<Smelter>().m_secPerProduct = 10f;
         smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items["CopperOre"], m_to = items["Copper"] });
+        smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items["TinOre"], m_to = items["Tin"] });
         yield return smelter;
 
-        GameObject kiln = Prefab("kiln", typeof(ZNetView), typeof(Piece), typeof(Smelter));
+        GameObject kiln = Station("charcoal_kiln", "$piece_charcoalkiln", typeof(Smelter));
+        kiln.GetComponent<Smelter>().m_name = "$piece_charcoalkiln";
         kiln.GetComponent<Smelter>().m_maxFuel = 0;
-        kiln.GetComponent<Smelter>().m_secPerProduct = 10f;
+        kiln.GetComponent<Smelter>().m_secPerProduct = 15f;
         foreach (string wood in new[] { "Wood", "FineWood", "RoundLog" })
             kiln.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items[wood], m_to = items["Coal"] });
         yield return kiln;
 
-        GameObject oven = Prefab("piece_oven", typeof(ZNetView), typeof(Piece), typeof(CookingStation));
+        GameObject oven = Station("piece_oven", "$piece_oven", typeof(CookingStation));
         CookingStation baking = oven.GetComponent<CookingStation>();
         baking.m_useFuel = true;
+        baking.m_requireFire = false;
         baking.m_fuelItem = items["Wood"];
         baking.m_slots = new[] { Slot(oven, 0) };
         baking.m_conversion.Add(new CookingStation.ItemConversion { m_from = items["BreadDough"], m_to = items["Bread"] });
@@ -57,6 +59,12 @@ public static partial class StandInGame
         }
 
         yield return Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
+    }
+
+    private static GameObject WithIcon(GameObject item)
+    {
+        item.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64) { name = item.name }, new Rect(0, 0, 64, 64), Vector2.one * 0.5f) };
+        return item;
     }
 
     private static Transform Slot(GameObject station, int index)

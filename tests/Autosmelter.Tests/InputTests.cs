@@ -87,7 +87,7 @@ public class InputTests : AutosmelterTest
     public void FineWoodAndRoundLogAreNeverFedByDefault()
     {
         Load();
-        Smelter kiln = Place("kiln", 0f, 3f).GetComponent<Smelter>();
+        Smelter kiln = Place("charcoal_kiln", 0f, 3f).GetComponent<Smelter>();
         Container chest = Chest(0f, 6f, ("FineWood", 5), ("RoundLog", 5), ("Wood", 2));
         Drop("FineWood", new Vector3(2f, 32f, 5f), 3);
         GameHost.Run(6f);
@@ -102,7 +102,7 @@ public class InputTests : AutosmelterTest
     {
         Settings("[Input]\nBlockedPrefabs = wood, ,ROUNDLOG\n");
         Load();
-        Smelter kiln = Place("kiln", 0f, 3f).GetComponent<Smelter>();
+        Smelter kiln = Place("charcoal_kiln", 0f, 3f).GetComponent<Smelter>();
         Container chest = Chest(0f, 6f, ("Wood", 2), ("RoundLog", 2), ("FineWood", 2));
         GameHost.Run(5f);
 

@@ -1,5 +1,6 @@
 // Stand-in for the library's skill manager: a mod's skill gets the stable hash of its identifier as
-// its type, a definition on every player's skills and its name in the game's text table.
+// its type, a definition on every player's skills and its name in the library's English words (which
+// the game's text table takes at each language setup).
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
@@ -18,7 +19,7 @@ namespace Jotunn.Managers
         {
             var type = (Skills.SkillType)Math.Abs(config.Identifier.GetStableHashCode());
             s_skills[type] = new Skills.SkillDef { m_skill = type, m_description = config.Description, m_icon = config.Icon, m_increseStep = config.IncreaseStep };
-            Localization.instance.m_translations["skill_" + (int)type] = config.Name;
+            LocalizationManager.Instance.GetLocalization().AddTranslation("English", "skill_" + (int)type, config.Name);
             if (s_harmony == null)
             {
                 s_harmony = new Harmony(Main.ModGuid + ".skills");
