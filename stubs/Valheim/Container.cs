@@ -58,6 +58,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Vagon m_wagon;
     public ZNetView m_rootObjectOverride;
     private uint m_lastRevision = uint.MaxValue;
+    private byte[] m_lastItems;
     private bool m_loading;
 
     private void Update()
@@ -67,17 +68,20 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool IsOwner() => m_nview && m_nview.IsOwner();
 
-    /// <summary>Reads the inventory from the ZDO when it changed; true when it did.</summary>
+    /// <summary>Reads the inventory from the ZDO when it changed and its stored items are not the ones last read or
+    /// written (an in-use flag alone keeps the item objects); true when it read them.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Load()
     {
         ZDO zdo = m_nview.GetZDO();
         if (zdo.DataRevision == m_lastRevision) return false;
+        m_lastRevision = zdo.DataRevision;
         byte[] items = zdo.GetByteArray(ZDOVars.s_items);
+        if (items == m_lastItems) return false;
         m_loading = true;
         try { if (items != null) m_inventory.Load(new ZPackage(items)); }
         finally { m_loading = false; }
-        m_lastRevision = zdo.DataRevision;
+        m_lastItems = items;
         return true;
     }
 
@@ -87,7 +91,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (!m_nview || !m_nview.IsValid()) return;
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
-        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+        m_lastItems = pkg.GetArray();
+        m_nview.GetZDO().Set(ZDOVars.s_items, m_lastItems);
         m_lastRevision = m_nview.GetZDO().DataRevision;
     }
 

@@ -87,5 +87,6 @@ public static partial class StandInGame
         foreach (GameObject prefab in StationPrefabs()) yield return prefab;
         foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
         foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
+        foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
     }
 }

@@ -22,6 +22,15 @@ public partial class Game
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int ScaleDrops(GameObject drop, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));
+
+    /// <summary>The local player comes into the world at the point (after loading or dying).</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        Player player = Player.m_localPlayer;
+        player.transform.position = spawnPoint;
+        player.OnSpawned();
+        return player;
+    }
 }
 
 /// <summary>Marks on objects made from things a player spawned with cheats.</summary>
@@ -46,7 +55,7 @@ internal static class StationClock
         (point ? point.position : fallback.position + fallback.forward) + new Vector3(UnityEngine.Random.Range(-0.3f, 0.3f), 0.5f, UnityEngine.Random.Range(-0.3f, 0.3f));
 }
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "$piece_beehive";
     public ItemDrop m_honeyItem;
@@ -80,6 +89,8 @@ public class Beehive : MonoBehaviour
     }
 
     public string GetHoverText() => Localization.instance.Localize($"{m_name} ( {m_honeyItem.m_itemData.m_shared.m_name} x {GetHoneyLevel()} )");
+    public string GetHoverName() => m_name;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     /// <summary>On the owner: drops the stored units, each scaled by the world's resource rate, and empties the hive.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -122,7 +133,7 @@ public class Beehive : MonoBehaviour
     public float GetCover() => Physics.Raycast(transform.position + Vector3.up * 2f, Vector3.up, out _, 30f) ? 1f : 0f;
 }
 
-public class Smelter : MonoBehaviour
+public class Smelter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -162,6 +173,15 @@ public class Smelter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFuel(float fuel) => m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel);
 
+    public string GetHoverText() => OnHoverAddOre() + (m_maxFuel > 0 ? "\n" + OnHoverAddFuel() : "");
+    public string GetHoverName() => m_name;
+
+    /// <summary>Use: puts one ore in. Using an item: fuel goes in as fuel, anything else as ore.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && OnAddOre(user, null);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) =>
+        m_fuelItem && item.m_shared.m_name == m_fuelItem.m_itemData.m_shared.m_name ? OnAddFuel(user, item) : OnAddOre(user, item);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddOre() =>
         Localization.instance.Localize($"{m_name} ({GetQueueSize()}/{m_maxOre})\n[$KEY_Use] $piece_smelter_add");
 
@@ -346,6 +366,7 @@ public class CookingStation : MonoBehaviour
     public bool IsFireLit() => m_useFuel ? GetFuel() > 0f
         : !m_requireFire || Physics.OverlapSphere(transform.position, m_fireCheckRadius + 1f).Any(c => c.GetComponentInParent<Fireplace>() is Fireplace f && f.IsBurning());
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string HoverText() =>
         Localization.instance.Localize(m_name + (m_useFuel ? $" ({Mathf.CeilToInt(GetFuel())}/{m_maxFuel})" : "") + "\n[$KEY_Use] $piece_cstand_cook");
 
@@ -471,6 +492,7 @@ public class Fermenter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlowUpdate() => UpdateCover(2f);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + (IsReady() ? "\n[$KEY_Use] $piece_fermenter_tap" : ""));
 
     /// <summary>A player puts a mead base in: only under a roof and into an empty fermenter.</summary>
