@@ -30,6 +30,7 @@ namespace Jotunn
             m_harmony.UnpatchSelf();
             PrefabManager.Instance.Clear();
             ItemManager.Instance.Clear();
+            PieceManager.s_pieces.Clear();
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         internal Recipe Recipe { get; set; }
+        internal ItemConfig Config { get; }
 
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
@@ -23,6 +24,7 @@ namespace Jotunn.Entities
             ItemDrop.m_itemData = ItemDrop.m_itemData.Clone();
             ItemDrop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)s_copy.Invoke(ItemDrop.m_itemData.m_shared, null);
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
+            Config = itemConfig;
             itemConfig.Apply(this);
         }
     }

@@ -11,12 +11,14 @@ namespace Jotunn.Entities
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
         internal string PieceTable { get; }
+        internal PieceConfig Config { get; }
 
         public CustomPiece(string name, string basePrefabName, PieceConfig pieceConfig)
         {
             PiecePrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             Piece = PiecePrefab.GetComponent<Piece>();
             PieceTable = pieceConfig.PieceTable;
+            Config = pieceConfig;
             pieceConfig.Apply(Piece);
         }
 

@@ -12,10 +12,17 @@ namespace Jotunn.Managers
         public static event System.Action OnItemsRegistered;
 
         internal void ItemsRegistered() => PrefabManager.SafeInvoke(OnItemsRegistered);
-        internal void Clear() => OnItemsRegistered = null;
+        internal static readonly System.Collections.Generic.List<CustomItem> s_items = new System.Collections.Generic.List<CustomItem>();
+
+        internal void Clear()
+        {
+            OnItemsRegistered = null;
+            s_items.Clear();
+        }
 
         public bool AddItem(CustomItem customItem)
         {
+            if (!s_items.Contains(customItem)) s_items.Add(customItem);
             ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
             PrefabManager.Instance.AddPrefab(customItem.ItemPrefab);
             if (customItem.Recipe != null) ObjectDB.instance.m_recipes.Add(customItem.Recipe);

@@ -9,13 +9,16 @@ namespace Jotunn.Managers
     {
         public static PieceManager Instance { get; } = new PieceManager();
 
+        internal static readonly System.Collections.Generic.List<CustomPiece> s_pieces = new System.Collections.Generic.List<CustomPiece>();
+
         public bool AddPiece(CustomPiece customPiece)
         {
+            if (!s_pieces.Contains(customPiece)) s_pieces.Add(customPiece);
             PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
             GameObject tool = ObjectDB.instance.GetItemPrefab(customPiece.PieceTable);
             PieceTable table = tool ? tool.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
             if (!table) return false;
-            table.m_pieces.Add(customPiece.PiecePrefab);
+            if (!table.m_pieces.Contains(customPiece.PiecePrefab)) table.m_pieces.Add(customPiece.PiecePrefab);
             return true;
         }
     }

@@ -8,13 +8,18 @@ namespace Jotunn.Managers
     public class PrefabManager
     {
         private static GameObject s_container;
+        internal static readonly System.Collections.Generic.List<GameObject> s_added = new System.Collections.Generic.List<GameObject>();
 
         public static PrefabManager Instance { get; } = new PrefabManager();
 
         public static event Action OnVanillaPrefabsAvailable;
 
         internal void VanillaPrefabsAvailable() => SafeInvoke(OnVanillaPrefabsAvailable);
-        internal void Clear() => OnVanillaPrefabsAvailable = null;
+        internal void Clear()
+        {
+            OnVanillaPrefabsAvailable = null;
+            s_added.Clear();
+        }
 
         /// <summary>Runs each handler of an event; one that throws is logged and the others still run.</summary>
         internal static void SafeInvoke(Action handlers)
@@ -31,22 +36,36 @@ namespace Jotunn.Managers
         {
             GameObject source = GetPrefab(baseName);
             if (!source) return null;
-            if (!s_container) s_container = StandInGame.Prefab("_JotunnPrefabs");
+            if (!s_container) s_container = Container();
             GameObject clone = UnityEngine.Object.Instantiate(source, s_container.transform);
             clone.name = name;
             return clone;
         }
 
-        public void AddPrefab(GameObject prefab) => ZNetScene.instance.AddPrefab(prefab);
+        public void AddPrefab(GameObject prefab)
+        {
+            ZNetScene.instance.AddPrefab(prefab);
+            if (!s_added.Contains(prefab)) s_added.Add(prefab);
+        }
 
         public GameObject CreateClonedPrefab(string name, GameObject baseObject)
         {
-            if (!s_container) s_container = StandInGame.Prefab("_JotunnPrefabs");
+            if (!s_container) s_container = Container();
             GameObject clone = UnityEngine.Object.Instantiate(baseObject, s_container.transform);
             clone.name = name;
             return clone;
         }
 
         public void AddPrefab(Jotunn.Entities.CustomPrefab prefab) => AddPrefab(prefab.Prefab);
+    
+        /// <summary>The mods' prefabs are kept apart from any world's (inactive, beside the loaded plugins), so they
+        /// outlive a world and go into each world loaded later.</summary>
+        private static GameObject Container()
+        {
+            var container = new GameObject("_JotunnPrefabs");
+            container.SetActive(false);
+            container.transform.SetParent(BepInEx.Bootstrap.Chainloader.ManagerObject.transform, false);
+            return container;
+        }
     }
 }
