@@ -89,5 +89,6 @@ public static partial class StandInGame
         foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
         foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
         foreach (GameObject prefab in AnimalPrefabs()) yield return prefab;
+        foreach (GameObject prefab in ResourcePrefabs()) yield return prefab;
     }
 }

@@ -151,7 +151,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        foreach (HitArea area in m_hitAreas) area.m_health = m_health;
+        m_hitAreas = GetComponentsInChildren<Collider>().Select(c => new HitArea { m_collider = c, m_health = m_health }).ToList();
         if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData, int>("RPC_Damage", RPC_Damage);
     }
 
@@ -209,7 +209,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner() || !hit.CheckToolTier(m_minToolTier, true)) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health > 0f) return;
         DropTable.Drop(m_dropWhenDestroyed.GetDropList(), transform.position);
@@ -251,7 +251,7 @@ public class TreeLog : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) Destroy();
     }
