@@ -1,4 +1,5 @@
-// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored.
+// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored (the
+// land around the local player is revealed every few seconds; others' shared pixels apart).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -69,5 +70,26 @@ public class Minimap : MonoBehaviour
         bool[] pixels = Explored(ref m_exploredOthers);
         if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
         return pixels[y * m_textureSize + x] = true;
+    }
+
+    public float m_exploreRadius = 100f;
+    public float m_exploreInterval = 2f;
+    private float m_exploreTimer;
+
+    /// <summary>Every few seconds the map reveals the land around the local player.</summary>
+    private void Update()
+    {
+        m_exploreTimer += Time.deltaTime;
+        if (m_exploreTimer < m_exploreInterval || !Player.m_localPlayer) return;
+        m_exploreTimer = 0f;
+        Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+    }
+
+    /// <summary>Whether the map shows the point as explored: by this player, or by others who shared it.</summary>
+    public bool IsExplored(Vector3 p, bool byOthers = false)
+    {
+        bool[] pixels = byOthers ? Explored(ref m_exploredOthers) : Explored(ref m_explored);
+        int x = Mathf.RoundToInt(p.x / m_pixelSize) + m_textureSize / 2, y = Mathf.RoundToInt(p.z / m_pixelSize) + m_textureSize / 2;
+        return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && pixels[y * m_textureSize + x];
     }
 }

@@ -17,7 +17,7 @@ public static partial class StandInGame
     {
         Shutdown();
         new ZDOMan();
-        new ZRoutedRpc();
+        new ZRoutedRpc(true);
         s_prefabRoot = new GameObject("_Prefabs");
         s_prefabRoot.SetActive(false);
         s_main = new GameObject("_GameMain");
@@ -90,5 +90,6 @@ public static partial class StandInGame
         foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
         foreach (GameObject prefab in AnimalPrefabs()) yield return prefab;
         foreach (GameObject prefab in ResourcePrefabs()) yield return prefab;
+        RigShips();
     }
 }
