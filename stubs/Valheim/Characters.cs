@@ -139,6 +139,8 @@ public partial class Player : Humanoid
     {
         if (m_localPlayer != this || IsDead()) return;
         AutoPickup(Time.deltaTime);
+        UpdateFood(Time.deltaTime, false);
+        UpdateStats(Time.deltaTime);
     }
 
     public override bool IsPlayer() => true;

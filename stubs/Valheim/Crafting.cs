@@ -406,7 +406,9 @@ public partial class Player
         if (!takeInput || !m_buildPiece || !m_placePressed) return;
         m_placePressed = false;
         Piece piece = m_buildPiece;
-        if (TryPlacePiece(piece)) ConsumeResources(piece.m_resources, 0, -1, 1);
+        if (!TryPlacePiece(piece)) return;
+        ConsumeResources(piece.m_resources, 0, -1, 1);
+        UseStamina(GetBuildStamina());
     }
 
     /// <summary>The player's build action: chooses the piece, aims at the point and presses place; returns the piece built.</summary>

@@ -1,7 +1,7 @@
-// Stand-in prefabs for livestock: the boar (a tameable that eats carrots, breeds piglets and drops
-// meat and leather), its piglet that grows up, the hen that lays eggs, the egg that hatches a chick
-// and the chick that grows into a hen; the butcher knife; and the wooden beam (a piece of
-// two wood, drawn by a mesh under its undamaged look).
+// Stand-in prefabs for livestock: the boar (a tameable that eats carrots, which players eat too,
+// breeds piglets and drops meat and leather), its piglet that grows up, the hen that lays eggs, the
+// egg that hatches a chick and the chick that grows into a hen; the butcher knife; and the wooden
+// beam (a piece of two wood, drawn by a mesh under its undamaged look).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,6 +10,11 @@ public static partial class StandInGame
     private static IEnumerable<GameObject> AnimalPrefabs()
     {
         GameObject carrot = WithIcon(Item("Carrot", "$item_carrot", 50));
+        ItemDrop.ItemData.SharedData meal = carrot.GetComponent<ItemDrop>().m_itemData.m_shared;
+        meal.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+        meal.m_food = 10f;
+        meal.m_foodStamina = 30f;
+        meal.m_foodBurnTime = 900f;
         yield return carrot;
         GameObject meat = Item("RawMeat", "$item_meat_raw", 50);
         yield return meat;

@@ -91,5 +91,6 @@ public static partial class StandInGame
         foreach (GameObject prefab in AnimalPrefabs()) yield return prefab;
         foreach (GameObject prefab in ResourcePrefabs()) yield return prefab;
         RigShips();
+        foreach (GameObject prefab in CraftingPrefabs()) yield return prefab;
     }
 }
