@@ -43,7 +43,7 @@ public partial class ObjectDB
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s && s.name.GetStableHashCode() == nameHash);
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Interactable
 {
     public string m_name = "$piece_workbench";
     public float m_useDistance = 2f;
@@ -72,6 +72,17 @@ public class CraftingStation : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[$KEY_Use] $piece_use");
+
+    /// <summary>Using the station opens the inventory window at it.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player) || !CheckUsable(player, true)) return false;
+        player.m_currentStation = this;
+        InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class UITooltip : MonoBehaviour
@@ -166,6 +177,9 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
         m_craftButton = new GameObject("Craft", typeof(RectTransform)).AddComponent<Button>();
         new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(m_craftButton.transform, false);
+        Transform tabs = new GameObject("Tabs", typeof(RectTransform)).transform;
+        m_tabCraft = Tab(tabs, "Craft", 0f);
+        m_tabUpgrade = Tab(tabs, "Upgrade", 150f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -174,6 +188,7 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         if (Player.m_localPlayer && m_visible) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        if (Player.m_localPlayer && m_visible) UpdateCraftingPanel();
     }
 
     public static bool IsVisible() => instance && instance.m_visible;
@@ -315,6 +330,18 @@ public class InventoryGui : MonoBehaviour
             gui.m_achievementsList.Add(row);
         }
     }
+
+    /// <summary>A tab button of the crafting panel, with its caption.</summary>
+    private static Button Tab(Transform row, string caption, float x)
+    {
+        var tab = new GameObject(caption, typeof(RectTransform)).AddComponent<Button>();
+        tab.transform.SetParent(row, false);
+        ((RectTransform)tab.transform).anchoredPosition = new Vector2(x, 0f);
+        var text = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        text.transform.SetParent(tab.transform, false);
+        text.text = caption;
+        return tab;
+    }
 }
 
 public partial class Player
@@ -399,13 +426,14 @@ public partial class Player
                 m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel) * multiplier, itemQuality, true);
     }
 
-    /// <summary>With the build piece chosen and place pressed: places it and pays its cost.</summary>
+    /// <summary>With the build piece chosen and place pressed: places it when its cost is there, and pays it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt)
     {
         if (!takeInput || !m_buildPiece || !m_placePressed) return;
         m_placePressed = false;
         Piece piece = m_buildPiece;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild) && !NoCostCheat()) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return; }
         if (!TryPlacePiece(piece)) return;
         ConsumeResources(piece.m_resources, 0, -1, 1);
         UseStamina(GetBuildStamina());
@@ -427,7 +455,6 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
-        if (!HaveRequirements(piece, RequirementMode.CanBuild) && !NoCostCheat()) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
         bool cheated = m_inventory.ItemCheated(piece.m_resources, 0, true);
         if (!PlacePiece(piece, m_placementPoint, m_placementRotation, true)) return false;
         if (cheated && m_placed && m_placed.GetComponent<ZNetView>() is ZNetView view) CheatUtils.SetCheated(view.GetZDO(), true);
