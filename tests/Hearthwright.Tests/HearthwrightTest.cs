@@ -15,11 +15,13 @@ public abstract class HearthwrightTest : HostTest
 
     private static BaseUnityPlugin s_plugin;
 
-    /// <summary>Loads Jotunn and the plugin, as the game does once at its start; each test then plays in a world of its
-    /// own with the settings at their defaults.</summary>
+    /// <summary>Loads Jotunn, Pet Pantry, CraftFromContainers and the plugin, as the game does once at its start; each
+    /// test then plays in a world of its own with the settings at their defaults. (The one test that unloads the plugin
+    /// runs last: see UnloadLast.)</summary>
     protected BaseUnityPlugin Load()
     {
-        if (!s_plugin) s_plugin = GameHost.Load(typeof(Jotunn.Main).Assembly, typeof(Gathering).Assembly).Single(p => p is Gathering);
+        if (!s_plugin) s_plugin = GameHost.Load(typeof(PetPantry.PetPantryPlugin).Assembly, typeof(CraftFromContainers.BepInExPlugin).Assembly,
+            typeof(Jotunn.Main).Assembly, typeof(Gathering).Assembly).Single(p => p is Gathering);
         else foreach (ConfigEntryBase entry in s_plugin.Config.Values.ToList()) entry.BoxedValue = entry.DefaultValue;
         Frame.Step();
         return s_plugin;
