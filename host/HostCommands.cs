@@ -176,7 +176,7 @@ namespace Host
             new Terminal.ConsoleCommand("raiseskill", "[skill] [amount] - raise a skill (its name as the skills window shows it) by levels", args =>
             {
                 Skills skills = Player.m_localPlayer.GetSkills();
-                Skills.SkillDef def = skills.m_skills.FirstOrDefault(d => args.Length > 1 && Localization.instance.Localize("$skill_" + d.m_skill.ToString().ToLower()).Replace(" ", "") == args[1]);
+                Skills.SkillDef def = skills.m_skills.FirstOrDefault(d => args.Length > 1 && (Localization.instance.Localize("$skill_" + d.m_skill.ToString().ToLower()).Replace(" ", "") == args[1] || d.m_skill.ToString() == args[1]));
                 if (def == null) { args.Context.AddString("No skill " + (args.Length > 1 ? args[1] : "")); return; }
                 Skills.Skill skill = skills.GetSkill(def.m_skill);
                 skill.m_level = Mathf.Clamp(skill.m_level + args.TryParameterFloat(2, 1f), 0f, 100f);
@@ -194,9 +194,101 @@ namespace Host
                 string caption = args.FullLine.Substring(args.FullLine.IndexOf(' ') + 1);
                 UnityEngine.UI.Button button = Object.FindObjectsOfType<UnityEngine.UI.Button>()
                     .FirstOrDefault(b => b.GetComponentInChildren<UnityEngine.UI.Text>() is UnityEngine.UI.Text text && text.text == caption);
+                if (!button) button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.GetComponentInChildren<TMPro.TMP_Text>()?.text == caption);
                 if (button) button.Press();
                 else args.Context.AddString("No button " + caption + "; on screen: " + string.Join(", ", Object.FindObjectsOfType<UnityEngine.UI.Button>()
                     .Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>()).Where(t => t).Select(t => t.text)));
+            });
+            new Terminal.ConsoleCommand("attack", "[item] - swing the item (prefab name) at what stands in front of the player", args =>
+            {
+                ItemDrop.ItemData weapon = Held(args);
+                if (weapon == null) { args.Context.AddString("No such item"); return; }
+                new Attack { m_character = Player.m_localPlayer, m_weapon = weapon }.DoMeleeAttack();
+            });
+            new Terminal.ConsoleCommand("join", "[name] - another player joins the world", args =>
+            {
+                ZNet.instance.AddPeer(ZNet.instance.GetPeerIds().Max() + 1, args.Length > 1 ? args[1] : "Friend");
+                args.Context.AddString($"{ZNet.instance.GetNrOfPlayers()} players in the world");
+            });
+            new Terminal.ConsoleCommand("explored", "[x z] - whether the map shows the point (default: where the player stands) explored by the player, and by others", args =>
+            {
+                Vector3 at = args.Length > 2 ? new Vector3(args.TryParameterFloat(1, 0f), 0f, args.TryParameterFloat(2, 0f)) : Player.m_localPlayer.transform.position;
+                args.Context.AddString($"Explored: {Minimap.instance.IsExplored(at)}, shared by others: {Minimap.instance.IsExplored(at, byOthers: true)}");
+            });
+            new Terminal.ConsoleCommand("board", "- step aboard the nearest ship and take its helm", args =>
+            {
+                Ship ship = Nearest<Ship>();
+                if (ship == null || !ship.m_shipControlls) { args.Context.AddString("No ship"); return; }
+                Player.m_localPlayer.transform.position = ship.transform.position + Vector3.up;
+                ship.m_shipControlls.m_user = Player.m_localPlayer.GetPlayerID();
+                args.Context.AddString("At the helm of " + Utils.GetPrefabName(ship.gameObject));
+            });
+            new Terminal.ConsoleCommand("ship", "- the nearest ship: its sail, rowing and rudder forces, hull health, cargo rows and speed", args =>
+            {
+                Ship ship = Nearest<Ship>();
+                if (ship == null) { args.Context.AddString("No ship"); return; }
+                string F(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+                args.Context.AddString($"Sail {F(ship.m_sailForceFactor)}, rowing {F(ship.m_backwardForce)}, rudder {F(ship.m_rudderSpeed)}, hull {F(ship.GetComponent<WearNTear>()?.m_health ?? 0f)}, " +
+                    $"cargo rows {ship.GetComponent<Container>()?.GetInventory().GetHeight()}, velocity {ship.GetComponent<Rigidbody>().linearVelocity}");
+            });
+            new Terminal.ConsoleCommand("eat", "[item] - eat a food (prefab name) from the inventory", args =>
+            {
+                ItemDrop.ItemData food = Held(args);
+                if (food != null && Player.m_localPlayer.EatFood(food)) Player.m_localPlayer.GetInventory().RemoveItem(food, 1);
+                else args.Context.AddString("Can't eat that");
+            });
+            new Terminal.ConsoleCommand("status", "- the player's stamina, carry weight, meals and status effects", args =>
+            {
+                Player player = Player.m_localPlayer;
+                string F(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
+                args.Context.AddString($"Stamina {F(player.m_stamina)}/{F(player.GetMaxStamina())}, carrying {F(player.GetInventory().GetTotalWeight())}/{F(player.GetMaxCarryWeight())}");
+                foreach (Player.Food food in player.m_foods) args.Context.AddString($"Meal {food.m_item.m_shared.m_name}: health {F(food.m_health)}, stamina {F(food.m_stamina)}, {F(food.m_time)} s left");
+                foreach (StatusEffect effect in player.GetSEMan().m_effects) args.Context.AddString("Effect " + effect.name);
+            });
+            new Terminal.ConsoleCommand("power", "[name] - attune a guardian power at its stone (GP_Eikthyr, GP_TheElder, GP_Bonemass, GP_Moder)", args =>
+            {
+                if (args.Length > 1) Player.m_localPlayer.SetGuardianPower(args[1]);
+                args.Context.AddString(Player.m_localPlayer.StartGuardianPower() ? "Power activated" : "Power not activated");
+            });
+            new Terminal.ConsoleCommand("rightclick", "[item] - right-click the item (prefab name) in the inventory window (Alt: key LeftAlt down first)", args =>
+            {
+                ItemDrop.ItemData item = Held(args);
+                if (item == null) { args.Context.AddString("No such item"); return; }
+                if (!InventoryGui.IsVisible()) InventoryGui.instance.Show(null);
+                InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, item, item.m_gridPos);
+            });
+            new Terminal.ConsoleCommand("popup", "[yes|no] - show the popup in front of the game, or answer it", args =>
+            {
+                if (UnifiedPopup.s_popups.Count == 0 || !(UnifiedPopup.s_popups.Peek() is YesNoPopup popup)) { args.Context.AddString("No popup"); return; }
+                if (args.Length > 1) (args[1] == "yes" ? popup.m_yes : popup.m_no)();
+                else args.Context.AddString(popup.m_header + ": " + popup.m_text);
+            });
+            new Terminal.ConsoleCommand("skill", "[skill] - a skill's level and XP towards the next (its name as the skills window shows it)", args =>
+            {
+                Skills skills = Player.m_localPlayer.GetSkills();
+                Skills.SkillDef def = skills.m_skills.FirstOrDefault(d => args.Length > 1 && (Localization.instance.Localize("$skill_" + d.m_skill.ToString().ToLower()).Replace(" ", "") == args[1] || d.m_skill.ToString() == args[1]));
+                if (def == null) { args.Context.AddString("No skill " + (args.Length > 1 ? args[1] : "")); return; }
+                Skills.Skill skill = skills.GetSkill(def.m_skill);
+                args.Context.AddString($"{args[1]} level {skill.m_level}, XP {skill.m_accumulator.ToString("0.###", CultureInfo.InvariantCulture)} / {skill.GetNextLevelRequirement().ToString("0.###", CultureInfo.InvariantCulture)}");
+            });
+            new Terminal.ConsoleCommand("creature", "[prefab] - the nearest creature of that prefab: level, health, tame and fed", args =>
+            {
+                Character creature = Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Where(c => args.Length > 1 && Utils.GetPrefabName(c.gameObject) == args[1])
+                    .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+                if (creature == null) { args.Context.AddString("No " + (args.Length > 1 ? args[1] : "creature")); return; }
+                Tameable tame = creature.GetComponent<Tameable>();
+                string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+                args.Context.AddString($"{args[1]} level {creature.GetLevel()}, health {F(creature.GetHealth())}/{F(creature.GetMaxHealth())}" +
+                    (tame ? $", {(tame.IsTamed() ? "tame" : "wild")}, {(tame.IsHungry() ? "hungry" : "fed")}" : "") + $", {F(Vector3.Distance(creature.transform.position, Player.m_localPlayer.transform.position))} m away");
+            });
+            new Terminal.ConsoleCommand("craft", "[item] - choose the recipe of the item (prefab name) and press Craft (Ctrl: key LeftControl down first)", args =>
+            {
+                Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => args.Length > 1 && r.m_item && r.m_item.name == args[1]);
+                if (!recipe) { args.Context.AddString("No recipe for " + (args.Length > 1 ? args[1] : "")); return; }
+                if (!InventoryGui.IsVisible()) InventoryGui.instance.Show(null);
+                InventoryGui.instance.SelectRecipe(recipe);
+                InventoryGui.instance.OnCraftPressed();
+                args.Context.AddString(InventoryGui.instance.m_craftTimer >= 0f ? $"Crafting {InventoryGui.instance.m_multiCraftAmount} batch(es)" : "Not crafted");
             });
         }
 
@@ -216,6 +308,9 @@ namespace Host
             foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
                 args.Context.AddString(text.text);
         }
+
+        private static ItemDrop.ItemData Held(Terminal.ConsoleEventArgs args) =>
+            Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => args.Length > 1 && i.m_dropPrefab && i.m_dropPrefab.name == args[1]);
 
         private static T Nearest<T>() where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
