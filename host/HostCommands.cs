@@ -198,6 +198,13 @@ namespace Host
                 else args.Context.AddString("No button " + caption + "; on screen: " + string.Join(", ", Object.FindObjectsOfType<UnityEngine.UI.Button>()
                     .Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>()).Where(t => t).Select(t => t.text)));
             });
+            new Terminal.ConsoleCommand("learn", "[name] - the player learns a recipe or piece (as the game names it, e.g. $piece_sapling_carrot); with none, all of them", args =>
+            {
+                IEnumerable<string> names = ObjectDB.instance.m_recipes.Where(r => r.m_item).Select(r => r.m_item.m_itemData.m_shared.m_name)
+                    .Concat(ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).Select(p => p.m_name));
+                foreach (string name in args.Length > 1 ? new[] { args[1] } : names) Player.m_localPlayer.m_knownRecipes.Add(name);
+                args.Context.AddString($"{Player.m_localPlayer.m_knownRecipes.Count} recipes and pieces known");
+            });
         }
 
         private static void OpenAchievements(Terminal.ConsoleEventArgs args)

@@ -43,7 +43,7 @@ public partial class ObjectDB
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s && s.name.GetStableHashCode() == nameHash);
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Hoverable
 {
     public string m_name = "$piece_workbench";
     public float m_useDistance = 2f;
@@ -72,6 +72,8 @@ public class CraftingStation : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[$KEY_Use] $piece_use");
+
+    public string GetHoverName() => m_name;
 }
 
 public class UITooltip : MonoBehaviour

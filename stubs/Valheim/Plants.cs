@@ -1,7 +1,7 @@
 // Stand-in for the game's growing things and ground: Plant (grows into its grown prefab after its
-// grow time, under open sky with room), Pickable (picked for items, may respawn), Sign, the
-// ground (Heightmap: flat Meadows at the zone ground height, cultivated patches), terrain paint,
-// locations and shields, and the platform's local user.
+// grow time, under open sky with room), Pickable (picked for items, may respawn; picking may train
+// a skill), Sign, the ground (Heightmap: flat Meadows at the zone ground height, cultivated
+// patches), terrain paint, locations and shields, and the platform's local user.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,9 +21,11 @@ public class Heightmap : MonoBehaviour
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
 
-    /// <summary>The ground patch under the point.</summary>
+    /// <summary>The ground patch under the point; the world has ground everywhere, so a zone's patch is laid when it
+    /// is first asked for.</summary>
     public static Heightmap FindHeightmap(Vector3 point) =>
-        s_heightmaps.FirstOrDefault(h => h && Mathf.Abs(point.x - h.transform.position.x) <= h.m_size / 2f && Mathf.Abs(point.z - h.transform.position.z) <= h.m_size / 2f);
+        s_heightmaps.FirstOrDefault(h => h && Mathf.Abs(point.x - h.transform.position.x) <= h.m_size / 2f && Mathf.Abs(point.z - h.transform.position.z) <= h.m_size / 2f)
+        ?? new GameObject("Heightmap") { transform = { position = ZoneSystem.GetZonePos(ZoneSystem.GetZone(point)) } }.AddComponent<Heightmap>();
 
     /// <summary>The biome at the point: its ground patch's, and Meadows where there is none.</summary>
     public static Biome FindBiome(Vector3 point)
@@ -102,7 +104,7 @@ public class ShieldGenerator : MonoBehaviour
     public static bool IsInsideShield(Vector3 point) => s_generators.Any(g => g && Vector3.Distance(g.transform.position, point) < g.m_radius);
 }
 
-public class Sign : MonoBehaviour
+public class Sign : MonoBehaviour, Hoverable
 {
     public string m_name = "$piece_sign";
     public ZNetView m_nview;
@@ -121,9 +123,11 @@ public class Sign : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize("\"" + GetText() + "\"\n[$KEY_Use] $piece_sign_write");
+
+    public string GetHoverName() => m_name;
 }
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -190,9 +194,11 @@ public class Plant : MonoBehaviour
         m_nview.Destroy();
         return grown;
     }
+
+    public string GetHoverName() => m_name;
 }
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -233,6 +239,7 @@ public class Pickable : MonoBehaviour
     {
         if (hold || m_picked) return false;
         m_nview.InvokeRPC("RPC_Pick", 0);
+        if (m_pickRaiseSkill != Skills.SkillType.None && user is Player player) player.RaiseSkill(m_pickRaiseSkill);
         return true;
     }
 
@@ -271,8 +278,10 @@ public class Pickable : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
         if (picked) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, m_pickedTime = ZNet.instance.GetTime().Ticks);
-        else if (m_respawnTimeMinutes <= 0f) m_nview.Destroy();
+        if (picked && m_respawnTimeMinutes <= 0f) m_nview.Destroy();
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 namespace Splatform

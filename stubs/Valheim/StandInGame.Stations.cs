@@ -53,7 +53,7 @@ public static partial class StandInGame
 
         foreach (string name in new[] { "fire_pit", "fire_pit_iron", "hearth" })
         {
-            GameObject fire = Prefab(name, typeof(ZNetView), typeof(Piece), typeof(Fireplace));
+            GameObject fire = Prefab(name, typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(Fireplace));
             fire.GetComponent<Fireplace>().m_fuelItem = items["Wood"];
             yield return fire;
         }

@@ -88,5 +88,7 @@ public static partial class StandInGame
         foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
         foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
         foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
+        foreach (GameObject prefab in FarmingPrefabs()) yield return prefab;
+        foreach (GameObject prefab in CookingPrefabs()) yield return prefab;
     }
 }

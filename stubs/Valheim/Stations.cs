@@ -314,7 +314,7 @@ public class Smelter : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public class CookingStation : MonoBehaviour
+public class CookingStation : MonoBehaviour, Hoverable
 {
     [Serializable]
     public class ItemConversion
@@ -440,9 +440,12 @@ public class CookingStation : MonoBehaviour
         GetSlot(i, out string itemName, out _, out Status status, out _);
         return itemName != "" && (status == Status.NotDone || status == Status.Done && m_canOvercookItems && m_overCookedItem);
     });
+
+    public string GetHoverText() => HoverText();
+    public string GetHoverName() => m_name;
 }
 
-public class Fermenter : MonoBehaviour
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -547,4 +550,7 @@ public class Fermenter : MonoBehaviour
         for (int i = 0; i < count; i++)
             Instantiate(conversion.m_to.gameObject, StationClock.Around(m_outputPoint, transform), Quaternion.identity);
     }
+
+    public string GetHoverName() => m_name;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => AddItem(user, item);
 }

@@ -1,6 +1,11 @@
 // Stand-in for the library's prefab manager: finds the game's prefabs, copies them under new names
 // and adds prefabs to the game; its event tells the mods when the game's prefabs are there.
+// The stand-in game makes its prefabs anew for each world it loads, so each new world is handed to
+// every mod that set itself up from them (the game keeps one set for the session).
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Jotunn.Managers
@@ -13,8 +18,27 @@ namespace Jotunn.Managers
 
         public static event Action OnVanillaPrefabsAvailable;
 
-        internal void VanillaPrefabsAvailable() => SafeInvoke(OnVanillaPrefabsAvailable);
-        internal void Clear() => OnVanillaPrefabsAvailable = null;
+        private static readonly List<Action> s_setups = new List<Action>();
+
+        internal void VanillaPrefabsAvailable()
+        {
+            foreach (Action handler in OnVanillaPrefabsAvailable?.GetInvocationList() ?? Array.Empty<Delegate>())
+                if (!s_setups.Contains(handler)) s_setups.Add(handler);
+            foreach (Action handler in s_setups.ToList()) SafeInvoke(handler);
+        }
+
+        internal void Clear()
+        {
+            OnVanillaPrefabsAvailable = null;
+            s_setups.Clear();
+        }
+
+        /// <summary>A later world is loaded: its prefabs go to the mods set up from the first.</summary>
+        [HarmonyPatch(typeof(Game), nameof(Game.Awake))]
+        private static class WorldLoaded
+        {
+            private static void Postfix() { if (s_setups.Count > 0) Instance.VanillaPrefabsAvailable(); }
+        }
 
         /// <summary>Runs each handler of an event; one that throws is logged and the others still run.</summary>
         internal static void SafeInvoke(Action handlers)
