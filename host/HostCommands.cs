@@ -101,7 +101,7 @@ namespace Host
                 if (portal) portal.Teleport(Player.m_localPlayer);
                 else args.Context.AddString("No portal in sight");
             });
-            new Terminal.ConsoleCommand("build", "[piece] [distance] - build a piece of a tool's build menu in front of the player", Build);
+            new Terminal.ConsoleCommand("build", "[piece] [distance] [height] - build a piece of a tool's build menu in front of the player (height: that far up)", Build);
             new Terminal.ConsoleCommand("pins", "- list the pins on the map", args =>
             {
                 foreach (Minimap.PinData pin in Minimap.instance.m_pins) args.Context.AddString($"{pin.m_name} at {pin.m_pos}");
@@ -264,7 +264,7 @@ namespace Host
                 ?? (args.Length > 1 ? ZNetScene.instance.GetPrefab(args[1])?.GetComponent<Piece>() : null);
             if (!piece) { args.Context.AddString("No tool builds " + (args.Length > 1 ? args[1] : "")); return; }
             Transform player = Player.m_localPlayer.transform;
-            Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);
+            Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f) + Vector3.up * args.TryParameterFloat(3, 0f);
             args.Context.AddString(Player.m_localPlayer.Build(piece, at, player.rotation) ? $"Built {piece.name} at {at}" : "Missing resources for " + piece.name);
         }
 
