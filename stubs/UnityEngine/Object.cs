@@ -325,6 +325,15 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_parent) if (t == other) return true;
             return false;
         }
+        public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
+        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
+        }
     }
 
     public class Behaviour : Component

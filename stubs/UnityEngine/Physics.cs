@@ -32,6 +32,8 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2f, height, radius * 2f));
+        /// <summary>The capsule's axis: 0 x, 1 y, 2 z.</summary>
+        public int direction { get; set; } = 1;
     }
 
     public class Rigidbody : Component
@@ -111,6 +113,49 @@ namespace UnityEngine
                 hitInfo = new RaycastHit { point = origin + d * tmin, distance = tmin, collider = c, normal = -d };
             }
             return found;
+        }
+        /// <summary>Queries read the transforms as they are, so there is nothing to sync.</summary>
+        public static void SyncTransforms() { }
+
+        /// <summary>Every enabled collider the ray enters within maxDistance, in no particular order.</summary>
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (Collider c in All(layerMask))
+            {
+                if (query == QueryTriggerInteraction.Ignore && c.isTrigger) continue;
+                Bounds b = c.bounds;
+                float tmin = 0f, tmax = maxDistance;
+                bool miss = false;
+                for (int i = 0; i < 3 && !miss; i++)
+                {
+                    if (System.Math.Abs(d[i]) < 1e-8f) { miss = origin[i] < b.min[i] || origin[i] > b.max[i]; continue; }
+                    float t1 = (b.min[i] - origin[i]) / d[i], t2 = (b.max[i] - origin[i]) / d[i];
+                    tmin = System.Math.Max(tmin, System.Math.Min(t1, t2));
+                    tmax = System.Math.Min(tmax, System.Math.Max(t1, t2));
+                    miss = tmin > tmax;
+                }
+                if (!miss) hits.Add(new RaycastHit { point = origin + d * tmin, distance = tmin, collider = c, normal = -d });
+            }
+            return hits.ToArray();
+        }
+
+        /// <summary>Colliders whose bounds come within radius of the segment from point0 to point1.</summary>
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
+            QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0;
+            foreach (Collider c in All(layerMask))
+            {
+                if (n == results.Length) break;
+                if (query == QueryTriggerInteraction.Ignore && c.isTrigger) continue;
+                Bounds b = c.bounds;
+                for (int i = 0; i <= 16; i++)
+                    if (b.SqrDistance(Vector3.Lerp(point0, point1, i / 16f)) < radius * radius) { results[n++] = c; break; }
+            }
+            return n;
         }
     }
 

@@ -35,6 +35,11 @@ public class Character : MonoBehaviour
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     public string GetHoverName() => m_name;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public Faction m_faction = Faction.ForestMonsters;
+    public Faction GetFaction() => m_faction;
+    public bool IsTamed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
 }
 
 public class Humanoid : Character
@@ -113,5 +118,68 @@ public class Player : Humanoid
             if (num < 0.3f) { Pickup(item.gameObject); continue; }
             item.transform.position = item.transform.position + Vector3.Normalize(pos - item.transform.position) * Math.Min(15f, arrivalSpeed) * dt;
         }
+    }
+    public bool m_attached;
+    public bool m_sleeping;
+    private bool m_teleporting;
+    private float m_teleportTimer;
+    private float m_teleportCooldown = float.MaxValue;
+    private Vector3 m_teleportFromPos;
+    private Quaternion m_teleportFromRot;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot;
+
+    public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance.GetBiome(transform.position.x, transform.position.z);
+    public bool IsTeleporting() => m_teleporting;
+    public bool IsAttached() => m_attached;
+    public bool IsSleeping() => m_sleeping;
+    /// <summary>Dungeons and other interiors sit high above the world.</summary>
+    public bool InInterior() => transform.position.y > 3000f;
+
+    /// <summary>Shows a message on the player's HUD.</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
+    {
+        if (m_localPlayer == this && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg);
+    }
+
+    /// <summary>Starts a teleport; refused while one runs or within 2 s of the last landing.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting || m_teleportCooldown < 2f) return false;
+        m_teleporting = true;
+        m_teleportTimer = 0f;
+        m_teleportFromPos = transform.position;
+        m_teleportFromRot = transform.rotation;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        return true;
+    }
+
+    /// <summary>Lands the player at the target once 2 s have passed and the area there is loaded.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) { m_teleportCooldown += dt; return; }
+        if (m_teleportTimer >= 2f && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        {
+            transform.position = m_teleportTargetPos;
+            transform.rotation = m_teleportTargetRot;
+            m_teleporting = false;
+            m_teleportCooldown = 0f;
+            return;
+        }
+        m_teleportTimer += dt;
+    }
+
+    private void FixedUpdate() => UpdateTeleport(Time.fixedDeltaTime);
+
+    /// <summary>The character died: a grave keeps its name, the game waits to respawn it, and the body goes.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDeath()
+    {
+        GameObject grave = ZNetScene.instance.GetPrefab("Player_tombstone");
+        if (grave) Instantiate(grave, transform.position, transform.rotation).GetComponent<TombStone>().Setup(m_playerName, m_playerID);
+        Game.instance.RequestRespawn(10f, true);
+        m_nview.Destroy();
     }
 }

@@ -174,10 +174,27 @@ public class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     public IEnumerable<ZDO> All() => m_objectsByID.Values.ToList();
-    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+    public void DestroyZDO(ZDO zdo) { if (m_objectsByID.Remove(zdo.m_uid)) m_onZDODestroyed?.Invoke(zdo); }
     public void ForceSendZDO(long peerID, ZDOID id) { }
     public void ForceSendZDO(ZDOID id) { }
     public int NrOfObjects() => m_objectsByID.Count;
+    public Action<ZDO> m_onZDODestroyed;
+
+    /// <summary>The ZDOs of each sector of ZoneSystem.SectorToIndex, by their position; null for an empty sector.</summary>
+    public List<ZDO>[] m_objectsBySector
+    {
+        get
+        {
+            int width = 2 * ZoneSystem.c_SectorRadius + 1;
+            var sectors = new List<ZDO>[width * width];
+            foreach (ZDO zdo in m_objectsByID.Values)
+            {
+                uint sector = ZoneSystem.SectorToIndex(zdo.GetSector()).Sector;
+                if (sector < sectors.Length) (sectors[sector] ??= new List<ZDO>()).Add(zdo);
+            }
+            return sectors;
+        }
+    }
 }
 
 public class ZPackage
@@ -281,6 +298,29 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime(2024, 1, 1).AddSeconds(GetTimeSeconds());
     public float GetWrappedDayTimeSeconds() => (float)(GetTimeSeconds() % 1800.0);
     public void SetNetTime(double time) => m_netTime = time - Time.time;
+    public World m_world = new World();
+    public SimulationDistance m_simulationDistance = new SimulationDistance();
+
+    /// <summary>How many zones around a player the game simulates.</summary>
+    public class SimulationDistance
+    {
+        public int NearSimulationDistance = 4;
+        public bool IsClassic;
+    }
+
+    public World GetWorld() => m_world;
+    public SimulationDistance GetSyncedSimulationDistance() => m_simulationDistance;
+
+    /// <summary>A peer's reported position, and whether it shares it with the others.</summary>
+    public void SetPlayerPosition(long uid, Vector3 position, bool shared)
+    {
+        int i = m_players.FindIndex(p => p.m_userID == uid);
+        if (i < 0) return;
+        PlayerInfo info = m_players[i];
+        info.m_position = position;
+        info.m_publicPosition = shared;
+        m_players[i] = info;
+    }
 }
 
 public class ZRoutedRpc

@@ -97,6 +97,58 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector3 point) => true;
+    /// <summary>The sector grid of the stand-in world: zones -32 to 32 on each axis.</summary>
+    public const int c_SectorRadius = 32;
+    public int m_zoneSize = 64;
+    /// <summary>The loaded zones (the time each loaded) and those still loading their objects.</summary>
+    public Dictionary<Vector2i, float> m_zones = new Dictionary<Vector2i, float>();
+    public Dictionary<Vector2i, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2i, List<ZDO>>();
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+
+    public struct SectorIndex { public uint Sector; }
+
+    /// <summary>The sector of a zone in ZDOMan.m_objectsBySector; zones off the grid get one past the end.</summary>
+    public static SectorIndex SectorToIndex(Vector2i zone)
+    {
+        int width = 2 * c_SectorRadius + 1;
+        bool inside = Math.Abs(zone.x) <= c_SectorRadius && Math.Abs(zone.y) <= c_SectorRadius;
+        return new SectorIndex { Sector = (uint)(inside ? (zone.y + c_SectorRadius) * width + zone.x + c_SectorRadius : width * width) };
+    }
+
+    /// <summary>The top of the ground or of anything solid standing on it.</summary>
+    public bool GetSolidHeight(Vector3 p, out float height)
+    {
+        int solid = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
+        height = Physics.Raycast(new Vector3(p.x, 1000f, p.z), Vector3.down, out RaycastHit hit, 2000f, solid) ? Math.Max(hit.point.y, GetGroundHeight(p)) : GetGroundHeight(p);
+        return true;
+    }
+
+    public void RegisterLocation(string name, Vector3 position, bool placed)
+    {
+        m_locationInstances[GetZone(position)] = new LocationInstance { m_location = new ZoneLocation { m_name = name }, m_position = position, m_placed = placed };
+    }
+
+    /// <summary>The world's terrain (one heightmap at the ground height) and its start temple.</summary>
+    private void Start()
+    {
+        var terrain = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+        terrain.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, GetGroundHeight(Vector3.zero), 0f), new Vector3(21000f, 0f, 21000f)) };
+        terrain.AddComponent<Heightmap>();
+        RegisterLocation("StartTemple", Vector3.zero, true);
+    }
+
+    /// <summary>Keeps the zones within the simulation distance of the local player loaded.</summary>
+    private void Update()
+    {
+        if (!Player.m_localPlayer || !ZNet.instance) return;
+        Vector2i center = GetZone(Player.m_localPlayer.transform.position);
+        int range = ZNet.instance.GetSyncedSimulationDistance().NearSimulationDistance;
+        foreach (Vector2i zone in m_zones.Keys.ToList())
+            if (Math.Abs(zone.x - center.x) > range || Math.Abs(zone.y - center.y) > range) m_zones.Remove(zone);
+        for (int y = center.y - range; y <= center.y + range; y++)
+            for (int x = center.x - range; x <= center.x + range; x++)
+                if (!m_zones.ContainsKey(new Vector2i(x, y))) m_zones[new Vector2i(x, y)] = Time.time;
+    }
 }
 
 public static class Utils
@@ -129,6 +181,7 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 public class Game : MonoBehaviour
@@ -137,4 +190,32 @@ public class Game : MonoBehaviour
     public static bool isModded;
 
     private void Awake() { instance = this; }
+    public PlayerProfile m_playerProfile = new PlayerProfile();
+    public bool m_shuttingDown;
+    private bool m_requestRespawn;
+    private float m_respawnWait;
+
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+    public bool IsShuttingDown() => m_shuttingDown;
+    public bool WaitingForRespawn() => m_requestRespawn;
+
+    /// <summary>Spawns the profile's character again after the delay.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RequestRespawn(float delay, bool afterDeath = false)
+    {
+        if (Player.m_localPlayer) m_playerProfile.SetFrom(Player.m_localPlayer);
+        m_requestRespawn = true;
+        m_respawnWait = delay;
+    }
+
+    private void Update()
+    {
+        if (!m_requestRespawn || (m_respawnWait -= Time.deltaTime) > 0f) return;
+        m_requestRespawn = false;
+        Player player = Instantiate(ZNetScene.instance.GetPrefab("Player"), m_playerProfile.m_spawnPoint, Quaternion.identity).GetComponent<Player>();
+        player.m_playerName = m_playerProfile.GetName();
+        player.m_playerID = m_playerProfile.GetPlayerID();
+        player.SetLocalPlayer();
+        ZNet.instance.AddPeer(ZNet.GetUID(), player.m_playerName, player.GetZDOID());
+    }
 }

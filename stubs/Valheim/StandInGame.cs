@@ -32,6 +32,7 @@ public static partial class StandInGame
         }
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
+        AddSceneServices();
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
         player.m_playerID = ServerUid * 1000 + 1;
@@ -81,5 +82,6 @@ public static partial class StandInGame
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemType.Material, 0.01f);
+        foreach (GameObject prefab in WorldPrefabs()) yield return prefab;
     }
 }

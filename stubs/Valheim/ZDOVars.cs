@@ -19,4 +19,6 @@ public static class ZDOVars
     public static readonly int s_spawnTime = "spawnTime".GetStableHashCode();
     public static readonly int s_startTime = "startTime".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "tameLastFeeding".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
 }

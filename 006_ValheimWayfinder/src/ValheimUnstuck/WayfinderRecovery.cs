@@ -37,7 +37,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
     {
         Logger = logger;
         // Values from an older settings file, when present, become the defaults.
-        var migratedPath = Path.Combine(Paths.ConfigPath, "local.example.valheimunstuck.cfg");
+        var migratedPath = Path.Combine(Paths.ConfigPath, "local.bram.valheimunstuck.cfg");
         var migrated = File.Exists(migratedPath)
             ? new ConfigFile(migratedPath, false) { SaveOnConfigSet = false }
             : null;

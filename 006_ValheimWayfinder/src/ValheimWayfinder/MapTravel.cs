@@ -23,14 +23,14 @@ static class MapTravel {
   /// </summary>
   internal static void Reset() { pressedMap = null; traveller = null; Log = null; }
   [HarmonyPatch(typeof(Minimap), "OnMapLeftDown")]
-  static class Down {
+  internal static class Down {
     static void Postfix(Minimap __instance) {
       pressedMap = Enabled.Value && Shift && __instance.m_mode == Minimap.MapMode.Large ? __instance : null;
       if (pressedMap) down = ZInput.pointerPosition;
     }
   }
   [HarmonyPatch(typeof(Minimap), "OnMapLeftUp")]
-  static class Up {
+  internal static class Up {
     static bool Prefix(Minimap __instance, ref float ___m_leftDownTime, ref float ___m_leftClickTime, ref bool ___m_dragView) {
       var pressed = pressedMap == __instance;
       // Cleared before any early return, so one press can never be matched by a later release.
@@ -75,7 +75,7 @@ static class MapTravel {
     }
   }
   [HarmonyPatch(typeof(Player), "UpdateTeleport")]
-  static class Landing {
+  internal static class Landing {
     static void Prefix(Player __instance, bool ___m_teleporting, ref Vector3 ___m_teleportTargetPos, float ___m_teleportTimer) {
       // The object cast makes this a plain reference comparison, not Unity's overloaded equality.
       if ((object)traveller != __instance) return;

@@ -11,7 +11,7 @@ namespace ValheimWayfinder
 {
     public sealed partial class Plugin : BaseUnityPlugin
     {
-        IEnumerable<(Component, string, string, ResourceMark)> LocalSectorRecords(bool resources, string continuation)
+        IEnumerable<(Component, string, string, ResourceMark)> LocalSectorInstances(bool resources, string continuation)
         {
             // Keep the scope that was current at the start, so any change made while the walk is
             // suspended ends it at the checks below.
@@ -120,7 +120,7 @@ namespace ValheimWayfinder
             }
         }
 
-        IEnumerator ImportPins(PinJob job, Component player)
+        IEnumerator RunPinImport(PinJob job, Component player)
         {
             PinImportRequest request = job.Request;
             int added = 0;
@@ -255,7 +255,7 @@ namespace ValheimWayfinder
             }
         }
 
-        IEnumerator ObservePieces(Component player, List<Observation> watched)
+        IEnumerator ScanConstruction(Component player, List<Observation> watched)
         {
             // Range is measured from where the player stood when the pass started, even if they
             // move during the yields.
@@ -355,6 +355,28 @@ namespace ValheimWayfinder
             }
             // The flag tells coverage whether the cap cut the pass short.
             Coverage(TrackingGroup.Buildings, count, count >= 2500);
+        }
+
+        /// <summary>
+        /// The map's AddPin that takes at least position, pin type, name, save and checked, in that
+        /// order, and returns the new pin.
+        /// </summary>
+        static bool IsAddPinMethod(MethodInfo method)
+        {
+            ParameterInfo[] p = method.GetParameters();
+            return method.Name == "AddPin" && !method.IsStatic && method.ReturnType != typeof(void) && p.Length >= 5
+                && p[0].ParameterType == typeof(Vector3) && p[1].ParameterType.IsEnum && p[2].ParameterType == typeof(string)
+                && p[3].ParameterType == typeof(bool) && p[4].ParameterType == typeof(bool);
+        }
+
+        /// <summary>
+        /// A pin within 1 unit horizontally counts as the same spot. The 3x3 block of cells around a
+        /// point holds every such pin.
+        /// </summary>
+        static bool PinNear(Vector3 pin, float x, float z)
+        {
+            float dx = pin.x - x, dz = pin.z - z;
+            return dx * dx + dz * dz <= 1f;
         }
     }
 }

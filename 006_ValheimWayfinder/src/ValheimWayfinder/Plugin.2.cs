@@ -413,7 +413,7 @@ namespace ValheimWayfinder
             } catch (Exception) { }
             var scope = localScanScope == null ? "inactive" : scopeRange + " near zones, " + (scopeClassic ? "classic" : "circular") + ", " + EntityRadius + " m display cap";
             var time = peakUpdateEnd == 0 ? "unavailable" : DateTime.UtcNow.AddSeconds(-(Stopwatch.GetTimestamp() - peakUpdateEnd) / (double)Stopwatch.Frequency).ToString("HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
-            base.Logger.LogInfo("Frame interval: companion " + PluginVersion + ", preset " + tracking.Preset + ", groups " + tracking.Groups +
+            base.Logger.LogInfo("Frame interval: companion " + CompanionVersion + ", preset " + tracking.Preset + ", groups " + tracking.Groups +
                 ", role " + role + ", scope " + scope + ", frames " + frameCount + ", p95/p99 upper ms " + FramePercentile(95) + "/" + FramePercentile(99) +
                 ", max ms " + peakFrameMs.ToString("0.0", CultureInfo.InvariantCulture) + ", >50 ms " + framesOver50 + ", >100 ms " + framesOver100 +
                 ", peak full Update " + (peakUpdateTicks * 1000d / Stopwatch.Frequency).ToString("0.###", CultureInfo.InvariantCulture) + " ms at " + time + ".");

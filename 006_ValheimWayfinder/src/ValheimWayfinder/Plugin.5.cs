@@ -18,9 +18,6 @@ using UnityEngine.UI;
 
 namespace ValheimWayfinder
 {
-    [BepInPlugin("local.example.valheimwayfinder", "Valheim Wayfinder", "1.8.21")]
-    [BepInDependency("local.example.valheimunstuck", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("examplemodder.MapTeleport", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -14,9 +14,6 @@ using UnityEngine;
 
 namespace ValheimWayfinder
 {
-  [BepInPlugin("local.wayfarer.valheimwayfinder", "Valheim Wayfinder", "1.8.21")]
-  [BepInDependency("local.wayfarer.valheimunstuck", BepInDependency.DependencyFlags.SoftDependency)]
-  [BepInDependency("aedenthorn.MapTeleport", BepInDependency.DependencyFlags.SoftDependency)]
   public sealed partial class Plugin:BaseUnityPlugin{
     sealed class PinJob{
       public string Id;
@@ -171,6 +168,8 @@ namespace ValheimWayfinder
 
     struct BlipCapture{ public Dictionary<(string,string,int,int),List<Vector3>> existing; }
 
+    static void RememberPin(object point,Dictionary<(string,string,int,int),List<Vector3>> existing){ var acc=new BlipCapture{existing=existing}; CaptureBlip(point,ref acc); }
+
     void RequestVisibility(){ visibilityRequested=true; }
 
     void RequestVisibilityRetry(Exception error){
@@ -186,7 +185,9 @@ namespace ValheimWayfinder
       return ReferenceEquals(capture.book,observationBook)&&fullWorldIndex.Value&&tracking.Has(TrackingGroup.Buildings)&&HasRecentBrowserDemand;
     }
 
-    IEnumerator ScanLoadedCreatures(Component player,List<AlertSighting> alertSightings){
+    bool HostIndexWanted(VisibilityBook book){ var capture=new IndexCapture{book=book}; return ShouldKeepFullIndex(ref capture); }
+
+    IEnumerator CaptureEntities(Component player,List<AlertSighting> alertSightings){
       var seen=new HashSet<int>();
       bool wantFeed=HasRecentBrowserDemand||observationBook.Watches.Any((CustomWatch w)=>w.enabled&&w.kind=="creature");
       var capturedCreatures=new List<VisibilityCreature>();

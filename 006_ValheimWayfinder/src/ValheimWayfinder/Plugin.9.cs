@@ -12,12 +12,9 @@ using UnityEngine.UI;
 
 namespace ValheimWayfinder
 {
-    [BepInPlugin("local.ferro.valheimwayfinder", "Valheim Wayfinder", "1.8.21")]
-    [BepInDependency("local.ferro.valheimunstuck", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("aedenthorn.MapTeleport", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
-        private IEnumerator PoiScan()
+        private IEnumerator CapturePois()
         {
             var findings=new List<PoiReading>();
             var registry=GameType("ZoneSystem");
@@ -72,17 +69,12 @@ namespace ValheimWayfinder
             if(unchanged&&findings.Count==lastPoiReadings.Count&&lastPoiTruncated==truncated) yield break;
             var capturedWorld=worldId;
             var capturedSeed=seedName;
-            EncodeResponse("pois",()=>
-            {
-                using var ms=new MemoryStream(); using var w=new BinaryWriter(ms); w.Write(1); w.Write(pinsSequence+1);
-                w.Write(capturedWorld??"");w.Write(capturedSeed??"");w.Write(truncated);
-                w.Write(host); w.Write(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-                w.Write(findings.Count); foreach(var f in findings){w.Write(f.Name);w.Write(f.Position.x);w.Write(f.Position.y);w.Write(f.Position.z);w.Write(f.Placed);}
-                return ms.ToArray();
-            },v=>{lastPoiReadings=findings;lastPoiTruncated=truncated;lastPoiHost=host;});
+            EncodeResponse("pois",()=>System.Text.Encoding.UTF8.GetBytes("{\"protocol\":1,\"worldId\":"+Q(capturedWorld)+",\"seed\":"+Q(capturedSeed)+",\"truncated\":"+Bool(truncated)
+                +",\"host\":"+Bool(host)+",\"capturedAt\":"+UtcNow()+",\"locations\":["+string.Join(",",findings.Select(f=>f.Json()))+"]}"),
+                v=>{lastPoiReadings=findings;lastPoiTruncated=truncated;lastPoiHost=host;poiData=lastPoiBytes=v;poiCount=findings.Count;poiRevision++;});
         }
 
-        private System.Collections.IEnumerator AlertScan(AlertBatch sightings,bool sampleCreatureEvents,Component player)
+        private System.Collections.IEnumerator CaptureRareAlerts(Component player,AlertBatch sightings,bool sampleCreatureEvents)
         {
             // The previous values are kept so a change in error or raid state still republishes
             // when there are no new sightings.
@@ -195,7 +187,7 @@ namespace ValheimWayfinder
         /// hostOffset and hostBucketLimit, so a later call continues where an earlier one stopped.
         /// The finally block clears the indexing flag even when the coroutine is stopped early.
         /// </summary>
-        private IEnumerator ScanServerIndex(VisibilityBook book)
+        private IEnumerator IndexServerConstruction(VisibilityBook book)
         {
             var index=serverIndex;
             try

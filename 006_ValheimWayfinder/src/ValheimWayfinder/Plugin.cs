@@ -21,9 +21,6 @@ using Debug = UnityEngine.Debug;
 
 namespace ValheimWayfinder
 {
-    [BepInPlugin("local.dev.valheimwayfinder", "Valheim Wayfinder", "1.8.21")]
-    [BepInDependency("aedenthorn.MapTeleport", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("local.dev.valheimunstuck", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         internal const string CompanionVersion = "1.8.21";

@@ -12,7 +12,7 @@ using UnityEngine;
 using HarmonyLib;
 namespace ValheimWayfinder {
  public sealed partial class Plugin:BaseUnityPlugin{
-System.Collections.IEnumerator CollectVisibility(Component player){var crew=new List<CrewMember>();
+System.Collections.IEnumerator ScanCrewAndPings(Component player){var crew=new List<CrewMember>();
 var znet=Read(znetType,"instance");var peers=Call(znet,"GetPlayerList") as System.Collections.IEnumerable;
 var unityPlayers=Call(playerType,"GetAllPlayers") as System.Collections.IEnumerable;
 var locals=new Dictionary<string,Component>();if(unityPlayers!=null)foreach(var p in unityPlayers.Cast<object>().Take(256).ToArray()){yield return null;var c=p as Component;if(c)locals[StableCreatureId(c)]=c;}
@@ -38,7 +38,7 @@ sharedPings.RemoveAll(p=>UtcNow()-p.at>120000);if(sharedPings.Count>30)sharedPin
 /// <summary>
 /// Squared distance is compared with 400², which is 160000.
 /// </summary>
-System.Collections.IEnumerator FishTask(Component player){fishingError="";fishingTruncated=false;var type=GameType("Fish");if(type==null){fishingError="Fish API unavailable.";yield break;}var origin=player.transform.position;var scan=new NearestSamples<Component>(256);foreach(var loaded in LoadedComponents("Fish")){yield return null;var c=loaded as Component;if(LiveInScope(c)&&Call(NetworkView(c),"IsValid") is bool valid&&valid){var p=c.transform.position;if(VisibilityBook.Point(p.x,p.z)&&!float.IsNaN(p.y)&&!float.IsInfinity(p.y)){float dx=p.x-origin.x,dy=p.y-origin.y,dz=p.z-origin.z,distance=dx*dx+dy*dy+dz*dz;if(distance<=400f*400f)scan.Add(distance,c);}}}
+System.Collections.IEnumerator ScanFishing(Component player){fishingError="";fishingTruncated=false;var type=GameType("Fish");if(type==null){fishingError="Fish API unavailable.";yield break;}var origin=player.transform.position;var scan=new NearestSamples<Component>(256);foreach(var loaded in LoadedComponents("Fish")){yield return null;var c=loaded as Component;if(LiveInScope(c)&&Call(NetworkView(c),"IsValid") is bool valid&&valid){var p=c.transform.position;if(VisibilityBook.Point(p.x,p.z)&&!float.IsNaN(p.y)&&!float.IsInfinity(p.y)){float dx=p.x-origin.x,dy=p.y-origin.y,dz=p.z-origin.z,distance=dx*dx+dy*dy+dz*dz;if(distance<=400f*400f)scan.Add(distance,c);}}}
 // Objects are rechecked because they may be destroyed or moved during the yields. Quality outside
 // 1..5 becomes 0.
 fishingTruncated|=scan.Truncated;foreach(var sample in scan.Rows){yield return null;var c=sample.Value;if(c&&c.gameObject.activeInHierarchy&&InLocalScanArea(c.transform.position)&&Call(NetworkView(c),"IsValid") is bool valid&&valid){var p=c.transform.position;var prefab=c.gameObject.name.Replace("(Clone)","");var quality=Convert.ToInt32(Read(Read(Read(c,"m_itemDrop"),"m_itemData"),"m_quality")??0);if(quality<1||quality>5)quality=0;var observation=new Observation{id=ObservationId(c),kind="fish",prefab=prefab,name=VisibilityName(Convert.ToString(Call(c,"GetHoverName")??Read(c,"m_name")),prefab),x=p.x,y=p.y,z=p.z,quality=quality,state=Call(c,"IsOutOfWater") is bool out0&&out0?"out of water":"observed"};observationBook.Observe(observation,UtcNow());}}
