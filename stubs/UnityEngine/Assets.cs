@@ -26,3 +26,8 @@ namespace UnityEngine
         public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     }
 }
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object { }
+}

@@ -1,18 +1,92 @@
-// Stand-in for the engine's screen and UI: rectangles on the screen, canvas groups, the
-// immediate-mode GUI (it keeps the labels drawn in the current frame, as a player would read
-// them), and the UI components: buttons with click events and navigation, texts, raw images.
+// Stand-in for the engine's UI module (UnityEngine.UI) and its events: layout components hold
+// their settings, a scroll view its position, a button calls its listeners when clicked.
+// Also the screen: its size, canvas groups, points in rectangles, and the immediate-mode GUI,
+// which keeps the labels drawn in the current frame as a player would read them.
+using System;
 using System.Collections.Generic;
-using UnityEngine.Events;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> m_listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => m_listeners.Add(call);
+        public void RemoveAllListeners() => m_listeners.Clear();
+        public void Invoke() { foreach (UnityAction call in m_listeners.ToArray()) call(); }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Button : Selectable
+    {
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+        public class ButtonClickedEvent : Events.UnityEvent { }
+    }
+
+    public class ScrollRect : MonoBehaviour
+    {
+        public float verticalNormalizedPosition { get; set; } = 1f;
+    }
+
+    public class GridLayoutGroup : MonoBehaviour { }
+
+    public class VerticalLayoutGroup : MonoBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
+        public bool childControlWidth { get; set; }
+        public bool childControlHeight { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+    }
+
+    public class ContentSizeFitter : MonoBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public static class LayoutRebuilder
+    {
+        /// <summary>Nothing is drawn here, so there is no layout to rebuild.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Selectable : MonoBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Navigation navigation { get; set; }
+    }
+
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+    }
+
+    public class Graphic : MonoBehaviour
+    {
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; } = "";
+    }
+
+    public class RawImage : Graphic { }
+}
 
 namespace UnityEngine
 {
-    public class RectTransform : Component
-    {
-        public Vector2 sizeDelta;
-        /// <summary>The rectangle around the object's position, in its own coordinates.</summary>
-        public Rect rect => new Rect(-sizeDelta.x / 2f, -sizeDelta.y / 2f, sizeDelta.x, sizeDelta.y);
-    }
-
     public class Camera : Behaviour { }
 
     public static class RectTransformUtility
@@ -20,8 +94,7 @@ namespace UnityEngine
         /// <summary>A screen-space overlay: the point relative to the rectangle's position.</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
-            Vector3 at = rect.transform.position;
-            localPoint = new Vector2(screenPoint.x - at.x, screenPoint.y - at.y);
+            localPoint = new Vector2(screenPoint.x - rect.position.x, screenPoint.y - rect.position.y);
             return true;
         }
     }
@@ -75,60 +148,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) => ((List<string>)Labels).Add(text);
         public static void DrawTexture(Rect position, Texture image) { }
-    }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> m_calls = new List<UnityAction>();
-        public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveAllListeners() => m_calls.Clear();
-        public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
-    }
-}
-
-namespace UnityEngine.UI
-{
-    public class Selectable : MonoBehaviour
-    {
-        public bool interactable { get; set; } = true;
-        public Navigation navigation { get; set; }
-    }
-
-    public struct Navigation
-    {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-        public Mode mode { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-    }
-
-    public class Button : Selectable
-    {
-        public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
-    public class Graphic : MonoBehaviour
-    {
-        public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
-    }
-
-    public class Text : Graphic
-    {
-        public string text { get; set; } = "";
-    }
-
-    public class RawImage : Graphic { }
-
-    /// <summary>The stand-in lays nothing out, so a rebuild has nothing to do.</summary>
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
 

@@ -1,5 +1,5 @@
-// Stand-in for the game's building parts: wear and health (WearNTear), fires that burn fuel
-// (Fireplace) and portals that pair with another portal of the same tag (TeleportWorld).
+// Stand-in for the game's building parts: wear and health (WearNTear) and portals that pair with
+// another portal of the same tag (TeleportWorld).
 using System.Linq;
 using UnityEngine;
 
@@ -20,30 +20,6 @@ public class WearNTear : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) m_nview.Destroy();
     }
-}
-
-public class Fireplace : MonoBehaviour
-{
-    public float m_maxFuel = 10f;
-    public float m_startFuel = 3f;
-    public float m_secPerFuel = 60f;
-    public bool m_infiniteFuel;
-    public ZNetView m_nview;
-
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
-    }
-
-    private void Update()
-    {
-        if (m_infiniteFuel || !m_nview || !m_nview.IsOwner()) return;
-        float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
-        if (fuel > 0f) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - Time.deltaTime / m_secPerFuel));
-    }
-
-    public bool IsBurning() => m_infiniteFuel || m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel) > 0f;
 }
 
 public class TeleportWorld : MonoBehaviour

@@ -1,7 +1,5 @@
 // Stand-in for the game's HUD and pause menu: the HUD (hidden by the player or not, with its
-// loading overlay), the HUD messages (written to standard output as the player would read them),
-// and the pause menu with its entries, which Esc opens and closes.
-using System.Collections.Generic;
+// loading overlay) and the pause menu with its entries, which Esc opens and closes.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -21,23 +19,6 @@ public class Hud : MonoBehaviour
     }
 }
 
-public class MessageHud : MonoBehaviour
-{
-    public enum MessageType { TopLeft = 1, Center = 2 }
-
-    public static MessageHud instance;
-    /// <summary>The messages shown in the centre of the screen, oldest first.</summary>
-    public readonly List<string> m_centerMessages = new List<string>();
-
-    private void Awake() => instance = this;
-
-    public void ShowMessage(MessageType type, string text)
-    {
-        if (type == MessageType.Center) m_centerMessages.Add(text);
-        System.Console.WriteLine($"[{type} message] {text}");
-    }
-}
-
 public class Menu : MonoBehaviour
 {
     public static Menu instance;
@@ -51,9 +32,9 @@ public class Menu : MonoBehaviour
         instance = this;
         m_root = new GameObject("Menu");
         m_root.transform.SetParent(transform);
-        var entries = new GameObject("MenuEntries");
+        var entries = new GameObject("MenuEntries", typeof(RectTransform));
         entries.transform.SetParent(m_root.transform);
-        menuEntriesParent = entries.AddComponent<RectTransform>();
+        menuEntriesParent = (RectTransform)entries.transform;
         m_continueButton = Entry("Continue");
         m_continueButton.onClick.AddListener(Hide);
         Entry("Settings");
@@ -63,8 +44,8 @@ public class Menu : MonoBehaviour
 
     private Button Entry(string label)
     {
-        var go = new GameObject(label);
-        go.transform.SetParent(menuEntriesParent.transform);
+        var go = new GameObject(label, typeof(RectTransform));
+        go.transform.SetParent(menuEntriesParent);
         var text = new GameObject("Text");
         text.transform.SetParent(go.transform);
         text.AddComponent<Text>().text = label;

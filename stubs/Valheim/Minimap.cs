@@ -37,7 +37,7 @@ public class Minimap : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        var image = new GameObject("map_large");
+        var image = new GameObject("map_large", typeof(RectTransform));
         image.transform.SetParent(transform);
         m_mapImageLarge = image.AddComponent<RawImage>();
         image.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);

@@ -72,6 +72,12 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
     public ItemDrop GetItemByName(string sharedName) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).FirstOrDefault(d => d && d.m_itemData.m_shared.m_name == sharedName);
+
+    public List<Recipe> m_recipes = new List<Recipe>();
+
+    /// <summary>Every piece prefab the player can build (the stand-in hides none).</summary>
+    public List<Piece> GetAllBuildPieces(bool includeHidden = false) =>
+        ZNetScene.instance ? ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -97,6 +103,11 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector3 point) => true;
+
+    /// <summary>The world's global keys (its modifiers), with their values.</summary>
+    public Dictionary<GlobalKeys, string> m_globalKeys = new Dictionary<GlobalKeys, string>();
+    public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
+
     /// <summary>The sector grid of the stand-in world: zones -32 to 32 on each axis.</summary>
     public const int c_SectorRadius = 32;
     public int m_zoneSize = 64;
@@ -181,6 +192,20 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
+
+    [Flags] public enum UsageTagFlags { Hearth = 1, Sleeping = 2 }
+    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public UsageTagFlags m_usage;
+    public int m_comfort;
+    public ComfortGroup m_comfortGroup;
+    /// <summary>Pieces of each usage tag around the player, counted when a piece is placed; null until then.</summary>
+    public static int[] m_tagStats;
+
+    public int GetComfort() => m_comfort;
+
+    public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
+        pieces.AddRange(s_allPieces.Where(piece => piece && piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, p) < radius));
+
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
@@ -189,13 +214,29 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static bool isModded;
 
-    private void Awake() { instance = this; }
-    public PlayerProfile m_playerProfile = new PlayerProfile();
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void Awake() { instance = this; }
+
+    public PlayerProfile m_playerProfile;
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+
+    /// <summary>The character is saved when it leaves the world.</summary>
+    private void OnDestroy() => m_playerProfile?.Save();
+
+    /// <summary>Counts a stat for the character: always under Any, and under Pure while the character can get
+    /// achievements on a pure world. Then the achievements are checked.</summary>
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+    {
+        void Add(DifficultyRequirement d) => m_playerProfile.m_playerStats[(int)d].m_stats[stat] = m_playerProfile.GetStat(stat, d) + amount;
+        Add(DifficultyRequirement.Any);
+        if (Achievements.CanGetAchievements(false) && Achievements.IsPureWorld()) Add(DifficultyRequirement.Pure);
+        if (Achievements.m_instance) Achievements.m_instance.CheckAchievements();
+    }
+
     public bool m_shuttingDown;
     private bool m_requestRespawn;
     private float m_respawnWait;
 
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public bool IsShuttingDown() => m_shuttingDown;
     public bool WaitingForRespawn() => m_requestRespawn;
 
@@ -203,7 +244,7 @@ public class Game : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RequestRespawn(float delay, bool afterDeath = false)
     {
-        if (Player.m_localPlayer) m_playerProfile.SetFrom(Player.m_localPlayer);
+        if (Player.m_localPlayer) m_playerProfile.SetPlayerID(Player.m_localPlayer.GetPlayerID());
         m_requestRespawn = true;
         m_respawnWait = delay;
     }

@@ -10,7 +10,7 @@ public static partial class StandInGame
 {
     private static void AddSceneServices()
     {
-        foreach (Type type in new[] { typeof(EnvMan), typeof(RandEventSystem), typeof(Chat), typeof(Hud), typeof(MessageHud), typeof(Minimap), typeof(Menu) })
+        foreach (Type type in new[] { typeof(EnvMan), typeof(RandEventSystem), typeof(Chat), typeof(Hud), typeof(Minimap), typeof(Menu) })
             s_main.AddComponent(type);
     }
 
@@ -28,7 +28,6 @@ public static partial class StandInGame
         karve.GetComponent<BoxCollider>().size = new Vector3(3f, 3f, 8f);
         yield return karve;
         yield return BuildPiece("piece_workbench", "Workbench");
-        yield return BuildPiece("fire_pit", "Campfire", typeof(Fireplace));
         yield return BuildPiece("portal_wood", "Portal", typeof(TeleportWorld));
         GameObject fragments = Prefab("rock4_copper_frac", typeof(ZNetView), typeof(MineRock5));
         yield return fragments;
@@ -37,7 +36,7 @@ public static partial class StandInGame
         yield return copper;
         yield return Prefab("MineRock_Copper", typeof(ZNetView), typeof(MineRock5));
         yield return Prefab("MineRock_Tin", typeof(ZNetView), typeof(MineRock));
-        GameObject fish = Item("Fish1", "Perch", 1, ItemDrop.ItemType.Fish);
+        GameObject fish = Item("Fish1", "Perch", 1, ItemDrop.ItemData.ItemType.Fish);
         fish.AddComponent<Fish>().m_name = "Perch";
         yield return fish;
         yield return Prefab("Leviathan", typeof(ZNetView), typeof(Leviathan));

@@ -1,17 +1,23 @@
-// Stand-in for the game's world: the loaded world's identity (World), its generator, the terrain
-// heightmaps and the locations placed in it. The stand-in world is flat meadow at the ground height.
+// Stand-in for the game's world data: its name and whether cheats were used in it; and the global
+// keys, the world modifiers that ZoneSystem holds. Also the world's identity (uid, seed), its
+// generator, the terrain heightmaps and the locations placed in it: the stand-in world is flat
+// meadow at the ground height.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
 public class World
 {
-    public string m_name = "StandIn";
+    public string m_name;
+    public bool m_cheated;
+    public World(string name) { m_name = name; }
     public string m_seedName = "StandInSeed";
     public int m_seed = "StandInSeed".GetStableHashCode();
     public long m_uid = 20240101L;
     public int m_worldGenVersion = 2;
 }
+
+public enum GlobalKeys { NoMap, PlayerDamage, EnemyDamage, ResourceRate }
 
 public class WorldGenerator
 {

@@ -18,7 +18,7 @@ public class BridgeTests : BridgeTest
         Assert.True(state.GetProperty("connected").GetBoolean());
         Assert.Equal(120f, state.GetProperty("x").GetSingle());
         Assert.Equal(-40f, state.GetProperty("z").GetSingle());
-        Assert.Equal("StandIn", state.GetProperty("world").GetString());
+        Assert.Equal("Stand-in world", state.GetProperty("world").GetString());
         Assert.Equal("Meadows", state.GetProperty("biome").GetString());
         Assert.Equal("Stranger", state.GetProperty("name").GetString());
         Assert.Equal("alive", state.GetProperty("playerState").GetString());
