@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId;
-        private readonly int m_instanceId = ++s_nextId;
+        private int m_instanceId = ++s_nextId;
         internal bool m_destroyed;
 
         private string m_name = "";
@@ -20,6 +20,8 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_instanceId;
+        /// <summary>A copy is an object of its own, with its own id.</summary>
+        internal void TakeNewId() => m_instanceId = ++s_nextId;
 
         public static implicit operator bool(Object obj) => !ReferenceEquals(obj, null) && !obj.m_destroyed;
 
@@ -262,7 +264,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public void SendMessage(string methodName, object value = null) => gameObject.SendMessage(methodName, value);
 
-        internal object ShallowCopy() => MemberwiseClone();
+        internal object ShallowCopy() { var copy = (Component)MemberwiseClone(); copy.TakeNewId(); return copy; }
         internal virtual void Reset() { m_awake = false; }
         internal virtual void Wake() { m_awake = true; }
     }

@@ -168,7 +168,7 @@ namespace ValheimWayfinder
                     try
                     {
                         var message=player.GetType().GetMethods(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static)
-                            .FirstOrDefault(m=>m.Name=="Message"&&m.GetParameters().Length>=3)
+                            .FirstOrDefault(m=>m.Name=="Message"&&m.GetParameters().Length==5)
                             ?? throw new MissingMethodException("Player.Message");
                         var parameters=message.GetParameters();
                         message.Invoke(player,new object[]{Enum.Parse(parameters[0].ParameterType,"Center"),"Wayfinder: "+name,0,null,false});
