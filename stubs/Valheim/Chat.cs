@@ -21,7 +21,7 @@ public class Chat : MonoBehaviour
     }
 
     public static Chat instance;
-    public float m_worldTextTTL = 5f;
+    public float m_worldTextTTL = 10f;
     public List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
 
     private void Awake() => instance = this;

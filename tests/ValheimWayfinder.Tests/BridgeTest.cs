@@ -33,10 +33,10 @@ public abstract class BridgeTest : HostTest
     protected string Origin => $"http://127.0.0.1:{Port}";
 
     /// <summary>Writes the settings file (bridge port first) and loads the plugin.</summary>
-    protected Plugin Load(string settings = "")
+    protected Plugin Load(string settings = "", params System.Reflection.Assembly[] alongside)
     {
         File.WriteAllText(ConfigFile(Guid), $"[Bridge]\nPort = {Port}\n[Scan performance]\nFrameBudgetMilliseconds = 2\n{settings}");
-        return Plugin = (Plugin)GameHost.Load(typeof(Plugin).Assembly).Single();
+        return Plugin = GameHost.Load(alongside.Append(typeof(Plugin).Assembly).ToArray()).OfType<Plugin>().Single();
     }
 
     protected HttpResponseMessage Send(HttpRequestMessage request) => Http.SendAsync(request).GetAwaiter().GetResult();

@@ -100,9 +100,17 @@ public class BridgeTests : BridgeTest
         JsonElement bench = full.GetProperty("records")[0];
         Assert.Equal("Workbench", bench.GetProperty("name").GetString());
         Assert.Equal("1001", bench.GetProperty("owner").GetString());
-        string cursor = full.GetProperty("cursor").GetString(), version = State.GetProperty("visibilityVersion").GetString();
-        Assert.True(PlayUntil(() => State.GetProperty("visibilityVersion").GetString() != version));
-        JsonElement delta = Json("/api/visibility?since=" + cursor);
+        // A snapshot started before the previous one was published builds on an older one and is
+        // served in full; a map page then simply takes the next.
+        string cursor = null;
+        JsonElement delta = default;
+        for (int tries = 0; tries < 3 && !(tries > 0 && delta.GetProperty("delta").GetBoolean()); tries++)
+        {
+            cursor = Json("/api/visibility").GetProperty("cursor").GetString();
+            string version = State.GetProperty("visibilityVersion").GetString();
+            Assert.True(PlayUntil(() => State.GetProperty("visibilityVersion").GetString() != version));
+            delta = Json("/api/visibility?since=" + cursor);
+        }
         Assert.True(delta.GetProperty("delta").GetBoolean());
         Assert.Equal(cursor, delta.GetProperty("baseCursor").GetString());
         Assert.Contains("watches", Json("/api/visibility?reuse=1&since=" + cursor).GetProperty("reuseFields").EnumerateArray().Select(f => f.GetString()));

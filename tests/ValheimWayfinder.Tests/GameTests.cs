@@ -1,10 +1,18 @@
 // The game-side jobs of 006 in the stand-in world (006-J12 to J22, J24 to J27).
 using System.Linq;
 using System.Text.Json;
+using BepInEx;
 using HarmonyLib;
 using Host;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
+
+[BepInPlugin("local.bram.valheimunstuck", "Separate Unstuck", "1.0.0")]
+public class SeparateUnstuck : BaseUnityPlugin { }
+
+[BepInPlugin("aedenthorn.MapTeleport", "Separate map teleport", "1.0.0")]
+public class SeparateMapTeleport : BaseUnityPlugin { }
 
 public class GameTests : BridgeTest
 {
@@ -68,7 +76,7 @@ public class GameTests : BridgeTest
         Spawn("Serpent", new Vector3(0f, 30f, 100f));
         Play(3f);
         Assert.Single(Messages());
-        Play(8f);
+        Assert.True(PlayUntil(() => Messages().Length == 2, 20f));
         Assert.Equal("Wayfinder: Serpent nearby · 100 m", Messages().Last());
     }
 
@@ -87,5 +95,286 @@ public class GameTests : BridgeTest
         JsonElement alert = Assert.Single(Events());
         Assert.Equal("1★ Boar", alert.GetProperty("title").GetString());
         Assert.Equal(20f, alert.GetProperty("distance").GetSingle());
+    }
+
+    private GameObject Build(string prefab, Vector3 at)
+    {
+        GameObject piece = Spawn(prefab, at);
+        piece.GetComponent<Piece>().SetCreator(Player.GetPlayerID());
+        return piece;
+    }
+
+    private JsonElement[] Records() => Json("/api/visibility").GetProperty("records").EnumerateArray().ToArray();
+    private JsonElement Record(string kind) => Records().Single(r => r.GetProperty("kind").GetString() == kind);
+
+    [Fact]
+    public void CustomWatchesRaiseWatchAlerts()
+    {
+        Load("[Tracking]\nPreset = All\n");
+        Play(1f);
+        string Watch(string id, string kind, string pattern = "*") =>
+            $"{{\"id\":\"{id}\",\"name\":\"{id}\",\"kind\":\"{kind}\",\"pattern\":\"{pattern}\",\"anchor\":\"player\",\"enabled\":true,\"minStars\":0,\"radius\":200,\"cooldown\":600,\"x\":0,\"z\":0,\"threshold\":0.25}}";
+        string watches = string.Join(",", Watch("Greys", "creature", "Grey*"), Watch("Damaged", "baseDamage"), Watch("Low fire", "fuelLow"), Watch("Lost portal", "portalDisconnected"), Watch("Copper", "resourcePresent", "Copper*"));
+        Finish("/api/visibility/jobs", Post("/api/visibility/command", $"{{{Identity()},\"action\":\"saveWatches\",\"watches\":[{watches}]}}"));
+        Spawn("Greyling", new Vector3(30f, 32f, 0f));
+        Build("piece_workbench", new Vector3(-10f, 32f, 0f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
+        Build("fire_pit", new Vector3(-10f, 32f, 5f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 1f);
+        Build("portal_wood", new Vector3(-10f, 32f, 10f));
+        Spawn("MineRock_Copper", new Vector3(40f, 32f, 40f));
+        Assert.True(PlayUntil(() => Events().Length == 5, 40f));
+        Assert.Equal(new[] { "Copper · Copper deposit", "Damaged · Workbench", "Greys · Greyling", "Lost portal · Portal", "Low fire · fire pit" },
+            Events().Select(e => e.GetProperty("title").GetString()).OrderBy(t => t));
+        Assert.All(Events(), e => Assert.Equal("watch", e.GetProperty("kind").GetString()));
+    }
+
+    [Fact]
+    public void TheBoatAboardShowsItsHullPanelAndLowCriticalAndDamageNotices()
+    {
+        Load("[Tracking]\nPreset = Sailing\n");
+        GameObject karve = Spawn("Karve", new Vector3(0f, 31f, 0f));
+        Play(6f);
+        Assert.Equal(new[] { "Karve · Aboard", "Hull 100%" }, GUI.Labels);
+
+        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 75f } });
+        Play(6f);
+        Assert.Equal(new[] { "Karve · Aboard", "Hull 25% · -75%" }, GUI.Labels);
+        Assert.Equal("Wayfinder: Karve · Low hull · 25% (-75%) nearby · 0 m", Messages().Last());
+        System.Threading.Thread.Sleep(2100); // the notices' own cooldown runs on the real clock
+        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 15f } });
+        Play(6f);
+        Assert.Equal("Wayfinder: Karve · Critical hull · 10% (-15%) nearby · 0 m", Messages().Last());
+        Hud.instance.m_userHidden = true;
+        Frame.Step();
+        Assert.Empty(GUI.Labels);
+    }
+
+    [Fact]
+    public void SailingShowsTheWindWeatherAndTheBoatsSpeedSetting()
+    {
+        Load("[Tracking]\nPreset = Sailing\n");
+        Spawn("Karve", new Vector3(0f, 31f, 0f)).GetComponent<Ship>().m_speed = Ship.Speed.Half;
+        EnvMan.instance.m_windDir = new Vector3(0.6f, 0f, 0.8f);
+        EnvMan.instance.m_currentEnv.m_name = "Rain";
+        JsonElement sailing = default;
+        Assert.True(PlayUntil(() => Json("/api/visibility").TryGetProperty("sailing", out sailing) && sailing.GetProperty("boat").GetBoolean()));
+        Assert.Equal("Half", sailing.GetProperty("speedSetting").GetString());
+        Assert.Equal("Rain", sailing.GetProperty("weather").GetString());
+        Assert.Equal(0.6f, sailing.GetProperty("windX").GetSingle());
+        Assert.Equal(0.9f, sailing.GetProperty("sailFactor").GetSingle(), 3);
+    }
+
+    [Fact]
+    public void NearbyBuildingsAreRecordedWithFireFuelAndPortalTargets()
+    {
+        Load("[Tracking]\nPreset = Building\n");
+        Build("piece_workbench", new Vector3(5f, 32f, 0f));
+        Spawn("piece_workbench", new Vector3(8f, 32f, 0f));
+        Build("fire_pit", new Vector3(5f, 32f, 5f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 5f);
+        GameObject home = Build("portal_wood", new Vector3(5f, 32f, 10f)), away = Build("portal_wood", new Vector3(200f, 32f, 10f));
+        home.GetComponent<TeleportWorld>().SetText("base");
+        away.GetComponent<TeleportWorld>().SetText("base");
+        Build("portal_wood", new Vector3(5f, 32f, 15f));
+        JsonElement[] records = default;
+        Assert.True(PlayUntil(() => (records = Records()).Length == 5));
+        JsonElement fire = records.Single(r => r.GetProperty("prefab").GetString() == "fire_pit");
+        Assert.Equal(0.5f, fire.GetProperty("fuel").GetSingle(), 2);
+        Assert.Equal(1, fire.GetProperty("burning").GetInt32());
+        JsonElement linked = records.Single(r => r.GetProperty("name").GetString() == "Portal · base" && r.GetProperty("x").GetSingle() == 5f);
+        Assert.Equal(1, linked.GetProperty("portal").GetInt32());
+        Assert.Equal("zdo:" + away.GetComponent<ZNetView>().GetZDO().m_uid, linked.GetProperty("portalTarget").GetString());
+        Assert.Equal(0, records.Single(r => r.GetProperty("z").GetSingle() == 15f).GetProperty("portal").GetInt32());
+        Assert.Single(records, r => r.GetProperty("prefab").GetString() == "piece_workbench");
+    }
+
+    [Fact]
+    public void TheHostIndexesEveryStoredBuildingInTheWorld()
+    {
+        Load("[Tracking]\nPreset = Building\n[Scan performance]\nFullWorldBuildingIndex = true\n");
+        Build("piece_workbench", new Vector3(1500f, 32f, -1200f));
+        Spawn("piece_workbench", new Vector3(1500f, 32f, -1210f));
+        JsonElement visibility = default;
+        Assert.True(PlayUntil(() => (visibility = Json("/api/visibility")).TryGetProperty("serverIndex", out JsonElement index) && index.GetProperty("completed").GetBoolean()));
+        JsonElement far = Records().Single();
+        Assert.Equal("server-record", far.GetProperty("source").GetString());
+        Assert.Equal(1500f, far.GetProperty("x").GetSingle());
+        Assert.Equal("1001", far.GetProperty("owner").GetString());
+    }
+
+    [Fact]
+    public void AClientThatDoesNotHostIndexesNothing()
+    {
+        Load("[Tracking]\nPreset = Building\n[Scan performance]\nFullWorldBuildingIndex = true\n");
+        ZNet.instance.m_isServer = false;
+        Build("piece_workbench", new Vector3(1500f, 32f, -1200f));
+        Play(20f);
+        JsonElement index = Json("/api/visibility").GetProperty("serverIndex");
+        Assert.False(index.GetProperty("hosting").GetBoolean() || index.GetProperty("completed").GetBoolean());
+        Assert.Empty(Records());
+    }
+
+    [Fact]
+    public void AGraveIsRecordedWhereThePlayerDied()
+    {
+        Load("[Tracking]\nPreset = Custom\n[Tracking - Custom]\nGraves = true\n");
+        Player.transform.position = new Vector3(12f, 32f, 7f);
+        Play(2f);
+        Player.OnDeath();
+        Play(12f);
+        JsonElement grave = Record("grave");
+        Assert.Equal("Grave: Stranger", grave.GetProperty("name").GetString());
+        Assert.Equal("1001", grave.GetProperty("owner").GetString());
+        Assert.Equal(12f, grave.GetProperty("x").GetSingle());
+    }
+
+    [Fact]
+    public void SpawnersAreRecordedAndOneDestroyedBeforeItsScanIsRecordedRemoved()
+    {
+        Load("[Tracking]\nPreset = Creatures\n");
+        Spawn("Spawner_GreydwarfNest", new Vector3(40f, 32f, 0f));
+        Play(2f);
+        GameObject early = Spawn("Spawner_GreydwarfNest", new Vector3(-40f, 32f, 0f));
+        Play(3f);
+        early.GetComponent<ZNetView>().Destroy();
+        JsonElement[] records = default;
+        Assert.True(PlayUntil(() => (records = Records()).Length == 2, 40f));
+        Assert.All(records, r => Assert.Equal("spawner", r.GetProperty("kind").GetString()));
+        Assert.True(records.Single(r => r.GetProperty("x").GetSingle() == -40f).GetProperty("removed").GetBoolean());
+        Assert.False(records.Single(r => r.GetProperty("x").GetSingle() == 40f).GetProperty("removed").GetBoolean());
+    }
+
+    [Fact]
+    public void FishNearbyAreRecordedWithQualityAndWhetherOutOfWater()
+    {
+        Load("[Tracking]\nPreset = Fishing\n");
+        Spawn("Fish1", new Vector3(10f, 28f, 0f)).GetComponent<ItemDrop>().m_itemData.m_quality = 3;
+        Spawn("Fish1", new Vector3(-10f, 32f, 0f));
+        JsonElement[] fish = default;
+        Assert.True(PlayUntil(() => (fish = Records()).Length == 2));
+        JsonElement swimming = fish.Single(f => f.GetProperty("x").GetSingle() == 10f);
+        Assert.Equal(("Perch", 3, "observed"), (swimming.GetProperty("name").GetString(), swimming.GetProperty("quality").GetInt32(), swimming.GetProperty("state").GetString()));
+        Assert.Equal("out of water", fish.Single(f => f.GetProperty("x").GetSingle() == -10f).GetProperty("state").GetString());
+    }
+
+    [Fact]
+    public void CrewWhoShareTheirPositionAndPingsAreShown()
+    {
+        Load("[Tracking]\nPreset = Sailing\n");
+        Player mate = Spawn("Player", new Vector3(60f, 32f, -20f)).GetComponent<Player>();
+        mate.m_playerName = "Astrid";
+        ZNet.instance.AddPeer(2L, "Astrid", mate.GetZDOID());
+        ZNet.instance.SetPlayerPosition(2L, mate.transform.position, true);
+        Play(1f);
+        Chat.instance.SendPing(new Vector3(100f, 32f, 100f));
+        JsonElement visibility = default;
+        Assert.True(PlayUntil(() => (visibility = Json("/api/visibility")).TryGetProperty("pings", out JsonElement pings) && pings.GetArrayLength() == 1));
+        JsonElement astrid = visibility.GetProperty("crew").EnumerateArray().Single(c => !c.GetProperty("you").GetBoolean());
+        Assert.Equal(("Astrid", 60f, true), (astrid.GetProperty("name").GetString(), astrid.GetProperty("x").GetSingle(), astrid.GetProperty("conditionKnown").GetBoolean()));
+        JsonElement ping = Assert.Single(visibility.GetProperty("pings").EnumerateArray());
+        Assert.Equal(("Stranger", 100f), (ping.GetProperty("name").GetString(), ping.GetProperty("z").GetSingle()));
+
+        ZNet.instance.SetPlayerPosition(2L, mate.transform.position, false);
+        Assert.True(PlayUntil(() => Json("/api/visibility").GetProperty("crew").GetArrayLength() == 1));
+    }
+
+    [Fact]
+    public void ADestroyedBuildingsRecordIsMarkedRemoved()
+    {
+        Load("[Tracking]\nPreset = Building\n");
+        GameObject bench = Build("piece_workbench", new Vector3(5f, 32f, 0f));
+        Assert.True(PlayUntil(() => Records().Length == 1));
+        bench.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 500f } });
+        Assert.True(PlayUntil(() => Records().Single().GetProperty("removed").GetBoolean()));
+        Assert.Equal("removed", Records().Single().GetProperty("state").GetString());
+    }
+
+    private void ShiftClick(Vector2 at)
+    {
+        Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+        Input.SetKey(KeyCode.LeftShift, true);
+        Frame.Step();
+        ZInput.pointerPosition = at;
+        Minimap.instance.OnMapLeftDown();
+        Frame.Step();
+        Minimap.instance.OnMapLeftUp();
+        Input.SetKey(KeyCode.LeftShift, false);
+    }
+
+    [Fact]
+    public void AShiftClickOnTheLargeMapTeleportsThePlayerThereUnlessOnCooldownOffTheWorldOrMounted()
+    {
+        Load();
+        Play(1f);
+        ShiftClick(new Vector2(1060f, 590f));
+        Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
+        GameHost.Run(3f);
+        Assert.Equal(new Vector3(400f, 32.5f, 200f), Player.transform.position);
+
+        ShiftClick(new Vector2(960f, 540f));
+        Assert.Equal("Map travel is on cooldown. Try again in a moment.", MessageHud.instance.m_shown.Last().text);
+        GameHost.Run(3f);
+        Minimap.instance.m_largeZoom = 20f;
+        ShiftClick(new Vector2(1560f, 540f));
+        Assert.Equal("Choose a point inside the world edge.", MessageHud.instance.m_shown.Last().text);
+        Player.m_attached = true;
+        ShiftClick(new Vector2(960f, 540f));
+        Assert.Equal("Stand up or dismount before map travel.", MessageHud.instance.m_shown.Last().text);
+        GameHost.Run(3f);
+        Assert.Equal(new Vector3(400f, 32.5f, 200f), Player.transform.position);
+    }
+
+    [Fact]
+    public void QuickDeathShortensTheRespawnWaitToTheClampedDelay()
+    {
+        Load("[Quick Death]\nEnabled = true\nDelaySeconds = 0.1\n");
+        Play(1f);
+        Player.OnDeath();
+        GameHost.Run(0.4f);
+        Assert.False(Player.m_localPlayer);
+        GameHost.Run(0.2f);
+        Assert.True(Player.m_localPlayer);
+
+        Plugin.Config.Bind("Quick Death", "Enabled", false).Value = false;
+        Play(1f);
+        Player.m_localPlayer.OnDeath();
+        GameHost.Run(9f);
+        Assert.False(Player.m_localPlayer);
+        GameHost.Run(1.2f);
+        Assert.True(Player.m_localPlayer);
+    }
+
+    private static Button MenuButton(string label) =>
+        Menu.instance.menuEntriesParent.GetComponentsInChildren<Button>().SingleOrDefault(b => b.GetComponentInChildren<Text>().text == label);
+
+    [Fact]
+    public void UnstuckInThePauseMenuLiftsAStuckPlayerOntoAClearSurface()
+    {
+        Load();
+        var rock = new GameObject("Rock", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
+        rock.transform.position = new Vector3(0f, 33f, 0f);
+        rock.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
+        Play(1f);
+        Input.SetKey(KeyCode.Escape, true);
+        Frame.Step();
+        Input.SetKey(KeyCode.Escape, false);
+        GameHost.Run(0.5f);
+        MenuButton("Unstuck").onClick.Invoke();
+        Assert.False(Menu.IsVisible());
+        GameHost.Run(5f);
+        Assert.Equal(35.18f, Player.transform.position.y, 2);
+        Assert.Contains("Recovered to a clear surface.", MessageHud.instance.m_shown.Select(m => m.text));
+    }
+
+    [Fact]
+    public void WithTheSeparateUnstuckAndMapTeleportLoadedNeitherBuiltInIsAdded()
+    {
+        Load("", typeof(SeparateUnstuck).Assembly);
+        Play(1f);
+        Menu.instance.Show();
+        GameHost.Run(0.5f);
+        Assert.NotNull(MenuButton("Continue"));
+        Assert.Null(MenuButton("Unstuck"));
+        ShiftClick(new Vector2(1060f, 590f));
+        GameHost.Run(3f);
+        Assert.Equal(new Vector3(0f, 32f, 0f), Player.transform.position);
     }
 }
