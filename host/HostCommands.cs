@@ -37,6 +37,52 @@ namespace Host
                 args.Context.AddString($"{stat} {Game.instance.GetPlayerProfile().GetStat(stat, DifficultyRequirement.Any)}");
             });
             new Terminal.ConsoleCommand("achievements", "[row] - open the achievements panel; with a row number, click that row and show the details", OpenAchievements);
+            new Terminal.ConsoleCommand("die", "- the player dies: a grave, then the wait to respawn", args => Player.m_localPlayer.OnDeath());
+            new Terminal.ConsoleCommand("hit", "[damage] - hit the nearest piece, boat or rock (each of its sections)", Hit);
+            new Terminal.ConsoleCommand("board", "- step aboard the nearest boat", args => Player.m_localPlayer.transform.position = Nearest<Ship>().transform.position);
+            new Terminal.ConsoleCommand("raid", "[name] - start a raid around the player", args => RandEventSystem.instance.SetRandomEvent(
+                new RandomEvent { m_name = args.Length > 1 ? args[1] : "army", m_startMessage = "A raid is coming" }, Player.m_localPlayer.transform.position));
+            new Terminal.ConsoleCommand("ping", "[x] [z] - ping a point on the map", args => Chat.instance.SendPing(new Vector3(args.TryParameterFloat(1, 0f), 32f, args.TryParameterFloat(2, 0f))));
+            new Terminal.ConsoleCommand("mapclick", "[x] [z] [shift 0|1] - open the large map and click the world point x,z on it, Shift held by default", MapClick);
+            new Terminal.ConsoleCommand("esc", "- press Esc (the pause menu opens or closes) and list the menu's entries", args =>
+            {
+                Input.SetKey(KeyCode.Escape, true);
+                GameHost.Run(0.1f);
+                Input.SetKey(KeyCode.Escape, false);
+                GameHost.Run(0.3f);
+                args.Context.AddString((Menu.IsVisible() ? "Menu: " : "Menu closed: ") + string.Join(", ", MenuEntries().Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text)));
+            });
+            new Terminal.ConsoleCommand("click", "[label] - click the pause menu entry with that label", args =>
+                MenuEntries().FirstOrDefault(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == args.FullLine.Substring(5).Trim())?.onClick.Invoke());
+        }
+
+        private static IEnumerable<UnityEngine.UI.Button> MenuEntries() => Menu.instance.menuEntriesParent.GetComponentsInChildren<UnityEngine.UI.Button>();
+
+        private static void Hit(Terminal.ConsoleEventArgs args)
+        {
+            var hit = new HitData { m_damage = new DamageTypes { m_damage = args.TryParameterFloat(1, 50f) } };
+            Component target = new Component[] { Nearest<WearNTear>(), Nearest<Destructible>(), Nearest<MineRock5>(), Nearest<MineRock>() }.Where(c => c)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+            if (target is WearNTear wear) wear.Damage(hit);
+            if (target is Destructible destructible) destructible.RPC_Damage(0L, hit);
+            if (target is MineRock5 rock5) for (int i = 0; i < rock5.m_areaCount; i++) rock5.DamageArea(i, hit);
+            if (target is MineRock rock) for (int i = 0; i < rock.m_areaCount; i++) rock.RPC_Hit(0L, hit, i);
+            args.Context.AddString(target ? $"Hit {Utils.GetPrefabName(target.gameObject)} for {hit.GetTotalDamage()}" : "Nothing to hit");
+        }
+
+        private static void MapClick(Terminal.ConsoleEventArgs args)
+        {
+            Minimap map = Minimap.instance;
+            map.SetMapMode(Minimap.MapMode.Large);
+            Vector3 center = map.m_mapImageLarge.transform.position;
+            ZInput.pointerPosition = new Vector2(center.x + (args.TryParameterFloat(1, 0f) - map.m_mapCenter.x) / map.m_largeZoom, center.y + (args.TryParameterFloat(2, 0f) - map.m_mapCenter.z) / map.m_largeZoom);
+            Input.SetKey(KeyCode.LeftShift, args.TryParameterInt(3, 1) == 1);
+            GameHost.Run(0.04f);
+            map.OnMapLeftDown();
+            GameHost.Run(0.04f);
+            map.OnMapLeftUp();
+            Input.SetKey(KeyCode.LeftShift, false);
+            args.Context.AddString("Map " + map.m_mode);
         }
 
         private static void OpenAchievements(Terminal.ConsoleEventArgs args)
