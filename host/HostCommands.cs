@@ -37,9 +37,124 @@ namespace Host
                 args.Context.AddString($"{stat} {Game.instance.GetPlayerProfile().GetStat(stat, DifficultyRequirement.Any)}");
             });
             new Terminal.ConsoleCommand("achievements", "[row] - open the achievements panel; with a row number, click that row and show the details", OpenAchievements);
+            new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
+            new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
+            new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
+            {
+                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && (v.GetComponent<Smelter>() || v.GetComponent<CookingStation>() || v.GetComponent<Fireplace>())))
+                {
+                    ZDO zdo = view.GetZDO();
+                    string slots = string.Join(" ", Enumerable.Range(0, view.GetComponent<CookingStation>() ? view.GetComponent<CookingStation>().m_slots.Length : 0).Select(i => $"[{zdo.GetString("slot" + i)}:{zdo.GetInt("slotstatus" + i)}]"));
+                    args.Context.AddString($"{view.GetPrefabName()} owner {zdo.GetOwner()}: queued {zdo.GetInt("queued")} {string.Join(",", Enumerable.Range(0, zdo.GetInt("queued")).Select(i => zdo.GetString("item" + i)))} fuel {zdo.GetFloat("fuel").ToString("F1", CultureInfo.InvariantCulture)} {slots}");
+                }
+            });
+            new Terminal.ConsoleCommand("ward", "[on|off|permit ID|radius R] - switch the nearest ward, permit a player on it or set its radius", args =>
+            {
+                PrivateArea ward = Nearest<PrivateArea>();
+                if (ward == null) { args.Context.AddString("No ward"); return; }
+                if (args.Length > 1 && (args[1] == "on" || args[1] == "off")) ward.SetEnabled(args[1] == "on");
+                if (args.Length > 2 && args[1] == "permit") ward.AddPermitted(long.Parse(args[2]));
+                if (args.Length > 2 && args[1] == "radius") ward.m_radius = float.Parse(args[2], CultureInfo.InvariantCulture);
+                args.Context.AddString($"ward enabled {ward.IsEnabled()} radius {ward.m_radius}");
+            });
+            new Terminal.ConsoleCommand("peer", "[uid] - connect peer uid; the following lines and frames run as it", args =>
+            {
+                ZNet.instance.AddPeer(args.TryParameterInt(1, 2));
+                ZNet.ActAs(args.TryParameterInt(1, 2));
+                args.Context.AddString("Acting as peer " + ZNet.GetUID());
+            });
+            new Terminal.ConsoleCommand("revisit", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
+            {
+                List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
+                foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
+                foreach (ZDO zdo in zdos) ZNetScene.instance.CreateObject(zdo);
+                args.Context.AddString($"Reloaded {zdos.Count} objects");
+            });
+            new Terminal.ConsoleCommand("config", "[guid] [section] [key] [value] - change a loaded plugin's setting, as a configuration manager does", args =>
+            {
+                BaseUnityPlugin plugin = args.Length > 4 && Chainloader.PluginInfos.TryGetValue(args[1], out PluginInfo info) ? info.Instance : null;
+                if (plugin == null || !plugin.Config.TryGetValue(new ConfigDefinition(args[2], args[3]), out ConfigEntryBase entry)) { args.Context.AddString("No such setting"); return; }
+                entry.SetSerializedValue(args[4]);
+                args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
+            });
+            new Terminal.ConsoleCommand("tame", "- tame the animals within 10 m", args =>
+            {
+                foreach (Tameable animal in Object.FindObjectsOfType<Tameable>().Where(t => Vector3.Distance(t.transform.position, Player.m_localPlayer.transform.position) < 10f))
+                {
+                    animal.Tame();
+                    args.Context.AddString("Tamed " + animal.GetHoverName());
+                }
+            }, isCheat: true);
+            new Terminal.ConsoleCommand("interact", "[alt] - use what the player looks at (alt: with the alternative key held)", args =>
+                args.Context.AddString(Player.m_localPlayer.Interact(Player.m_localPlayer.m_hovering, false, args.Length > 1 && args[1] == "alt") ? "Done" : "Nothing happens"));
+            new Terminal.ConsoleCommand("use", "[item] - use an item of the inventory (prefab name) on what the player looks at, or equip it", Use);
+            new Terminal.ConsoleCommand("walk", "[metres] - walk straight ahead", args =>
+            {
+                Transform player = Player.m_localPlayer.transform;
+                player.position += player.forward * args.TryParameterFloat(1, 1f);
+                args.Context.AddString($"At {player.position}");
+            });
+            new Terminal.ConsoleCommand("enter", "- walk into the portal the player looks at", args =>
+            {
+                GameObject hovering = Player.m_localPlayer.m_hovering;
+                TeleportWorld portal = hovering ? hovering.GetComponentInParent<TeleportWorld>() : null;
+                if (portal) portal.Teleport(Player.m_localPlayer);
+                else args.Context.AddString("No portal in sight");
+            });
+            new Terminal.ConsoleCommand("build", "[piece] [distance] - build a piece of a tool's build menu in front of the player", Build);
+            new Terminal.ConsoleCommand("pins", "- list the pins on the map", args =>
+            {
+                foreach (Minimap.PinData pin in Minimap.instance.m_pins) args.Context.AddString($"{pin.m_name} at {pin.m_pos}");
+            });
+            new Terminal.ConsoleCommand("lines", "- list the lines drawn", args =>
+            {
+                foreach (LineRenderer line in Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled))
+                    args.Context.AddString($"Line from {line.GetPosition(0)} to {line.GetPosition(line.positionCount - 1)}");
+            });
+            new Terminal.ConsoleCommand("language", "[name] - choose the game's language", args => Localization.instance.SetupLanguage(args.Length > 1 ? args[1] : "English"));
+            new Terminal.ConsoleCommand("key", "[key] [down|up] - hold or release a key (Unity key names, e.g. LeftShift, B)", args =>
+            {
+                if (args.Length < 3 || !System.Enum.TryParse(args[1], true, out KeyCode key)) { args.Context.AddString("Usage: key KEY down|up"); return; }
+                Input.SetKey(key, args[2] != "up");
+            });
+            new Terminal.ConsoleCommand("hover", "[prefab] - look at the nearest object of that prefab and show its hover text", args =>
+            {
+                Player player = Player.m_localPlayer;
+                GameObject target = args.Length > 1 ? Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Select(v => v.gameObject)
+                    .Concat(Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).Select(t => t.gameObject))
+                    .Where(g => Utils.GetPrefabName(g) == args[1])
+                    .OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault() : null;
+                player.m_hovering = target;
+                if (target == null) { args.Context.AddString("Looking at nothing"); return; }
+                string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText()
+                    ?? target.GetComponentInParent<Hoverable>()?.GetHoverText() ?? target.name;
+                args.Context.AddString("Looking at " + text);
+            });
+            new Terminal.ConsoleCommand("click", "[text] - click the button with that text on screen", args => GUI.Click(Rest(args)));
+            new Terminal.ConsoleCommand("type", "[text] - type into the text area on screen (\\n for a new line)", args => GUI.Type(Rest(args).Replace("\\n", "\n")));
+            new Terminal.ConsoleCommand("screen", "- show the texts on screen", args =>
+            {
+                GUI.Drawn.Clear();
+                GameHost.Run(GameHost.FrameStep);
+                foreach (string text in GUI.Drawn) args.Context.AddString("| " + text.Replace("\n", "\n| "));
+            });
+            new Terminal.ConsoleCommand("configbutton", "[key] - draw a setting's row in the configuration manager (its button takes a click)", args =>
+            {
+                var entry = BepInEx.Bootstrap.Chainloader.Plugins.SelectMany(p => p.Config.Values).FirstOrDefault(e => e.Definition.Key == Rest(args));
+                object drawer = entry?.Description.Tags.Select(t => t.GetType().GetField("CustomDrawer")?.GetValue(t)).FirstOrDefault(d => d != null);
+                if (drawer is System.Action<BepInEx.Configuration.ConfigEntryBase> draw) draw(entry);
+                else args.Context.AddString(entry == null ? "No such setting" : $"{entry.Definition.Key} = {entry.GetSerializedValue()}");
+            });
+            new Terminal.ConsoleCommand("ships", "- list the ships and where they are", args =>
+            {
+                Vector3 from = Player.m_localPlayer.transform.position;
+                args.Context.AddString($"You are at {from}");
+                foreach (Ship ship in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+                    args.Context.AddString($"{Utils.GetPrefabName(ship.gameObject)} at {ship.transform.position}, {Vector3.Distance(ship.transform.position, from).ToString("F1", CultureInfo.InvariantCulture)} m away");
+            });
             new Terminal.ConsoleCommand("die", "- the player dies: a grave, then the wait to respawn", args => Player.m_localPlayer.OnDeath());
             new Terminal.ConsoleCommand("hit", "[damage] - hit the nearest piece, boat or rock (each of its sections)", Hit);
-            new Terminal.ConsoleCommand("board", "- step aboard the nearest boat", args => Player.m_localPlayer.transform.position = Nearest<Ship>().transform.position);
+            new Terminal.ConsoleCommand("board", "- step aboard the nearest boat", args => Player.m_localPlayer.transform.position = Nearest<Ship>().transform.position + Vector3.up);
             new Terminal.ConsoleCommand("raid", "[name] - start a raid around the player", args => RandEventSystem.instance.SetRandomEvent(
                 new RandomEvent { m_name = args.Length > 1 ? args[1] : "army", m_startMessage = "A raid is coming" }, Player.m_localPlayer.transform.position));
             new Terminal.ConsoleCommand("ping", "[x] [z] - ping a point on the map", args => Chat.instance.SendPing(new Vector3(args.TryParameterFloat(1, 0f), 32f, args.TryParameterFloat(2, 0f))));
@@ -52,21 +167,21 @@ namespace Host
                 GameHost.Run(0.3f);
                 args.Context.AddString((Menu.IsVisible() ? "Menu: " : "Menu closed: ") + string.Join(", ", MenuEntries().Select(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text)));
             });
-            new Terminal.ConsoleCommand("click", "[label] - click the pause menu entry with that label", args =>
-                MenuEntries().FirstOrDefault(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == args.FullLine.Substring(5).Trim())?.onClick.Invoke());
+            new Terminal.ConsoleCommand("menu", "[label] - click the pause menu entry with that label", args =>
+                MenuEntries().FirstOrDefault(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == Rest(args))?.Press());
         }
 
         private static IEnumerable<UnityEngine.UI.Button> MenuEntries() => Menu.instance.menuEntriesParent.GetComponentsInChildren<UnityEngine.UI.Button>();
 
         private static void Hit(Terminal.ConsoleEventArgs args)
         {
-            var hit = new HitData { m_damage = new DamageTypes { m_damage = args.TryParameterFloat(1, 50f) } };
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = args.TryParameterFloat(1, 50f) } };
             Component target = new Component[] { Nearest<WearNTear>(), Nearest<Destructible>(), Nearest<MineRock5>(), Nearest<MineRock>() }.Where(c => c)
                 .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
             if (target is WearNTear wear) wear.Damage(hit);
             if (target is Destructible destructible) destructible.RPC_Damage(0L, hit);
-            if (target is MineRock5 rock5) for (int i = 0; i < rock5.m_areaCount; i++) rock5.DamageArea(i, hit);
-            if (target is MineRock rock) for (int i = 0; i < rock.m_areaCount; i++) rock.RPC_Hit(0L, hit, i);
+            if (target is MineRock5 rock5) for (int i = 0; i < rock5.m_hitAreas.Count; i++) rock5.DamageArea(i, hit);
+            if (target is MineRock rock) for (int i = 0; i < rock.m_hitAreas.Length; i++) rock.RPC_Hit(0L, hit, i);
             args.Context.AddString(target ? $"Hit {Utils.GetPrefabName(target.gameObject)} for {hit.GetTotalDamage()}" : "Nothing to hit");
         }
 
@@ -100,46 +215,6 @@ namespace Host
             gui.m_achievementsList[row].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             foreach (TMPro.TMP_Text text in gui.m_achievementDetails.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.text.Length > 0))
                 args.Context.AddString(text.text);
-            new Terminal.ConsoleCommand("place", "[prefab] [distance] [creator] - build a piece in front of the player (creator: the player's id, 0 none)", Place, isCheat: true);
-            new Terminal.ConsoleCommand("chest", "[prefab amount | private | public] - put items into the nearest chest or set its privacy; lists it", Chest);
-            new Terminal.ConsoleCommand("stations", "- list the stations around the player: queue, fuel, slots", args =>
-            {
-                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && (v.GetComponent<Smelter>() || v.GetComponent<CookingStation>() || v.GetComponent<Fireplace>())))
-                {
-                    ZDO zdo = view.GetZDO();
-                    string slots = string.Join(" ", Enumerable.Range(0, view.GetComponent<CookingStation>() ? view.GetComponent<CookingStation>().m_slots.Length : 0).Select(i => $"[{zdo.GetString("slot" + i)}:{zdo.GetInt("slotstatus" + i)}]"));
-                    args.Context.AddString($"{view.GetPrefabName()} owner {zdo.GetOwner()}: queued {zdo.GetInt("queued")} {string.Join(",", Enumerable.Range(0, zdo.GetInt("queued")).Select(i => zdo.GetString("item" + i)))} fuel {zdo.GetFloat("fuel").ToString("F1", CultureInfo.InvariantCulture)} {slots}");
-                }
-            });
-            new Terminal.ConsoleCommand("ward", "[on|off|permit ID|radius R] - switch the nearest ward, permit a player on it or set its radius", args =>
-            {
-                PrivateArea ward = Nearest<PrivateArea>();
-                if (ward == null) { args.Context.AddString("No ward"); return; }
-                if (args.Length > 1 && (args[1] == "on" || args[1] == "off")) ward.SetEnabled(args[1] == "on");
-                if (args.Length > 2 && args[1] == "permit") ward.AddPermitted(long.Parse(args[2]));
-                if (args.Length > 2 && args[1] == "radius") ward.m_radius = float.Parse(args[2], CultureInfo.InvariantCulture);
-                args.Context.AddString($"ward enabled {ward.IsEnabled()} radius {ward.m_radius}");
-            });
-            new Terminal.ConsoleCommand("peer", "[uid] - connect peer uid; the following lines and frames run as it", args =>
-            {
-                ZNet.instance.AddPeer(args.TryParameterInt(1, 2));
-                ZNet.ActAs(args.TryParameterInt(1, 2));
-                args.Context.AddString("Acting as peer " + ZNet.GetUID());
-            });
-            new Terminal.ConsoleCommand("reload", "- unload every object around the player and load it again from its ZDO, as when leaving and coming back", args =>
-            {
-                List<ZDO> zdos = Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && !v.GetComponent<Player>()).Select(v => v.GetZDO()).ToList();
-                foreach (ZDO zdo in zdos) Object.Destroy(ZNetScene.instance.FindInstance(zdo).gameObject);
-                foreach (ZDO zdo in zdos) ZNetScene.instance.CreateObject(zdo);
-                args.Context.AddString($"Reloaded {zdos.Count} objects");
-            });
-            new Terminal.ConsoleCommand("config", "[guid] [section] [key] [value] - change a loaded plugin's setting, as a configuration manager does", args =>
-            {
-                BaseUnityPlugin plugin = args.Length > 4 && Chainloader.PluginInfos.TryGetValue(args[1], out PluginInfo info) ? info.Instance : null;
-                if (plugin == null || !plugin.Config.TryGetValue(new ConfigDefinition(args[2], args[3]), out ConfigEntryBase entry)) { args.Context.AddString("No such setting"); return; }
-                entry.SetSerializedValue(args[4]);
-                args.Context.AddString($"{entry.Definition} = {entry.GetSerializedValue()}");
-            });
         }
 
         private static T Nearest<T>() where T : Component =>
@@ -165,6 +240,27 @@ namespace Host
             string items = string.Join(", ", chest.GetInventory().GetAllItems().Select(i => $"{Utils.GetPrefabName(i.m_dropPrefab)} x{i.m_stack}"));
             args.Context.AddString($"{Utils.GetPrefabName(chest.gameObject)} ({chest.m_privacy}, owner {chest.m_nview.GetZDO().GetOwner()}): {items}");
         }
+
+        private static void Use(Terminal.ConsoleEventArgs args)
+        {
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData item = player.GetInventory().GetAllItems().FirstOrDefault(i => args.Length > 1 && i.m_dropPrefab && i.m_dropPrefab.name == args[1]);
+            if (item == null) { args.Context.AddString("No such item"); return; }
+            player.UseItem(player.GetInventory(), item, false);
+            if (item.IsEquipable()) args.Context.AddString($"{Utils.GetPrefabName(item.m_dropPrefab)} {(item.m_equipped ? "equipped" : "not equipped")}");
+        }
+
+        private static void Build(Terminal.ConsoleEventArgs args)
+        {
+            Piece piece = ObjectDB.instance.m_items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces).Where(t => t)
+                .SelectMany(t => t.m_pieces).Where(p => args.Length > 1 && p.name == args[1]).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+            if (!piece) { args.Context.AddString("No tool builds " + (args.Length > 1 ? args[1] : "")); return; }
+            Transform player = Player.m_localPlayer.transform;
+            Vector3 at = player.position + player.forward * args.TryParameterFloat(2, 2f);
+            args.Context.AddString(Player.m_localPlayer.Build(piece, at, player.rotation) ? $"Built {piece.name} at {at}" : "Missing resources for " + piece.name);
+        }
+
+        private static string Rest(Terminal.ConsoleEventArgs args) => args.FullLine.Length > args[0].Length ? args.FullLine.Substring(args[0].Length).Trim() : "";
 
         private static void Spawn(Terminal.ConsoleEventArgs args)
         {

@@ -1,16 +1,12 @@
-// Stand-in for the engine's meshes and mesh colliders: a mesh is its bounds, and a mesh collider
-// answers physics queries from those bounds placed by its transform.
+// Stand-in for the engine's mesh colliders (the mesh is in Rendering.cs): a mesh collider's world
+// bounds are its mesh's bounds placed at its transform.
 namespace UnityEngine
 {
-    public class Mesh : Object
-    {
-        public Bounds bounds { get; set; }
-    }
-
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public override Bounds bounds => sharedMesh == null ? base.bounds
+        public override Bounds bounds => sharedMesh == null
+            ? base.bounds
             : new Bounds(transform.TransformPoint(sharedMesh.bounds.center), Vector3.Scale(sharedMesh.bounds.size, transform.localScale));
     }
 }

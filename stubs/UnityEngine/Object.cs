@@ -60,6 +60,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, null, null, parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, null, null, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
@@ -231,9 +232,20 @@ namespace UnityEngine
                         IList copy = value is Array a ? (IList)a.Clone() : (IList)Activator.CreateInstance(value.GetType(), list);
                         for (int i = 0; i < copy.Count; i++)
                             if (copy[i] != null && map.TryGetValue(copy[i], out object item)) copy[i] = item;
+                            else if (copy[i] != null && !(copy[i] is Object) && !(copy[i] is string) && copy[i].GetType().IsSerializable) copy[i] = SerializedCopy(copy[i], map);
                         field.SetValue(component, copy);
                     }
                 }
+        }
+
+        /// <summary>A serialized element is copied with the object, its references remapped to the copy.</summary>
+        private static object SerializedCopy(object element, Dictionary<object, object> map)
+        {
+            if (element.GetType().IsValueType) return element;
+            object copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(element, null);
+            foreach (FieldInfo field in copy.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (field.GetValue(copy) is Object reference && map.TryGetValue(reference, out object mapped)) field.SetValue(copy, mapped);
+            return copy;
         }
 
         private static bool IsSerializedList(FieldInfo field) =>

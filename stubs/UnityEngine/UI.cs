@@ -1,30 +1,108 @@
-// Stand-in for the engine's UI module (UnityEngine.UI) and its events: layout components hold
-// their settings, a scroll view its position, a button calls its listeners when clicked.
-// Also the screen: its size, canvas groups, points in rectangles, and the immediate-mode GUI,
-// which keeps the labels drawn in the current frame as a player would read them.
+// Stand-in for the engine's UI: rect transforms, fonts, events, and the UI widgets (image, text,
+// button, toggle, input field, scroll view, layout components), holding their state; nothing is drawn.
+// Also the keyboard navigation between selectables, the screen's size, canvas groups and points
+// in screen rectangles.
 using System;
 using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Font : Object { }
+
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+}
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
 
     public class UnityEvent
     {
-        private readonly List<UnityAction> m_listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
-        public void Invoke() { foreach (UnityAction call in m_listeners.ToArray()) call(); }
+        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke() { foreach (UnityAction call in m_calls.ToArray()) call(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
+        public void RemoveAllListeners() => m_calls.Clear();
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in m_calls.ToArray()) call(arg0); }
     }
 }
 
 namespace UnityEngine.UI
 {
+    using UnityEngine.Events;
+
+    public class Graphic : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+        public bool preserveAspect { get; set; }
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; }
+        public int resizeTextMaxSize { get; set; }
+        public bool supportRichText { get; set; } = true;
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Navigation navigation { get; set; }
+    }
+
     public class Button : Selectable
     {
-        public ButtonClickedEvent onClick = new ButtonClickedEvent();
-        public class ButtonClickedEvent : Events.UnityEvent { }
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        /// <summary>A click: runs the listeners when the button can be pressed.</summary>
+        public void Press() { if (interactable && isActiveAndEnabled) onClick.Invoke(); }
     }
+
+    public class Toggle : Selectable
+    {
+        public class ToggleEvent : UnityEvent<bool> { }
+        private bool m_isOn;
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
+    }
+
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public class OnChangeEvent : UnityEvent<string> { }
+        private string m_text = "";
+        public ContentType contentType { get; set; }
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public string text { get => m_text; set { if (m_text == value) return; m_text = value ?? ""; if (textComponent) textComponent.text = m_text; onValueChanged.Invoke(m_text); } }
+    }
+
+    public abstract class LayoutGroup : MonoBehaviour { }
 
     public class ScrollRect : MonoBehaviour
     {
@@ -33,7 +111,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : MonoBehaviour { }
 
-    public class VerticalLayoutGroup : MonoBehaviour
+    public class VerticalLayoutGroup : LayoutGroup
     {
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
         public bool childControlWidth { get; set; }
@@ -58,12 +136,6 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.UI
 {
-    public class Selectable : MonoBehaviour
-    {
-        public bool interactable { get; set; } = true;
-        public Navigation navigation { get; set; }
-    }
-
     public struct Navigation
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
@@ -72,17 +144,7 @@ namespace UnityEngine.UI
         public Selectable selectOnDown { get; set; }
     }
 
-    public class Graphic : MonoBehaviour
-    {
-        public RectTransform rectTransform => transform as RectTransform;
-    }
-
-    public class Text : Graphic
-    {
-        public string text { get; set; } = "";
-    }
-
-    public class RawImage : Graphic { }
+    public class RawImage : MaskableGraphic { }
 }
 
 namespace UnityEngine
@@ -108,46 +170,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-    }
-
-    public struct Color32
-    {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    }
-
-    public class GUIStyle
-    {
-        public int fontSize;
-        public bool wordWrap;
-        public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; wordWrap = other.wordWrap; }
-    }
-
-    public class GUISkin
-    {
-        public GUIStyle label = new GUIStyle();
-    }
-
-    public static class GUI
-    {
-        private static readonly List<string> s_labels = new List<string>();
-        private static int s_frame = -1;
-        public static Color color { get; set; } = Color.white;
-        public static GUISkin skin { get; } = new GUISkin();
-
-        /// <summary>The texts of the labels drawn in the current frame.</summary>
-        public static IReadOnlyList<string> Labels
-        {
-            get
-            {
-                if (s_frame != Time.frameCount) { s_labels.Clear(); s_frame = Time.frameCount; }
-                return s_labels;
-            }
-        }
-
-        public static void Label(Rect position, string text, GUIStyle style) => ((List<string>)Labels).Add(text);
-        public static void DrawTexture(Rect position, Texture image) { }
     }
 }
 

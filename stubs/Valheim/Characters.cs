@@ -1,12 +1,13 @@
 // Stand-in for the game's creatures and players: Character, Humanoid (carries an Inventory and
 // picks items up) and Player (the local player, its frame and auto pickup).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
@@ -15,11 +16,12 @@ public class Character : MonoBehaviour
     public float m_health = 10f;
     public int m_level = 1;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         s_characters.Add(this);
+        if (m_nview && m_nview.GetZDO() != null) RegisterRPCs();
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -28,25 +30,21 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public void SetHealth(float health) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health); }
-    public float GetMaxHealth() => m_health;
+    public float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
     public virtual bool IsDead() => GetHealth() <= 0f;
     public float GetRadius() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.radius : 0.5f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     public string GetHoverName() => m_name;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
-    public Faction m_faction = Faction.ForestMonsters;
-    public Faction GetFaction() => m_faction;
-    public bool IsTamed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
-    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) { }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -66,9 +64,55 @@ public class Humanoid : Character
         if (drop.m_nview) drop.m_nview.Destroy(); else Destroy(go);
         return true;
     }
+
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_rightItem;
+
+    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_leftItem == item || m_rightItem == item);
+    public virtual GameObject GetHoverObject() => null;
+
+    /// <summary>A shield goes to the left hand, other equipment to the right. The left item's prefab
+    /// hash is kept in the ZDO, where every peer sees what the character holds.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (!item.IsEquipable()) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { UnequipItem(m_leftItem); m_leftItem = item; }
+        else { UnequipItem(m_rightItem); m_rightItem = item; }
+        item.m_equipped = true;
+        ShowLeftItem();
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        ShowLeftItem();
+    }
+
+    private void ShowLeftItem()
+    {
+        if (m_nview && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_leftItem, m_leftItem?.m_dropPrefab ? Utils.GetPrefabName(m_leftItem.m_dropPrefab).GetStableHashCode() : 0);
+    }
+
+    /// <summary>Uses an item from the hotbar on the object looked at; if that takes no item, equips or
+    /// unequips it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        GameObject hover = GetHoverObject();
+        Interactable target = hover && !fromInventoryGui ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
+    }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -77,7 +121,7 @@ public class Player : Humanoid
     public string m_playerName = "Stranger";
     public long m_playerID;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         s_players.Add(this);
@@ -90,6 +134,7 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (m_localPlayer != this || IsDead()) return;
@@ -141,67 +186,49 @@ public class Player : Humanoid
         return comfort;
     }
 
-    public bool m_attached;
-    public bool m_sleeping;
-    private bool m_teleporting;
-    private float m_teleportTimer;
-    private float m_teleportCooldown = float.MaxValue;
-    private Vector3 m_teleportFromPos;
-    private Quaternion m_teleportFromRot;
-    private Vector3 m_teleportTargetPos;
-    private Quaternion m_teleportTargetRot;
+    /// <summary>What the player looks at; the host or a test points it.</summary>
+    public GameObject m_hovering;
+    public float m_teleportDuration = 1f;
+    public bool m_teleporting;
+    public Vector3 m_teleportTargetPos;
+    public Quaternion m_teleportTargetRot;
 
-    public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance.GetBiome(transform.position.x, transform.position.z);
-    public bool IsTeleporting() => m_teleporting;
-    public bool IsAttached() => m_attached;
-    public bool IsSleeping() => m_sleeping;
-    /// <summary>Dungeons and other interiors sit high above the world.</summary>
-    public bool InInterior() => transform.position.y > 3000f;
+    public override GameObject GetHoverObject() => m_hovering;
 
-    /// <summary>Shows a message on the player's HUD.</summary>
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
+    /// <summary>Uses the object: the first Interactable on it or its parents.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
     {
-        if (m_localPlayer == this && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg);
+        Interactable interactable = go ? go.GetComponentInParent<Interactable>() : null;
+        return interactable != null && interactable.Interact(this, hold, alt);
     }
 
-    /// <summary>Starts a teleport; refused while one runs or within 2 s of the last landing.</summary>
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon, priority);
+    }
+
+    /// <summary>Dungeon interiors lie far above the world.</summary>
+    public bool InInterior() => transform.position.y > 3000f;
+    public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>Starts a teleport: the player arrives at pos, facing rot, once the fade is over.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
-        if (m_teleporting || m_teleportCooldown < 2f) return false;
+        if (IsTeleporting() || IsDead() || m_teleportCooldown < 0.5f) return false;
         m_teleporting = true;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
         m_teleportTimer = 0f;
         m_teleportFromPos = transform.position;
         m_teleportFromRot = transform.rotation;
-        m_teleportTargetPos = pos;
-        m_teleportTargetRot = rot;
         return true;
     }
 
-    /// <summary>Lands the player at the target once 2 s have passed and the area there is loaded.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateTeleport(float dt)
+    private void ArriveFromTeleport()
     {
-        if (!m_teleporting) { m_teleportCooldown += dt; return; }
-        if (m_teleportTimer >= 2f && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
-        {
-            transform.position = m_teleportTargetPos;
-            transform.rotation = m_teleportTargetRot;
-            m_teleporting = false;
-            m_teleportCooldown = 0f;
-            return;
-        }
-        m_teleportTimer += dt;
-    }
-
-    private void FixedUpdate() => UpdateTeleport(Time.fixedDeltaTime);
-
-    /// <summary>The character died: a grave keeps its name, the game waits to respawn it, and the body goes.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDeath()
-    {
-        GameObject grave = ZNetScene.instance.GetPrefab("Player_tombstone");
-        if (grave) Instantiate(grave, transform.position, transform.rotation).GetComponent<TombStone>().Setup(m_playerName, m_playerID);
-        Game.instance.RequestRespawn(10f, true);
-        m_nview.Destroy();
+        transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().SetPosition(m_teleportTargetPos);
+        m_teleporting = false;
     }
 }

@@ -18,7 +18,7 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => $"({x}, {y})";
 }
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
@@ -107,7 +107,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    public class ItemData
+    public partial class ItemData
     {
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -144,9 +144,8 @@ public class ItemDrop : MonoBehaviour
 
         /// <summary>Set on an item that a cheat made; carrying one counts against achievements.</summary>
         public bool m_cheated;
-    }
 
-    public class SharedData
+    public partial class SharedData
     {
         public string m_name = "";
         public string m_description = "";
@@ -160,6 +159,8 @@ public class ItemDrop : MonoBehaviour
         public Sprite[] m_icons = Array.Empty<Sprite>();
         public Skills.SkillType m_skillType;
         public int m_toolTier;
+        public PieceTable m_buildPieces;
+    }
     }
 
     private void Start()
@@ -168,11 +169,13 @@ public class ItemDrop : MonoBehaviour
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) AutoStackItems();
     }
 
-    /// <summary>Once a second the owner records where the drop lies.</summary>
+    /// <summary>Once a second the owner records where the drop lies; a drop that another peer owns reloads its data.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlowUpdate()
     {
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        if (!m_nview || !m_nview.IsValid()) return;
+        if (m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+        else Load();
     }
 
     /// <summary>When a drop lands, the drops of the same item lying within 2 m merge into it while its stack has room.</summary>
@@ -191,7 +194,7 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     public string m_name;
     public int m_width;
@@ -213,9 +216,9 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-    public int CountItems(string name, int quality = -1) =>
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
+    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
@@ -282,7 +285,7 @@ public class Inventory
         return true;
     }
 
-    public void RemoveItem(string name, int amount, int itemQuality = -1)
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).ToList())
         {
@@ -297,10 +300,8 @@ public class Inventory
 
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
-    public void Changed() => Changed(true, true);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed(bool updateWeight, bool updateSlots) => m_onChanged?.Invoke();
+    public void Changed(bool updateWeight = true, bool updateSlots = true) => m_onChanged?.Invoke();
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_stack < a.m_shared.m_maxStackSize && a.m_shared.m_maxStackSize > 1;
@@ -324,6 +325,7 @@ public class Inventory
             pkg.Write(item.m_pickedUp);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+            pkg.Write(item.m_cheated);
         }
     }
 
@@ -333,23 +335,24 @@ public class Inventory
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(pkg.ReadString());
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = pkg.ReadInt();
-            item.m_durability = pkg.ReadSingle();
-            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
-            item.m_equipped = pkg.ReadBool();
-            item.m_quality = pkg.ReadInt();
-            item.m_variant = pkg.ReadInt();
-            item.m_crafterID = pkg.ReadLong();
-            item.m_crafterName = pkg.ReadString();
-            item.m_worldLevel = pkg.ReadInt();
-            item.m_pickedUp = pkg.ReadBool();
+            int prefab = pkg.ReadString().GetStableHashCode();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            int x = pkg.ReadInt(), y = pkg.ReadInt();
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt(), variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            int worldLevel = pkg.ReadInt();
+            bool pickedUp = pkg.ReadBool();
+            var customData = new Dictionary<string, string>();
             int data = pkg.ReadInt();
-            for (int d = 0; d < data; d++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
-            m_inventory.Add(item);
+            for (int d = 0; d < data; d++) customData[pkg.ReadString()] = pkg.ReadString();
+            AddItem(prefab, stack, durability, x, y, equipped, quality, variant, crafterID, crafterName, customData, worldLevel, pickedUp, pkg.ReadBool());
         }
         Changed(false, false);
     }
+
+    /// <summary>Whether the contents may pass a portal: always with allowAllItems, else only teleportable items.</summary>
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || m_inventory.All(i => i.m_shared.m_teleportable);
 }

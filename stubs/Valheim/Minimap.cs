@@ -1,15 +1,14 @@
-// Stand-in for the game's map: the small and the large map, pins (added, saved into the player
-// profile), and the large map's image, which covers the screen and shows the world around
-// m_mapCenter at m_largeZoom metres per pixel.
+// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored. Also
+// the small and the large map, the saving of pins into the player profile, and the large map's
+// image, which covers the screen and shows the world around m_mapCenter at m_largeZoom metres per
+// pixel; a short press of the left button on it is a click.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
 
     public class PinData
@@ -19,39 +18,83 @@ public class Minimap : MonoBehaviour
         public Vector3 m_pos;
         public bool m_save;
         public bool m_checked;
-        public long m_ownerID;
     }
 
     public static Minimap instance;
+    public List<PinData> m_pins = new List<PinData>();
+
+    private void Awake() => instance = this;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    public float m_pixelSize = 64f;
+    public int m_textureSize = 256;
+    public Texture2D m_fogTexture;
+    public bool m_hasGenerated = true;
+    private bool[] m_explored;
+    private bool[] m_exploredOthers;
+
+    private bool[] Explored(ref bool[] pixels)
+    {
+        if (pixels == null) { pixels = new bool[m_textureSize * m_textureSize]; m_fogTexture ??= new Texture2D(m_textureSize, m_textureSize); }
+        return pixels;
+    }
+
+    /// <summary>Reveals the map pixels within radius of the point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Explore(Vector3 p, float radius)
+    {
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        int cx = Mathf.RoundToInt(p.x / m_pixelSize) + m_textureSize / 2, cy = Mathf.RoundToInt(p.z / m_pixelSize) + m_textureSize / 2;
+        bool changed = false;
+        for (int y = cy - r; y <= cy + r; y++)
+            for (int x = cx - r; x <= cx + r; x++)
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r) changed |= Explore(x, y);
+        if (changed) m_fogTexture.Apply();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Explore(int x, int y)
+    {
+        bool[] pixels = Explored(ref m_explored);
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
+        return pixels[y * m_textureSize + x] = true;
+    }
+
+    public bool ExploreOthers(int x, int y)
+    {
+        bool[] pixels = Explored(ref m_exploredOthers);
+        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
+        return pixels[y * m_textureSize + x] = true;
+    }
+
+    public enum MapMode { None, Small, Large }
     public MapMode m_mode = MapMode.Small;
     public float m_clickDuration = 0.25f;
-    public RawImage m_mapImageLarge;
+    public UnityEngine.UI.RawImage m_mapImageLarge;
     public Vector3 m_mapCenter;
     public float m_largeZoom = 4f;
-    public List<PinData> m_pins = new List<PinData>();
-    public bool m_hasGenerated = true;
     private float m_leftDownTime;
     private float m_leftClickTime;
     private bool m_dragView;
 
-    private void Awake()
+    private void Start()
     {
-        instance = this;
         var image = new GameObject("map_large", typeof(RectTransform));
         image.transform.SetParent(transform);
-        m_mapImageLarge = image.AddComponent<RawImage>();
+        m_mapImageLarge = image.AddComponent<UnityEngine.UI.RawImage>();
         image.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         m_mapImageLarge.rectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
     }
 
     public void SetMapMode(MapMode mode) => m_mode = mode;
-
-    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
-    {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
-        m_pins.Add(pin);
-        return pin;
-    }
 
     /// <summary>Writes the saved pins into the player's profile, one "name|type|x|z" line each.</summary>
     public void SaveMapData() =>

@@ -153,7 +153,7 @@ public partial class ZDO
 }
 
 /// <summary>The table of every ZDO in the world.</summary>
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
@@ -250,7 +250,7 @@ public class ZPackage
 }
 
 /// <summary>The session: this process is the server, and every peer is an id in it.</summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
@@ -324,7 +324,7 @@ public class ZNet : MonoBehaviour
     }
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
@@ -359,7 +359,7 @@ public class ZRoutedRpc
 }
 
 /// <summary>Joins a scene object to its ZDO and carries the object's RPCs.</summary>
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     internal static ZDO s_nextZDO;
@@ -367,10 +367,12 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
+        // a copy of a prefab gets an RPC table of its own, not the prefab's
+        m_functions = new Dictionary<int, Delegate>();
         if (s_nextZDO != null) { m_zdo = s_nextZDO; s_nextZDO = null; }
         else if (ZDOMan.instance != null) m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -59,14 +59,22 @@ public class ZNetScene : MonoBehaviour
         if (view && view.GetZDO() != null) view.Destroy();
         else UnityEngine.Object.Destroy(go);
     }
+
+    /// <summary>Creates the objects of ZDOs that have none, as the game does in the loaded area.</summary>
+    private void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.All())
+            if (!m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null) CreateObject(zdo);
+    }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i.name.GetStableHashCode() == hash);
@@ -80,13 +88,13 @@ public class ObjectDB : MonoBehaviour
         ZNetScene.instance ? ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>()).Where(p => p).ToList() : new List<Piece>();
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
 
-    private void Awake() { instance = this; }
+    public void Awake() { instance = this; }
 
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
@@ -108,61 +116,21 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<GlobalKeys, string> m_globalKeys = new Dictionary<GlobalKeys, string>();
     public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeys.TryGetValue(key, out value);
 
-    /// <summary>The sector grid of the stand-in world: zones -32 to 32 on each axis.</summary>
-    public const int c_SectorRadius = 32;
-    public int m_zoneSize = 64;
-    /// <summary>The loaded zones (the time each loaded) and those still loading their objects.</summary>
-    public Dictionary<Vector2i, float> m_zones = new Dictionary<Vector2i, float>();
-    public Dictionary<Vector2i, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2i, List<ZDO>>();
-    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
-
-    public struct SectorIndex { public uint Sector; }
-
-    /// <summary>The sector of a zone in ZDOMan.m_objectsBySector; zones off the grid get one past the end.</summary>
-    public static SectorIndex SectorToIndex(Vector2i zone)
+    /// <summary>The ground under p: the top of a collider on the "terrain" layer there (a lake bed), else the flat ground.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height)
     {
-        int width = 2 * c_SectorRadius + 1;
-        bool inside = Math.Abs(zone.x) <= c_SectorRadius && Math.Abs(zone.y) <= c_SectorRadius;
-        return new SectorIndex { Sector = (uint)(inside ? (zone.y + c_SectorRadius) * width + zone.x + c_SectorRadius : width * width) };
-    }
-
-    /// <summary>The top of the ground or of anything solid standing on it.</summary>
-    public bool GetSolidHeight(Vector3 p, out float height)
-    {
-        int solid = LayerMask.GetMask("Default", "static_solid", "piece", "terrain");
-        height = Physics.Raycast(new Vector3(p.x, 1000f, p.z), Vector3.down, out RaycastHit hit, 2000f, solid) ? Math.Max(hit.point.y, GetGroundHeight(p)) : GetGroundHeight(p);
+        height = Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("terrain"))
+            ? hit.point.y : GetGroundHeight(p);
         return true;
     }
 
-    public void RegisterLocation(string name, Vector3 position, bool placed)
-    {
-        m_locationInstances[GetZone(position)] = new LocationInstance { m_location = new ZoneLocation { m_name = name }, m_position = position, m_placed = placed };
-    }
-
-    /// <summary>The world's terrain (one heightmap at the ground height) and its start temple.</summary>
-    private void Start()
-    {
-        var terrain = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
-        terrain.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, GetGroundHeight(Vector3.zero), 0f), new Vector3(21000f, 0f, 21000f)) };
-        terrain.AddComponent<Heightmap>();
-        RegisterLocation("StartTemple", Vector3.zero, true);
-    }
-
-    /// <summary>Keeps the zones within the simulation distance of the local player loaded.</summary>
-    private void Update()
-    {
-        if (!Player.m_localPlayer || !ZNet.instance) return;
-        Vector2i center = GetZone(Player.m_localPlayer.transform.position);
-        int range = ZNet.instance.GetSyncedSimulationDistance().NearSimulationDistance;
-        foreach (Vector2i zone in m_zones.Keys.ToList())
-            if (Math.Abs(zone.x - center.x) > range || Math.Abs(zone.y - center.y) > range) m_zones.Remove(zone);
-        for (int y = center.y - range; y <= center.y + range; y++)
-            for (int x = center.x - range; x <= center.x + range; x++)
-                if (!m_zones.ContainsKey(new Vector2i(x, y))) m_zones[new Vector2i(x, y)] = Time.time;
-    }
+    /// <summary>A global key by its name, in any case ("noportals").</summary>
+    public bool GetGlobalKey(string name) => Enum.TryParse(name, true, out GlobalKeys key) && m_globalKeys.ContainsKey(key);
+    public void SetGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys[key] = ""; }
+    public void RemoveGlobalKey(string name) { if (Enum.TryParse(name, true, out GlobalKeys key)) m_globalKeys.Remove(key); }
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab's name: an instance's name without "(Clone)".</summary>
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
@@ -176,7 +144,7 @@ public static class Utils
     public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
@@ -205,11 +173,24 @@ public class Piece : MonoBehaviour
 
     public static void GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
         pieces.AddRange(s_allPieces.Where(piece => piece && piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, p) < radius));
+    public string m_description = "";
+    public Requirement[] m_resources = Array.Empty<Requirement>();
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
+
+        /// <summary>The amount for crafting at that quality (0 or 1: the base amount; higher: the upgrade amount).</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static bool isModded;
@@ -225,38 +206,11 @@ public class Game : MonoBehaviour
 
     /// <summary>Counts a stat for the character: always under Any, and under Pure while the character can get
     /// achievements on a pure world. Then the achievements are checked.</summary>
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f)
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f, bool skipPlatform = false)
     {
         void Add(DifficultyRequirement d) => m_playerProfile.m_playerStats[(int)d].m_stats[stat] = m_playerProfile.GetStat(stat, d) + amount;
         Add(DifficultyRequirement.Any);
         if (Achievements.CanGetAchievements(false) && Achievements.IsPureWorld()) Add(DifficultyRequirement.Pure);
         if (Achievements.m_instance) Achievements.m_instance.CheckAchievements();
-    }
-
-    public bool m_shuttingDown;
-    private bool m_requestRespawn;
-    private float m_respawnWait;
-
-    public bool IsShuttingDown() => m_shuttingDown;
-    public bool WaitingForRespawn() => m_requestRespawn;
-
-    /// <summary>Spawns the profile's character again after the delay.</summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void RequestRespawn(float delay, bool afterDeath = false)
-    {
-        if (Player.m_localPlayer) m_playerProfile.SetPlayerID(Player.m_localPlayer.GetPlayerID());
-        m_requestRespawn = true;
-        m_respawnWait = delay;
-    }
-
-    private void Update()
-    {
-        if (!m_requestRespawn || (m_respawnWait -= Time.deltaTime) > 0f) return;
-        m_requestRespawn = false;
-        Player player = Instantiate(ZNetScene.instance.GetPrefab("Player"), m_playerProfile.m_spawnPoint, Quaternion.identity).GetComponent<Player>();
-        player.m_playerName = m_playerProfile.GetName();
-        player.m_playerID = m_playerProfile.GetPlayerID();
-        player.SetLocalPlayer();
-        ZNet.instance.AddPeer(ZNet.GetUID(), player.m_playerName, player.GetZDOID());
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's station, chest and ward prefabs and the ores, fuels and products they
-// take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires,
-// a wooden chest and a ward.
+// take and make: smelter and kiln, the oven and the FrostFoundry (cooking stations), fires and a
+// ward (the wooden chest is in StandInGame.Taming.cs). Copper ore may not pass a portal.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,14 +15,19 @@ public static partial class StandInGame
             items[name] = item.GetComponent<ItemDrop>();
             yield return item;
         }
+        items["CopperOre"].m_itemData.m_shared.m_teleportable = false;
         items["Wood"] = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
 
         GameObject smelter = Prefab("smelter", typeof(ZNetView), typeof(Piece), typeof(Smelter));
         smelter.GetComponent<Smelter>().m_fuelItem = items["Coal"];
+        smelter.GetComponent<Smelter>().m_fuelPerProduct = 1;
+        smelter.GetComponent<Smelter>().m_secPerProduct = 10f;
         smelter.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items["CopperOre"], m_to = items["Copper"] });
         yield return smelter;
 
         GameObject kiln = Prefab("kiln", typeof(ZNetView), typeof(Piece), typeof(Smelter));
+        kiln.GetComponent<Smelter>().m_maxFuel = 0;
+        kiln.GetComponent<Smelter>().m_secPerProduct = 10f;
         foreach (string wood in new[] { "Wood", "FineWood", "RoundLog" })
             kiln.GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = items[wood], m_to = items["Coal"] });
         yield return kiln;
@@ -39,6 +44,7 @@ public static partial class StandInGame
         CookingStation forging = foundry.GetComponent<CookingStation>();
         forging.m_slots = new[] { Slot(foundry, 0), Slot(foundry, 1) };
         forging.m_conversion.Add(new CookingStation.ItemConversion { m_from = items["IronScrap"], m_to = items["Iron"] });
+        forging.m_requireFire = false;
         forging.m_canOvercookItems = true;
         forging.m_overCookedItem = items["Slag"];
         yield return foundry;
@@ -50,7 +56,6 @@ public static partial class StandInGame
             yield return fire;
         }
 
-        yield return Prefab("piece_chest_wood", typeof(ZNetView), typeof(Piece), typeof(Container));
         yield return Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
     }
 

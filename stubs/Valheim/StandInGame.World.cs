@@ -1,16 +1,15 @@
-// Stand-in for the rest of the game's main scene and prefabs: the services of the HUD, map, pause
-// menu, chat, weather and events, and the prefabs of creatures, boats, building pieces, rocks,
-// graves, spawners and fish.
+// Stand-in for the rest of the game's main scene and prefabs: the services of the chat, pause
+// menu, HUD and world events, and the prefabs of graves, creatures, a spawner, a workbench, ore
+// rocks (sectioned, and one that breaks into a sectioned one), fish and a leviathan.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 public static partial class StandInGame
 {
     private static void AddSceneServices()
     {
-        foreach (Type type in new[] { typeof(EnvMan), typeof(RandEventSystem), typeof(Chat), typeof(Hud), typeof(Minimap), typeof(Menu) })
+        foreach (Type type in new[] { typeof(Chat), typeof(Menu), typeof(Hud), typeof(RandEventSystem) })
             s_main.AddComponent(type);
     }
 
@@ -24,18 +23,16 @@ public static partial class StandInGame
         GameObject nest = Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea), typeof(Destructible));
         nest.GetComponent<SpawnArea>().m_prefab = greyling;
         yield return nest;
-        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Ship), typeof(WearNTear));
-        karve.GetComponent<BoxCollider>().size = new Vector3(3f, 3f, 8f);
-        yield return karve;
-        yield return BuildPiece("piece_workbench", "Workbench");
-        yield return BuildPiece("portal_wood", "Portal", typeof(TeleportWorld));
-        GameObject fragments = Prefab("rock4_copper_frac", typeof(ZNetView), typeof(MineRock5));
+        yield return PiecePrefab("piece_workbench", "Workbench", typeof(WearNTear));
+        GameObject fragments = Rock5("rock4_copper_frac", 2);
         yield return fragments;
         GameObject copper = Prefab("rock4_copper", typeof(ZNetView), typeof(Destructible));
         copper.GetComponent<Destructible>().m_spawnWhenDestroyed = fragments;
         yield return copper;
-        yield return Prefab("MineRock_Copper", typeof(ZNetView), typeof(MineRock5));
-        yield return Prefab("MineRock_Tin", typeof(ZNetView), typeof(MineRock));
+        yield return Rock5("MineRock_Copper", 3);
+        GameObject tin = Prefab("MineRock_Tin", typeof(ZNetView), typeof(MineRock));
+        tin.GetComponent<MineRock>().m_hitAreas = new Collider[] { Section(tin, 0), Section(tin, 1) };
+        yield return tin;
         GameObject fish = Item("Fish1", "Perch", 1, ItemDrop.ItemData.ItemType.Fish);
         fish.AddComponent<Fish>().m_name = "Perch";
         yield return fish;
@@ -51,11 +48,13 @@ public static partial class StandInGame
         return go;
     }
 
-    private static GameObject BuildPiece(string name, string label, params Type[] parts)
+    private static Collider Section(GameObject rock, int index) =>
+        Child(rock, "section" + index, new Vector3(index - 1f, 0.5f, 0f), typeof(BoxCollider)).GetComponent<BoxCollider>();
+
+    private static GameObject Rock5(string name, int sections)
     {
-        GameObject go = Prefab(name, new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(WearNTear) }.Concat(parts).ToArray());
-        go.GetComponent<Piece>().m_name = label;
-        go.layer = LayerMask.NameToLayer("piece");
-        return go;
+        GameObject rock = Prefab(name, typeof(ZNetView), typeof(MineRock5));
+        for (int i = 0; i < sections; i++) rock.GetComponent<MineRock5>().m_hitAreas.Add(new MineRock5.HitArea { m_collider = Section(rock, i) });
+        return rock;
     }
 }

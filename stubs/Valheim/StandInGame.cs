@@ -1,6 +1,6 @@
 // Stand-in for the game's world load: builds the game's main scene objects (session, object
-// store, prefabs, zones, console) and spawns the local player, as the game has them once a
-// world is loaded. Shutdown tears it all down again.
+// store, prefabs, zones, console, map, weather) and spawns the local player, as the game has them
+// once a world is loaded. Shutdown tears it all down again.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,8 +32,10 @@ public static partial class StandInGame
         }
         s_main.AddComponent<Game>();
         s_main.AddComponent<Console>();
-        LoadCharacter(playerName);
+        s_main.AddComponent<Minimap>();
+        s_main.AddComponent<EnvMan>();
         AddSceneServices();
+        LoadCharacter(playerName);
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
         player.m_playerID = ServerUid * 1000 + 1;
@@ -69,7 +71,7 @@ public static partial class StandInGame
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
         go.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
         ItemDrop.ItemData data = go.GetComponent<ItemDrop>().m_itemData;
-        data.m_shared = new ItemDrop.SharedData { m_name = sharedName, m_maxStackSize = maxStack, m_itemType = type, m_weight = weight };
+        data.m_shared = new ItemDrop.ItemData.SharedData { m_name = sharedName, m_maxStackSize = maxStack, m_itemType = type, m_weight = weight };
         data.m_dropPrefab = go;
         return go;
     }
@@ -83,8 +85,9 @@ public static partial class StandInGame
         yield return Item("Stone", "$item_stone", 50);
         yield return Item("Resin", "$item_resin", 50);
         yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
-        yield return Item("Coins", "$item_coins", 999, ItemDrop.ItemData.ItemType.Material, 0.01f);
         foreach (GameObject prefab in StationPrefabs()) yield return prefab;
+        foreach (GameObject prefab in TamingPrefabs()) yield return prefab;
+        foreach (GameObject prefab in BoatPrefabs()) yield return prefab;
         foreach (GameObject prefab in WorldPrefabs()) yield return prefab;
     }
 }

@@ -16,7 +16,7 @@ public class SeparateMapTeleport : BaseUnityPlugin { }
 
 public class GameTests : BridgeTest
 {
-    private static readonly HitData Pickaxe = new HitData { m_damage = new DamageTypes { m_pickaxe = 1000f } };
+    private static readonly HitData Pickaxe = new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f } };
 
 
     [Fact]
@@ -122,9 +122,16 @@ public class GameTests : BridgeTest
         Build("portal_wood", new Vector3(-10f, 32f, 10f));
         Spawn("MineRock_Copper", new Vector3(40f, 32f, 40f));
         Assert.True(PlayUntil(() => Events().Length == 5, 40f));
-        Assert.Equal(new[] { "Copper · Copper deposit", "Damaged · Workbench", "Greys · Greyling", "Lost portal · Portal", "Low fire · fire pit" },
+        Assert.Equal(new[] { "Copper · Copper deposit", "Damaged · Workbench", "Greys · Greyling", "Lost portal · [piece_portal]", "Low fire · fire pit" },
             Events().Select(e => e.GetProperty("title").GetString()).OrderBy(t => t));
         Assert.All(Events(), e => Assert.Equal("watch", e.GetProperty("kind").GetString()));
+    }
+
+    private static string[] Drawn()
+    {
+        GUI.Drawn.Clear();
+        Frame.Step();
+        return GUI.Drawn.ToArray();
     }
 
     [Fact]
@@ -133,26 +140,26 @@ public class GameTests : BridgeTest
         Load("[Tracking]\nPreset = Sailing\n");
         GameObject karve = Spawn("Karve", new Vector3(0f, 31f, 0f));
         Play(6f);
-        Assert.Equal(new[] { "Karve · Aboard", "Hull 100%" }, GUI.Labels);
+        Assert.Equal(new[] { "Karve · Aboard", "Hull 100%" }, Drawn());
 
-        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 75f } });
+        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 75f } });
         Play(6f);
-        Assert.Equal(new[] { "Karve · Aboard", "Hull 25% · -75%" }, GUI.Labels);
+        Assert.Equal(new[] { "Karve · Aboard", "Hull 25% · -75%" }, Drawn());
         Assert.Equal("Wayfinder: Karve · Low hull · 25% (-75%) nearby · 0 m", Messages().Last());
         System.Threading.Thread.Sleep(2100); // the notices' own cooldown runs on the real clock
-        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 15f } });
+        karve.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 15f } });
         Play(6f);
         Assert.Equal("Wayfinder: Karve · Critical hull · 10% (-15%) nearby · 0 m", Messages().Last());
         Hud.instance.m_userHidden = true;
-        Frame.Step();
-        Assert.Empty(GUI.Labels);
+        Assert.Empty(Drawn());
     }
 
     [Fact]
     public void SailingShowsTheWindWeatherAndTheBoatsSpeedSetting()
     {
         Load("[Tracking]\nPreset = Sailing\n");
-        Spawn("Karve", new Vector3(0f, 31f, 0f)).GetComponent<Ship>().m_speed = Ship.Speed.Half;
+        Ship karve = Spawn("Karve", new Vector3(0f, 31f, 0f)).GetComponent<Ship>();
+        karve.m_speed = Ship.Speed.Half;
         EnvMan.instance.m_windDir = new Vector3(0.6f, 0f, 0.8f);
         EnvMan.instance.m_currentEnv.m_name = "Rain";
         JsonElement sailing = default;
@@ -160,7 +167,7 @@ public class GameTests : BridgeTest
         Assert.Equal("Half", sailing.GetProperty("speedSetting").GetString());
         Assert.Equal("Rain", sailing.GetProperty("weather").GetString());
         Assert.Equal(0.6f, sailing.GetProperty("windX").GetSingle());
-        Assert.Equal(0.9f, sailing.GetProperty("sailFactor").GetSingle(), 3);
+        Assert.Equal(karve.GetWindAngleFactor(), sailing.GetProperty("sailFactor").GetSingle(), 3);
     }
 
     [Fact]
@@ -282,7 +289,7 @@ public class GameTests : BridgeTest
         Load("[Tracking]\nPreset = Building\n");
         GameObject bench = Build("piece_workbench", new Vector3(5f, 32f, 0f));
         Assert.True(PlayUntil(() => Records().Length == 1));
-        bench.GetComponent<WearNTear>().Damage(new HitData { m_damage = new DamageTypes { m_damage = 500f } });
+        bench.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 500f } });
         Assert.True(PlayUntil(() => Records().Single().GetProperty("removed").GetBoolean()));
         Assert.Equal("removed", Records().Single().GetProperty("state").GetString());
     }
@@ -306,20 +313,30 @@ public class GameTests : BridgeTest
         Play(1f);
         ShiftClick(new Vector2(1060f, 590f));
         Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
-        GameHost.Run(3f);
+        GameHost.Run(1.1f);
         Assert.Equal(new Vector3(400f, 32.5f, 200f), Player.transform.position);
 
         ShiftClick(new Vector2(960f, 540f));
         Assert.Equal("Map travel is on cooldown. Try again in a moment.", MessageHud.instance.m_shown.Last().text);
-        GameHost.Run(3f);
+        GameHost.Run(1f);
         Minimap.instance.m_largeZoom = 20f;
         ShiftClick(new Vector2(1560f, 540f));
         Assert.Equal("Choose a point inside the world edge.", MessageHud.instance.m_shown.Last().text);
         Player.m_attached = true;
         ShiftClick(new Vector2(960f, 540f));
         Assert.Equal("Stand up or dismount before map travel.", MessageHud.instance.m_shown.Last().text);
-        GameHost.Run(3f);
+        GameHost.Run(2f);
         Assert.Equal(new Vector3(400f, 32.5f, 200f), Player.transform.position);
+
+        // A teleport still loading its area lands on whatever stands at the point.
+        Player.m_attached = false;
+        Player.m_teleportDuration = 3f;
+        var rock = new GameObject("Rock", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
+        rock.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
+        rock.transform.position = new Vector3(0f, 34f, 0f);
+        ShiftClick(new Vector2(960f, 540f));
+        GameHost.Run(4f);
+        Assert.Equal(new Vector3(0f, 36.5f, 0f), Player.transform.position);
     }
 
     [Fact]
@@ -349,6 +366,9 @@ public class GameTests : BridgeTest
     public void UnstuckInThePauseMenuLiftsAStuckPlayerOntoAClearSurface()
     {
         Load();
+        var ground = new GameObject("Ground", typeof(MeshCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.GetComponent<Heightmap>().m_collider = ground.GetComponent<MeshCollider>();
+        ground.GetComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 32f, 0f), new Vector3(64f, 0f, 64f)) };
         var rock = new GameObject("Rock", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
         rock.transform.position = new Vector3(0f, 33f, 0f);
         rock.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
