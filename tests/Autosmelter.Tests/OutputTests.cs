@@ -17,7 +17,7 @@ public class OutputTests : AutosmelterTest
     {
         Load();
         Smelter smelter = Place("smelter", 0f, 3f).GetComponent<Smelter>();
-        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 1));
+        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 2));
         ZDO copper = Zdo(WaitFor("Copper"));
 
         Assert.Equal(Zdo(smelter).m_uid, copper.GetZDOID("as108_output"));
@@ -46,7 +46,7 @@ public class OutputTests : AutosmelterTest
     {
         Load();
         Place("smelter", 0f, 3f);
-        Chest(-3f, 3f, ("CopperOre", 1), ("Coal", 1));
+        Chest(-3f, 3f, ("CopperOre", 1), ("Coal", 2));
         Container full = Chest(0f, 5f, ("Copper", 50)), partial = Chest(0f, 9f, ("Copper", 10)), unseeded = Chest(2f, 3f);
         ItemDrop copper = WaitFor("Copper");
         GameHost.Run(4.5f);
@@ -63,7 +63,7 @@ public class OutputTests : AutosmelterTest
         Settings("[Output]\nStorageDelaySeconds = 1\n");
         Load();
         Place("smelter", 0f, 3f);
-        Container chest = Chest(0f, 6f, ("CopperOre", 1), ("Coal", 1), ("Copper", 1));
+        Container chest = Chest(0f, 6f, ("CopperOre", 1), ("Coal", 2), ("Copper", 1));
         ItemDrop copper = WaitFor("Copper");
         GameHost.Run(2.5f);
         Assert.True(copper);
@@ -77,7 +77,7 @@ public class OutputTests : AutosmelterTest
     {
         Load();
         Smelter smelter = Place("smelter", 0f, 3f).GetComponent<Smelter>();
-        Chest(0f, 6f, ("CopperOre", 2), ("Coal", 2));
+        Chest(0f, 6f, ("CopperOre", 2), ("Coal", 4));
         WaitFor("Copper");
         for (int i = 0; i < 2000 && Drops("Copper").Sum(d => d.m_itemData.m_stack) < 2; i++) Frame.Step();
         GameHost.Run(1.1f);
@@ -98,7 +98,7 @@ public class OutputTests : AutosmelterTest
     {
         Load();
         Smelter smelter = Place("smelter", 0f, 3f).GetComponent<Smelter>();
-        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 1));
+        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 2));
         ItemDrop output = WaitFor("Copper");
         Drop("Copper", output.transform.position + Vector3.right, 1);
         GameHost.Run(1.1f);
@@ -116,7 +116,7 @@ public class OutputTests : AutosmelterTest
     {
         Load();
         Smelter smelter = Place("smelter", 0f, 3f).GetComponent<Smelter>();
-        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 1));
+        Chest(0f, 6f, ("CopperOre", 1), ("Coal", 2));
         ZDO drop = Zdo(WaitFor("Copper")), station = Zdo(smelter);
         Object.Destroy(Drops("Copper").Single().gameObject);
         Object.Destroy(smelter.gameObject);
