@@ -205,6 +205,14 @@ namespace Host
                 new RandomEvent { m_name = args.Length > 1 ? args[1] : "army", m_startMessage = "A raid is coming" }, Player.m_localPlayer.transform.position));
             new Terminal.ConsoleCommand("ping", "[x] [z] - ping a point on the map", args => Chat.instance.SendPing(new Vector3(args.TryParameterFloat(1, 0f), 32f, args.TryParameterFloat(2, 0f))));
             new Terminal.ConsoleCommand("mapclick", "[x] [z] [shift 0|1] - open the large map and click the world point x,z on it, Shift held by default", MapClick);
+            new Terminal.ConsoleCommand("terrain", "- load the terrain under the player: a 64 m ground patch with its collider", args =>
+            {
+                var ground = new GameObject("Terrain", typeof(MeshCollider), typeof(Heightmap)) { layer = LayerMask.NameToLayer("terrain") };
+                Vector3 at = Player.m_localPlayer.transform.position;
+                ground.transform.position = new Vector3(at.x, ZoneSystem.instance.GetGroundHeight(at), at.z);
+                ground.GetComponent<Heightmap>().m_collider = ground.GetComponent<MeshCollider>();
+                ground.GetComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(64f, 0f, 64f)) };
+            });
             new Terminal.ConsoleCommand("esc", "- press Esc (the pause menu opens or closes) and list the menu's entries", args =>
             {
                 Input.SetKey(KeyCode.Escape, true);
@@ -224,11 +232,12 @@ namespace Host
             var hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = args.TryParameterFloat(1, 50f) } };
             Component target = new Component[] { Nearest<WearNTear>(), Nearest<Destructible>(), Nearest<MineRock5>(), Nearest<MineRock>() }.Where(c => c)
                 .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+            string name = target ? Utils.GetPrefabName(target.gameObject) : null;
             if (target is WearNTear wear) wear.Damage(hit);
             if (target is Destructible destructible) destructible.RPC_Damage(0L, hit);
             if (target is MineRock5 rock5) for (int i = 0; i < rock5.m_hitAreas.Count; i++) rock5.DamageArea(i, hit);
             if (target is MineRock rock) for (int i = 0; i < rock.m_hitAreas.Length; i++) rock.RPC_Hit(0L, hit, i);
-            args.Context.AddString(target ? $"Hit {Utils.GetPrefabName(target.gameObject)} for {hit.GetTotalDamage()}" : "Nothing to hit");
+            args.Context.AddString(name != null ? $"Hit {name} for {hit.GetTotalDamage()}" : "Nothing to hit");
         }
 
         private static void MapClick(Terminal.ConsoleEventArgs args)
