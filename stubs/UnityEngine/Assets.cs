@@ -16,6 +16,7 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
         public Color32[] GetPixels32() => m_pixels ?? new Color32[width * height];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4);
     }
 
     public class Sprite : Object
@@ -28,6 +29,7 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     }
 }
 

@@ -1,11 +1,15 @@
-// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored.
+// Stand-in for the game's map: the pins on it, and the fog over the pixels not yet explored. Also
+// the small and the large map, the saving of pins into the player profile, and the large map's
+// image, which covers the screen and shows the world around m_mapCenter at m_largeZoom metres per
+// pixel; a short press of the left button on it is a click.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0 }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
 
     public class PinData
     {
@@ -69,5 +73,53 @@ public class Minimap : MonoBehaviour
         bool[] pixels = Explored(ref m_exploredOthers);
         if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize || pixels[y * m_textureSize + x]) return false;
         return pixels[y * m_textureSize + x] = true;
+    }
+
+    public enum MapMode { None, Small, Large }
+    public MapMode m_mode = MapMode.Small;
+    public float m_clickDuration = 0.25f;
+    public UnityEngine.UI.RawImage m_mapImageLarge;
+    public Vector3 m_mapCenter;
+    public float m_largeZoom = 4f;
+    private float m_leftDownTime;
+    private float m_leftClickTime;
+    private bool m_dragView;
+
+    private void Start()
+    {
+        var image = new GameObject("map_large", typeof(RectTransform));
+        image.transform.SetParent(transform);
+        m_mapImageLarge = image.AddComponent<UnityEngine.UI.RawImage>();
+        image.transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+        m_mapImageLarge.rectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
+    }
+
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+
+    /// <summary>Writes the saved pins into the player's profile, one "name|type|x|z" line each.</summary>
+    public void SaveMapData() =>
+        Game.instance.GetPlayerProfile().m_mapData = string.Join("\n", m_pins.Where(p => p.m_save).Select(p => $"{p.m_name}|{p.m_type}|{p.m_pos.x}|{p.m_pos.z}"));
+
+    /// <summary>The left button went down on the map.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMapLeftDown()
+    {
+        m_leftDownTime = Time.time;
+        m_dragView = true;
+    }
+
+    /// <summary>The left button came up on the map: a drag ends, or a short press counts as a click.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMapLeftUp()
+    {
+        if (m_leftDownTime != 0f && Time.time - m_leftDownTime < m_clickDuration) m_leftClickTime = Time.time;
+        m_leftDownTime = 0f;
+        m_dragView = false;
+    }
+
+    private Vector3 ScreenToWorldPoint(Vector3 screenPos)
+    {
+        Vector3 center = m_mapImageLarge.transform.position;
+        return new Vector3(m_mapCenter.x + (screenPos.x - center.x) * m_largeZoom, 0f, m_mapCenter.z + (screenPos.y - center.y) * m_largeZoom);
     }
 }

@@ -41,6 +41,9 @@ public class Heightmap : MonoBehaviour
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
     public bool IsCultivated(Vector3 point) => m_cultivated.Any(c => Utils.DistanceXZ(c, point) < 1f);
     public TerrainComp GetAndCreateTerrainCompiler() => GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>();
+
+    /// <summary>The collider of the patch's ground, for those that have one.</summary>
+    public MeshCollider m_collider;
 }
 
 public static class TerrainModifier

@@ -1,7 +1,8 @@
 // Stand-in for the game's character profile: the character's stats, counted per difficulty
 // (PlayerProfile.m_playerStats is indexed by DifficultyRequirement), the commands it used and its
 // cheat marks, saved to and loaded from a text file under the game's data folder; and the items it
-// crafted and picked, counted by name.
+// crafted and picked, counted by name. Also the character's id and spawn point, which the game
+// respawns it with, and the pins its map saved.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -73,4 +74,11 @@ public class PlayerProfile
 
     public void IncrementStatItemCraft(string item, float amount = 1f, bool skipPlatform = false) => m_itemCraftStats[item] = m_itemCraftStats.GetValueOrDefault(item) + amount;
     public void IncrementStatPickable(string item, float amount = 1f, bool skipPlatform = false) => m_pickableStats[item] = m_pickableStats.GetValueOrDefault(item) + amount;
+
+    private long m_playerID;
+    public Vector3 m_spawnPoint = new Vector3(0f, 32f, 0f);
+    /// <summary>The pins the map saved, one "name|type|x|z" line each.</summary>
+    public string m_mapData = "";
+    public long GetPlayerID() => m_playerID;
+    public void SetPlayerID(long id) => m_playerID = id;
 }

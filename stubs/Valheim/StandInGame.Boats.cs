@@ -17,7 +17,7 @@ public static partial class StandInGame
 
     private static IEnumerable<GameObject> BoatPrefabs()
     {
-        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Rigidbody), typeof(Ship), typeof(Container));
+        GameObject karve = Prefab("Karve", typeof(ZNetView), typeof(Rigidbody), typeof(Ship), typeof(Container), typeof(WearNTear));
         Child(karve, "hull", new Vector3(0f, 0.25f, 0f), typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(3f, 1.5f, 9f);
         var deck = Child(karve, "deck", new Vector3(0f, 1.5f, 0f), typeof(BoxCollider)).GetComponent<BoxCollider>();
         deck.size = new Vector3(3f, 2f, 9f);

@@ -40,6 +40,18 @@ public class TeleportWorld : MonoBehaviour
         Transform exit = target.transform;
         player.TeleportTo(exit.position + exit.forward * m_exitDistance, exit.rotation, true);
     }
+
+    /// <summary>Linked: its ZDO points at a live portal, as the game links portals of the same tag.</summary>
+    public bool HaveTarget() => m_nview && m_nview.IsValid()
+        && ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) != null;
+
+    private void Update()
+    {
+        if (!m_nview || !m_nview.IsOwner()) return;
+        TeleportWorld target = Target();
+        ZDOID link = target ? target.m_nview.GetZDO().m_uid : ZDOID.None;
+        if (m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) != link) m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, link);
+    }
 }
 
 public class TeleportWorldTrigger : MonoBehaviour { }

@@ -85,13 +85,24 @@ public class Destructible : MonoBehaviour, IDestructible
         if (health <= 0f) Destroy(hit);
     }
 
-    /// <summary>Breaks: its drops fall and it leaves the world.</summary>
+    /// <summary>Breaks: its drops fall, what it leaves behind is spawned, pushed by the hit, and it leaves the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hit = null)
     {
         DropOnDestroyed drops = GetComponent<DropOnDestroyed>();
         if (drops) DropTable.Drop(drops.m_dropWhenDestroyed.GetDropList(), transform.position);
+        if (m_spawnWhenDestroyed)
+        {
+            GameObject spawned = Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
+            ZNetView view = spawned.GetComponent<ZNetView>();
+            if (view && view.IsValid()) view.GetZDO().SetOwner(ZNet.GetUID());
+            if (hit != null)
+                foreach (Rigidbody body in spawned.GetComponentsInChildren<Rigidbody>()) body.AddForce((spawned.transform.position - hit.m_point).normalized, ForceMode.VelocityChange);
+        }
         m_nview.Destroy();
     }
+
+    public GameObject m_spawnWhenDestroyed;
 }
 
 public class MineRock : MonoBehaviour, IDestructible
@@ -130,6 +141,15 @@ public class MineRock : MonoBehaviour, IDestructible
         if (health > 0f) return;
         DropTable.Drop(m_dropItems.GetDropList(), m_hitAreas[hitAreaIndex].bounds.center);
         m_hitAreas[hitAreaIndex].gameObject.SetActive(false);
+        if (m_removeWhenDestroyed && AllDestroyed()) m_nview.Destroy();
+    }
+
+    public bool m_removeWhenDestroyed = true;
+
+    public bool AllDestroyed()
+    {
+        for (int i = 0; i < m_hitAreas.Length; i++) if (m_nview.GetZDO().GetFloat("Health" + i, m_health) > 0f) return false;
+        return true;
     }
 }
 
@@ -179,6 +199,13 @@ public class MineRock5 : MonoBehaviour, IDestructible
         if (area.m_health > 0f) return false;
         DropTable.Drop(m_dropItems.GetDropList(), area.m_collider ? area.m_collider.bounds.center : transform.position);
         if (area.m_collider) area.m_collider.gameObject.SetActive(false);
+        if (AllDestroyed()) { m_nview.Destroy(); }
+        return true;
+    }
+
+    public bool AllDestroyed()
+    {
+        foreach (HitArea area in m_hitAreas) if (area.m_health > 0f) return false;
         return true;
     }
 }
@@ -304,6 +331,17 @@ public class WearNTear : MonoBehaviour
     {
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
     }
+
+    public float GetHealthPercentage() => m_nview && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f;
+
+    /// <summary>Takes a hit; at no health left the part breaks.</summary>
+    public void Damage(HitData hit)
+    {
+        if (!m_nview || !m_nview.IsValid()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) m_nview.Destroy();
+    }
 }
 
 public class EnvMan : MonoBehaviour
@@ -314,6 +352,10 @@ public class EnvMan : MonoBehaviour
     private void Awake() { instance = this; }
     public Vector3 GetWindDir() => m_windDir;
     public static Vector3 Wind() => instance ? instance.GetWindDir() : Vector3.forward;
+
+    public EnvSetup m_currentEnv = new EnvSetup();
+    public float GetWindIntensity() => m_windIntensity;
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 }
 
 public class ShipControlls : MonoBehaviour
@@ -405,6 +447,11 @@ public class Ship : MonoBehaviour
             else if (!aboard && m_players.Contains(player)) OnTriggerExit(player.GetComponent<Collider>());
         }
     }
+
+    public enum Speed { Stop, Back, Slow, Half, Full }
+    public Speed m_speed = Speed.Stop;
+    public Speed GetSpeedSetting() => m_speed;
+    public float GetSpeed() => m_body ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
 }
 
 public partial class ZNet
