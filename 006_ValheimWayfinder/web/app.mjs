@@ -127,7 +127,7 @@ function showFeeds() {
     + (records.length > 200 ? ` Nearest 200 of ${records.length} shown.` : '');
   fill('records', ['seen', 'state', 'health', 'm', ''], records.slice(0, 200).map(r => [r.name || r.prefab, r.state,
     r.health >= 0 ? round(r.health * 100) + '%' : '', distance(r.x, r.z), recordButtons(r, v)]));
-  fill('changes', ['change', 'detail', 'when'], (v.changes || []).slice(-20).reverse().map(c => [c.title, c.detail, new Date(c.at).toLocaleTimeString()]));
+  fill('changes', ['change', 'detail', 'when'], (v.changes || []).slice(0, 20).map(c => [c.title, c.detail, new Date(c.at).toLocaleTimeString()]));
   fill('crew', ['who', 'x', 'z'], [...(v.crew || []).map(c => [c.name + (c.you ? ' (you)' : '') + (c.dead ? ' (dead)' : ''), round(c.x), round(c.z)]),
     ...(v.pings || []).map(p => ['ping by ' + p.name, round(p.x), round(p.z)])]);
   const sail = v.sailing || {};
