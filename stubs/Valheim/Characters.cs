@@ -37,7 +37,7 @@ public partial class Character : MonoBehaviour
     public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     public string GetHoverName() => m_name;
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) { }
 }
 
 public partial class Humanoid : Character
@@ -202,9 +202,9 @@ public partial class Player : Humanoid
         return interactable != null && interactable.Interact(this, hold, alt);
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
-        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon, priority);
     }
 
     /// <summary>Dungeon interiors lie far above the world.</summary>
@@ -215,11 +215,13 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
-        if (IsTeleporting() || IsDead()) return false;
+        if (IsTeleporting() || IsDead() || m_teleportCooldown < 0.5f) return false;
         m_teleporting = true;
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;
-        Invoke(nameof(ArriveFromTeleport), m_teleportDuration);
+        m_teleportTimer = 0f;
+        m_teleportFromPos = transform.position;
+        m_teleportFromRot = transform.rotation;
         return true;
     }
 

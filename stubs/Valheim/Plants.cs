@@ -1,7 +1,8 @@
 // Stand-in for the game's growing things and ground: Plant (grows into its grown prefab after its
-// grow time, under open sky with room), Pickable (picked for items, may respawn; picking may train
-// a skill), Sign, the ground (Heightmap: flat Meadows at the zone ground height, cultivated
-// patches), terrain paint, locations and shields, and the platform's local user.
+// grow time, under open sky with room), Pickable (picked for items, may respawn), Sign, the
+// ground (Heightmap: flat Meadows at the zone ground height, cultivated patches), terrain paint,
+// locations and shields, and the platform's local user. Picking may train a skill; a pickable that
+// never regrows is gone once picked.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,11 +22,9 @@ public class Heightmap : MonoBehaviour
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
 
-    /// <summary>The ground patch under the point; the world has ground everywhere, so a zone's patch is laid when it
-    /// is first asked for.</summary>
+    /// <summary>The ground patch under the point.</summary>
     public static Heightmap FindHeightmap(Vector3 point) =>
-        s_heightmaps.FirstOrDefault(h => h && Mathf.Abs(point.x - h.transform.position.x) <= h.m_size / 2f && Mathf.Abs(point.z - h.transform.position.z) <= h.m_size / 2f)
-        ?? new GameObject("Heightmap") { transform = { position = ZoneSystem.GetZonePos(ZoneSystem.GetZone(point)) } }.AddComponent<Heightmap>();
+        s_heightmaps.FirstOrDefault(h => h && Mathf.Abs(point.x - h.transform.position.x) <= h.m_size / 2f && Mathf.Abs(point.z - h.transform.position.z) <= h.m_size / 2f);
 
     /// <summary>The biome at the point: its ground patch's, and Meadows where there is none.</summary>
     public static Biome FindBiome(Vector3 point)
@@ -43,6 +42,9 @@ public class Heightmap : MonoBehaviour
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
     public bool IsCultivated(Vector3 point) => m_cultivated.Any(c => Utils.DistanceXZ(c, point) < 1f);
     public TerrainComp GetAndCreateTerrainCompiler() => GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>();
+
+    /// <summary>The collider of the patch's ground, for those that have one.</summary>
+    public MeshCollider m_collider;
 }
 
 public static class TerrainModifier

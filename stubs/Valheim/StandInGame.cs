@@ -34,6 +34,7 @@ public static partial class StandInGame
         s_main.AddComponent<Console>();
         s_main.AddComponent<Minimap>();
         s_main.AddComponent<EnvMan>();
+        AddSceneServices();
         LoadCharacter(playerName);
         Player player = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, 32f, 0f), Quaternion.identity).GetComponent<Player>();
         player.m_playerName = playerName;
@@ -90,5 +91,6 @@ public static partial class StandInGame
         foreach (GameObject prefab in ProductionPrefabs()) yield return prefab;
         foreach (GameObject prefab in FarmingPrefabs()) yield return prefab;
         foreach (GameObject prefab in CookingPrefabs()) yield return prefab;
+        foreach (GameObject prefab in WorldPrefabs()) yield return prefab;
     }
 }

@@ -27,6 +27,7 @@ public class FarmingTests : OrderTest
     public void TheFarmSignPlantsFromChestSeedsAndHarvestsTheCropsIntoChests()
     {
         Farm();
+        new GameObject("Ground", typeof(Heightmap)).transform.position = new Vector3(0f, 32f, 0f);
         Sign sign = Build<Sign>("RFH_FarmSign", new Vector3(0f, 32f, 4f));
         Assert.Contains("Farm plot (4 x 10) - press B to choose crops", Hover(sign));
         Container chest = Chest(new Vector3(0f, 32f, 2f), ("CarrotSeeds", 2));
