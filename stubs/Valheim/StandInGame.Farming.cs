@@ -1,7 +1,7 @@
-// Stand-in prefabs for farming and the wild: the sign, the wooden beam (its model a mesh), the
-// cultivator and its build menu (cultivating the ground, the carrot sapling that grows into a carrot
-// to pick), the beech sapling, and the wild plants with what they give: berry bushes (only their
-// berries can be hit) and forage that regrow after picking, trees, and bushes.
+// Stand-in prefabs for farming and the wild: the sign, the wooden beam (two wood; its model a
+// mesh), the cultivator and its build menu (cultivating the ground, the carrot sapling that grows
+// into a carrot to pick), the beech sapling, and the wild plants with what they give: berry bushes
+// (only their berries can be hit) and forage that regrow after picking, trees, and bushes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,6 +11,7 @@ public static partial class StandInGame
     {
         yield return PiecePrefab("sign", "$piece_sign", typeof(Sign));
         GameObject beam = PiecePrefab("wood_beam", "$piece_woodbeam", typeof(WearNTear));
+        beam.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2 } };
         GameObject model = Child(beam, "new", Vector3.zero, typeof(MeshFilter), typeof(MeshRenderer));
         model.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "wood_beam", bounds = new Bounds(Vector3.zero, new Vector3(0.2f, 0.2f, 2f)) };
         model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));

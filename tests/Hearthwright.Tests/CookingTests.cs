@@ -127,7 +127,7 @@ public class CookingTests : OrderTest
     private Fermenter Barrel(bool roof = true)
     {
         Fermenter barrel = Build<Fermenter>("fermenter", Near);
-        if (roof) Build<Piece>("wood_beam", Near + Vector3.up * 4f);
+        if (roof) Roof(Near);
         return barrel;
     }
 
@@ -141,7 +141,7 @@ public class CookingTests : OrderTest
         Assert.Contains("Mead order · [item_meadbasehealthminor] · B for recipes", Hover(barrel));
         GameHost.Run(6f);
         Assert.Equal(1, Count(chest.GetInventory(), "MeadBaseHealthMinor"));
-        Build<Piece>("wood_beam", Near + Vector3.up * 4f);
+        Roof(Near);
         GameHost.Run(6f);
         Assert.Equal(0, Count(chest.GetInventory(), "MeadBaseHealthMinor"));
         GameHost.Run(60f);

@@ -51,7 +51,7 @@ public class FarmingTests : OrderTest
         Put(Player.GetInventory(), "CarrotSeeds", 4);
         Plant open = Build<Plant>("sapling_carrot", new Vector3(2f, 32f, 2f));
         Build<Plant>("sapling_carrot", new Vector3(-2f, 32f, 2f));
-        Build<Piece>("wood_beam", new Vector3(-2f, 36f, 2f));
+        Roof(new Vector3(-2f, 32f, 2f));
         Assert.Equal(0, Count(Player.GetInventory(), "CarrotSeeds"));
         Assert.EndsWith("Growth remaining: 1 min", Hover(open));
         GameHost.Run(75f);

@@ -1,5 +1,5 @@
-// What the 007 tests of station orders share: chests, the station keys, the picker on screen, and
-// the player's hand on a station.
+// What the 007 tests of station orders share: chests, the station keys, the picker on screen, the
+// player's hand on a station, and a roof.
 using System.Linq;
 using Host;
 using UnityEngine;
@@ -39,4 +39,11 @@ public abstract class OrderTest : HearthwrightTest
     }
 
     protected static string Hover(Component target) => target.GetComponent<Hoverable>().GetHoverText();
+
+    /// <summary>The player builds a wooden beam 4 m above the point.</summary>
+    protected void Roof(Vector3 over)
+    {
+        Put(Player.GetInventory(), "Wood", 2);
+        Build<Piece>("wood_beam", over + Vector3.up * 4f);
+    }
 }
