@@ -1,7 +1,8 @@
 // Stand-in prefabs for farming and the wild: the sign, the wooden beam (two wood; its model a
 // mesh), the cultivator and its build menu (cultivating the ground, the carrot sapling that grows
-// into a carrot to pick), the beech sapling, and the wild plants with what they give: berry bushes
-// (only their berries can be hit) and forage that regrow after picking, trees, and bushes.
+// into a carrot to pick), the beech sapling (a template here), and the wild plants with what they
+// give: berry bushes (only their berries can be hit) and forage that regrow after picking, trees,
+// and bushes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -48,18 +49,18 @@ public static partial class StandInGame
                      ("Pickable_Fiddlehead", "Fiddleheadfern", 240f), ("Pickable_Mushroom", "Mushroom", 240f), ("Pickable_Mushroom_yellow", "MushroomYellow", 240f),
                      ("Pickable_Mushroom_blue", "MushroomBlue", 240f), ("Pickable_SmokePuff", "MushroomSmokePuff", 240f) })
             yield return Wild(name, items[item], minutes);
-        foreach (string name in new[] { "Beech1", "SwampTree1", "YggaShoot1", "AshlandsTree1", "Birch1_aut" })
+        foreach (string name in new[] { "SwampTree1", "YggaShoot1", "AshlandsTree1", "Birch1_aut" })
             yield return Prefab(name, typeof(ZNetView), typeof(BoxCollider), typeof(TreeBase));
         foreach (string name in new[] { "Bush01", "Bush01_heath", "Bush01_deepnorth", "shrub_2", "shrub_2_heath", "FernAshlands" })
             yield return Prefab(name, typeof(ZNetView), typeof(BoxCollider));
-        yield return Sapling("Beech_Sapling", "$prop_beech_sapling", items["BeechSeeds"], ZNetScene.instance.GetPrefab("Beech1"));
+        yield return Sapling("Beech_Sapling", "$prop_beech_sapling", items["BeechSeeds"], null);
 
         GameObject Sapling(string name, string pieceName, GameObject seed, GameObject grown)
         {
             GameObject go = Prefab(name, typeof(ZNetView), typeof(Piece), typeof(Plant));
             go.GetComponent<Piece>().m_name = go.GetComponent<Plant>().m_name = pieceName;
             go.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = seed.GetComponent<ItemDrop>(), m_amount = 1, m_recover = false } };
-            go.GetComponent<Plant>().m_grownPrefabs = new[] { grown };
+            go.GetComponent<Plant>().m_grownPrefabs = grown ? new[] { grown } : new GameObject[0];
             go.GetComponent<Plant>().m_growRadius = 0.5f;
             return go;
         }
