@@ -30,7 +30,6 @@ namespace Jotunn
             m_harmony.UnpatchSelf();
             PrefabManager.Instance.Clear();
             ItemManager.Instance.Clear();
-            PieceManager.s_pieces.Clear();
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the engine's immediate-mode GUI: window and layout calls draw their contents at
 // once from OnGUI. The host or a test clicks a button by its text and types into the text area;
-// the texts drawn are kept in GUI.Drawn so they can be read back.
+// the texts drawn are kept in GUI.Drawn so they can be read back. Labels and textures can also be
+// drawn at a place on the screen, in a colour and style.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -44,6 +45,24 @@ namespace UnityEngine
             Drawn.Add(text);
             return text;
         }
+
+        public static Color color { get; set; } = Color.white;
+        public static GUISkin skin { get; } = new GUISkin();
+        public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
+        public static void DrawTexture(Rect position, Texture image) { }
+    }
+
+    public class GUIStyle
+    {
+        public int fontSize;
+        public bool wordWrap;
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; wordWrap = other.wordWrap; }
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label = new GUIStyle();
     }
 
     public sealed class GUILayoutOption { }

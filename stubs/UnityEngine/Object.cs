@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId;
-        private readonly int m_instanceId = ++s_nextId;
+        private int m_instanceId = ++s_nextId;
         internal bool m_destroyed;
 
         private string m_name = "";
@@ -20,6 +20,8 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_instanceId;
+        /// <summary>A copy is an object of its own, with its own id.</summary>
+        internal void TakeNewId() => m_instanceId = ++s_nextId;
 
         public static implicit operator bool(Object obj) => !ReferenceEquals(obj, null) && !obj.m_destroyed;
 
@@ -230,9 +232,20 @@ namespace UnityEngine
                         IList copy = value is Array a ? (IList)a.Clone() : (IList)Activator.CreateInstance(value.GetType(), list);
                         for (int i = 0; i < copy.Count; i++)
                             if (copy[i] != null && map.TryGetValue(copy[i], out object item)) copy[i] = item;
+                            else if (copy[i] != null && !(copy[i] is Object) && !(copy[i] is string) && copy[i].GetType().IsSerializable) copy[i] = SerializedCopy(copy[i], map);
                         field.SetValue(component, copy);
                     }
                 }
+        }
+
+        /// <summary>A serialized element is copied with the object, its references remapped to the copy.</summary>
+        private static object SerializedCopy(object element, Dictionary<object, object> map)
+        {
+            if (element.GetType().IsValueType) return element;
+            object copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(element, null);
+            foreach (FieldInfo field in copy.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (field.GetValue(copy) is Object reference && map.TryGetValue(reference, out object mapped)) field.SetValue(copy, mapped);
+            return copy;
         }
 
         private static bool IsSerializedList(FieldInfo field) =>
@@ -263,7 +276,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public void SendMessage(string methodName, object value = null) => gameObject.SendMessage(methodName, value);
 
-        internal object ShallowCopy() => MemberwiseClone();
+        internal object ShallowCopy() { var copy = (Component)MemberwiseClone(); copy.TakeNewId(); return copy; }
         internal virtual void Reset() { m_awake = false; }
         internal virtual void Wake() { m_awake = true; }
     }
@@ -338,6 +351,8 @@ namespace UnityEngine
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
         }
+
+        public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
     }
 
     public class Behaviour : Component

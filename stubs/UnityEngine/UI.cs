@@ -1,5 +1,7 @@
 // Stand-in for the engine's UI: rect transforms, fonts, events, and the UI widgets (image, text,
 // button, toggle, input field, scroll view, layout components), holding their state; nothing is drawn.
+// Also the keyboard navigation between selectables, the screen's size, canvas groups and points
+// in screen rectangles.
 using System;
 using System.Collections.Generic;
 
@@ -68,6 +70,7 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         public bool interactable { get; set; } = true;
+        public Navigation navigation { get; set; }
     }
 
     public class Button : Selectable
@@ -130,3 +133,46 @@ namespace UnityEngine.UI
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
 }
+
+namespace UnityEngine.UI
+{
+    public struct Navigation
+    {
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+    }
+
+    public class RawImage : MaskableGraphic { }
+}
+
+namespace UnityEngine
+{
+    public class Camera : Behaviour { }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>A screen-space overlay: the point relative to the rectangle's position.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = new Vector2(screenPoint.x - rect.position.x, screenPoint.y - rect.position.y);
+            return true;
+        }
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+}
+
+// The 006 code imports these namespaces without using a member of them.
+namespace UnityEngine.SceneManagement { public struct Scene { } }
+namespace UnityEngine.EventSystems { public class EventSystem : MonoBehaviour { } }

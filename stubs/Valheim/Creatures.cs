@@ -122,7 +122,7 @@ public partial class Character : IDestructible
 
     /// <summary>The creature dies: its drops fall and it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDeath()
+    public virtual void OnDeath()
     {
         CharacterDrop drops = GetComponent<CharacterDrop>();
         if (drops) drops.OnDeath();

@@ -47,6 +47,19 @@ public class BaseAI : MonoBehaviour
         float distance = to.magnitude;
         if (distance > 3f) transform.position += to / distance * Mathf.Min(m_runSpeed * dt, distance - 3f);
     }
+
+    public Character m_targetCreature;
+    public StaticTarget m_targetStatic;
+    public bool m_alerted;
+
+    /// <summary>Creatures of other factions are enemies; animals and tamed creatures are nobody's.</summary>
+    public bool IsEnemy(Character other) =>
+        other && m_character && other.GetFaction() != m_character.GetFaction() && !m_character.IsTamed()
+        && m_character.GetFaction() != Character.Faction.AnimalsVeg && other.GetFaction() != Character.Faction.AnimalsVeg;
+
+    public bool IsAlerted() => m_alerted;
+    public Character GetTargetCreature() => m_targetCreature;
+    public StaticTarget GetStaticTarget() => m_targetStatic;
 }
 
 public class MonsterAI : BaseAI

@@ -1,7 +1,8 @@
 // Stand-in for the game's growing things and ground: Plant (grows into its grown prefab after its
 // grow time, under open sky with room), Pickable (picked for items, may respawn), Sign, the
 // ground (Heightmap: flat Meadows at the zone ground height, cultivated patches), terrain paint,
-// locations and shields, and the platform's local user.
+// locations and shields, and the platform's local user. Picking may train a skill; a pickable that
+// never regrows is gone once picked.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,9 @@ public class Heightmap : MonoBehaviour
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
     public bool IsCultivated(Vector3 point) => m_cultivated.Any(c => Utils.DistanceXZ(c, point) < 1f);
     public TerrainComp GetAndCreateTerrainCompiler() => GetComponent<TerrainComp>() ?? gameObject.AddComponent<TerrainComp>();
+
+    /// <summary>The collider of the patch's ground, for those that have one.</summary>
+    public MeshCollider m_collider;
 }
 
 public static class TerrainModifier
@@ -102,7 +106,7 @@ public class ShieldGenerator : MonoBehaviour
     public static bool IsInsideShield(Vector3 point) => s_generators.Any(g => g && Vector3.Distance(g.transform.position, point) < g.m_radius);
 }
 
-public class Sign : MonoBehaviour
+public class Sign : MonoBehaviour, Hoverable
 {
     public string m_name = "$piece_sign";
     public ZNetView m_nview;
@@ -121,9 +125,11 @@ public class Sign : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => Localization.instance.Localize("\"" + GetText() + "\"\n[$KEY_Use] $piece_sign_write");
+
+    public string GetHoverName() => m_name;
 }
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -190,9 +196,11 @@ public class Plant : MonoBehaviour
         m_nview.Destroy();
         return grown;
     }
+
+    public string GetHoverName() => m_name;
 }
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -233,6 +241,7 @@ public class Pickable : MonoBehaviour
     {
         if (hold || m_picked) return false;
         m_nview.InvokeRPC("RPC_Pick", 0);
+        if (m_pickRaiseSkill != Skills.SkillType.None && user is Player player) player.RaiseSkill(m_pickRaiseSkill);
         return true;
     }
 
@@ -271,8 +280,10 @@ public class Pickable : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
         if (picked) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, m_pickedTime = ZNet.instance.GetTime().Ticks);
-        else if (m_respawnTimeMinutes <= 0f) m_nview.Destroy();
+        if (picked && m_respawnTimeMinutes <= 0f) m_nview.Destroy();
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 namespace Splatform

@@ -1,7 +1,7 @@
-// Stand-in prefabs for livestock: the boar (a tameable that eats carrots, which players eat too,
-// breeds piglets and drops meat and leather), its piglet that grows up, the hen that lays eggs, the
-// egg that hatches a chick and the chick that grows into a hen; the butcher knife; and the wooden
-// beam (a piece of two wood, drawn by a mesh under its undamaged look).
+// Stand-in prefabs for livestock: the boar (a tameable animal that eats carrots, breeds piglets and
+// drops meat and leather), its piglet that grows up, the hen that lays eggs, the egg that hatches a
+// chick and the chick that grows into a hen; the butcher knife. Carrots (StandInGame.Farming.cs)
+// are a meal for players too.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,13 +9,12 @@ public static partial class StandInGame
 {
     private static IEnumerable<GameObject> AnimalPrefabs()
     {
-        GameObject carrot = WithIcon(Item("Carrot", "$item_carrot", 50));
+        GameObject carrot = ZNetScene.instance.GetPrefab("Carrot");
         ItemDrop.ItemData.SharedData meal = carrot.GetComponent<ItemDrop>().m_itemData.m_shared;
         meal.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
         meal.m_food = 10f;
         meal.m_foodStamina = 30f;
         meal.m_foodBurnTime = 900f;
-        yield return carrot;
         GameObject meat = Item("RawMeat", "$item_meat_raw", 50);
         yield return meat;
         GameObject knife = Item("KnifeButcher", "$item_knife_butcher", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
@@ -41,24 +40,16 @@ public static partial class StandInGame
         yield return hen;
         yield return chick;
         yield return egg;
-
-        GameObject beam = PiecePrefab("wood_beam", "$piece_woodbeam", typeof(WearNTear));
-        beam.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 2 } };
-        GameObject look = Child(beam, "new", Vector3.zero, typeof(MeshFilter), typeof(MeshRenderer));
-        var mesh = new Mesh { name = "beam", vertices = new[] { new Vector3(-1f, -0.1f, -0.1f), new Vector3(1f, 0.1f, 0.1f) } };
-        mesh.RecalculateBounds();
-        look.GetComponent<MeshFilter>().sharedMesh = mesh;
-        look.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "wood" };
-        beam.GetComponent<WearNTear>().m_new = look;
-        yield return beam;
     }
 
-    /// <summary>A tameable creature that eats the food; its health is per level.</summary>
+    /// <summary>A tameable animal that eats the food; its health is per level.</summary>
     private static GameObject Livestock(string name, float health, GameObject food)
     {
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
-        go.GetComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
-        go.GetComponent<Humanoid>().m_health = health;
+        var animal = go.GetComponent<Humanoid>();
+        animal.m_name = name;
+        animal.m_health = health;
+        animal.m_faction = Character.Faction.AnimalsVeg;
         go.GetComponent<MonsterAI>().m_consumeItems.Add(food.GetComponent<ItemDrop>());
         go.GetComponent<CapsuleCollider>().center = Vector3.up * 0.5f;
         return go;

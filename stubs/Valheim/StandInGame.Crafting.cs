@@ -1,6 +1,6 @@
-// Stand-in for crafting and guardian powers: the workbench, wood arrows (twenty from eight wood at
-// the workbench) with their recipe, and the guardian powers of Eikthyr, the Elder, Bonemass and
-// Moder (Moder's brings a tailwind).
+// Stand-in for crafting and guardian powers: the workbench's reach (the workbench is in
+// StandInGame.World.cs), wood arrows (twenty from eight wood at the workbench) with their recipe,
+// and the guardian powers of Eikthyr, the Elder, Bonemass and Moder (Moder's brings a tailwind).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,9 +8,8 @@ public static partial class StandInGame
 {
     private static IEnumerable<GameObject> CraftingPrefabs()
     {
-        GameObject bench = PiecePrefab("piece_workbench", "$piece_workbench", typeof(CraftingStation));
+        GameObject bench = ZNetScene.instance.GetPrefab("piece_workbench");
         bench.GetComponent<CraftingStation>().m_useDistance = 3f;
-        yield return bench;
         GameObject arrows = WithIcon(Item("ArrowWood", "$item_arrow_wood", 100, ItemDrop.ItemData.ItemType.Ammo, 0.1f));
         yield return arrows;
 

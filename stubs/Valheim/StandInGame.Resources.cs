@@ -1,6 +1,6 @@
-// Stand-in prefabs for mining and wood cutting: an antler pickaxe and a stone axe, a copper deposit
-// of three sections (each drops copper ore when it breaks), and a beech that falls as a log
-// (which hits what it lands on and breaks into wood) and leaves a stump.
+// Stand-in prefabs for mining and wood cutting: an antler pickaxe and a stone axe, the ore that the
+// copper deposit's sections drop (the deposit is in StandInGame.World.cs), and a beech that falls
+// as a log (which hits what it lands on and breaks into wood) and leaves a stump.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -21,13 +21,7 @@ public static partial class StandInGame
         chop.m_toolTier = 1;
         yield return axe;
 
-        GameObject rock = Prefab("MineRock_Copper", typeof(ZNetView), typeof(MineRock5));
-        var deposit = rock.GetComponent<MineRock5>();
-        deposit.m_health = 40f;
-        deposit.m_minToolTier = 2;
-        deposit.m_dropItems = Drops(ZNetScene.instance.GetPrefab("CopperOre"), 1);
-        for (int i = 0; i < 3; i++) Child(rock, "section" + i, new Vector3(i - 1f, 1f, 0f), typeof(BoxCollider));
-        yield return rock;
+        ZNetScene.instance.GetPrefab("MineRock_Copper").GetComponent<MineRock5>().m_dropItems = Drops(ZNetScene.instance.GetPrefab("CopperOre"), 1);
 
         GameObject wood = ZNetScene.instance.GetPrefab("Wood");
         GameObject stump = Prefab("Beech_Stub", typeof(ZNetView), typeof(BoxCollider), typeof(Destructible), typeof(DropOnDestroyed));

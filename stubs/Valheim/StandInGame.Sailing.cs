@@ -1,5 +1,4 @@
-// Stand-in for the parts of the Karve (StandInGame.Boats.cs) that sailing reads: the helm whose
-// user steers the ship, and the hull's health.
+// Stand-in for the Karve's helm (the ship is in StandInGame.Boats.cs): its user steers the ship.
 using UnityEngine;
 
 public static partial class StandInGame
@@ -7,7 +6,6 @@ public static partial class StandInGame
     private static void RigShips()
     {
         GameObject karve = ZNetScene.instance.GetPrefab("Karve");
-        karve.AddComponent<WearNTear>();
         Child(karve, "helm", new Vector3(0f, 1f, -3.5f), typeof(ShipControlls));
     }
 }

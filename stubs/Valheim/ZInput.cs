@@ -42,4 +42,7 @@ public class ZInput
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonUp(string name) => Bound(name) is var key && key != KeyCode.None && Input.GetKeyUp(key);
+
+    /// <summary>Where the pointer is on the screen; the host or a test sets it.</summary>
+    public static Vector2 pointerPosition { get; set; }
 }

@@ -1,6 +1,11 @@
 // Stand-in for the library's prefab manager: finds the game's prefabs, copies them under new names
 // and adds prefabs to the game; its event tells the mods when the game's prefabs are there.
+// The stand-in game makes its prefabs anew for each world it loads, so each new world is handed to
+// every mod that set itself up from them (the game keeps one set for the session).
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Jotunn.Managers
@@ -8,17 +13,31 @@ namespace Jotunn.Managers
     public class PrefabManager
     {
         private static GameObject s_container;
-        internal static readonly System.Collections.Generic.List<GameObject> s_added = new System.Collections.Generic.List<GameObject>();
 
         public static PrefabManager Instance { get; } = new PrefabManager();
 
         public static event Action OnVanillaPrefabsAvailable;
 
-        internal void VanillaPrefabsAvailable() => SafeInvoke(OnVanillaPrefabsAvailable);
+        private static readonly List<Action> s_setups = new List<Action>();
+
+        internal void VanillaPrefabsAvailable()
+        {
+            foreach (Action handler in OnVanillaPrefabsAvailable?.GetInvocationList() ?? Array.Empty<Delegate>())
+                if (!s_setups.Contains(handler)) s_setups.Add(handler);
+            foreach (Action handler in s_setups.ToList()) SafeInvoke(handler);
+        }
+
         internal void Clear()
         {
             OnVanillaPrefabsAvailable = null;
-            s_added.Clear();
+            s_setups.Clear();
+        }
+
+        /// <summary>A later world is loaded: its prefabs go to the mods set up from the first.</summary>
+        [HarmonyPatch(typeof(Game), nameof(Game.Awake))]
+        private static class WorldLoaded
+        {
+            private static void Postfix() { if (s_setups.Count > 0) Instance.VanillaPrefabsAvailable(); }
         }
 
         /// <summary>Runs each handler of an event; one that throws is logged and the others still run.</summary>
@@ -36,36 +55,22 @@ namespace Jotunn.Managers
         {
             GameObject source = GetPrefab(baseName);
             if (!source) return null;
-            if (!s_container) s_container = Container();
+            if (!s_container) s_container = StandInGame.Prefab("_JotunnPrefabs");
             GameObject clone = UnityEngine.Object.Instantiate(source, s_container.transform);
             clone.name = name;
             return clone;
         }
 
-        public void AddPrefab(GameObject prefab)
-        {
-            ZNetScene.instance.AddPrefab(prefab);
-            if (!s_added.Contains(prefab)) s_added.Add(prefab);
-        }
+        public void AddPrefab(GameObject prefab) => ZNetScene.instance.AddPrefab(prefab);
 
         public GameObject CreateClonedPrefab(string name, GameObject baseObject)
         {
-            if (!s_container) s_container = Container();
+            if (!s_container) s_container = StandInGame.Prefab("_JotunnPrefabs");
             GameObject clone = UnityEngine.Object.Instantiate(baseObject, s_container.transform);
             clone.name = name;
             return clone;
         }
 
         public void AddPrefab(Jotunn.Entities.CustomPrefab prefab) => AddPrefab(prefab.Prefab);
-    
-        /// <summary>The mods' prefabs are kept apart from any world's (inactive, beside the loaded plugins), so they
-        /// outlive a world and go into each world loaded later.</summary>
-        private static GameObject Container()
-        {
-            var container = new GameObject("_JotunnPrefabs");
-            container.SetActive(false);
-            container.transform.SetParent(BepInEx.Bootstrap.Chainloader.ManagerObject.transform, false);
-            return container;
-        }
     }
 }
