@@ -269,7 +269,7 @@ public sealed class Updater : IDisposable
     {
         foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToArray())
             if (form.IsHandleCreated && !form.IsDisposed) form.Invoke(new Action(form.Close));
-        Ended();
+        if (!Ended(60000)) throw new TimeoutException("The updater's window did not close.");
     }
 }
 
