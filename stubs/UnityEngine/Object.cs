@@ -379,15 +379,15 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         internal bool m_started;
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
-        internal readonly List<(string method, float at, float repeat)> m_invokes = new List<(string, float, float)>();
+        internal List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal List<(string method, float at, float repeat)> m_invokes = new List<(string, float, float)>();
 
         internal override void Reset()
         {
             base.Reset();
             m_started = false;
-            typeof(MonoBehaviour).GetField(nameof(m_coroutines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, new List<Coroutine>());
-            typeof(MonoBehaviour).GetField(nameof(m_invokes), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, new List<(string, float, float)>());
+            m_coroutines = new List<Coroutine>();
+            m_invokes = new List<(string, float, float)>();
         }
 
         internal override void Wake()

@@ -111,29 +111,12 @@ namespace UnityEngine
         /// <summary>Transforms are read directly by every query, so there is nothing to push.</summary>
         public static void SyncTransforms() { }
 
+        /// <summary>The nearest collider the ray enters within maxDistance.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
-            hitInfo = default;
-            Vector3 d = direction.normalized;
-            bool found = false;
-            foreach (Collider c in All(layerMask))
-            {
-                Bounds b = c.bounds;
-                float tmin = 0f, tmax = maxDistance;
-                bool miss = false;
-                for (int i = 0; i < 3 && !miss; i++)
-                {
-                    if (System.Math.Abs(d[i]) < 1e-8f) { miss = origin[i] < b.min[i] || origin[i] > b.max[i]; continue; }
-                    float t1 = (b.min[i] - origin[i]) / d[i], t2 = (b.max[i] - origin[i]) / d[i];
-                    tmin = System.Math.Max(tmin, System.Math.Min(t1, t2));
-                    tmax = System.Math.Min(tmax, System.Math.Max(t1, t2));
-                    miss = tmin > tmax;
-                }
-                if (miss || found && tmin >= hitInfo.distance) continue;
-                found = true;
-                hitInfo = new RaycastHit { point = origin + d * tmin, distance = tmin, collider = c, normal = -d };
-            }
-            return found;
+            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask);
+            hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
+            return hits.Length > 0;
         }
 
         public static bool queriesHitTriggers { get; set; } = true;
