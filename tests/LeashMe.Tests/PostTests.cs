@@ -16,6 +16,19 @@ public class PostTests : LeashTest
         return Object.FindObjectsOfType<HitchingPost>().Last();
     }
 
+    /// <summary>Two wolves on the player's leash, then tied to a weak post 6 m behind.</summary>
+    private (HitchingPost, Tameable, Tameable) TieTwoWolves()
+    {
+        HitchingPost post = Post(-6f);
+        HoldLeash();
+        Tameable wolf = Animal("Wolf"), other = Animal("Wolf", 5f);
+        Use(wolf);
+        Use(other);
+        Frame.Step();
+        Use(post);
+        return (post, wolf, other);
+    }
+
     private static bool TiedTo(Tameable animal, HitchingPost post) =>
         animal.m_nview.GetZDO().GetLong("LeashMe_post") == post.Id && animal.m_monsterAI.GetFollowTarget() == post.gameObject;
 
@@ -76,13 +89,7 @@ public class PostTests : LeashTest
     [Fact]
     public void ATiedAnimalStaysWithItsPostAndUntieAllPutsItBackOnTheLeash()
     {
-        HitchingPost post = Post(-6f);
-        HoldLeash();
-        Tameable wolf = Animal("Wolf"), other = Animal("Wolf", 5f);
-        Use(wolf);
-        Use(other);
-        Frame.Step();
-        Use(post);
+        (HitchingPost post, Tameable wolf, Tameable other) = TieTwoWolves();
         Player.transform.position += Vector3.forward * 40f;
         GameHost.Run(3f);
         Assert.True(TiedTo(wolf, post));
@@ -100,13 +107,7 @@ public class PostTests : LeashTest
     [Fact]
     public void ATiedAnimalIsReleasedPastReachOfItsPostOrThreeSecondsAfterThePostIsGone()
     {
-        HitchingPost post = Post(-6f);
-        HoldLeash();
-        Tameable wolf = Animal("Wolf"), other = Animal("Wolf", 5f);
-        Use(wolf);
-        Use(other);
-        Frame.Step();
-        Use(post);
+        (HitchingPost post, Tameable wolf, Tameable other) = TieTwoWolves();
 
         wolf.transform.position = post.transform.position + Vector3.back * 30f;
         GameHost.Run(1.5f);
