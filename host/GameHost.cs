@@ -18,8 +18,20 @@ namespace Host
         /// <summary>Lays out BepInEx/config and BepInEx/plugins under the game folder and loads a world.</summary>
         public static Player Start(string gameFolder, string playerName = "Stranger")
         {
+            Prepare(gameFolder);
+            return LoadWorld(playerName);
+        }
+
+        /// <summary>Lays out BepInEx/config and BepInEx/plugins under the game folder, as the game's start does.</summary>
+        public static void Prepare(string gameFolder)
+        {
             Paths.SetGameRoot(gameFolder);
             Application.persistentDataPath = Paths.GameRootPath;
+        }
+
+        /// <summary>Loads a world with one local player, as from the main menu.</summary>
+        public static Player LoadWorld(string playerName = "Stranger")
+        {
             Player player = StandInGame.Start(playerName);
             HostCommands.Register();
             return player;

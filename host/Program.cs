@@ -1,5 +1,5 @@
 // The host example: the game with its mod loader. Usage: Host [--dir FOLDER] PLUGIN.dll ...
-// Lays out FOLDER/BepInEx, loads a world, loads the plugins, then runs frames at a fixed step;
+// Lays out FOLDER/BepInEx, loads the plugins, loads a world, then runs frames at a fixed step;
 // each line on standard input goes to the game's console; "quit" or the end of input ends it.
 using System;
 using System.Collections.Concurrent;
@@ -19,9 +19,10 @@ namespace Host
             int dir = plugins.IndexOf("--dir");
             if (dir >= 0 && dir + 1 < plugins.Count) { folder = plugins[dir + 1]; plugins.RemoveRange(dir, 2); }
 
-            GameHost.Start(folder);
-            System.Console.WriteLine($"World loaded; game folder {BepInEx.Paths.GameRootPath}");
+            GameHost.Prepare(folder);
             GameHost.Load(plugins.ToArray());
+            GameHost.LoadWorld();
+            System.Console.WriteLine($"World loaded; game folder {BepInEx.Paths.GameRootPath}");
 
             var lines = new BlockingCollection<string>();
             new Thread(() =>

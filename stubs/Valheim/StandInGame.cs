@@ -12,7 +12,7 @@ public static partial class StandInGame
     private static GameObject s_main;
     private static GameObject s_prefabRoot;
 
-    /// <summary>Loads a world with a local server and one local player standing at the origin.</summary>
+    /// <summary>Loads a world with a local server and spawns one local player at the origin.</summary>
     public static Player Start(string playerName = "Stranger")
     {
         Shutdown();
@@ -41,7 +41,7 @@ public static partial class StandInGame
         player.m_playerID = ServerUid * 1000 + 1;
         player.SetLocalPlayer();
         ZNet.instance.AddPeer(ServerUid, playerName, player.GetZDOID());
-        return player;
+        return Game.instance.SpawnPlayer(player.transform.position);
     }
 
     /// <summary>Destroys every scene object and forgets the world.</summary>

@@ -47,7 +47,7 @@ public class CookingTests : OrderTest
         GameHost.Run(5f);
         Assert.Equal(0, Count(chest.GetInventory(), "QueensJam"));
         Player.transform.position = Vector3.up * 32f;
-        Put(chest.GetInventory(), "Stone", 300);
+        Put(chest.GetInventory(), "Stone", 6 * Item("Stone").m_itemData.m_shared.m_maxStackSize);
         GameHost.Run(5f);
         Assert.Equal((0, 3, 3), (Count(chest.GetInventory(), "QueensJam"), Count(chest.GetInventory(), "Raspberry"), Count(chest.GetInventory(), "Blueberries")));
         Assert.EndsWith("· Waiting for output space", Hover(cauldron));

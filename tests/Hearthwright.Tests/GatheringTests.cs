@@ -138,4 +138,13 @@ public class GatheringTests : HearthwrightTest
         Assert.Same(Item("Iron").m_itemData.GetIcon(), Record(Blacksmithing).m_info.m_icon);
         Assert.Equal(1f, Record(Blacksmithing).m_level);
     }
+
+    [Fact]
+    public void TheFirstWorldLoadedAfterThePluginStartsWithTheFloorAndTheIcons()
+    {
+        Load();
+        Player me = GameHost.LoadWorld();
+        Assert.Equal(1f, me.GetSkills().GetSkill(Skill(Blacksmithing)).m_level);
+        Assert.Same(Item("Honey").m_itemData.GetIcon(), me.GetSkills().GetSkill(Skill(Processing)).m_info.m_icon);
+    }
 }

@@ -6,6 +6,15 @@ using Xunit;
 public class ConsoleTests : UnshamedTest
 {
     [Fact]
+    public void TheHostLoadsThePluginBeforeTheFirstWorldSoTheCommandIsThereAtOnce()
+    {
+        Configure();
+        System.Console.SetIn(new StringReader("unshamed\nquit\n"));
+        Host.Program.Main(new[] { "--dir", Folder, typeof(Unshamed.UnshamedPlugin).Assembly.Location });
+        Assert.Contains("\nEligible for achievements: True\n", Out.ToString());
+    }
+
+    [Fact]
     public void StatusShowsEligibilityTheCountAndWhatIsWaiting()
     {
         Load();

@@ -25,12 +25,20 @@ public abstract class UnshamedTest : HostTest
     /// <summary>Starts the plugin with the given config lines ("Section|Key = Value") in its file.</summary>
     protected void Load(params string[] config)
     {
+        Configure(config);
+        Plugin = GameHost.Load(typeof(UnshamedPlugin).Assembly).Single();
+        GameHost.Type("reload");
+    }
+
+    /// <summary>Writes the config lines and starts the plugin's statics over, as in a fresh game process.</summary>
+    protected void Configure(params string[] config)
+    {
         File.WriteAllLines(ConfigPath, config.SelectMany(c => new[] { "[" + c.Split('|')[0] + "]", c.Split('|')[1] }));
         foreach (var field in AccessTools.TypeByName("Unshamed.AutoRetro").GetFields(AccessTools.all).Where(f => f.IsStatic))
             field.SetValue(null, field.FieldType.IsValueType ? System.Activator.CreateInstance(field.FieldType) : null);
         AccessTools.Field(typeof(UnshamedPlugin), "ConfigFileFullPath").SetValue(null, ConfigPath);
-        Plugin = GameHost.Load(typeof(UnshamedPlugin).Assembly).Single();
-        GameHost.Type("reload");
+        AccessTools.Field(AccessTools.TypeByName("Unshamed.Commands"), "_registered").SetValue(null, false);
+        Terminal.commands.Remove("unshamed");
     }
 
     protected void Set(string section, string key, UnshamedPlugin.Toggle value) =>
