@@ -126,7 +126,7 @@ namespace Host
                     .OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault() : null;
                 player.m_hovering = target;
                 if (target == null) { args.Context.AddString("Looking at nothing"); return; }
-                string text = target.GetComponent<TeleportWorld>()?.GetHoverText() ?? target.GetComponent<Teleport>()?.GetHoverText()
+                string text = target.GetComponent<TeleportWorld>()?.GetHoverText()
                     ?? target.GetComponentInParent<Hoverable>()?.GetHoverText() ?? target.name;
                 args.Context.AddString("Looking at " + text);
             });
@@ -209,6 +209,19 @@ namespace Host
             {
                 ZNet.instance.AddPeer(ZNet.instance.GetPeerIds().Max() + 1, args.Length > 1 ? args[1] : "Friend");
                 args.Context.AddString($"{ZNet.instance.GetNrOfPlayers()} players in the world");
+            });
+            new Terminal.ConsoleCommand("play", "[name] - another player joins beside you; you play as them from then on", args =>
+            {
+                Player me = Player.m_localPlayer;
+                long uid = ZNet.instance.GetPeerIds().Max() + 1;
+                string name = args.Length > 1 ? args[1] : "Friend";
+                ZNet.ActAs(uid);
+                Player other = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), me.transform.position + me.transform.right * 2f, me.transform.rotation).GetComponent<Player>();
+                other.m_playerName = name;
+                other.m_playerID = uid * 1000 + 1;
+                other.SetLocalPlayer();
+                ZNet.instance.AddPeer(uid, name, other.GetZDOID());
+                args.Context.AddString("Playing as " + name);
             });
             new Terminal.ConsoleCommand("explored", "[x z] - whether the map shows the point (default: where the player stands) explored by the player, and by others", args =>
             {

@@ -6,7 +6,7 @@ namespace LeashMe;
 
 /// <summary>
 /// A built hitching post. Tied animals store its id, which its ZDO keeps. Its strength holds
-/// animals of up to as many stars, and it has room for a few of them.
+/// animals whose level (their stars plus one) is no higher than it, and it has room for a few of them.
 /// </summary>
 internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
 {
@@ -31,7 +31,7 @@ internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         if (m_nview.IsValid() && m_nview.IsOwner() && Id == 0L)
-            m_nview.GetZDO().Set(IdKey, System.Random.Shared.NextInt64(1L, long.MaxValue));
+            m_nview.GetZDO().Set(IdKey, (long)Random.Range(1, int.MaxValue));
         s_posts.Add(this);
     }
 

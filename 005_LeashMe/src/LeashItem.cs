@@ -5,8 +5,8 @@ using Jotunn.Managers;
 namespace LeashMe;
 
 /// <summary>
-/// The leash, held in the off-hand. Its quality is its strength: it leads animals of up to as many
-/// stars as its level. Others see that a player holds it by the left item in the player's ZDO.
+/// The leash, held in the off-hand. Its quality is its strength: it leads animals whose level (their
+/// stars plus one) is no higher than its quality. Others see that a player holds it by the left item in the player's ZDO.
 /// </summary>
 internal static class LeashItem
 {

@@ -62,15 +62,16 @@ internal static class LeashPatches
             var link = __instance.GetComponent<LeashLink>();
             var player = user as Player;
             var leash = player ? LeashItem.GetHeld(player) : null;
-            // without the leash in hand, using the animal does what it always does
+            // without the leash in hand, using the animal does what it always does, unless it is
+            // bound (led or tied): then a player's command to it is refused
             if (hold || !link || leash == null || player != Player.m_localPlayer)
-                return true;
+                return hold || !link || !LeashLink.IsBound(__instance.m_nview);
             if (LeashLink.GetHolder(__instance) == player.GetZDOID())
                 link.RequestRelease();
             else if (LeashLink.CanLeash(__instance, player))
                 TryLeash(link, player, leash, LocalLeash.Count);
             else
-                return true;
+                return !LeashLink.IsBound(__instance.m_nview);
             __result = true;
             return false;
         }

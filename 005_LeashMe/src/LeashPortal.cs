@@ -5,8 +5,9 @@ namespace LeashMe;
 
 /// <summary>
 /// Leashed animals go through a portal with their holder: they are moved to where the holder lands.
-/// A portal whose opening is lower than one of them is refused. While the holder lands, the leash
-/// does not break for distance.
+/// A portal whose opening is lower than one of them is refused. Through a dungeon door, which moves
+/// the holder without a distant teleport, they are placed in front of where the holder lands. While
+/// the holder lands, the leash does not break for distance.
 /// </summary>
 internal static class LeashPortal
 {
@@ -45,6 +46,20 @@ internal static class LeashPortal
             s_landingUntil = Time.time + LandingSeconds;
             foreach (var link in LocalLeash.Links)
                 link.MoveTo(player.m_teleportTargetPos, player.m_teleportTargetRot, true);
+        }
+    }
+
+    [HarmonyPatch(typeof(Teleport), nameof(Teleport.Interact))]
+    private static class ThroughDoor
+    {
+        private static void Postfix(Humanoid character)
+        {
+            if (character is not Player player || player != Player.m_localPlayer || !player.IsTeleporting())
+                return;
+            s_lander = player;
+            s_landingUntil = Time.time + LandingSeconds;
+            foreach (var link in LocalLeash.Links)
+                link.PlaceAt(player.m_teleportTargetPos, player.m_teleportTargetRot);
         }
     }
 }

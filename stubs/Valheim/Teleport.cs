@@ -56,13 +56,14 @@ public class TeleportWorld : MonoBehaviour
 
 public class TeleportWorldTrigger : MonoBehaviour { }
 
-public class Teleport : MonoBehaviour
+public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
     public string m_hoverText = "$location_enter";
     public GameObject m_targetPoint;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_hoverText;
+    public string GetHoverName() => "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -70,4 +71,6 @@ public class Teleport : MonoBehaviour
         if (hold || m_targetPoint == null || !(character is Player player)) return false;
         return player.TeleportTo(m_targetPoint.transform.position, m_targetPoint.transform.rotation, false);
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

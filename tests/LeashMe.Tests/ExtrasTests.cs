@@ -34,6 +34,22 @@ public class ExtrasTests : LeashTest
     }
 
     [Fact]
+    public void ALeashedAnimalComesThroughADungeonDoorWithItsHolderStillLeashed()
+    {
+        Teleport door = Spawn("dungeon_entrance", new Vector3(0f, 32f, -2f)).GetComponent<Teleport>();
+        HoldLeash();
+        Tameable wolf = Animal("Wolf");
+        Use(wolf);
+        Frame.Step();
+
+        Assert.True(Use(door));
+        GameHost.Run(4f);
+        Assert.True(Player.InInterior());
+        Assert.InRange(Distance(wolf, Player), 0f, 3.5f);
+        Assert.Equal(Player.GetZDOID(), Holder(wolf));
+    }
+
+    [Fact]
     public void APackSaddleUsedOnATamedLoxGivesItACrateThatOnlyTheSaddlerOpens()
     {
         Tameable wolf = Animal("Wolf"), lox = Animal("Lox", 6f);

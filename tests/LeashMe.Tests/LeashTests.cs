@@ -33,6 +33,20 @@ public class LeashTests : LeashTest
     }
 
     [Fact]
+    public void AnotherPlayersCommandToALeashedAnimalIsRefused()
+    {
+        Tameable wolf = Animal("Wolf");
+        HoldLeash();
+        Use(wolf);
+        Player friend = Join(2, "Friend");
+        PlayAs(friend);
+
+        Assert.False(Use(wolf, player: friend));
+        Assert.Equal(Player.GetPlayerName(), wolf.m_nview.GetZDO().GetString(ZDOVars.s_follow));
+        Assert.Equal(Player.GetZDOID(), Holder(wolf));
+    }
+
+    [Fact]
     public void TheLeashBreaksPast18MetresAndALoxsPast30()
     {
         HoldLeash();
