@@ -181,7 +181,6 @@ namespace TeleportBoats
         private void Awake()
         {
             Log = TeleportBoatsLogger;
-            FindIncompatibleMods();
             BindConfiguration();
 
             _serverYamlPath = Path.Combine(Paths.ConfigPath, ModGuid + ".server.yml");
@@ -207,6 +206,8 @@ namespace TeleportBoats
 
         private void Start()
         {
+            // Once every plugin is loaded, so that those loaded after this one are seen too.
+            FindIncompatibleMods();
             if (IsBlocked)
             {
                 return;

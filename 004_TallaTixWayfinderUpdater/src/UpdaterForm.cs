@@ -188,7 +188,7 @@ namespace TallaTix.WayfinderUpdater {
                 // critical switch and the logger as callbacks, and returns null when no backup was
                 // made.
                 Dictionary<string,byte[]> files=await Task.Run(()=>UpdaterCore.ReadPackage(package,manifest),token); Log("Download size and SHA-256 verified. Waiting for a closed game before installation."); string backup=await Task.Run(()=>UpdaterCore.Install(profile,files,manifest,()=>WaitForClosed(token),SetCritical,Log,Directory.Move),token); if(backup!=null) Log("Previous Wayfinder files backed up to: "+backup);
-            } catch(OperationCanceledException) { Log("Update cancelled. The updater did not replace your running game's files."); } catch(Exception ex) { Log("Update could not complete: " + ex.GetBaseException().Message + " Your backup, if created, is kept in the profile's WayfinderUpdaterBackups folder."); }
+            } catch(OperationCanceledException) when(token.IsCancellationRequested) { Log("Update cancelled. The updater did not replace your running game's files."); } catch(Exception ex) { Log("Update could not complete: " + ex.GetBaseException().Message + " Your backup, if created, is kept in the profile's WayfinderUpdaterBackups folder."); }
             finally { critical=false; busy=false; cancel.Enabled=false; profiles.Enabled=setup.Enabled=update.Enabled=browse.Enabled=true; cancellation.Dispose(); cancellation=null; }
         }
     }

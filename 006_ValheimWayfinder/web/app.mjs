@@ -214,6 +214,7 @@ document.forms.pinForm.onsubmit = event => {
   run(async () => {
     const pins = event.target.pins.value.split('\n').filter(line => line.trim()).map(line => {
       const [name, type, x, z] = line.split(';').map(part => part.trim());
+      if (![x, z].every(v => v && Number.isFinite(Number(v)))) throw new Error(`Pin line "${line.trim()}": x and z must be numbers.`);
       return { name, type, position: [Number(x), Number(z)], isChecked: false };
     });
     const job = await importPins(pins);

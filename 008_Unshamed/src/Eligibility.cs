@@ -45,7 +45,7 @@ internal static class Eligibility
     string list = string.Join(", ", flags);
     return UnshamedPlugin.On(UnshamedPlugin.IgnoreCheatFlags)
       ? $"Vanilla would refuse ({list}), Unshamed ignores that."
-      : $"Vanilla refuses: {list}. Ignore Cheat Flags is off.";
+      : $"Vanilla refuses: {list}. {(UnshamedPlugin.Enabled.Value == UnshamedPlugin.Toggle.On ? "Ignore Cheat Flags" : "Enabled")} is off.";
   }
 
   /// <summary>

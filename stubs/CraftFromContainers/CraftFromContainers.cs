@@ -1,6 +1,7 @@
 // Stand-in for the CraftFromContainers mod: a recipe's requirements count the items in containers
 // within 10 m of the player besides the player's own, for whether it can be made and for the
-// "have/need" under each requirement.
+// "have/need" under each requirement; what the player's own inventory lacks when it is made is
+// taken from those containers.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -18,8 +19,29 @@ namespace CraftFromContainers
         private void Awake() => new Harmony(Info.Metadata.GUID).PatchAll(typeof(BepInExPlugin).Assembly);
 
         /// <summary>The player's items of that name and those in containers near them.</summary>
-        public static int Have(Player player, string name) => player.GetInventory().CountItems(name) +
-            Object.FindObjectsOfType<Container>().Where(c => Vector3.Distance(c.transform.position, player.transform.position) <= Range).Sum(c => c.GetInventory().CountItems(name));
+        public static int Have(Player player, string name) => player.GetInventory().CountItems(name) + Near(player).Sum(c => c.GetInventory().CountItems(name));
+
+        private static IEnumerable<Container> Near(Player player) =>
+            Object.FindObjectsOfType<Container>().Where(c => Vector3.Distance(c.transform.position, player.transform.position) <= Range);
+
+        [HarmonyPatch(typeof(Player), nameof(Player.ConsumeResources))]
+        public static class ConsumeResources_Patch
+        {
+            public static void Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int multiplier)
+            {
+                foreach (Piece.Requirement r in requirements.Where(r => r.m_resItem))
+                {
+                    string name = r.m_resItem.m_itemData.m_shared.m_name;
+                    int missing = r.GetAmount(qualityLevel) * multiplier - __instance.GetInventory().CountItems(name);
+                    foreach (Container container in Near(__instance).TakeWhile(_ => missing > 0))
+                    {
+                        int take = Mathf.Min(missing, container.GetInventory().CountItems(name));
+                        container.GetInventory().RemoveItem(name, take);
+                        missing -= take;
+                    }
+                }
+            }
+        }
 
         [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirementItems))]
         public static class HaveRequirementItems_Patch

@@ -372,7 +372,7 @@ public class Ship : MonoBehaviour
     public float m_rudderSpeed = 0.5f;
     public float m_sailSize = 1f;
     public ShipControlls m_shipControlls;
-    public readonly List<Player> m_players = new List<Player>();
+    public List<Player> m_players = new List<Player>();
     public ZNetView m_nview;
     public Rigidbody m_body;
 

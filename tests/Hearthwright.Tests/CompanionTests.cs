@@ -38,7 +38,7 @@ public class CompanionTests : HearthwrightTest
         Assert.True(penned.IsHungry());
         Assert.Equal(5, Count(store.GetInventory(), "Carrot"));
 
-        Chest(new Vector3(0f, 32f, 5f), "Wood", 8);
+        Container wood = Chest(new Vector3(0f, 32f, 5f), "Wood", 8);
         Recipe arrows = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_ArrowWood");
         Assert.True(Player.HaveRequirements(arrows, false, 1));
         var bench = Build<CraftingStation>("piece_workbench", new Vector3(0f, 32f, 2f));
@@ -50,5 +50,8 @@ public class CompanionTests : HearthwrightTest
         GameHost.Run(2f);
         Assert.False(penned.IsHungry());
         Assert.Equal(4, Count(store.GetInventory(), "Carrot"));
+        GameHost.Type("craft ArrowWood");
+        GameHost.Run(3f);
+        Assert.Equal((0, 20), (Count(wood.GetInventory(), "Wood"), Count(Player.GetInventory(), "ArrowWood")));
     }
 }

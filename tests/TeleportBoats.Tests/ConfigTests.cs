@@ -236,8 +236,8 @@ public class ConfigTests : BoatTest
     [Fact]
     public void ALoadedTeleportEverythingIsWarnedAbout()
     {
-        GameHost.Load(typeof(TeleportEverythingStandIn).Assembly);
-        var plugin = Load();
+        var plugin = GameHost.Load(typeof(TeleportEverythingStandIn).Assembly, typeof(TeleportBoatsPlugin).Assembly).OfType<TeleportBoatsPlugin>().Single();
+        Frame.Step();
         Assert.Contains("Incompatible mod detected: Teleport Everything (2.1.0), GUID: com.kpro.TeleportEverything.", Log);
         CompatibilityWarning warning = Ui(plugin, "Read", "Player").View.CompatibilityWarnings.Single();
         Assert.Equal(("Teleport Everything", "2.1.0"), (warning.ModName, warning.DetectedVersion));

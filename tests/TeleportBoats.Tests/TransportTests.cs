@@ -109,6 +109,7 @@ public class TransportTests : BoatTest
     {
         Load();
         var (boat, _) = PortalScene();
+        Spawn("Karve", Home + new Vector3(30f, 0f, 20f));
         PressHotkey();
         Player stowaway = Spawn("Player", boat.transform.position + Vector3.up).GetComponent<Player>();
         GameHost.Run(2f);

@@ -34,6 +34,7 @@ public class CoreTests : UnshamedTest
         ZNet.instance.GetWorld().m_cheated = true;
         Game.instance.IncrementPlayerStat(PlayerStatType.Deaths);
         Assert.False(A("FirstDeath").m_unlocked);
+        Assert.Contains("   Vanilla refuses: the game is modded, the world is marked cheated. Enabled is off.", Type("unshamed status"));
     }
 
     [Fact]
