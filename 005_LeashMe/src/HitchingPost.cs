@@ -6,7 +6,8 @@ namespace LeashMe;
 
 /// <summary>
 /// A built hitching post. Tied animals store its id, which its ZDO keeps. Its strength holds
-/// animals whose level (their stars plus one) is no higher than it, and it has room for a few of them.
+/// animals whose level (their stars plus one) is no higher than it, and it has room for a few of
+/// them.
 /// </summary>
 internal class HitchingPost : MonoBehaviour, Hoverable, Interactable
 {

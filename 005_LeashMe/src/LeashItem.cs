@@ -6,7 +6,8 @@ namespace LeashMe;
 
 /// <summary>
 /// The leash, held in the off-hand. Its quality is its strength: it leads animals whose level (their
-/// stars plus one) is no higher than its quality. Others see that a player holds it by the left item in the player's ZDO.
+/// stars plus one) is no higher than its quality. Others see that a player holds it by the left
+/// item in the player's ZDO.
 /// </summary>
 internal static class LeashItem
 {
