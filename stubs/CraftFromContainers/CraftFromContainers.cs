@@ -33,8 +33,9 @@ namespace CraftFromContainers
                 {
                     string name = r.m_resItem.m_itemData.m_shared.m_name;
                     int missing = r.GetAmount(qualityLevel) * multiplier - __instance.GetInventory().CountItems(name);
-                    foreach (Container container in Near(__instance).TakeWhile(_ => missing > 0))
+                    foreach (Container container in Near(__instance))
                     {
+                        if (missing <= 0) break;
                         int take = Mathf.Min(missing, container.GetInventory().CountItems(name));
                         container.GetInventory().RemoveItem(name, take);
                         missing -= take;
