@@ -9,12 +9,16 @@ using Xunit;
 public abstract class HostTest : IDisposable
 {
     protected readonly string Folder = Path.Combine(Path.GetTempPath(), "host-test-" + Guid.NewGuid().ToString("N"));
-    protected readonly Player Player;
+    protected Player Player;
 
-    protected HostTest()
+    protected HostTest() : this(loadWorld: true) { }
+
+    /// <summary>Without loadWorld only the folders are laid out: the test loads its plugins, then the world, as the game does.</summary>
+    protected HostTest(bool loadWorld)
     {
         UnityEngine.Application.isBatchMode = false;
-        Player = GameHost.Start(Folder);
+        GameHost.Prepare(Folder);
+        if (loadWorld) Player = GameHost.LoadWorld();
     }
 
     protected string ConfigFile(string guid) => Path.Combine(BepInEx.Paths.ConfigPath, guid + ".cfg");

@@ -1,10 +1,12 @@
 // Stand-in for the ServerSync library: a ConfigSync names a mod's synced settings and values. The
 // server (or a game with no session) is the source of truth: each change of a synced value is sent
-// to every peer as the routed RPC "<name> ConfigSync" (identifier, text). A client takes the
-// values it receives; while the locking entry is on, its synced settings keep the server's values.
+// to every peer as the routed RPC "<name> ConfigSync" (identifier, text), which every ConfigSync
+// registers when a session starts. A client takes the values it receives; while the locking entry
+// is on, its synced settings keep the server's values.
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace ServerSync
 {
@@ -78,8 +80,15 @@ namespace ServerSync
         private readonly Dictionary<string, string> m_serverValues = new Dictionary<string, string>();
         private OwnConfigEntryBase m_lockingEntry;
         private ZRoutedRpc m_registeredOn;
+        private static readonly List<ConfigSync> s_all = new List<ConfigSync>();
+        private static Harmony s_harmony;
 
-        public ConfigSync(string name) { Name = name; }
+        public ConfigSync(string name)
+        {
+            Name = name;
+            s_all.Add(this);
+            if (s_harmony == null) (s_harmony = new Harmony("ServerSync")).CreateClassProcessor(typeof(RegisterOnSessionStart)).Patch();
+        }
 
         public string Name { get; }
         public string DisplayName { get; set; }
@@ -129,6 +138,12 @@ namespace ServerSync
             if (ZRoutedRpc.instance == null || ZRoutedRpc.instance == m_registeredOn) return;
             m_registeredOn = ZRoutedRpc.instance;
             m_registeredOn.Register<string, string>(Name + " ConfigSync", Receive);
+        }
+
+        [HarmonyPatch(typeof(ZNet), "Awake")]
+        private static class RegisterOnSessionStart
+        {
+            private static void Postfix() => s_all.ForEach(sync => sync.Register());
         }
 
         private void Receive(long sender, string identifier, string text)

@@ -14,6 +14,7 @@ namespace UnityEngine
         private static int s_nextId;
         private int m_instanceId = ++s_nextId;
         internal bool m_destroyed;
+        private bool m_keptOnLoad;
 
         private string m_name = "";
         public virtual string name { get => m_name; set => m_name = value; }
@@ -56,7 +57,10 @@ namespace UnityEngine
             }
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target) => (target is Component c ? c.gameObject : target).m_keptOnLoad = true;
+
+        /// <summary>Whether a scene load spares the object (marked by DontDestroyOnLoad).</summary>
+        public static bool IsKeptOnLoad(Object obj) => obj && obj.m_keptOnLoad;
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, null, null, parent);

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -270,6 +271,7 @@ public partial class ZNet : MonoBehaviour
         public long m_userID;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { instance = this; }
 
     public static long GetUID() => s_uid;

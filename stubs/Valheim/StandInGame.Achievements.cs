@@ -60,6 +60,8 @@ public static partial class StandInGame
         ["achievements_temporarily_cheated"] = "You are carrying a cheated item. Achievements are disabled while you carry it.",
         ["achievements_picked_up_cheated_item"] = "You picked up a cheated item. Achievements are disabled.",
         ["achievements_dropped_cheated_item"] = "No cheated items left. Achievements are enabled again.",
+        ["skill_axes"] = "Axes", ["skill_pickaxes"] = "Pickaxes", ["skill_woodcutting"] = "Wood Cutting",
+        ["skill_cooking"] = "Cooking", ["skill_farming"] = "Farming", ["msg_skillup"] = "Skill improved",
     };
 
     private static RectTransform Ui(string name, Transform parent, params Type[] components)

@@ -44,11 +44,11 @@ public static partial class StandInGame
         return Game.instance.SpawnPlayer(player.transform.position);
     }
 
-    /// <summary>Destroys every scene object and forgets the world.</summary>
+    /// <summary>Destroys every scene object but those kept on load, and forgets the world.</summary>
     public static void Shutdown()
     {
         foreach (GameObject go in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.gameObject)
-                     .Concat(s_prefabRoot ? new[] { s_prefabRoot } : Array.Empty<GameObject>()).Where(g => g.transform.parent == null && g.name != "BepInEx_Manager").ToList())
+                     .Concat(s_prefabRoot ? new[] { s_prefabRoot } : Array.Empty<GameObject>()).Where(g => g.transform.parent == null && !UnityEngine.Object.IsKeptOnLoad(g)).ToList())
             UnityEngine.Object.Destroy(go);
         Player.m_localPlayer = null;
         ZDOMan.instance = null;

@@ -1,10 +1,11 @@
-// What 003's tests share: the plugin loaded as the host loads it, the log it writes, its files, a
-// stand-in world with a lake, a Karve, two linked portals and a lake at the far portal, and the
-// hotkey pressed as a player presses it.
+// What 003's tests share: the plugin loaded as the host loads it, before the world, the log it
+// writes, its files, a stand-in world with a lake, a Karve, two linked portals and a lake at the far
+// portal, and the hotkey pressed as a player presses it.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using BepInEx;
 using Host;
@@ -17,7 +18,7 @@ public abstract class BoatTest : HostTest
     private readonly TextWriter _console = System.Console.Out;
     private readonly StringWriter _log = new StringWriter();
 
-    protected BoatTest()
+    protected BoatTest() : base(loadWorld: false)
     {
         System.Console.SetOut(_log);
     }
@@ -27,7 +28,13 @@ public abstract class BoatTest : HostTest
     protected static string PlayerYaml => Path.Combine(Paths.ConfigPath, "branomex.TeleportBoats.yml");
     protected string Cfg => ConfigFile("branomex.TeleportBoats");
 
-    protected TeleportBoatsPlugin Load() => (TeleportBoatsPlugin)GameHost.Load(typeof(TeleportBoatsPlugin).Assembly).Single();
+    /// <summary>Loads the plugin, with the other mods given, then the world.</summary>
+    protected TeleportBoatsPlugin Load(params Assembly[] others)
+    {
+        var plugin = GameHost.Load(others.Append(typeof(TeleportBoatsPlugin).Assembly).ToArray()).OfType<TeleportBoatsPlugin>().Single();
+        Player = GameHost.LoadWorld();
+        return plugin;
+    }
 
     /// <summary>Runs frames until done holds, or five seconds of real time pass (file events arrive in real time).</summary>
     protected static bool Until(Func<bool> done)

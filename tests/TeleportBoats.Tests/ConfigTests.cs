@@ -236,7 +236,7 @@ public class ConfigTests : BoatTest
     [Fact]
     public void ALoadedTeleportEverythingIsWarnedAbout()
     {
-        var plugin = GameHost.Load(typeof(TeleportEverythingStandIn).Assembly, typeof(TeleportBoatsPlugin).Assembly).OfType<TeleportBoatsPlugin>().Single();
+        var plugin = Load(typeof(TeleportEverythingStandIn).Assembly);
         Frame.Step();
         Assert.Contains("Incompatible mod detected: Teleport Everything (2.1.0), GUID: com.kpro.TeleportEverything.", Log);
         CompatibilityWarning warning = Ui(plugin, "Read", "Player").View.CompatibilityWarnings.Single();

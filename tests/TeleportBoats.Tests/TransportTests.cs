@@ -52,8 +52,7 @@ public class TransportTests : BoatTest
     [Fact]
     public void WithTargetPortalLoadedItsPickerOpensAndTheBoatFollowsThePlayersChoice()
     {
-        GameHost.Load(typeof(TargetPortal.Map).Assembly);
-        Load();
+        Load(typeof(TargetPortal.Map).Assembly);
         var (boat, portal) = PortalScene();
         TeleportWorld north = Spawn("portal_wood", Far + new Vector3(200f, 0f, 0f)).GetComponent<TeleportWorld>();
         north.SetText("north");
