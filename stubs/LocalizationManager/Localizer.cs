@@ -14,7 +14,8 @@ namespace LocalizationManager
     public static class Localizer
     {
         private static readonly Dictionary<string, string> s_words = new Dictionary<string, string>();
-        private static Harmony s_harmony;
+
+        static Localizer() => new Harmony("LocalizationManager").CreateClassProcessor(typeof(LoadWithLanguage)).Patch();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Load() => Load(Assembly.GetCallingAssembly());
@@ -26,7 +27,6 @@ namespace LocalizationManager
             using var reader = new StreamReader(plugin.GetManifestResourceStream(resource));
             var words = new DeserializerBuilder().Build().Deserialize<Dictionary<string, string>>(reader.ReadToEnd());
             foreach (var pair in words ?? new Dictionary<string, string>()) s_words[pair.Key] = pair.Value;
-            if (s_harmony == null) (s_harmony = new Harmony("LocalizationManager")).CreateClassProcessor(typeof(LoadWithLanguage)).Patch();
             AddWords(Localization.instance);
         }
 

@@ -81,13 +81,13 @@ namespace ServerSync
         private OwnConfigEntryBase m_lockingEntry;
         private ZRoutedRpc m_registeredOn;
         private static readonly List<ConfigSync> s_all = new List<ConfigSync>();
-        private static Harmony s_harmony;
+
+        static ConfigSync() => new Harmony("ServerSync").CreateClassProcessor(typeof(RegisterOnSessionStart)).Patch();
 
         public ConfigSync(string name)
         {
             Name = name;
             s_all.Add(this);
-            if (s_harmony == null) (s_harmony = new Harmony("ServerSync")).CreateClassProcessor(typeof(RegisterOnSessionStart)).Patch();
         }
 
         public string Name { get; }
