@@ -180,7 +180,7 @@ namespace TallaTix.WayfinderUpdater
             // back. If a plugin DLL already exists, the install had finished and only the record
             // is stale.
             if (!Directory.Exists(plugin) && Directory.Exists(backup)) { Directory.Move(backup, plugin); log("Recovered the previous Wayfinder installation after an interrupted update."); }
-            else if (!File.Exists(Path.Combine(plugin, "ValheimWayfinder.dll"))) throw new InvalidDataException("An interrupted update needs attention. Your previous files are in " + backup);
+            else if ((Directory.Exists(plugin) || Directory.Exists(backup)) && !File.Exists(Path.Combine(plugin, "ValheimWayfinder.dll"))) throw new InvalidDataException("An interrupted update needs attention. Your previous files are in " + backup);
             File.Delete(recovery);
         }
 

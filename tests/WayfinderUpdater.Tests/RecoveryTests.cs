@@ -48,6 +48,19 @@ public sealed class RecoveryTests : UpdaterTest
     }
 
     [Fact]
+    public void AFirstInstallInterruptedBeforePublishingLeavesNoRecordThatBlocksTheNext()
+    {
+        Machine.Profile(profile);
+        string backup = Path.Combine(profile, "WayfinderUpdaterBackups", "20250101-000000-interrupted");
+        Directory.CreateDirectory(Path.Combine(profile, "WayfinderUpdaterStaging"));
+        File.WriteAllText(Path.Combine(profile, "WayfinderUpdaterStaging", "pending.json"), "{\"plugin\":\"" + plugin + "\",\"backup\":\"" + backup + "\"}");
+
+        Assert.Null(Install());
+        Assert.Equal("1.8.21", Machine.PluginVersion(profile));
+        Assert.False(File.Exists(Path.Combine(profile, "WayfinderUpdaterStaging", "pending.json")));
+    }
+
+    [Fact]
     public void AFailedInstallRestoresTheBackup()
     {
         Machine.Profile(profile, "1.8.20");
