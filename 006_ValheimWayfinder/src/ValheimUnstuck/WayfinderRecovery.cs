@@ -282,9 +282,10 @@ internal sealed class RecoveryMenu : MonoBehaviour
 
             RecoveryResult result = null;
             Exception failed = null;
+            bool teleporting = false;
             try
             {
-                bool teleporting = Is(now, "IsTeleporting");
+                teleporting = Is(now, "IsTeleporting");
                 bool repairable = false;
                 if (teleporting)
                 {
@@ -367,7 +368,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
                 break;
             }
             if (started) break;
-            if (result != null && !result.Success)
+            if (result != null && !result.Success && !(teleporting && result.AlreadyClear))
             {
                 failure = result.Message;
                 // Clear where the player stands, so only the leftover overlay needs releasing.
