@@ -114,15 +114,15 @@ public class GameTests : BridgeTest
         Play(1f);
         string Watch(string id, string kind, string pattern = "*") =>
             $"{{\"id\":\"{id}\",\"name\":\"{id}\",\"kind\":\"{kind}\",\"pattern\":\"{pattern}\",\"anchor\":\"player\",\"enabled\":true,\"minStars\":0,\"radius\":200,\"cooldown\":600,\"x\":0,\"z\":0,\"threshold\":0.25}}";
-        string watches = string.Join(",", Watch("Greys", "creature", "Grey*"), Watch("Damaged", "baseDamage"), Watch("Low fire", "fuelLow"), Watch("Lost portal", "portalDisconnected"), Watch("Copper", "resourcePresent", "Copper*"));
+        string watches = string.Join(",", Watch("Greys", "creature", "Grey*"), Watch("Ending in g", "creature", "*g"), Watch("Damaged", "baseDamage"), Watch("Low fire", "fuelLow"), Watch("Lost portal", "portalDisconnected"), Watch("Copper", "resourcePresent", "Copper*"));
         Finish("/api/visibility/jobs", Post("/api/visibility/command", $"{{{Identity()},\"action\":\"saveWatches\",\"watches\":[{watches}]}}"));
         Spawn("Greyling", new Vector3(30f, 32f, 0f));
         Build("piece_workbench", new Vector3(-10f, 32f, 0f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 20f);
         Build("fire_pit", new Vector3(-10f, 32f, 5f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 1f);
         Build("portal_wood", new Vector3(-10f, 32f, 10f));
         Spawn("MineRock_Copper", new Vector3(40f, 32f, 40f));
-        Assert.True(PlayUntil(() => Events().Length == 5, 40f));
-        Assert.Equal(new[] { "Copper · Copper deposit", "Damaged · Workbench", "Greys · Greyling", "Lost portal · [piece_portal]", "Low fire · fire pit" },
+        Assert.True(PlayUntil(() => Events().Length == 6, 40f));
+        Assert.Equal(new[] { "Copper · Copper deposit", "Damaged · Workbench", "Ending in g · Greyling", "Greys · Greyling", "Lost portal · [piece_portal]", "Low fire · fire pit" },
             Events().Select(e => e.GetProperty("title").GetString()).OrderBy(t => t));
         Assert.All(Events(), e => Assert.Equal("watch", e.GetProperty("kind").GetString()));
     }

@@ -516,12 +516,14 @@ namespace ValheimWayfinder
             int start = 0;
             for (int i = 0; i < parts.Length; i++)
             {
-                int found = value.IndexOf(parts[i], start, StringComparison.OrdinalIgnoreCase);
+                int found = i > 0 && i == parts.Length - 1 && parts[i].Length > 0
+                    ? value.LastIndexOf(parts[i], StringComparison.OrdinalIgnoreCase)
+                    : value.IndexOf(parts[i], start, StringComparison.OrdinalIgnoreCase);
                 // The first part must be a prefix unless the pattern starts with '*'. The last
                 // part must end the value unless the pattern ends with '*'. Comparison ignores
                 // case. Example: "gr*ling" matches "Greyling" because "gr" is at 0 and "ling" ends
                 // at 8.
-                if (found < 0 || (i == 0 && parts[i].Length > 0 && found != 0)) return false;
+                if (found < start || (i == 0 && parts[i].Length > 0 && found != 0)) return false;
                 start = found + parts[i].Length;
             }
             return parts[parts.Length - 1].Length == 0 || start == value.Length;
