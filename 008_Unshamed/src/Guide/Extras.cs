@@ -265,8 +265,8 @@ namespace Unshamed.Guide
             sb.AppendLine(Fmt.Heading("Right now", rich));
             sb.AppendLine(Dir("North", p.z));
             sb.AppendLine(Dir("South", -p.z));
-            sb.AppendLine(Dir("East", -p.x));
-            sb.AppendLine(Dir("West", p.x));
+            sb.AppendLine(Dir("East", p.x));
+            sb.AppendLine(Dir("West", -p.x));
             // IsCleanNoMap is read twice, once for the wording and once for the color.
             if (noMap)
                 sb.AppendLine(Pair("No Map on this world",
