@@ -94,12 +94,12 @@ internal static class AutoRetro
 
     _announced = true;
 
-    int backlog = StatSync.All().Count(a => a.m_unlocked);
+    int unlocked = StatSync.All().Count(a => a.m_unlocked);
     int total = StatSync.All().Count();
     UnshamedPlugin.UnshamedLogger.LogInfo($"Eligible for achievements: {Eligibility.CanEarn()} ({Eligibility.Describe()})");
     if (Eligibility.VanillaBypass)
       UnshamedPlugin.UnshamedLogger.LogWarning("Vanilla's cheat bypass is on for this character. Items spawned now won't be flagged.");
-    UnshamedPlugin.UnshamedLogger.LogInfo($"Achievements {backlog}/{total} unlocked.");
+    UnshamedPlugin.UnshamedLogger.LogInfo($"Achievements {unlocked}/{total} unlocked.");
 
     // The counts above are logged even for a cheated character. The preview below is only worth
     // showing when an unlock could succeed.

@@ -185,9 +185,9 @@ internal static class Commands
     var would = StatSync.Preview(profile);
     if (would.Count == 0)
     {
-      var copied = StatSync.Apply(profile, informational: true);
-      Out(args, copied.Any
-        ? $"Nothing new would unlock, though there is still {copied} to copy forward."
+      var waiting = StatSync.Apply(profile, informational: true);
+      Out(args, waiting.Any
+        ? $"Nothing new would unlock, though there is still {waiting} to copy forward."
         : "Nothing to copy forward and nothing new to unlock.");
       return;
     }

@@ -153,33 +153,33 @@ namespace Unshamed.Guide
 
         internal static string Compose(Achievement a, bool rich = true)
         {
-            string Bg(string t, string hex) => rich ? $"<color={hex}>{t}</color>" : t;
-            string Bh(string t) => rich ? $"<b>{t}</b>" : t;
+            string Colored(string t, string hex) => rich ? $"<color={hex}>{t}</color>" : t;
+            string Bold(string t) => rich ? $"<b>{t}</b>" : t;
             var b = new StringBuilder();
-            b.AppendLine(Bg(Localization.instance.Localize(a.m_description), "#FFA13C"));
+            b.AppendLine(Colored(Localization.instance.Localize(a.m_description), Fmt.Accent));
             b.AppendLine();
             b.AppendLine(Blurbs.For(a));
             b.AppendLine();
-            b.AppendLine($"{Bh("Difficulty: ")}{Requirements.DifficultyText(a)} (this world: {Requirements.CurrentDifficulty()})");
+            b.AppendLine($"{Bold("Difficulty: ")}{Requirements.DifficultyText(a)} (this world: {Requirements.CurrentDifficulty()})");
             if (a.m_isSecret)
-                b.AppendLine($"{Bh("Secret: ")}vanilla hides this one until you unlock it.");
+                b.AppendLine($"{Bold("Secret: ")}vanilla hides this one until you unlock it.");
             var (met, total) = Requirements.Count(a);
             if (a.m_unlocked)
-                b.AppendLine(Bg("Unlocked.", "#74D966"));
+                b.AppendLine(Colored("Unlocked.", "#74D966"));
             else if (a.m_lenientBuildAchievement)
             {
                 var (have, need) = Requirements.Lenient(a);
-                b.AppendLine($"{Bh("Progress: ")}lenient score {Requirements.Number(have)}, needs more than {Requirements.Number(need)}. Each row counts up to 115% of its target.");
+                b.AppendLine($"{Bold("Progress: ")}lenient score {Requirements.Number(have)}, needs more than {Requirements.Number(need)}. Each row counts up to 115% of its target.");
             }
             else if (total > 0)
-                b.AppendLine($"{Bh("Progress: ")}{met} of {total} met" + (total > 1 ? ", missing ones sort to the top of the list." : "."));
+                b.AppendLine($"{Bold("Progress: ")}{met} of {total} met" + (total > 1 ? ", missing ones sort to the top of the list." : "."));
             if (!a.m_unlocked && a.m_difficultyRequirement == DifficultyRequirement.Pure && Game.instance)
             {
                 if (StatSync.Apply(Game.instance.GetPlayerProfile(), true, new StatSync.Wanted(new[] { a })).Any)
-                    b.AppendLine().AppendLine(Bg("Some of this you already did, back when the game wasn't counting. 'unshamed retro' in the console (F5) credits it.", "#FFA13C"));
+                    b.AppendLine().AppendLine(Colored("Some of this you already did, back when the game wasn't counting. 'unshamed retro' in the console (F5) credits it.", Fmt.Accent));
             }
             if (!Achievements.CanGetAchievements(false))
-                b.AppendLine().AppendLine(Bg("This character can't earn achievements right now, so none of this will move. 'unshamed status' in the console says why.", "#FFA13C"));
+                b.AppendLine().AppendLine(Colored("This character can't earn achievements right now, so none of this will move. 'unshamed status' in the console says why.", Fmt.Accent));
             var extra = Extras.For(a, rich);
             if (extra.Length > 0)
                 b.AppendLine().AppendLine(extra);

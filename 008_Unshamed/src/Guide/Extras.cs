@@ -145,15 +145,15 @@ namespace Unshamed.Guide
             {
                 // A piece counts when its usage flags share any bit with the tag. Distinct folds
                 // pieces that localize to the same name.
-                List<string> have = pieces
+                List<string> tagged = pieces
                     .Where(p => (p.m_usage & flag) != 0)
                     .Select(p => Fmt.Loc(p.m_name, p.name))
                     .Distinct()
                     .OrderBy(n => n)
                     .ToList();
                 sb.AppendLine(Fmt.Gap(rich));
-                sb.AppendLine(Fmt.Sub(name, $"{Requirements.Number(need)} needed, {have.Count} pieces", rich));
-                sb.AppendLine(have.Count == 0 ? Fmt.Dim("  none loaded", rich) : Fmt.Columns(have, rich));
+                sb.AppendLine(Fmt.Sub(name, $"{Requirements.Number(need)} needed, {tagged.Count} pieces", rich));
+                sb.AppendLine(tagged.Count == 0 ? Fmt.Dim("  none loaded", rich) : Fmt.Columns(tagged, rich));
             }
             return sb.ToString().TrimEnd();
         }
@@ -166,15 +166,15 @@ namespace Unshamed.Guide
             {
                 // Only pickables whose harvest stat matches and which drop an item prefab are
                 // listed.
-                List<string> have = Prefabs<Pickable>()
+                List<string> names = Prefabs<Pickable>()
                     .Where(p => p.m_harvestStat == stat && p.m_itemPrefab)
                     .Select(p => Fmt.Loc(p.GetHoverName(), p.name))
                     .Distinct()
                     .OrderBy(n => n)
                     .ToList();
                 sb.AppendLine(Fmt.Gap(rich));
-                sb.AppendLine(Fmt.Sub(Requirements.Label(stat.ToString()), $"{have.Count} kinds", rich));
-                sb.AppendLine(have.Count == 0 ? Fmt.Dim("  nothing loaded counts", rich) : Fmt.Columns(have, rich));
+                sb.AppendLine(Fmt.Sub(Requirements.Label(stat.ToString()), $"{names.Count} kinds", rich));
+                sb.AppendLine(names.Count == 0 ? Fmt.Dim("  nothing loaded counts", rich) : Fmt.Columns(names, rich));
             }
             return sb.ToString().TrimEnd();
         }
@@ -187,7 +187,6 @@ namespace Unshamed.Guide
                 ? ObjectDB.instance.m_items
                     .Select(i => i ? i.GetComponent<ItemDrop>() : null)
                     .Where(i => i && i.m_itemData.m_shared.m_skillType == Skills.SkillType.Axes)
-                    .Cast<ItemDrop>()
                     .ToList()
                 : new List<ItemDrop>();
             // Picks the lowest-tier loaded axe that still reaches the tier. With axes at tiers 1,

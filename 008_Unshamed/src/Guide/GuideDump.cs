@@ -22,7 +22,7 @@ namespace Unshamed.Guide
             var sb = new StringBuilder();
             sb.AppendLine("# Valheim achievements");
             sb.AppendLine();
-            sb.AppendLine($"Written by Unshamed {"1.0.9"} for {profile.GetName()}, game " +
+            sb.AppendLine($"Written by Unshamed {UnshamedPlugin.ModVersion} for {profile.GetName()}, game " +
                           $"{Version.GetVersionString(false)}, {DateTime.Now:yyyy-MM-dd HH:mm}.");
             sb.AppendLine($"{achievements.Count(a => a.m_unlocked)} of {achievements.Count} unlocked. " +
                           "Every list below is what this game actually checks, mods included, and the " +
