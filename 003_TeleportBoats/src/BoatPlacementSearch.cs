@@ -303,11 +303,11 @@ namespace TeleportBoats
                 // A ladder at local bearing b ends up at world bearing yaw + b. Subtracting b from
                 // the player's bearing therefore aims that ladder at the player.
                 double localYaw = Math.Atan2(ladder.X, ladder.Z) * 180.0 / Math.PI;
-                float currentYaw = NormalizeYaw((float)(Math.Atan2(
+                float ladderFacingYaw = NormalizeYaw((float)(Math.Atan2(
                     playerX - center.X,
                     playerZ - center.Z) * 180.0 / Math.PI - localYaw));
                 foreach (float adjustment in LadderYawAdjustments)
-                    AddUniqueYaw(yaws, NormalizeYaw(currentYaw + adjustment));
+                    AddUniqueYaw(yaws, NormalizeYaw(ladderFacingYaw + adjustment));
                 hasGeometry = true;
             }
 
@@ -347,9 +347,8 @@ namespace TeleportBoats
         public static float GetProjectedHullHalfExtent(float halfWidth, float halfLength, float candidateYaw, float playerYaw)
         {
             double deltaRadians = (candidateYaw - playerYaw) * Math.PI / 180.0;
-            double extent = Math.Abs(Math.Sin(deltaRadians)) * Math.Max(0f, halfWidth) +
-                Math.Abs(Math.Cos(deltaRadians)) * Math.Max(0f, halfLength);
-            return (float)extent;
+            return (float)(Math.Abs(Math.Sin(deltaRadians)) * Math.Max(0f, halfWidth) +
+                Math.Abs(Math.Cos(deltaRadians)) * Math.Max(0f, halfLength));
         }
 
         /// <summary>
@@ -376,8 +375,8 @@ namespace TeleportBoats
                 double worldZ = center.Z - sine * ladder.X + cosine * ladder.Z;
                 double dx = playerX - worldX;
                 double dz = playerZ - worldZ;
-                double distance = dx * dx + dz * dz;
-                if (distance < nearest) nearest = distance;
+                double distanceSquared = dx * dx + dz * dz;
+                if (distanceSquared < nearest) nearest = distanceSquared;
             }
 
             return nearest;
@@ -549,11 +548,11 @@ namespace TeleportBoats
         private static float GetForwardSearchAngle(int slot)
         {
             if (slot == 0) return 0f;
-            int ring = (slot + 1) / 2;
-            int signedIndex = slot % 2 == 0 ? 1 : -1;
+            int fanStep = (slot + 1) / 2;
+            int sign = slot % 2 == 0 ? 1 : -1;
             // The fan reaches ForwardHalfAngleDegrees in four equal steps per side, with the
             // negative side first.
-            return signedIndex * ForwardHalfAngleDegrees * ring / 4f;
+            return sign * ForwardHalfAngleDegrees * fanStep / 4f;
         }
 
         /// <summary>

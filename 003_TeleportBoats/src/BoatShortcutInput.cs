@@ -41,21 +41,21 @@ internal static class BoatShortcutInput
         bool keyUp = Input.GetKeyUp(shortcut.MainKey);
         bool startQuery = kind == ButtonQueryKind.Down && keyDown;
         bool ownsConsumedFrame = Consumption.RequiresInspectionForFrame(frame);
-        bool mayConsume = Consumption.IsConsuming;
+        bool consuming = Consumption.IsConsuming;
 
         // Most queries leave here: work is done only for a Down query on a fresh press, while a
         // consumption is running, or for a frame the state already owns.
-        if (!startQuery && !mayConsume && !ownsConsumedFrame) return false;
+        if (!startQuery && !consuming && !ownsConsumedFrame) return false;
         if (!ShortcutInputWorkGate.ShouldInspectBindings(
-            startQuery && !mayConsume && CanStartShortcut(),
+            startQuery && !consuming && CanStartShortcut(),
             startQuery,
-            mayConsume,
+            consuming,
             ownsConsumedFrame))
             return false;
         // The key is fully released but consumption is still running. The state is given a bare
         // query so it can finish, and binding lookups are skipped unless it still needs this
         // frame.
-        if (!keyDown && !keyHeld && !keyUp && mayConsume)
+        if (!keyDown && !keyHeld && !keyUp && consuming)
         {
             Consumption.ShouldSuppress(
                 new ShortcutButtonQuery(buttonName, shortcut.MainKey.ToString(), kind, frame));
@@ -546,12 +546,11 @@ internal static class BoatShortcutInput
         object instance = null;
         if (instanceName != null)
         {
-            object value = type.GetProperty(instanceName, BindingFlags.Public | BindingFlags.NonPublic
+            instance = type.GetProperty(instanceName, BindingFlags.Public | BindingFlags.NonPublic
                     | BindingFlags.Static | BindingFlags.Instance)
                 ?.GetValue(null)
                 ?? type.GetField(instanceName, BindingFlags.Public | BindingFlags.NonPublic
                     | BindingFlags.Static | BindingFlags.Instance)?.GetValue(null);
-            instance = value;
             // A missing singleton instance counts as not blocking.
             if (instance == null) return false;
         }

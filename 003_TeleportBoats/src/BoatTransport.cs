@@ -345,7 +345,7 @@ internal static class BoatTransport
         var origin = player.transform.position;
         var radius = policy.SearchRadius;
         var radiusSquared = radius * radius;
-        var nearestDistance = float.PositiveInfinity;
+        var nearestDistanceSquared = float.PositiveInfinity;
         var found = false;
 
         foreach (var candidate in FindBoats())
@@ -353,12 +353,12 @@ internal static class BoatTransport
             if (candidate == null)
                 continue;
 
-            var distance = (candidate.transform.position - origin).sqrMagnitude;
+            var distanceSquared = (candidate.transform.position - origin).sqrMagnitude;
 
-            if (distance > radiusSquared || distance >= nearestDistance || HasPlayersAboard(candidate))
+            if (distanceSquared > radiusSquared || distanceSquared >= nearestDistanceSquared || HasPlayersAboard(candidate))
                 continue;
 
-            nearestDistance = distance;
+            nearestDistanceSquared = distanceSquared;
             boat = candidate;
             found = true;
         }
@@ -381,7 +381,7 @@ internal static class BoatTransport
         var boatId = view.GetZDO().m_uid;
         // Occupancy and ownership are read before the claim, and ownership again after it, so the
         // record shows the boat as found.
-        var unoccupyBeforeClaim = !HasPlayersAboard(boat);
+        var unoccupiedBeforeClaim = !HasPlayersAboard(boat);
         var ownedBeforeClaim = view.IsOwner();
         view.ClaimOwnership();
         var ownedAfterClaim = view.IsOwner();
@@ -401,7 +401,7 @@ internal static class BoatTransport
             sourcePortal,
             ownedBeforeClaim,
             ownedAfterClaim,
-            unoccupyBeforeClaim,
+            unoccupiedBeforeClaim,
             CapturePlacementSnapshot(boat)
         );
         return attemptId;
@@ -611,9 +611,9 @@ internal static class BoatTransport
         out WaterRejection rejection
     )
     {
-        var sceneInstance = ZoneSystem.instance;
+        var zoneSystem = ZoneSystem.instance;
 
-        if (sceneInstance == null || !sceneInstance.GetGroundHeight(position, out var groundHeight))
+        if (zoneSystem == null || !zoneSystem.GetGroundHeight(position, out var groundHeight))
         {
             // Without a ground height there is no water result at all, and the probe height is
             // returned as the surface.
@@ -1197,7 +1197,7 @@ internal static class BoatTransport
                 radius,
                 Mathf.Max(preferredDistance, NearLandingSearchDistance)
             );
-            IEnumerable<(BoatPlacementPoint Point, bool WideFan)> nearCandidates =
+            IEnumerable<(BoatPlacementPoint Point, bool WideFan)> forwardCandidates =
                 BoatPlacementSearch.Candidates(
                     arrival.x,
                     arrival.z,
@@ -1212,7 +1212,7 @@ internal static class BoatTransport
                 // The far band is split into about eight rings, never closer than 2 apart. Radius
                 // 40 with near 20 gives steps of 2.5; radius 30 gives max(2, 1.25) = 2.
                 var farStep = Mathf.Max(2f, (radius - nearDistance) / 8f);
-                nearCandidates = nearCandidates.Concat(
+                forwardCandidates = forwardCandidates.Concat(
                     BoatPlacementSearch.Candidates(
                         arrival.x,
                         arrival.z,
@@ -1227,7 +1227,7 @@ internal static class BoatTransport
                     .Select(point => (point, false))
                 );
             }
-            var candidates = nearCandidates.Concat(
+            var candidates = forwardCandidates.Concat(
                 BoatPlacementSearch.SideCandidates(
                     arrival.x,
                     arrival.z,
