@@ -36,14 +36,14 @@ namespace SELDAZO.Autosmelter
             if (!Plugin.Running) { return; }
             try
             {
-                Smelter simple = __instance as Smelter;
+                Smelter smelter = __instance as Smelter;
                 // A smelter counts as a station only if at least one conversion has an output
                 // item.
-                if (simple != null && simple.m_conversion != null &&
-                    simple.m_conversion.Exists(recipe => recipe != null && recipe.m_to != null) &&
-                    simple.GetComponent<StationEntry>() == null)
+                if (smelter != null && smelter.m_conversion != null &&
+                    smelter.m_conversion.Exists(recipe => recipe != null && recipe.m_to != null) &&
+                    smelter.GetComponent<StationEntry>() == null)
                 {
-                    simple.gameObject.AddComponent<StationEntry>();
+                    smelter.gameObject.AddComponent<StationEntry>();
                 }
                 CookingStation cooking = __instance as CookingStation;
                 if (cooking != null && (Policy.AllowedSlotStation(Plugin.Prefab(cooking.gameObject)) ||
@@ -154,12 +154,12 @@ namespace SELDAZO.Autosmelter
                     // parameter. Labels and exception blocks move to this new first instruction,
                     // so branches that targeted the call also run the load and the stack stays
                     // balanced.
-                    CodeInstruction metadata = new CodeInstruction(OpCodes.Ldarg_0);
-                    metadata.labels.AddRange(instruction.labels);
+                    CodeInstruction loadStation = new CodeInstruction(OpCodes.Ldarg_0);
+                    loadStation.labels.AddRange(instruction.labels);
                     instruction.labels.Clear();
-                    metadata.blocks.AddRange(instruction.blocks);
+                    loadStation.blocks.AddRange(instruction.blocks);
                     instruction.blocks.Clear();
-                    code.Add(metadata);
+                    code.Add(loadStation);
                     // The wrapper's first two parameters match OnCreateNew, so the arguments
                     // already on the stack stay valid.
                     instruction.operand = wrapper;

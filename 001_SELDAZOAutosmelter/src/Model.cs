@@ -157,8 +157,7 @@ namespace SELDAZO.Autosmelter {
                 return delegate { };
             int slot = FreeSlot();
             if (slot < 0) return delegate { };
-            CookingSlot before = new CookingSlot(View.GetZDO(), slot);
-            return before.Restore;
+            return new CookingSlot(View.GetZDO(), slot).Restore;
         }
 
         internal void AddInput(ItemDrop.ItemData item) {
@@ -192,24 +191,24 @@ namespace SELDAZO.Autosmelter {
             if (Cooking == null || !Policy.AllowedSlotStation(Plugin.Prefab(Cooking.gameObject)) || !Safe() || Cooking.m_slots == null) return false;
             ZDO z = View.GetZDO();
             for (int i = 0; i < Cooking.m_slots.Length; i++) {
-                string altered = z.GetString("slot" + i, "");
+                string slotItem = z.GetString("slot" + i, "");
                 int status = z.GetInt("slotstatus" + i, 0);
-                if (altered == "" || (status != 1 && status != 2)) continue;
-                if (!Produces(altered)) continue;
-                GameObject prefab = ObjectDB.instance.GetItemPrefab(altered);
+                if (slotItem == "" || (status != 1 && status != 2)) continue;
+                if (!Produces(slotItem)) continue;
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(slotItem);
                 if (prefab == null || prefab.GetComponent<ItemDrop>() == null) continue;
                 bool cheated = z.GetBool(ZDOVars.s_cheatedQueued + i, false);
                 CookingSlot before = new CookingSlot(z, i);
                 long playerID = z.GetLong(ZDOVars.s_playerID + i, 0L);
                 // Without a spawn point, the drop appears a quarter unit above the slot itself.
-                Vector3 local = Cooking.m_spawnPoint != null ? Cooking.m_spawnPoint.position : Cooking.m_slots[i].position + Vector3.up * 0.25f;
+                Vector3 spawnPosition = Cooking.m_spawnPoint != null ? Cooking.m_spawnPoint.position : Cooking.m_slots[i].position + Vector3.up * 0.25f;
                 GameObject clone = null;
                 // The slot is cleared before the drop is spawned. If Instantiate throws, the slot
                 // is restored. Once a clone exists it is left cleared, because restoring it too
                 // would leave the item both in the slot and on the ground.
                 SetSlot(i, "", 0f, 0, false);
                 try {
-                    clone = UnityEngine.Object.Instantiate(prefab, local, Quaternion.identity);
+                    clone = UnityEngine.Object.Instantiate(prefab, spawnPosition, Quaternion.identity);
                     ItemDrop item = clone.GetComponent<ItemDrop>();
                     // Ejected output is always a single item.
                     item.m_itemData.m_stack = 1;

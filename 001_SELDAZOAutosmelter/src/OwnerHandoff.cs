@@ -62,8 +62,8 @@ namespace SELDAZO.Autosmelter
         {
             if (this.registered && this.view != null) { this.view.Unregister(Rpc); }
             this.registered = false;
-            OwnerHandoff registered;
-            if (Plugin.Instance != null && !object.ReferenceEquals(this.view, null) && Plugin.Instance.Endpoints.TryGetValue(this.view, out registered) && object.ReferenceEquals(registered, this)) { Plugin.Instance.Endpoints.Remove(this.view); }
+            OwnerHandoff current;
+            if (Plugin.Instance != null && !object.ReferenceEquals(this.view, null) && Plugin.Instance.Endpoints.TryGetValue(this.view, out current) && object.ReferenceEquals(current, this)) { Plugin.Instance.Endpoints.Remove(this.view); }
         }
 
         private string Hash()
@@ -100,9 +100,9 @@ namespace SELDAZO.Autosmelter
             // matches the grant.
             if (z.GetLong("as108_recipient") == ZNet.GetUID() && z.GetInt("as108_owner", -1) == z.OwnerRevision)
             {
-                long revision = z.GetLong("as108_revision"); string data = revision == z.DataRevision ? this.Hash() : "";
+                long grantRevision = z.GetLong("as108_revision"); string actualHash = grantRevision == z.DataRevision ? this.Hash() : "";
                 if (!HandoffGate.GrantReady(this.view.IsOwner(), ZNet.GetUID(), z.GetLong("as108_recipient"), z.GetInt("as108_owner", -1),
-                    z.OwnerRevision, revision, z.DataRevision, z.GetString("as108_token"), z.GetString("as108_hash"), data))
+                    z.OwnerRevision, grantRevision, z.DataRevision, z.GetString("as108_token"), z.GetString("as108_hash"), actualHash))
                 {
                     return false;
                 }
@@ -226,12 +226,12 @@ namespace SELDAZO.Autosmelter
                 ItemDrop output = null;
                 if (outputRequest)
                 {
-                    GroundEntry request;
-                    if (!Plugin.Instance.DropsById.TryGetValue(outputId, out request) || request == null || request.Drop == null ||
-                        request.View == null || !request.View.IsValid()) { return; }
+                    GroundEntry outputEntry;
+                    if (!Plugin.Instance.DropsById.TryGetValue(outputId, out outputEntry) || outputEntry == null || outputEntry.Drop == null ||
+                        outputEntry.View == null || !outputEntry.View.IsValid()) { return; }
                     // The output drop must be this source drop itself or be owned by the sender.
-                    if (!object.ReferenceEquals(request.Drop, this.drop) && request.View.GetZDO().GetOwner() != sender) { return; }
-                    output = request.Drop;
+                    if (!object.ReferenceEquals(outputEntry.Drop, this.drop) && outputEntry.View.GetZDO().GetOwner() != sender) { return; }
+                    output = outputEntry.Drop;
                 }
                 double current = ZNet.instance.GetTimeSeconds();
                 long until = this.view.GetZDO().GetLong("as108_until");
@@ -306,7 +306,7 @@ namespace SELDAZO.Autosmelter
         private readonly ZDO z; private readonly int slot;
         private readonly string name; private readonly float time;
         private readonly int status; private readonly bool cheated;
-        private readonly long sender;
+        private readonly long playerId;
         internal CookingSlot(ZDO data, int index)
         {
             this.z = data; this.slot = index;
@@ -316,7 +316,7 @@ namespace SELDAZO.Autosmelter
             this.time = this.z.GetFloat("slot" + this.slot);
             this.status = this.z.GetInt("slotstatus" + this.slot);
             this.cheated = this.z.GetBool(ZDOVars.s_cheatedQueued + this.slot);
-            this.sender = this.z.GetLong(ZDOVars.s_playerID + this.slot);
+            this.playerId = this.z.GetLong(ZDOVars.s_playerID + this.slot);
         }
         internal static void Write(ZDO z, int slot, string name, float time, int status, bool cheated)
         {
@@ -328,7 +328,7 @@ namespace SELDAZO.Autosmelter
         {
             Write(this.z, this.slot, this.name, this.time, this.status, this.cheated);
             // Puts back the player ID that Write zeroed.
-            this.z.Set(ZDOVars.s_playerID + this.slot, this.sender);
+            this.z.Set(ZDOVars.s_playerID + this.slot, this.playerId);
         }
     }
 
@@ -383,10 +383,10 @@ namespace SELDAZO.Autosmelter
         {
             ItemDrop sourceDrop = source.GetComponent<ItemDrop>();
             ZNetView destinationView = destination.GetComponent<ZNetView>();
-            int old = sourceDrop == null ? 0 : sourceDrop.m_itemData.m_stack;
+            int sourceStack = sourceDrop == null ? 0 : sourceDrop.m_itemData.m_stack;
             // The source stack is taken as already included, so source 10 and destination now 30
-            // give added 20. Each side's proof is checked against its own share.
-            int added = destination.m_itemData.m_stack - old;
+            // give destinationBefore 20. Each side's proof is checked against its own share.
+            int destinationBefore = destination.m_itemData.m_stack - sourceStack;
             StationEntry sourceStation = null;
             // The station recorded on the destination must still be known and must produce this
             // item.
@@ -394,8 +394,8 @@ namespace SELDAZO.Autosmelter
                 Plugin.Instance.StationsById.TryGetValue(destinationView.GetZDO().GetZDOID("as108_output"), out sourceStation) &&
                 sourceStation != null && sourceStation.Produces(Plugin.Prefab(destination.m_itemData.m_dropPrefab));
             bool keep = Plugin.Owned(source) && Plugin.Owned(destinationView) && sourceDrop != null &&
-                Policy.KeepMergedOutput(Matches(sourceDrop, old), Matches(destination, added), compatibleSourceAuthority,
-                    Plugin.Same(sourceDrop.m_itemData, destination.m_itemData), added, old, destination.m_itemData.m_stack);
+                Policy.KeepMergedOutput(Matches(sourceDrop, sourceStack), Matches(destination, destinationBefore), compatibleSourceAuthority,
+                    Plugin.Same(sourceDrop.m_itemData, destination.m_itemData), destinationBefore, sourceStack, destination.m_itemData.m_stack);
             // Tracking is cancelled first, so the drop is either re-marked or cleared from a clean
             // state.
             if (Plugin.Instance != null) { Plugin.Instance.Cancel(destination); }

@@ -121,8 +121,7 @@ namespace SELDAZO.Autosmelter
                    it = entries.GetEnumerator())
             {
                 it.MoveNext();
-                KeyValuePair<double, Queue<T>> first = it.Current;
-                due = first.Key;
+                due = it.Current.Key;
                 queue = it.Current.Value;
             }
             // Only the earliest due time is checked. Due times are exact double keys, so nearly
@@ -298,8 +297,7 @@ namespace SELDAZO.Autosmelter
             {
                 // The path below is filled x-major then z, so its first and last cells identify
                 // the range. Comparing them together with the count is enough.
-                Cell first = old[0];
-                if (first.Equals(new Cell(x0, z0)) &&
+                if (old[0].Equals(new Cell(x0, z0)) &&
                     old[old.Count - 1].Equals(new Cell(x1, z1)))
                     return;
             }
