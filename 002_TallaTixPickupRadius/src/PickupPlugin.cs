@@ -54,7 +54,7 @@ public sealed class PickupPlugin : BaseUnityPlugin
             var list = instructions.ToList();
             var rangeField = AccessTools.Field(typeof(Player), nameof(Player.m_autoPickupRange));
             var ranges = list.Where(i => i.opcode == OpCodes.Ldfld && Equals(i.operand, rangeField)).ToArray();
-            var vanillaRange = -1;
+            var arrivalIndex = -1;
             var vanillaPull = -1;
             // Starting at 3 and stopping seven short keeps every offset the checks read, from i -
             // 3 to i + 5, inside the list; i + 7 is bounds-checked on its own.
@@ -64,7 +64,7 @@ public sealed class PickupPlugin : BaseUnityPlugin
                 if (Equals(list[i].operand, .3f) && Equals(list[i - 3].operand, rangeField) &&
                     (list[i + 1].opcode == OpCodes.Bge_Un || list[i + 1].opcode == OpCodes.Bge_Un_S) &&
                     i + 7 < list.Count && Calls(list[i + 7], typeof(Humanoid), nameof(Humanoid.Pickup)))
-                    vanillaRange = i;
+                    arrivalIndex = i;
                 if (Equals(list[i].operand, 15f) && Calls(list[i - 1], typeof(Vector3), nameof(Vector3.Normalize)) &&
                     Calls(list[i + 3], typeof(Vector3), "op_Multiply") && list[i + 4].opcode == OpCodes.Ldarg_1 &&
                     Calls(list[i + 5], typeof(Vector3), "op_Multiply"))
@@ -81,7 +81,7 @@ public sealed class PickupPlugin : BaseUnityPlugin
             }
             else log?.LogWarning("Pickup range patch skipped: the game's range checks changed.");
 
-            if (vanillaRange < 0 || vanillaPull <= vanillaRange)
+            if (arrivalIndex < 0 || vanillaPull <= arrivalIndex)
                 log?.LogWarning("Faster pickup skipped: the game's attraction or collection branch changed.");
             else
             {
@@ -89,9 +89,9 @@ public sealed class PickupPlugin : BaseUnityPlugin
                 // including vanillaPull.
                 list[vanillaPull].operand = PullMetersPerSecond;
                 // Distance is max(0.3, speed * dt); replace only the 0.3 load, preserving floor behavior.
-                list[vanillaRange].opcode = OpCodes.Ldarg_1;
-                list[vanillaRange].operand = null;
-                list.Insert(vanillaRange + 1, new CodeInstruction(OpCodes.Call,
+                list[arrivalIndex].opcode = OpCodes.Ldarg_1;
+                list[arrivalIndex].operand = null;
+                list.Insert(arrivalIndex + 1, new CodeInstruction(OpCodes.Call,
                     AccessTools.Method(typeof(PickupPlugin), nameof(ArrivalDistance))));
             }
             return list;
