@@ -47,10 +47,9 @@ namespace TallaTix.WayfinderUpdater
         }
         public static void NoLinks(string value)
         {
-            string full = Full(value);
             // Walks from the path up to its root, refusing a reparse point at any level, because a
             // junction anywhere above would redirect writes.
-            for (string path = full; !string.IsNullOrEmpty(path); path = Path.GetDirectoryName(path))
+            for (string path = Full(value); !string.IsNullOrEmpty(path); path = Path.GetDirectoryName(path))
                 if ((Directory.Exists(path) || File.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked folders/files are not supported by the updater. Use the manual download for this profile.");
         }
         public static string ValidateProfile(string value)

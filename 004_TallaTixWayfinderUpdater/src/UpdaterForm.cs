@@ -101,11 +101,11 @@ namespace TallaTix.WayfinderUpdater {
             }
             try { using (RegistryKey steam = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) { string path = steam == null ? null : steam.GetValue("SteamPath") as string; if (!string.IsNullOrEmpty(path)) AddProfile(Path.Combine(path, "steamapps", "common", "Valheim")); } } catch { }
             // Preserve a previously selected path even when it is a manual game installation.
-            string saved = null;
+            string savedProfile = null;
             // The saved path goes through AddProfile and is chosen below only if it still
             // validates and appears in the list.
-            try { if (File.Exists(Program.SettingsFile)) saved = UpdaterCore.Json.Deserialize<UpdaterSettings>(File.ReadAllText(Program.SettingsFile)).profile; if (saved != null) AddProfile(saved); } catch { }
-            if (saved != null && profiles.Items.Contains(saved)) { profiles.SelectedItem = saved; this.saved = true; Log("Saved profile loaded. Install update on the website will use this profile."); }
+            try { if (File.Exists(Program.SettingsFile)) savedProfile = UpdaterCore.Json.Deserialize<UpdaterSettings>(File.ReadAllText(Program.SettingsFile)).profile; if (savedProfile != null) AddProfile(savedProfile); } catch { }
+            if (savedProfile != null && profiles.Items.Contains(savedProfile)) { profiles.SelectedItem = savedProfile; saved = true; Log("Saved profile loaded. Install update on the website will use this profile."); }
             else if (profiles.Items.Count > 0) profiles.SelectedIndex = 0;
         }
         private void Browse(object sender, EventArgs e) {
@@ -182,7 +182,7 @@ namespace TallaTix.WayfinderUpdater {
                 // Redirects are turned off so both downloads come only from the two fixed URLs.
                 // The manifest is validated before the package is fetched, and its limit of 64 KiB
                 // is far below the 32 MiB allowed for the package.
-                using(HttpClientHandler handler=new HttpClientHandler{AllowAutoRedirect=false}) using(HttpClient client=new HttpClient(handler)) { client.Timeout=TimeSpan.FromSeconds(90); byte[] json=await GetBytes(client,"https://downloads.example/update-manifest.json",64*1024,token); manifest=UpdaterCore.Json.Deserialize<UpdateManifest>(Encoding.UTF8.GetString(json)); UpdaterCore.ValidateManifest(manifest); Log("Downloading mod "+manifest.modVersion+" and local map "+manifest.siteVersion+"..."); package=await GetBytes(client,"https://downloads.example/Wayfinder-Mod.zip",32*1024*1024,token); }
+                using(HttpClientHandler handler=new HttpClientHandler{AllowAutoRedirect=false}) using(HttpClient client=new HttpClient(handler)) { client.Timeout=TimeSpan.FromSeconds(90); byte[] json=await GetBytes(client,"https://downloads.example/update-manifest.json",64*1024,token); manifest=UpdaterCore.Json.Deserialize<UpdateManifest>(Encoding.UTF8.GetString(json)); UpdaterCore.ValidateManifest(manifest); Log("Downloading mod "+manifest.modVersion+" and local map "+manifest.siteVersion+"..."); package=await GetBytes(client,"https://downloads.example/Wayfinder-Mod.zip",UpdaterCore.MaxDownload,token); }
                 // The package is unpacked and checked against the manifest off the UI thread,
                 // before any wait or file change. Install receives the closed-game wait, the
                 // critical switch and the logger as callbacks, and returns null when no backup was
