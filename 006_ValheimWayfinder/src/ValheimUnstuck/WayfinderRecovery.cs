@@ -271,11 +271,11 @@ internal sealed class RecoveryMenu : MonoBehaviour
         Tell(originalPlayer, "Checking the landing area. A stalled teleport may take up to 16 seconds to recover.");
         while (Time.unscaledTime <= until)
         {
-            var now = LocalPlayer();
-            if (now == null || now != originalPlayer || WorldIdentity() != world ||
-                Is(now, "IsDead") || Is(now, "InInterior") || Is(now, "IsAttached"))
+            var currentPlayer = LocalPlayer();
+            if (currentPlayer == null || currentPlayer != originalPlayer || WorldIdentity() != world ||
+                Is(currentPlayer, "IsDead") || Is(currentPlayer, "InInterior") || Is(currentPlayer, "IsAttached"))
             { failure = "Recovery canceled because your character, world, or movement state changed."; break; }
-            var position = now.transform.position;
+            var position = currentPlayer.transform.position;
             // Only X/Z is the user's movement signal.
             if (new Vector2(position.x - original.x, position.z - original.z).magnitude > 4f)
             { failure = "You moved away; choose Unstuck again at your current position."; break; }
@@ -285,13 +285,13 @@ internal sealed class RecoveryMenu : MonoBehaviour
             bool teleporting = false;
             try
             {
-                teleporting = Is(now, "IsTeleporting");
+                teleporting = Is(currentPlayer, "IsTeleporting");
                 bool repairable = false;
                 if (teleporting)
                 {
                     // Both fields are needed to judge the teleport. If either is unreadable, the
                     // exception ends the attempt.
-                    if (!(Read(now, "m_teleportTargetPos") is Vector3 target) || !(Read(now, "m_teleportTimer") is float timer))
+                    if (!(Read(currentPlayer, "m_teleportTargetPos") is Vector3 target) || !(Read(currentPlayer, "m_teleportTimer") is float timer))
                         throw new MissingFieldException("Player teleport state is unavailable.");
                     repairable = watch.CanRepair(true, timer,
                         new Spot(target.x, target.y, target.z),
@@ -310,23 +310,23 @@ internal sealed class RecoveryMenu : MonoBehaviour
                     else
                     {
                         // Only the client that owns the player's network view may move it.
-                        if (!(Call(Read(now, "m_nview"), "IsOwner") is bool isOwner && isOwner))
+                        if (!(Call(Read(currentPlayer, "m_nview"), "IsOwner") is bool isOwner && isOwner))
                             throw new InvalidOperationException("This client does not own the local player.");
-                        var player = Read(now, "m_collider") as CapsuleCollider ??
-                            now.GetComponent<CapsuleCollider>();
+                        var capsule = Read(currentPlayer, "m_collider") as CapsuleCollider ??
+                            currentPlayer.GetComponent<CapsuleCollider>();
                         // Direction 1 is the Y axis. The height and offset below assume an upright
                         // capsule.
-                        if (player == null || player.direction != 1)
+                        if (capsule == null || capsule.direction != 1)
                             throw new InvalidOperationException("Player capsule is unavailable.");
                         // Capsule extents are defined along its own transform before the
                         // GameObject scale is applied. Keep that distinction explicit when
                         // converting into Valheim's world coordinates.
-                        var liveScale = player.transform.lossyScale;
-                        var liveBottom = player.transform.TransformPoint(player.center);
-                        var liveHeight = player.height * Math.Abs(liveScale.y);
+                        var liveScale = capsule.transform.lossyScale;
+                        var liveCenter = capsule.transform.TransformPoint(capsule.center);
+                        var liveHeight = capsule.height * Math.Abs(liveScale.y);
                         // The larger horizontal scale covers the widest extent. Radius 0.35 at
                         // scale (1.2, 1, 0.8) gives 0.42.
-                        var liveRadius = player.radius * Math.Max(
+                        var liveRadius = capsule.radius * Math.Max(
                             Math.Abs(liveScale.x), Math.Abs(liveScale.z));
                         // Lossy scale keeps the planner in the same coordinate space as
                         // Valheim's correction.
@@ -335,14 +335,14 @@ internal sealed class RecoveryMenu : MonoBehaviour
                             Position = new Spot(position.x, position.y, position.z),
                             Height = liveHeight,
                             Radius = liveRadius,
-                            BottomOffset = liveBottom.y - liveHeight / 2f - position.y,
+                            BottomOffset = liveCenter.y - liveHeight / 2f - position.y,
                             MaxLift = maxLift.Value, SearchRadius = searchRadius.Value,
                             WaterLevel = WaterLevel()
                         };
                         // Physics queries see transform changes made earlier in this frame only
                         // after this sync.
                         Physics.SyncTransforms();
-                        result = RecoveryPlanner.Find(request, new LiveWorld(this, now));
+                        result = RecoveryPlanner.Find(request, new LiveWorld(this, currentPlayer));
                         // During a stalled teleport, a position that is already clear is still
                         // used as the destination, so the teleport can finish there.
                         if (result.Success || (teleporting && result.AlreadyClear))
@@ -353,7 +353,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
                             // The destination must be loaded too, not only the starting point.
                             if (!AreaReady(destination))
                                 failure = "The landing area is still loading. No recovery was started.";
-                            else if (RecoveryTeleport.Begin(now, destination, now.transform.rotation, repairable))
+                            else if (RecoveryTeleport.Begin(currentPlayer, destination, currentPlayer.transform.rotation, repairable))
                             { Logger.LogInfo("Unstuck " + (teleporting ? "repaired stalled teleport" : "requested") + ": " + position + " -> " + destination + " (" + result.Kind + ")."); started = true; landing = destination; landingBody = request; }
                             else failure = "The game declined the recovery teleport; waiting for its cooldown.";
                         }
@@ -372,7 +372,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
             {
                 failure = result.Message;
                 // Clear where the player stands, so only the leftover overlay needs releasing.
-                if (result.AlreadyClear) ReleaseRecoveredOverlay(now);
+                if (result.AlreadyClear) ReleaseRecoveredOverlay(currentPlayer);
                 // Missing terrain may still stream in, so only that case keeps polling.
                 if (result.AlreadyClear || !result.MissingTerrain) break;
             }
@@ -384,23 +384,23 @@ internal sealed class RecoveryMenu : MonoBehaviour
             failure = "The recovery destination was set, but the game did not confirm a clear landing. Check the BepInEx log.";
             while (Time.unscaledTime <= verifyUntil)
             {
-                var now = LocalPlayer();
-                if (now == null || now != originalPlayer || WorldIdentity() != world ||
-                    Is(now, "IsDead") || Is(now, "InInterior") || Is(now, "IsAttached"))
+                var currentPlayer = LocalPlayer();
+                if (currentPlayer == null || currentPlayer != originalPlayer || WorldIdentity() != world ||
+                    Is(currentPlayer, "IsDead") || Is(currentPlayer, "InInterior") || Is(currentPlayer, "IsAttached"))
                 { failure = "Recovery canceled because your character, world, or movement state changed."; break; }
                 bool clear = false;
                 try
                 {
-                    var position = now.transform.position;
+                    var position = currentPlayer.transform.position;
                     Physics.SyncTransforms();
-                    clear = !Is(now, "IsTeleporting") && Vector3.Distance(position, landing) <= 2f && AreaReady(position) &&
-                        new LiveWorld(this, now).Clear(new Spot(position.x, position.y, position.z), landingBody);
+                    clear = !Is(currentPlayer, "IsTeleporting") && Vector3.Distance(position, landing) <= 2f && AreaReady(position) &&
+                        new LiveWorld(this, currentPlayer).Clear(new Spot(position.x, position.y, position.z), landingBody);
                 }
                 catch (Exception ex) { Logger.LogWarning(ex.GetBaseException().Message); break; }
                 if (clear)
                 {
-                    ReleaseRecoveredOverlay(now);
-                    Tell(now, "Recovered to a clear surface.");
+                    ReleaseRecoveredOverlay(currentPlayer);
+                    Tell(currentPlayer, "Recovered to a clear surface.");
                     // Success sets a five-second cooldown. A failure sets only one second.
                     nextRecovery = Time.unscaledTime + 5f; yield break;
                 }
@@ -464,8 +464,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
             var method = player.GetType().GetMethods(Flags).FirstOrDefault(m =>
                 m.Name == "Message" && m.GetParameters().Length == 5 && m.GetParameters()[0].ParameterType.IsEnum);
             if (method == null) return;
-            var parameters = method.GetParameters();
-            method.Invoke(player, new object[] { Enum.Parse(parameters[0].ParameterType, "Center"), message, 0, null, false });
+            method.Invoke(player, new object[] { Enum.Parse(method.GetParameters()[0].ParameterType, "Center"), message, 0, null, false });
         }
         catch { }
     }
@@ -477,7 +476,7 @@ internal sealed class RecoveryMenu : MonoBehaviour
 
     private sealed class LiveWorld : IRecoveryWorld
     {
-        private readonly RecoveryMenu plugin;
+        private readonly RecoveryMenu menu;
         private readonly Component player;
         /// <summary>
         /// One buffer is reused for every overlap query.
@@ -488,14 +487,14 @@ internal sealed class RecoveryMenu : MonoBehaviour
         /// </summary>
         private readonly int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "blocker", "vehicle");
 
-        public LiveWorld(RecoveryMenu plugin, Component player) { this.plugin = plugin; this.player = player; }
+        public LiveWorld(RecoveryMenu menu, Component player) { this.menu = menu; this.player = player; }
 
         public bool Terrain(float x, float z, out float height)
         {
             height = 0;
             // Only accept Valheim heightmaps whose visible geometry participates in collision.
             // That avoids answering for a coordinate merely covered by an inactive heightmap.
-            var heightmapType = plugin.GameType("Heightmap");
+            var heightmapType = menu.GameType("Heightmap");
             if (heightmapType == null) return false;
             var find = heightmapType.GetMethod("FindHeightmap", Flags, null,
                 new[] { typeof(Vector3) }, null);

@@ -35,7 +35,7 @@ static class MapTravel {
       var pressed = pressedMap == __instance;
       // Cleared before any early return, so one press can never be matched by a later release.
       pressedMap = null;
-      var point = (Vector2)ZInput.pointerPosition;
+      var point = ZInput.pointerPosition;
       // Returning true lets the normal release handling run for anything that is not a quick Shift
       // click on the large map.
       if (!pressed || !Enabled.Value || !Shift || __instance.m_mode != Minimap.MapMode.Large || !MapTravelRules.IsClick(Time.time - ___m_leftDownTime, __instance.m_clickDuration, (point - down).sqrMagnitude)) return true;

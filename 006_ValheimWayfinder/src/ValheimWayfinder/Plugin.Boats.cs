@@ -408,8 +408,8 @@ namespace ValheimWayfinder
             var role = "unknown";
             try
             {
-                var server = Call(Read(znetType, "instance"), "IsServer");
-                if (server is bool) role = (bool)server ? "host" : "client";
+                var isServer = Call(Read(znetType, "instance"), "IsServer");
+                if (isServer is bool) role = (bool)isServer ? "host" : "client";
             } catch (Exception) { }
             var scope = localScanScope == null ? "inactive" : scopeRange + " near zones, " + (scopeClassic ? "classic" : "circular") + ", " + EntityRadius + " m display cap";
             var time = peakUpdateEnd == 0 ? "unavailable" : DateTime.UtcNow.AddSeconds(-(Stopwatch.GetTimestamp() - peakUpdateEnd) / (double)Stopwatch.Frequency).ToString("HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);

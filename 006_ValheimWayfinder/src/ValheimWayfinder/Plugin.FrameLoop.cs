@@ -51,14 +51,14 @@ namespace ValheimWayfinder
                 Property = new Lazy<PropertyInfo>(() => value.Item1.GetProperty(value.Item2, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
             });
 
-            object targer = obj is Type ? null : obj;
-            object result = member.Field == null ? null : member.Field.GetValue(targer);
+            object target = obj is Type ? null : obj;
+            object result = member.Field == null ? null : member.Field.GetValue(target);
             // A field that exists but holds null also falls through to a property of the same
             // name.
             if (result == null)
             {
                 PropertyInfo property = member.Property.Value;
-                result = property == null ? null : property.GetValue(targer, null);
+                result = property == null ? null : property.GetValue(target, null);
             }
 
             return result;
@@ -314,7 +314,7 @@ namespace ValheimWayfinder
                     float wz = (1 - (index / 512 + .5f) / 512f * 2) * Extent;
                     // Points outside the 10500 radius, the extent also published in the state, get
                     // a fixed colour without calling the generator.
-                    if (wx * wx + wz * wz > 10500f * 10500f) { pixels[index] = new Color32(13, 29, 37, 255); } else
+                    if (wx * wx + wz * wz > Extent * Extent) { pixels[index] = new Color32(13, 29, 37, 255); } else
                     {
                     ha[0] = wx; ha[1] = wz;
                     float alt = Convert.ToSingle(getHeight.Invoke(gen, ha));

@@ -246,9 +246,9 @@ namespace ValheimWayfinder {
             try {
                 // A non-Component argument throws on the cast, and the catch below turns that into
                 // a skipped observation.
-                object view = Call(NetworkView((Component)native), "GetZDO");
-                object znet = Read(GameType("ZNetScene"), "instance");
-                if (view == null || znet == null || MineralKind(OrePrefab(PrefabForRecord(view, znet), (Component)native)) == null)
+                object zdo = Call(NetworkView((Component)native), "GetZDO");
+                object znetScene = Read(GameType("ZNetScene"), "instance");
+                if (zdo == null || znetScene == null || MineralKind(OrePrefab(PrefabForRecord(zdo, znetScene), (Component)native)) == null)
                     return;
                 if (Call(native, "AllDestroyed") is bool complete && complete)
                     RecordMinedRock(native);
@@ -274,18 +274,18 @@ namespace ValheimWayfinder {
                 if (!(Call(view, "IsOwner") is bool owner && owner))
                     return;
                 object zdo = Call(view, "GetZDO");
-                string nativeZdo = ZdoId(zdo);
-                if (nativeZdo == null)
+                string nativeId = ZdoId(zdo);
+                if (nativeId == null)
                     return;
-                ResourceMark observed = book.OreFractureOrigin(nativeZdo);
+                ResourceMark observed = book.OreFractureOrigin(nativeId);
                 if (observed == null) {
-                    object znet = Read(GameType("ZNetScene"), "instance");
-                    string nativePrefab = OrePrefab(znet == null ? null : PrefabForRecord(zdo, znet), component);
+                    object znetScene = Read(GameType("ZNetScene"), "instance");
+                    string nativePrefab = OrePrefab(znetScene == null ? null : PrefabForRecord(zdo, znetScene), component);
                     if (MineralKind(nativePrefab) == null)
                         return;
                     Vector3 nativePosition = component.transform.position;
                     observed = new ResourceMark {
-                        id = nativeZdo, prefab = nativePrefab,
+                        id = nativeId, prefab = nativePrefab,
                         x = nativePosition.x, y = nativePosition.y, z = nativePosition.z, hasY = true
                     };
                 }
@@ -293,7 +293,7 @@ namespace ValheimWayfinder {
                 bool changed = book.ResourceMarks.ConfirmMined(observed);
                 // The fracture link is dropped, and a save is scheduled for it, even when
                 // ConfirmMined reports no change.
-                if (book.ForgetOreFracture(nativeZdo))
+                if (book.ForgetOreFracture(nativeId))
                     nextObservationSave = Math.Min(nextObservationSave, Time.unscaledTime + 2f);
                 // An unchanged mark adds no observation and no revision, so repeated hits on an
                 // already-confirmed deposit stay quiet.
@@ -312,7 +312,7 @@ namespace ValheimWayfinder {
                 unsavedMarkRevision = book.Revision;
                 nextObservationSave = Math.Min(nextObservationSave, Time.unscaledTime + 2f);
                 Logger.LogInfo("Confirmed mined " + observed.prefab + " marker " + observed.id
-                    + " from game object " + nativeZdo + ".");
+                    + " from game object " + nativeId + ".");
             }
             catch (Exception error) {
                 Logger.LogWarning("Mining observation skipped: " + error.GetBaseException().Message);

@@ -196,14 +196,14 @@ namespace ValheimWayfinder
         /// </summary>
         private bool RecordEarlySpawnerRemoval(object zdo,string id)
         {
-            object ov=Call(zdo,"GetPosition");
-            if(!(ov is Vector3))return false;
-            Vector3 position=(Vector3)ov;
+            object positionValue=Call(zdo,"GetPosition");
+            if(!(positionValue is Vector3))return false;
+            Vector3 position=(Vector3)positionValue;
             if(!InLocalScanArea(position))return false;
             object sceneInstance=Read(GameType("ZNetScene"),"instance");
-            object pv=sceneInstance==null?null:Call(zdo,"GetPrefab");
-            if(sceneInstance==null||!(pv is int))return false;
-            int prefabHash=(int)pv;
+            object prefabValue=sceneInstance==null?null:Call(zdo,"GetPrefab");
+            if(sceneInstance==null||!(prefabValue is int))return false;
+            int prefabHash=(int)prefabValue;
             if(deletedPrefabLookup==null)
                 deletedPrefabLookup=sceneInstance.GetType().GetMethod("GetPrefab",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static,null,new[]{typeof(int)},null);
             GameObject prefab=deletedPrefabLookup?.Invoke(sceneInstance,new object[]{prefabHash}) as GameObject;
@@ -261,9 +261,9 @@ namespace ValheimWayfinder
         {
             try {
                 var plugins = Read(GameType("BepInEx.Bootstrap.Chainloader"), "PluginInfos") as System.Collections.IDictionary;
-                object player=Call(Read(znetType,"instance"),"GetWorld");
-                object generatorVersion=Read(player,"m_worldGenVersion");
-                object seed=Read(player,"m_seed");
+                object world=Call(Read(znetType,"instance"),"GetWorld");
+                object generatorVersion=Read(world,"m_worldGenVersion");
+                object seed=Read(world,"m_seed");
                 if(plugins==null||generatorVersion==null||seed==null||plugins.Count>512)return null;
                 var versions=new List<string>(plugins.Count+1);
                 foreach(System.Collections.DictionaryEntry item in plugins)

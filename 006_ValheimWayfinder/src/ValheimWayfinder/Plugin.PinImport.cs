@@ -323,11 +323,11 @@ namespace ValheimWayfinder
                             observation.burning = (bool)burning ? 1 : 0;
                     }
                     object portal = ComponentOf(piece, "TeleportWorld");
-                    object target = Call(portal, "HaveTarget");
+                    object hasTarget = Call(portal, "HaveTarget");
                     // Only a bool result from HaveTarget marks the piece as a portal.
-                    if (target is bool)
+                    if (hasTarget is bool)
                     {
-                        bool linked = (bool)target;
+                        bool linked = (bool)hasTarget;
                         observation.portal = linked ? 1 : 0;
                         string tag = AlertText(Convert.ToString(Call(portal, "GetText")));
                         if (!string.IsNullOrEmpty(tag))

@@ -17,10 +17,9 @@ namespace ValheimWayfinder
         private IEnumerator CapturePois()
         {
             var findings=new List<PoiReading>();
-            var registry=GameType("ZoneSystem");
-            var zone=Read(registry,"instance");
-            var locations=Call(zone,"GetLocationList") as System.Collections.IEnumerable
-                          ??(Read(zone,"m_locationInstances") as IDictionary)?.Values;
+            var zoneSystem=Read(GameType("ZoneSystem"),"instance");
+            var locations=Call(zoneSystem,"GetLocationList") as System.Collections.IEnumerable
+                          ??(Read(zoneSystem,"m_locationInstances") as IDictionary)?.Values;
             if(locations==null)
             {
                 poiError="Location registry unavailable.";
@@ -130,13 +129,13 @@ namespace ValheimWayfinder
                     loadedLeviathans.Add(new AlertSighting{Id="leviathan:"+StableCreatureId(leviathan),Kind="leviathan",Name="Leviathan",Prefab="Leviathan",X=p.x,Y=p.y,Z=p.z});
                 }
             }
-            var here2=player.transform.position;
+            var playerPosition=player.transform.position;
             // Distances are recomputed on every call against the current player position, even
             // between rebuilds.
             if(sampleCreatureEvents&&settings.enabled && settings.leviathans) foreach(var leviathan in loadedLeviathans)
             {
                 yield return null;
-                leviathan.Distance=(float)Math.Sqrt((here2.x-leviathan.X)*(here2.x-leviathan.X)+(here2.z-leviathan.Z)*(here2.z-leviathan.Z));
+                leviathan.Distance=(float)Math.Sqrt((playerPosition.x-leviathan.X)*(playerPosition.x-leviathan.X)+(playerPosition.z-leviathan.Z)*(playerPosition.z-leviathan.Z));
                 if(leviathan.Distance<=EntityRadius) sightings.Add(leviathan);
             }
             if(sampleCreatureEvents && entityError.Length>0) alertError+=" "+entityError;
@@ -195,8 +194,8 @@ namespace ValheimWayfinder
                 if(index.completed||book==null||!HostIndexWanted(book)) yield break;
                 index.hosting=Call(Read(znetType,"instance"),"IsServer") is bool host&&host;
                 if(!index.hosting) yield break;
-                var zdo=Read(GameType("ZDOMan"),"instance");
-                var rawSectors=Read(zdo,"m_objectsBySector") as System.Collections.IList;
+                var zdoManager=Read(GameType("ZDOMan"),"instance");
+                var rawSectors=Read(zdoManager,"m_objectsBySector") as System.Collections.IList;
                 var scene=Read(GameType("ZNetScene"),"instance");
                 if(rawSectors==null||rawSectors.Count==0||scene==null)
                 {index.error=scene!=null?"Host sector index unavailable.":"Host prefab registry unavailable.";hostIndexRetryAt=UnityEngine.Time.unscaledTime+5;yield break;}

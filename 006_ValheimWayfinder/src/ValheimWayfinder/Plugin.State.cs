@@ -92,7 +92,7 @@ namespace ValheimWayfinder
     readonly Dictionary<ScanZone,object> engineScanZones=new Dictionary<ScanZone,object>();
     readonly Dictionary<int,string> resourcePrefabs=new Dictionary<int,string>();
     readonly Dictionary<string,int> registryCursors=new Dictionary<string,int>();
-    readonly Dictionary<string,(ScanZone Zone,int Bucket)> sectorCursors=new Dictionary<string,(ScanZone Zone,int Bucket)>();
+    readonly Dictionary<string,(ScanZone Zone,int Index)> sectorCursors=new Dictionary<string,(ScanZone Zone,int Index)>();
     readonly string pinToken=Guid.NewGuid().ToString("N");
     readonly ConcurrentQueue<PinJob> pinQueue=new ConcurrentQueue<PinJob>();
     readonly ConcurrentDictionary<string,PinJob> pinJobs=new ConcurrentDictionary<string,PinJob>();
@@ -152,7 +152,7 @@ namespace ValheimWayfinder
     int hostSectorCount=-1;
     int hostBucketLimit=-1;
     string hostRecordError="";
-    readonly Dictionary<int,(string Sector,string Zone,float Distance)> hostPieceTemplates=new Dictionary<int,(string,string,float)>();
+    readonly Dictionary<int,(string Prefab,string Name,float Health)> hostPieceTemplates=new Dictionary<int,(string,string,float)>();
     readonly ConcurrentQueue<VisibilityJob> visibilityQueue=new ConcurrentQueue<VisibilityJob>();
     readonly ConcurrentDictionary<string,VisibilityJob> visibilityJobs=new ConcurrentDictionary<string,VisibilityJob>();
 

@@ -92,10 +92,10 @@ namespace ValheimWayfinder
             nextHudAlert = 0f;
             nextLeviathanScan = 0f;
             ++alertRevision;
-            Tuple<string, string> ignored;
-            while (alertSettingsQueue.TryDequeue(out ignored))
+            Tuple<string, string> dropped;
+            while (alertSettingsQueue.TryDequeue(out dropped))
             {
-                alertLastRequest = ignored.Item1;
+                alertLastRequest = dropped.Item1;
                 alertSettingsError = "The active world or character changed. Save again.";
             }
             PublishAlerts();
@@ -183,7 +183,7 @@ namespace ValheimWayfinder
         {
             object id = Call(character, "GetZDOID") ?? Read(Call(Read(character, "m_nview"), "GetZDO"), "m_uid");
             if (id != null && Convert.ToUInt32(Read(id, "ID") ?? 0u) != 0u) return Convert.ToString(id, CultureInfo.InvariantCulture);
-            return "loaded:" + ((UnityEngine.Object)character).GetInstanceID().ToString(CultureInfo.InvariantCulture);
+            return "loaded:" + character.GetInstanceID().ToString(CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Serpents and the four listed prefabs are matched by name before the animal flag is
@@ -197,7 +197,7 @@ namespace ValheimWayfinder
             // Unlocalized names (starting with "$") and names that are empty after cleaning are
             // replaced. The label table is tried first, then the prefab name with underscores as
             // spaces; for example, Skeleton_Hildir becomes Brenna.
-            string safe = AlertText(name); if (safe.Length == 0 || safe.StartsWith("$")) { string room; safe = labels.TryGetValue(prefab, out room) ? room : prefab.Replace('_', ' '); }
+            string safe = AlertText(name); if (safe.Length == 0 || safe.StartsWith("$")) { string label; safe = labels.TryGetValue(prefab, out label) ? label : prefab.Replace('_', ' '); }
             Vector3 p = c.transform.position; return new AlertSighting { Id = StableCreatureId(c), Kind = kind, Prefab = prefab, Name = safe, X = p.x, Y = p.y, Z = p.z, Distance = distance, Tamed = tamed, Level = level };
         }
         AlertBatch NewAlertBatch()

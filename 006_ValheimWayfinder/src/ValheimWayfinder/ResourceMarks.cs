@@ -66,7 +66,7 @@ namespace ValheimWayfinder {
         /// </summary>
         private System.Collections.Generic.IEnumerable<ResourceMark> Nearby(float x, float z) {
             int cx=(int)Math.Floor(x), cz=(int)Math.Floor(z);
-            for(int dx=-1;dx<=1;dx++) for(int dz=-1;dz<=1;dz++) if(cells.TryGetValue((cx+dx,cz+dz),out var row)) foreach(var mark in row){
+            for(int dx=-1;dx<=1;dx++) for(int dz=-1;dz<=1;dz++) if(cells.TryGetValue((cx+dx,cz+dz),out var bucket)) foreach(var mark in bucket){
                 double ox=mark.x-x,oz=mark.z-z; if(ox*ox+oz*oz<=.0625) yield return mark;
             }
         }
@@ -117,7 +117,7 @@ namespace ValheimWayfinder {
             // sheet, at most 64 per pass, instead of retaining every placed object.
             public void Observe(Observation sample,bool live){
                 if(sample.kind!="resource"||!ResourceMarks.Stable(sample.id))return;
-                ResourceMark nearest=null;bool ambiguous=false;
+                ResourceMark soleMatch=null;bool ambiguous=false;
                 foreach(var row in owner.Nearby(sample.x,sample.z)){
                     // Rows without a height match on horizontal distance alone.
                     if(row.hasY&&!ResourceMarks.SameLocation(row.x,row.y,row.z,sample.x,sample.y,sample.z))continue;
@@ -125,15 +125,15 @@ namespace ValheimWayfinder {
                     // Once one sample touches two rows, every row it touched is set to null. A
                     // null entry is never replaced, so those rows stay excluded for the life of
                     // this matcher.
-                    if(nearest!=null){candidates[nearest]=null;ambiguous=true;}
+                    if(soleMatch!=null){candidates[soleMatch]=null;ambiguous=true;}
                     if(ambiguous)candidates[row]=null;
-                    nearest=row;
+                    soleMatch=row;
                 }
-                if(ambiguous||nearest==null||!nearest.hasY||ResourceMarks.Stable(nearest.id))return;
+                if(ambiguous||soleMatch==null||!soleMatch.hasY||ResourceMarks.Stable(soleMatch.id))return;
                 // A row claimed by two different game ids is also excluded. Only live samples
                 // create a candidate, but any sample can exclude one.
-                if(candidates.TryGetValue(nearest,out var matched)){if(matched!=null&&matched.id!=sample.id)candidates[nearest]=null;}
-                else if(live)candidates.Add(nearest,sample);
+                if(candidates.TryGetValue(soleMatch,out var matched)){if(matched!=null&&matched.id!=sample.id)candidates[soleMatch]=null;}
+                else if(live)candidates.Add(soleMatch,sample);
             }
             public bool HasCandidate=>candidates.Any(row=>row.Value!=null);
             /// <summary>

@@ -204,7 +204,7 @@ internal static class MiningConfirmationPatch {
 public sealed class NearestSamples<T> {
   public readonly struct Sample : IComparable<Sample> {
     public readonly float DistanceSquared; public readonly int Index; public readonly T Value;
-    public Sample(float distance, int index, T value) { DistanceSquared = distance; Index = index; Value = value; }
+    public Sample(float distanceSquared, int index, T value) { DistanceSquared = distanceSquared; Index = index; Value = value; }
     public int CompareTo(Sample other) { int byDistance = DistanceSquared.CompareTo(other.DistanceSquared); return byDistance == 0 ? Index.CompareTo(other.Index) : byDistance; }
   }
   readonly int capacity;

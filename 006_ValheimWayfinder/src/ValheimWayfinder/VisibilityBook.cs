@@ -501,12 +501,12 @@ namespace ValheimWayfinder
                 Array.Resize(ref subject.Slots, slotCount);
             // A subject may outlive a rule; its slot may then belong to a new
             // watch.  This generation bit avoids clearing any other watch.
-            ref Cooldown cooldown0 = ref subject.Slots[state.Slot];
+            ref Cooldown stored = ref subject.Slots[state.Slot];
             // Cooldowns are per rule and per subject, in milliseconds. A stored entry only blocks
             // if its generation matches, so an entry left by a deleted rule on a reused slot is
             // ignored.
-            if (cooldown0.Generation == state.Generation && now - cooldown0.At < cooldown) return false;
-            cooldown0 = new Cooldown { Generation = state.Generation, At = now };
+            if (stored.Generation == state.Generation && now - stored.At < cooldown) return false;
+            stored = new Cooldown { Generation = state.Generation, At = now };
             return true;
         }
 
