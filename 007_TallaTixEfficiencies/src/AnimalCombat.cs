@@ -146,8 +146,8 @@ internal static class AnimalCombat
       ZNetView view = ___m_character.GetComponent<ZNetView>();
       // Only the owner scales the hit. Rank 100 with 25% gives 1.25x.
       if (!view || !view.IsValid() || !view.IsOwner()) return;
-      float damage = Factor(view.GetZDO().GetInt("rfh.handler.rank", 0), damageCap.Value);
-      if (damage != 1f) hitData.m_damage.Modify(damage);
+      float factor = Factor(view.GetZDO().GetInt("rfh.handler.rank", 0), damageCap.Value);
+      if (factor != 1f) hitData.m_damage.Modify(factor);
     }
   }
 }

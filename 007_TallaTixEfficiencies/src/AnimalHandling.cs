@@ -224,7 +224,7 @@ internal static class AnimalHandling {
     if (created <= 0) { text += "\nWaiting for growth timer"; return; }
     // Ticks are 100 ns, so dividing by 10,000,000 gives seconds. Rounding up and flooring at zero
     // gives, for example, 5400 s as "1h 30m" and 90 s as "1m 30s".
-    double passed = (ZNet.instance.GetTime().Ticks - created) / 10_000_000.0;
+    double passed = (ZNet.instance.GetTime().Ticks - created) / (double)TimeSpan.TicksPerSecond;
     var left = TimeSpan.FromSeconds(Math.Max(0, Math.Ceiling(JuvenileDuration(young) - passed)));
     string shown = left.TotalHours >= 1 ? $"{(long)left.TotalHours}h {left.Minutes}m"
       : $"{left.Minutes}m {left.Seconds}s";
@@ -256,8 +256,8 @@ internal static class AnimalHandling {
       int rank = AnimalRank(young);
       var item = young.GetComponent<ItemDrop>();
       if (rank == 0 && item
-        && item.m_itemData.m_customData.TryGetValue(Rank, out var spare))
-        int.TryParse(spare, out rank);
+        && item.m_itemData.m_customData.TryGetValue(Rank, out var storedRank))
+        int.TryParse(storedRank, out rank);
       var nview = adult.GetComponent<ZNetView>();
       if (rank > 0 && nview && nview.IsValid() && nview.IsOwner())
         AnimalCombat.SetRank(adult, nview, rank);
@@ -271,11 +271,11 @@ internal static class AnimalHandling {
       if (!__result || !___m_myPrefab || !___m_offspringPrefab) return;
       var center = __instance.transform.position;
       float range = __instance.m_totalCheckRange;
-      int pair = SpawnSystem.GetNrOfInstances(___m_myPrefab, center, range, false, false);
+      int adults = SpawnSystem.GetNrOfInstances(___m_myPrefab, center, range, false, false);
       // Too many adults blocks birth before young are counted.
-      if (pair >= __instance.m_maxCreatures) { __result = false; return; }
+      if (adults >= __instance.m_maxCreatures) { __result = false; return; }
       int young = SpawnSystem.GetNrOfInstances(___m_offspringPrefab, center, range, false, false);
-      __result = HusbandryRules.HasBirthSpace(pair, young, __instance.m_maxCreatures);
+      __result = HusbandryRules.HasBirthSpace(adults, young, __instance.m_maxCreatures);
     }
   }
   [HarmonyPatch(typeof(Procreation), "Procreate")]
@@ -309,11 +309,11 @@ internal static class AnimalHandling {
     /// </summary>
     private static IEnumerable<CodeInstruction>
     Transpiler(IEnumerable<CodeInstruction> input) {
-      var character = AccessTools.Method(typeof(Character), nameof(Character.SetLevel));
-      var egg = AccessTools.Method(typeof(ItemDrop), nameof(ItemDrop.SetQuality));
+      var setLevel = AccessTools.Method(typeof(Character), nameof(Character.SetLevel));
+      var setQuality = AccessTools.Method(typeof(ItemDrop), nameof(ItemDrop.SetQuality));
       foreach (var instruction in input) {
-        bool baby = instruction.Calls(character);
-        if (baby || instruction.Calls(egg)) {
+        bool baby = instruction.Calls(setLevel);
+        if (baby || instruction.Calls(setQuality)) {
           yield return new(OpCodes.Ldarg_0);
           instruction.opcode = OpCodes.Call;
           instruction.operand = AccessTools.Method(typeof(Breeding),

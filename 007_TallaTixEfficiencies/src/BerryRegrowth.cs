@@ -16,40 +16,37 @@ namespace TallaTix.Efficiencies;
 internal static class BerryRegrowth {
   private static readonly Dictionary<string, ConfigEntry<int>> intervals = new();
   internal static void Configure(ConfigFile config) {
-    var plant = new Dictionary<string, int>();
+    var plantEverything = new Dictionary<string, int>();
     string path = Path.Combine(Paths.ConfigPath, "advize.PlantEverything.cfg");
     if (File.Exists(path)) {
       bool supported = false;
       foreach (string row in File.ReadLines(path)) {
-        string spare = row.Trim();
+        string trimmed = row.Trim();
         // Only keys under the Berries, Mushrooms and Flowers sections are read. Comment lines and
         // non-integer values are ignored, and a later duplicate key overwrites an earlier one.
-        if (spare.StartsWith("[")) supported = spare == "[Berries]" || spare == "[Mushrooms]" || spare == "[Flowers]";
-        else if (supported && !spare.StartsWith("#") && spare.IndexOf('=') is var eq and > 0
-            && int.TryParse(spare.Substring(eq + 1).Trim(), out var minutes))
-          plant[spare.Substring(0, eq).Trim()] = minutes;
+        if (trimmed.StartsWith("[")) supported = trimmed == "[Berries]" || trimmed == "[Mushrooms]" || trimmed == "[Flowers]";
+        else if (supported && !trimmed.StartsWith("#") && trimmed.IndexOf('=') is var eq and > 0
+            && int.TryParse(trimmed.Substring(eq + 1).Trim(), out var minutes))
+          plantEverything[trimmed.Substring(0, eq).Trim()] = minutes;
       }
     }
-    var bushes = new[] { "Blueberry", "Raspberry", "Cloudberry", "Lingonberry" };
-    foreach (string bush in bushes) {
+    foreach (string bush in new[] { "Blueberry", "Raspberry", "Cloudberry", "Lingonberry" }) {
       // A missing key leaves 0, which means the bush's own interval. Values are limited to 0–1440
       // minutes, one day.
-      plant.TryGetValue(bush + "RespawnTime", out int vanilla);
-      int native = Mathf.Clamp(vanilla, 0, 1_440);
-      var value = config.Bind("Berry regrowth", bush + " minutes",
-        native, new ConfigDescription(
+      plantEverything.TryGetValue(bush + "RespawnTime", out int configured);
+      // Keys must equal the item prefab name that IsBush and Interval look up, and the blueberry
+      // item is named Blueberries.
+      intervals[bush == "Blueberry" ? "Blueberries" : bush] = config.Bind("Berry regrowth", bush + " minutes",
+        Mathf.Clamp(configured, 0, 1_440), new ConfigDescription(
           "World minutes after picking until fruit can return. Zero uses the bush's native interval.",
           new AcceptableValueRange<int>(0, 1_440),
           new ConfigurationManagerAttributes { IsAdminOnly = true, ShowRangeAsPercent = false }));
-      // Keys must equal the item prefab name that IsBush and Interval look up, and the blueberry
-      // item is named Blueberries.
-      intervals[bush == "Blueberry" ? "Blueberries" : bush] = value;
     }
     foreach (var (name, prefab) in new[] { ("Thistle", "Thistle"), ("Mushroom", "Mushroom"),
         ("MushroomYellow", "YellowMushroom"), ("MushroomBlue", "BlueMushroom") }) {
-      plant.TryGetValue(prefab + "RespawnTime", out int vanilla);
+      plantEverything.TryGetValue(prefab + "RespawnTime", out int configured);
       intervals[name] = config.Bind("Forage regrowth", prefab + " minutes",
-        Mathf.Clamp(vanilla, 0, 1_440), new ConfigDescription(
+        Mathf.Clamp(configured, 0, 1_440), new ConfigDescription(
           "Minutes between ripe harvests. Zero uses the native interval.",
           new AcceptableValueRange<int>(0, 1_440),
           new ConfigurationManagerAttributes { IsAdminOnly = true, ShowRangeAsPercent = false }));

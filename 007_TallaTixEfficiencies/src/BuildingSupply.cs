@@ -139,9 +139,9 @@ namespace TallaTix.Efficiencies {
             foreach (Piece.Requirement r in piece.m_resources) {
                 if (!r.m_resItem || r.m_upgraderResource || r.GetAmount(0) <= 0) continue;
                 string key = r.m_resItem.m_itemData.m_shared.m_name;
-                needed.TryGetValue(key, out int may);
+                needed.TryGetValue(key, out int soFar);
                 // checked throws on overflow instead of asking for a wrapped, negative amount.
-                needed[key] = checked(may + r.GetAmount(0));
+                needed[key] = checked(soFar + r.GetAmount(0));
             }
             StationCrafting.Plan plan = new();
             void Take(Inventory inventory, CraftStorage storage) {

@@ -35,8 +35,8 @@ internal sealed class CauldronBatch
             int amount = requirement.GetAmount(1);
             if (amount <= 0) continue;
             required = true;
-            int extras = Reserve(requirement.m_resItem, amount, chests);
-            if (extras == 0)
+            int quality = Reserve(requirement.m_resItem, amount, chests);
+            if (quality == 0)
             {
                 if (recipe.m_requireOnlyOneIngredient) continue;
                 return false;
@@ -45,7 +45,7 @@ internal sealed class CauldronBatch
             if (!recipe.m_requireOnlyOneIngredient) continue;
             // The reserved quality acts as a multiplier. With amount 2, multiplier 1 and quality
             // 3: 2 + ceil(2 * 2 * 1) = 6, plus the extra amount.
-            BaseOutput += Mathf.CeilToInt((extras - 1) * recipe.m_amount *
+            BaseOutput += Mathf.CeilToInt((quality - 1) * recipe.m_amount *
                                           recipe.m_qualityResultAmountMultiplier) +
                           requirement.m_extraAmountOnlyOneIngredient;
             return BaseOutput > 0;

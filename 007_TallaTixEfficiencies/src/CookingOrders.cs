@@ -201,8 +201,8 @@ namespace TallaTix.Efficiencies
         }
         private static float Elapsed(float seconds, CookingStation station, int slot)
         {
-            int level = Batch(station, slot);
-            return level == 0 ? seconds : seconds * ForgeRules.Speed(level / 10, 3f);
+            int batch = Batch(station, slot);
+            return batch == 0 ? seconds : seconds * ForgeRules.Speed(batch / 10, 3f);
         }
         [HarmonyPatch(typeof(CookingStation), nameof(CookingStation.UpdateCooking))]
         private static class CookingTick
@@ -213,7 +213,7 @@ namespace TallaTix.Efficiencies
                 List<CodeInstruction> code = instructions.ToList();
                 System.Reflection.MethodInfo getSlot = AccessTools.Method(
                     typeof(CookingStation), "GetSlot");
-                int speed = code.FindIndex(i => i.Calls(getSlot));
+                int getSlotCall = code.FindIndex(i => i.Calls(getSlot));
                 System.Reflection.FieldInfo burns = AccessTools.Field(
                     typeof(CookingStation), "m_canOvercookItems");
                 int burn = code.FindIndex(i => i.LoadsField(burns));
@@ -221,11 +221,11 @@ namespace TallaTix.Efficiencies
                 // before the first GetSlot call, and the Add that accumulates cook time to sit
                 // three instructions before the first m_canOvercookItems load. Any other layout
                 // throws, so the patch fails rather than emitting wrong IL.
-                if (speed < 5 || burn < 5
-                    || code[speed - 5].opcode != OpCodes.Ldloc_2
+                if (getSlotCall < 5 || burn < 5
+                    || code[getSlotCall - 5].opcode != OpCodes.Ldloc_2
                     || code[burn - 3].opcode != OpCodes.Add)
                     throw new InvalidOperationException("Unsupported cooking timer layout.");
-                CodeInstruction slot = code[speed - 5];
+                CodeInstruction slot = code[getSlotCall - 5];
                 for (int i = 0; i < code.Count; i++)
                 {
                     // These calls go in just before that Add. They take the elapsed seconds

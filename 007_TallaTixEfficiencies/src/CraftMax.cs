@@ -21,8 +21,8 @@ internal static class CraftMax
     private static int space;
     private static int lastBonus;
     private static readonly FieldInfo selection = AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
-    private static readonly PropertyInfo recipeField = AccessTools.Property(CraftMax.selection.FieldType, "Recipe");
-    private static readonly PropertyInfo upgradeField = AccessTools.Property(CraftMax.selection.FieldType, "ItemData");
+    private static readonly PropertyInfo recipeProperty = AccessTools.Property(CraftMax.selection.FieldType, "Recipe");
+    private static readonly PropertyInfo upgradeProperty = AccessTools.Property(CraftMax.selection.FieldType, "ItemData");
     private static bool Modifier => Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
 
     [HarmonyPatch(typeof(InventoryGui), "OnCraftPressed")]
@@ -39,11 +39,11 @@ internal static class CraftMax
             }
 
             object selected = CraftMax.selection.GetValue(__instance);
-            Recipe recipe = (Recipe)CraftMax.recipeField.GetValue(selected);
+            Recipe recipe = (Recipe)CraftMax.recipeProperty.GetValue(selected);
             Player player = Player.m_localPlayer;
             // Upgrades, upgrader stations, and a missing recipe or player fall through to the
             // ordinary single craft.
-            if (!recipe || !player || CraftMax.upgradeField.GetValue(selected) != null || (player.GetCurrentCraftingStation()?.m_upgrader ?? false))
+            if (!recipe || !player || CraftMax.upgradeProperty.GetValue(selected) != null || (player.GetCurrentCraftingStation()?.m_upgrader ?? false))
             {
                 return true;
             }

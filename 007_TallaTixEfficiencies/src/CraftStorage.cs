@@ -52,15 +52,15 @@ internal sealed class CraftStorage : MonoBehaviour
                 return;
             }
 
-            var world = __instance.gameObject.AddComponent<CraftStorage>();
-            world.Chest = __instance;
-            world.View = ___m_nview;
-            CraftStorage.Loaded.Add(world);
+            var storage = __instance.gameObject.AddComponent<CraftStorage>();
+            storage.Chest = __instance;
+            storage.View = ___m_nview;
+            CraftStorage.Loaded.Add(storage);
             // Each handler checks again on the receiving peer before it hands chest ownership to
             // the sender.
-            world.View.Register<long, ZDOID, int>(CraftStorage.Request, world.Grant);
-            world.View.Register<ZDOID>("RFH_TroughSupply", world.GrantTrough);
-            world.View.Register<long>("RFH_BuildSupply", world.GrantBuild);
+            storage.View.Register<long, ZDOID, int>(CraftStorage.Request, storage.Grant);
+            storage.View.Register<ZDOID>("RFH_TroughSupply", storage.GrantTrough);
+            storage.View.Register<long>("RFH_BuildSupply", storage.GrantBuild);
         }
     }
 

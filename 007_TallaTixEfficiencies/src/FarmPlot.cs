@@ -74,11 +74,11 @@ internal static class FarmPlot
 	public static bool SeedCell(int index, int cells, int seedCost, int seedsProduced)
 	{
 		// Example: 40 cells, cost 1 and 3 produced give ceil(10) = 10 seeded cells.
-		var barrels = (int)Math.Ceiling((double)cells * seedCost / (seedCost + seedsProduced));
+		var seededCells = (int)Math.Ceiling((double)cells * seedCost / (seedCost + seedsProduced));
 		// True exactly when the scaled index crosses a whole number. Across indices 0..cells-1
-		// that happens barrels times, evenly spaced: with 10 of 40 it is every fourth cell,
+		// that happens seededCells times, evenly spaced: with 10 of 40 it is every fourth cell,
 		// starting at index 3.
-		return index * barrels / cells != (index + 1) * barrels / cells;
+		return index * seededCells / cells != (index + 1) * seededCells / cells;
 	}
 
 	/// <summary>
@@ -88,7 +88,7 @@ internal static class FarmPlot
 		=> enforceSoil && (growthRequiresSoil || placementRequiresSoil);
 
 	/// <summary>How many cells a seed covers: a running reserve is used first, otherwise the rank decides.</summary>
-	public static (bool digOnly, bool spent, int rest) UseSeed(int rank, int remaining, double roll)
+	public static (bool consumesStock, bool spent, int rest) UseSeed(int rank, int remaining, double roll)
 	{
 		// A reserve above zero is used before the rank is rolled again.
 		var cells = remaining > 0 ? remaining : ForgeRules.Tier(rank, 25, roll, 100f, 50f, 25f);

@@ -345,7 +345,7 @@ static class Farming
             key=>zone.View.InvokeRPC("tallatix.farm.set",key));
     }
     [HarmonyPatch(typeof(Player),nameof(Player.RaiseSkill),new Type[]{typeof(Skills.SkillType),typeof(float)})]
-    static class Training {static void Prefix(Player __instance,Skills.SkillType skill,ref float value){if(__instance!=Player.m_localPlayer || skill!=Skill || value<=0) return;var skills=Gathering.skillRecord(__instance.GetSkills(),Skill);value=ForgeRules.TrainingXp((int)skills.m_level,Gathering.requiredXp(skills),value*.5f);}}
+    static class Training {static void Prefix(Player __instance,Skills.SkillType skill,ref float value){if(__instance!=Player.m_localPlayer || skill!=Skill || value<=0) return;var record=Gathering.skillRecord(__instance.GetSkills(),Skill);value=ForgeRules.TrainingXp((int)record.m_level,Gathering.requiredXp(record),value*.5f);}}
     static int Level(Player p) {return Mathf.Clamp(Mathf.FloorToInt(Gathering.skillRecord(p.GetSkills(),Skill).m_level),1,100);}
     static int Roll(int rank,int unlock){return Tier(rank,unlock,UnityEngine.Random.value,100f,50f,25f);}
     static void Stamp(Plant plant,Player p,int rank,bool saved)
@@ -473,11 +473,11 @@ static class Farming
     /// Item1 of the seed roll decides whether stock is removed. Item2 and Item3 control the saved
     /// yield and the per-plot use counter.
     /// </summary>
-    static bool PlantOne(Crop crop,Vector3 point,Inventory inv,Player player,ZDO zone)
+    static bool PlantOne(Crop crop,Vector3 point,Inventory inv,Player player,ZDO plotData)
     {
         var key=P+"uses."+crop.Name;
         int level=Level(player);
-        var seed=FarmPlot.UseSeed(level,zone.GetInt(key,0),UnityEngine.Random.value);
+        var seed=FarmPlot.UseSeed(level,plotData.GetInt(key,0),UnityEngine.Random.value);
         // The snapshot exists only when items are removed, so a failed planting can restore them.
         var snapshot=seed.Item1?new Snapshot(inv):null;
         bool cheated=false;
@@ -504,11 +504,11 @@ static class Farming
             planted=UnityEngine.Object.Instantiate(crop.Piece.gameObject,point,rotation);
             var view=planted.GetComponent<ZNetView>();
             if(!view || !view.IsValid() || !view.IsOwner()) return true;
-            planted.GetComponent<Piece>().SetCreator(player.GetPlayerID(),((IUser)PlatformManager.DistributionPlatform.LocalUser).PlatformUserID);
+            planted.GetComponent<Piece>().SetCreator(player.GetPlayerID(),PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
             // Cheated planting stock passes its cheat flag on to the planted crop.
             if(cheated && !PlayerProfile.s_bypassCheatChecks) setCheated(view.GetZDO(),true);
             Stamp(planted.GetComponent<Plant>(),player,level,seed.Item2);
-            if(seed.Item2) zone.Set(key,seed.Item3);
+            if(seed.Item2) plotData.Set(key,seed.Item3);
             done=true;
             // This comes after `done`, so a failure here doesn't undo a finished planting.
             player.RaiseSkill(Skill,.5f);
@@ -677,15 +677,15 @@ static class Farming
         static void Postfix(Player __instance,Piece piece,bool doAttack)
         {
             if(!placed || !doAttack) return;
-            var level=Level(__instance); bool recipe=false;
+            var level=Level(__instance); bool saved=false;
             if(!__instance.PlacementCostDisabled && !ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey())) {
                 var key=P+"uses."+piece.gameObject.name;
                 __instance.m_customData.TryGetValue(key,out var text);int.TryParse(text,out var uses);
-                var seed=FarmPlot.UseSeed(level,uses,UnityEngine.Random.value);recipe=seed.Item2;
+                var seed=FarmPlot.UseSeed(level,uses,UnityEngine.Random.value);saved=seed.Item2;
                 pendingCost=piece.m_resources;skipCost=!seed.Item1;costFrame=Time.frameCount;
-                if(recipe) __instance.m_customData[key]=seed.Item3.ToString();
+                if(saved) __instance.m_customData[key]=seed.Item3.ToString();
             }
-            Stamp(placed,__instance,level,recipe);
+            Stamp(placed,__instance,level,saved);
         }
         /// <summary>
         /// This runs even if PlacePiece throws, so later plant spawns are never mistaken for a
@@ -849,10 +849,10 @@ static class Farming
             // by `add`. That `add` becomes `ldarg.0` plus a call, so `count + arg2` turns into
             // `Quantity(count, arg2, this)`. If the pattern is missing, it throws so the patch
             // fails instead of silently changing other arithmetic.
-            var code=instructions.ToList();int add=code.FindIndex(1,x=>x.opcode==System.Reflection.Emit.OpCodes.Ldarg_2);
-            if(add<1 || add+1>=code.Count || code[add+1].opcode!=System.Reflection.Emit.OpCodes.Add) throw new InvalidOperationException("Unsupported crop harvest quantity.");
-            code[add+1].opcode=System.Reflection.Emit.OpCodes.Ldarg_0;
-            code.Insert(add+2,CodeInstruction.Call(typeof(HandHarvest),nameof(Quantity)));
+            var code=instructions.ToList();int bonusArg=code.FindIndex(1,x=>x.opcode==System.Reflection.Emit.OpCodes.Ldarg_2);
+            if(bonusArg<1 || bonusArg+1>=code.Count || code[bonusArg+1].opcode!=System.Reflection.Emit.OpCodes.Add) throw new InvalidOperationException("Unsupported crop harvest quantity.");
+            code[bonusArg+1].opcode=System.Reflection.Emit.OpCodes.Ldarg_0;
+            code.Insert(bonusArg+2,CodeInstruction.Call(typeof(HandHarvest),nameof(Quantity)));
             return code;
         }
     }

@@ -27,7 +27,7 @@ internal sealed class FeedTrough : MonoBehaviour
 	/// <summary>
 	/// Inventories of loaded troughs; Accept limits only these to food.
 	/// </summary>
-	private static readonly HashSet<Inventory> slots = new();
+	private static readonly HashSet<Inventory> troughInventories = new();
 	/// <summary>
 	/// Calls the container's private Load, so stock is reread from the ZDO before it is read here.
 	/// </summary>
@@ -138,7 +138,7 @@ internal sealed class FeedTrough : MonoBehaviour
 		// that.
 		if (!view || !view.IsValid()) return;
 		chest = GetComponent<Container>();
-		slots.Add(chest.GetInventory());
+		troughInventories.Add(chest.GetInventory());
 		loaded.Add(this);
 		view.Register<long, ZDOID>(OwnerRpc, Grant);
 		InvokeRepeating(nameof(CollectXp), 2f, 4f);
@@ -147,7 +147,7 @@ internal sealed class FeedTrough : MonoBehaviour
 	private void OnDestroy()
 	{
 		loaded.Remove(this);
-		if (chest) slots.Remove(chest.GetInventory());
+		if (chest) troughInventories.Remove(chest.GetInventory());
 	}
 
 	/// <summary>The builder, when near, collects the meals banked on the trough as Animal Handling, and the trough learns their rank.</summary>
@@ -182,7 +182,7 @@ internal sealed class FeedTrough : MonoBehaviour
 	/// <summary>
 	/// Other inventories and null items pass unchanged.
 	/// </summary>
-	private static bool Accept(Inventory target, ItemDrop.ItemData item) => !slots.Contains(target) || item == null || IsFood(item);
+	private static bool Accept(Inventory target, ItemDrop.ItemData item) => !troughInventories.Contains(target) || item == null || IsFood(item);
 
 	/// <summary>Food is whatever a tameable creature eats; the list is rebuilt whenever the scene changes.</summary>
 	private static bool IsFood(ItemDrop.ItemData item)
@@ -256,28 +256,28 @@ internal sealed class FeedTrough : MonoBehaviour
 	}
 
 	/// <summary>Moves up to `wanted` of a food into the trough; both inventories are restored if the move fails.</summary>
-	private bool Fill(Inventory slot, Inventory source, ItemDrop.ItemData food, int wanted)
+	private bool Fill(Inventory trough, Inventory source, ItemDrop.ItemData food, int wanted)
 	{
 		var portion = food.Clone();
 		portion.m_stack = Math.Min(wanted, food.m_stack);
 		// Nothing is moved unless the whole portion fits.
-		if (portion.m_stack <= 0 || !slot.CanAddItem(portion, portion.m_stack)) return false;
+		if (portion.m_stack <= 0 || !trough.CanAddItem(portion, portion.m_stack)) return false;
 		var amount = portion.m_stack;
 		var sourceBefore = new CauldronBatch.Snapshot(source);
-		var slotBefore = new CauldronBatch.Snapshot(slot);
+		var troughBefore = new CauldronBatch.Snapshot(trough);
 		var moved = false;
 		try
 		{
 			// Moved is true only if both steps succeed. Otherwise, or on a throw, both snapshots
 			// are restored.
-			return moved = source.RemoveItem(food, amount) && slot.AddItem(portion);
+			return moved = source.RemoveItem(food, amount) && trough.AddItem(portion);
 		}
 		finally
 		{
 			if (!moved)
 			{
 				sourceBefore.Restore();
-				slotBefore.Restore();
+				troughBefore.Restore();
 			}
 		}
 	}
@@ -298,22 +298,22 @@ internal sealed class FeedTrough : MonoBehaviour
 	{
 		if (loaded.Count == 0) return;
 		var animal = ai.GetComponent<Tameable>();
-		var peer = ai.GetComponent<ZNetView>();
+		var animalView = ai.GetComponent<ZNetView>();
 		// Feeding runs only on the client that owns the animal.
-		if (!animal || !peer || !peer.IsValid() || !peer.IsOwner()) return;
+		if (!animal || !animalView || !animalView.IsValid() || !animalView.IsOwner()) return;
 		foreach (var trough in loaded)
 		{
 			if (!trough || !trough.view.IsValid() || !trough.NearAnimal(ai) || !trough.chest || trough.chest.IsInUse() ||
 			    trough.Data.GetInt(ZDOVars.s_inUse) != 0) continue;
 			// A trough owned elsewhere is asked for with the animal's id, and the loop moves on.
 			// The first meal served ends it.
-			if (!trough.view.IsOwner()) trough.Request(0L, peer.GetZDO().m_uid);
-			else if (trough.Serve(ai, animal, peer)) return;
+			if (!trough.view.IsOwner()) trough.Request(0L, animalView.GetZDO().m_uid);
+			else if (trough.Serve(ai, animal, animalView)) return;
 		}
 	}
 
 	/// <summary>Feeds a hungry animal from the trough, restocking it first from the nearest chest in range when it holds nothing the animal eats.</summary>
-	private bool Serve(MonsterAI ai, Tameable animal, ZNetView peer)
+	private bool Serve(MonsterAI ai, Tameable animal, ZNetView animalView)
 	{
 		if (!animal.IsHungry()) return false;
 		refresh(chest);
@@ -360,7 +360,7 @@ internal sealed class FeedTrough : MonoBehaviour
 		if (meal == null) return false;
 		var consumed = ai.m_consumeItems.Find(food => food && meal.m_dropPrefab && food.name == meal.m_dropPrefab.name);
 		if (!consumed) return false;
-		var lastFed = peer.GetZDO().GetLong(ZDOVars.s_tameLastFeeding);
+		var lastFed = animalView.GetZDO().GetLong(ZDOVars.s_tameLastFeeding);
 		// Serving marks this eat call as coming from a trough, and the finally always clears it.
 		AnimalHandling.Serving = true;
 		try
@@ -374,12 +374,12 @@ internal sealed class FeedTrough : MonoBehaviour
 
 		// The meal counts only if ConfirmedMeal accepts the feeding stamps from before and after
 		// the call.
-		if (!HusbandryRules.ConfirmedMeal(lastFed, peer.GetZDO().GetLong(ZDOVars.s_tameLastFeeding))) return false;
+		if (!HusbandryRules.ConfirmedMeal(lastFed, animalView.GetZDO().GetLong(ZDOVars.s_tameLastFeeding))) return false;
 		// Rank is at least 1 before the builder has collected.
 		var rank = Math.Max(1, Data.GetInt("rfh.handler.rank"));
 		// When SavesMeal holds, the food stays in the trough.
 		if (!AnimalHandling.SavesMeal(rank)) stock.RemoveItem(meal, 1);
-		AnimalCombat.SetRank(animal, peer, rank);
+		AnimalCombat.SetRank(animal, animalView, rank);
 		Data.Set(Pending, Data.GetInt(Pending) + 1);
 		CollectXp();
 		return true;
@@ -411,7 +411,7 @@ internal sealed class FeedTrough : MonoBehaviour
 		/// </summary>
 		[UsedImplicitly]
 		private static bool Prefix(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item, Vector2i pos)
-			=> FeedTrough.Accept(__instance.GetInventory(), item) && (!slots.Contains(fromInventory) ||
+			=> FeedTrough.Accept(__instance.GetInventory(), item) && (!troughInventories.Contains(fromInventory) ||
 			                                                          FeedTrough.Accept(fromInventory,
 				                                                          __instance.GetInventory().GetItemAt(pos.x, pos.y)));
 	}

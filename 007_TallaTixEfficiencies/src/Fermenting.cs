@@ -37,10 +37,10 @@ internal static class Fermenting {
  /// The sender is matched through ZDO ownership and must be within 10 m.
  /// </summary>
  static Player NearbyPeer(Fermenter station,long sender){foreach(var p in Player.GetAllPlayers()){var v=p.GetComponent<ZNetView>();if(v&&v.IsValid()&&v.GetZDO().GetOwner()==sender&&Vector3.Distance(p.transform.position,station.transform.position)<=10)return p;}return null;}
- internal static void ReadKeys(GameObject hover,Player player,bool next,bool confirm,string apply){if(!(hover.GetComponentInParent<Fermenter>() is Fermenter b)||!barrels.TryGetValue(b,out Barrel barrel)||!barrel.View.IsValid()||!PrivateArea.CheckAccess(b.transform.position,0,true,false))return;
+ internal static void ReadKeys(GameObject hover,Player player,bool next,bool confirm,string apply){if(!(hover.GetComponentInParent<Fermenter>() is Fermenter station)||!barrels.TryGetValue(station,out Barrel barrel)||!barrel.View.IsValid()||!PrivateArea.CheckAccess(station.transform.position,0,true,false))return;
   if(barrel.Piece.GetCreator()!=player.GetPlayerID()){player.Message(MessageHud.MessageType.Center,"Only the builder can set a fermenting order.");return;}if(!next)return;
   var c=barrel.Recipes.Select(r=>new RecipeChoice(r.m_from.name,Localization.instance.Localize(r.m_from.m_itemData.m_shared.m_name),Localization.instance.Localize(r.m_to.m_itemData.m_shared.m_name),r.m_from.m_itemData.GetIcon())).ToArray();
-  RecipePicker.Open(b,player,"Fermenter",c,Saved(barrel),()=>barrel.View.IsValid()&&barrel.Piece.GetCreator()==player.GetPlayerID(),key=>barrel.View.InvokeRPC(ListKey,key));}
+  RecipePicker.Open(station,player,"Fermenter",c,Saved(barrel),()=>barrel.View.IsValid()&&barrel.Piece.GetCreator()==player.GetPlayerID(),key=>barrel.View.InvokeRPC(ListKey,key));}
  static bool RequestCredit(Fermenter station,Barrel barrel,int hash,ref bool result){
   // Credits only apply to an empty barrel. __result is set so the patched game call reports
   // success.
@@ -84,7 +84,7 @@ internal static class Fermenting {
   static void Postfix(Fermenter __instance,long sender,int nameHash,bool cheated,bool __state){if(!__state||!barrels.TryGetValue(__instance,out Barrel b)||b.Data.GetInt(ZDOVars.s_content)!=nameHash)return;
    // With no player found, the level is 0, and this is stored as the batch rank.
    var player=b.LoadingAuto?Player.m_localPlayer:NearbyPeer(__instance,sender);int level=player?Mathf.Clamp(player.GetComponent<ZNetView>().GetZDO().GetInt(PlayerRank,1),1,100):0;
-   int stock=b.UsingCredit?b.Data.GetInt(Credits(nameHash)):Roll(level,25);
+   int stock=b.UsingCredit?b.Data.GetInt(Credits(nameHash)):Roll(level,ForgeRules.Savings);
    // Paying with a credit counts as a base saving, the same as a refund roll, when deciding
    // whether bottles may also roll.
    bool both=b.UsingCredit||stock>1;
@@ -94,7 +94,7 @@ internal static class Fermenting {
    b.Data.Set(LastBase,nameHash);b.Data.Set(Rank,level);
    // Automatic work earns 0.2 here plus 0.3 when bottled, which is half of the manual 0.4 plus
    // 0.6.
-   b.Data.Set(Yield,ForgeRules.CanRollOutput(level,both)?Roll(level,50):1);b.Data.Set(AutoBatch,b.LoadingAuto);if(!player)return;if(b.LoadingAuto)Award(player,.2f);else b.View.InvokeRPC(sender,Experience,0);}}
+   b.Data.Set(Yield,ForgeRules.CanRollOutput(level,both)?Roll(level,ForgeRules.Output):1);b.Data.Set(AutoBatch,b.LoadingAuto);if(!player)return;if(b.LoadingAuto)Award(player,.2f);else b.View.InvokeRPC(sender,Experience,0);}}
  /// <summary>
  /// This uses the rank saved at loading, so aging time does not depend on who is nearby later.
  /// </summary>
@@ -127,7 +127,7 @@ internal static class Fermenting {
  [HarmonyPatch(typeof(Fermenter),"SlowUpdate")] static class Automatic{static void Postfix(Fermenter __instance,bool ___m_hasRoof,bool ___m_exposed){if(!barrels.TryGetValue(__instance,out Barrel b)||!b.View.IsValid()||!b.View.IsOwner()||Time.time<b.NextTransfer)return;b.NextTransfer=Time.time+3;
    // Automation only runs on the owning client when its player is the recorded operator within 40
    // m.
-   var operatorCheck=Player.m_localPlayer;if(operatorCheck==null||b.Data.GetLong(Operator)!=operatorCheck.GetPlayerID()||Vector3.Distance(operatorCheck.transform.position,__instance.transform.position)>40||!PrivateArea.CheckAccess(__instance.transform.position,0,false,false))return;
+   var localPlayer=Player.m_localPlayer;if(localPlayer==null||b.Data.GetLong(Operator)!=localPlayer.GetPlayerID()||Vector3.Distance(localPlayer.transform.position,__instance.transform.position)>40||!PrivateArea.CheckAccess(__instance.transform.position,0,false,false))return;
    var d=b.Data;int content=d.GetInt(ZDOVars.s_content);
    // Only batches loaded automatically are bottled here, and only once their age passes the
    // duration.

@@ -96,12 +96,12 @@ internal static class FurnaceOrders
                     if (!___m_nview.IsValid() || !___m_nview.IsOwner()
                         || !piece.IsPlacedByPlayer())
                         return;
-                    var owner = Player.GetPlayer(piece.GetCreator());
-                    var creator = owner
-                        ? owner.GetComponent<ZNetView>() : null;
-                    if (!creator || !creator.IsValid()
-                        || creator.GetZDO().GetOwner() != sender
-                        || Vector3.Distance(owner.transform.position,
+                    var builder = Player.GetPlayer(piece.GetCreator());
+                    var builderView = builder
+                        ? builder.GetComponent<ZNetView>() : null;
+                    if (!builderView || !builderView.IsValid()
+                        || builderView.GetZDO().GetOwner() != sender
+                        || Vector3.Distance(builder.transform.position,
                             piece.transform.position) > 10f)
                         return;
                     // The whole key is rejected unless every entry names a conversion this furnace

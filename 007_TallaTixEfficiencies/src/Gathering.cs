@@ -242,7 +242,7 @@ public sealed class Gathering : BaseUnityPlugin
             roll = UnityEngine.Random.Range(0, 1_000_000);
             data.Set(RollKey, roll);
         }
-        return ForgeRules.Tier(level, 50, roll / 1_000_000.0, 100f, 50f, 25f);
+        return ForgeRules.Tier(level, ForgeRules.Output, roll / 1_000_000.0, 100f, 50f, 25f);
     }
 
     private static void ResetRoll(ZDO data)

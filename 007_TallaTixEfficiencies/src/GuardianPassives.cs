@@ -13,7 +13,7 @@ internal static class GuardianPassives
     /// <summary>
     /// Each set lives only as long as its Player object.
     /// </summary>
-    private static readonly ConditionalWeakTable<Player, HashSet<string>> pending = new ConditionalWeakTable<Player, HashSet<string>>();
+    private static readonly ConditionalWeakTable<Player, HashSet<string>> attuned = new ConditionalWeakTable<Player, HashSet<string>>();
     private static ConfigEntry<bool> enabled;
     internal static void Configure(ConfigFile config)
     {
@@ -26,12 +26,12 @@ internal static class GuardianPassives
     }
     internal static void Apply(Player player)
     {
-        HashSet<string> remembered=pending.GetOrCreateValue(player);
+        HashSet<string> remembered=attuned.GetOrCreateValue(player);
         string saved;
         // Saved names are comma-joined, and names that fail Valid are dropped on load.
         if(player.m_customData.TryGetValue(Key,out saved))remembered.UnionWith(saved.Split(',').Where(Valid));
-        string handle=player.GetGuardianPowerName();
-        if(handle!=null&&Valid(handle))remembered.Add(handle);
+        string activePower=player.GetGuardianPowerName();
+        if(activePower!=null&&Valid(activePower))remembered.Add(activePower);
         // With nothing attuned, m_customData is left untouched.
         if(remembered.Count==0)return;
         // Ordinal sorting keeps the saved string the same for the same set.
@@ -53,7 +53,7 @@ internal static class GuardianPassives
             if(string.IsNullOrEmpty(name))return;
             // A comma list is accepted, and every valid entry is remembered.
             string[] valid=name.Split(',').Where(Valid).ToArray();if(valid.Length==0)return;
-            pending.GetOrCreateValue(__instance).UnionWith(valid);
+            attuned.GetOrCreateValue(__instance).UnionWith(valid);
             // The original method receives only the last valid name.
             if(name.Contains(","))name=valid.Last();
         }

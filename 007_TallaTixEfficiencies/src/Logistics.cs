@@ -46,7 +46,7 @@ internal static class Logistics
             AccessTools.Method(typeof(ItemDrop), "Save", Type.EmptyTypes));
 
     private delegate bool Put(Inventory inventory, ItemDrop.ItemData item, int count,
-        int x, int y, bool skip);
+        int x, int y, bool isSwap);
 
     private static readonly Put put = AccessTools.MethodDelegate<Put>(
         AccessTools.Method(typeof(Inventory), "AddItem",
@@ -174,7 +174,7 @@ internal static class Logistics
         if (!cursors.TryGetValue(chest, out var cursor) || cursor.Before == null) return;
         var inventory = chest.GetInventory();
         int received = 0;
-        var created = new HashSet<GameObject>();
+        var inputPrefabs = new HashSet<GameObject>();
         // Prefabs with leftovers are inputs, so their growth is not deposited output.
         foreach (var item in inventory.GetAllItems())
         {
@@ -182,7 +182,7 @@ internal static class Logistics
             // A stack that was already here beyond its pending amount marks its prefab as an
             // input.
             if (cursor.Before.TryGetValue(item, out int was) && was > claimed && item.m_dropPrefab)
-                created.Add(item.m_dropPrefab);
+                inputPrefabs.Add(item.m_dropPrefab);
         }
         foreach (var item in inventory.GetAllItems())
         {
@@ -193,7 +193,7 @@ internal static class Logistics
             // New growth of an input prefab is not queued for sorting. Any other growth adds to
             // the pending amount, capped at the current stack. For example, a new stack of 5 wood
             // with no earlier wood leaves 5 pending.
-            int retained = delta > 0 && created.Contains(item.m_dropPrefab) ? 0 : delta;
+            int retained = delta > 0 && inputPrefabs.Contains(item.m_dropPrefab) ? 0 : delta;
             int kept = Math.Min(item.m_stack, claimed + retained);
             if (kept > 0) cursor.Pending[item] = kept;
             else cursor.Pending.Remove(item);

@@ -152,8 +152,8 @@ internal static class Mining
                 return true;
             if (!hit.CheckToolTier(Tier(__instance), false))
                 return true;
-            ZNetView attempt = __instance.GetComponent<ZNetView>();
-            if (!attempt || !attempt.IsValid())
+            ZNetView rockView = __instance.GetComponent<ZNetView>();
+            if (!rockView || !rockView.IsValid())
                 return true;
             Skills.Skill record = Gathering.skillRecord(player.GetSkills(), skill);
             int rank = Mathf.Clamp((int)record.m_level, 0, 100);
@@ -210,16 +210,15 @@ internal static class Mining
             // Decoding: 138 % 101 = 37 for the rank, and 138 >= 101 marks a break. Rank 100
             // encodes as 100 or 201.
             int value = hit.m_weakSpot - Tag;
-            Strike pending = new()
+            active = new()
             {
                 Rock = __instance,
                 Raw = hit.Clone(),
-                Rank = value % 101,
-                BreakAll = value >= 101,
+                Rank = value % Whole,
+                BreakAll = value >= Whole,
                 Table = __instance is MineRock5 modern ? modern.m_dropItems :
                     __instance is MineRock old ? old.m_dropItems : __instance.GetComponent<DropOnDestroyed>()?.m_dropWhenDestroyed
             };
-            active = pending;
         }
 
         /// <summary>
@@ -265,18 +264,18 @@ internal static class Mining
                 value = (float)sectionHealth.GetValue(((System.Collections.IList)modernAreas.GetValue(rock))[index]);
                 QueueSections(rock, strike);
             }
-            else if (strike.Rock is MineRock copper)
+            else if (strike.Rock is MineRock legacyRock)
             {
-                value = copper.GetComponent<ZNetView>().GetZDO().GetFloat("Health" + index.ToString(), copper.GetHealth());
-                QueueSections(copper, strike);
+                value = legacyRock.GetComponent<ZNetView>().GetZDO().GetFloat("Health" + index.ToString(), legacyRock.GetHealth());
+                QueueSections(legacyRock, strike);
             }
             else
             {
-                Destructible ore = (Destructible)strike.Rock;
+                Destructible destructible = (Destructible)strike.Rock;
                 // Maximum health scaled by world level. It is the fallback when no health is
                 // stored yet.
-                float max = ore.m_health * (1f + Game.m_worldLevel * Game.instance.m_worldLevelMineHPMultiplier);
-                value = ore.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, max);
+                float max = destructible.m_health * (1f + Game.m_worldLevel * Game.instance.m_worldLevelMineHPMultiplier);
+                value = destructible.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, max);
             }
             // Keeps the normal damage whenever it already exceeds the remaining health.
             return Mathf.Max(normal, value);

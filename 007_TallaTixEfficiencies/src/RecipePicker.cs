@@ -54,7 +54,7 @@ internal static class RecipePicker
     private static void Choose(string key)
     {
         if (priorities == null) { Select(key); return; }
-        if (!priorities.Remove(key) && priorities.Count < 3) priorities.Add(key);
+        if (!priorities.Remove(key) && priorities.Count < StationPriority.Limit) priorities.Add(key);
         Draw();
     }
 
@@ -185,7 +185,7 @@ internal static class RecipePicker
             if (index >= visible.Length) continue;
             RecipeChoice choice = visible[index];
             // Once three are chosen, only the chosen tiles stay clickable, so they can be removed.
-            tile.Button.interactable = priorities == null || priorities.Contains(choice.Key) || priorities.Count < 3;
+            tile.Button.interactable = priorities == null || priorities.Contains(choice.Key) || priorities.Count < StationPriority.Limit;
             // The icon replaces the caption only when a tooltip can still show the label.
             // Otherwise the tile shows its text.
             bool hasIcon = choice.Icon && tile.Tooltip;

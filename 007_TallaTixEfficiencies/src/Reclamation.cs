@@ -78,11 +78,11 @@ internal static class Reclamation
         }
 
         // One description serves both rates. Values are limited to 0–100 and marked admin-only.
-        var range = new ConfigDescription("Fraction of a full batch's base and upgrade costs, in percent.",
+        var percentDescription = new ConfigDescription("Fraction of a full batch's base and upgrade costs, in percent.",
             new AcceptableValueRange<int>(0, 100),
             new ConfigurationManagerAttributes { IsAdminOnly = true });
-        recovery = config.Bind("Reclamation", "Return percent", 100, range);
-        stationRate = config.Bind("Reclamation", "Workstation return percent", 50, range);
+        recovery = config.Bind("Reclamation", "Return percent", 100, percentDescription);
+        stationRate = config.Bind("Reclamation", "Workstation return percent", 50, percentDescription);
         adminOnly = config.Bind("Reclamation", "Restrict inventory recycling to admins", true,
             new ConfigDescription("All players may reclaim at a matching workstation.",
                 null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
@@ -192,8 +192,7 @@ internal static class Reclamation
                 return true;
             Player player = Player.m_localPlayer;
             if (!player) return true;
-            Inventory inv = grid.GetInventory();
-            return Preview(player, inv, item, openChest(InventoryGui.instance));
+            return Preview(player, grid.GetInventory(), item, openChest(InventoryGui.instance));
         }
 
         internal static bool Preview(Player player, Inventory inv, ItemDrop.ItemData item, Container chest)
@@ -208,7 +207,7 @@ internal static class Reclamation
             // Also rechecked at confirmation. A chest must still be open, owned and accessible.
             // With a station, the player must stay at the same one within its use distance, and
             // the recipe must match it. Without a station, the admin setting decides.
-            bool Where() => (!fromChest
+            bool AtAllowedPlace() => (!fromChest
                     || chest && openChest(InventoryGui.instance) == chest && chest.IsOwner()
                         && PrivateArea.CheckAccess(chest.transform.position, 0f, false, false))
                 && (station
@@ -216,14 +215,14 @@ internal static class Reclamation
                         && Vector3.Distance(station.transform.position, player.transform.position) <= station.m_useDistance
                     : !adminOnly.Value || ZNet.instance && ZNet.instance.LocalPlayerIsAdminOrHost());
 
-            if (!Where())
+            if (!AtAllowedPlace())
             {
                 player.Message(MessageHud.MessageType.Center, "Use the matching crafting station to reclaim this item.");
                 return false;
             }
             bool Valid()
                 => player && player == Player.m_localPlayer && !player.IsDead() && InventoryGui.IsVisible()
-                    && Where() && inv.ContainsItem(item) && !Protected(item);
+                    && AtAllowedPlace() && inv.ContainsItem(item) && !Protected(item);
             if (!Valid())
             {
                 player.Message(MessageHud.MessageType.Center, "Equipped, quest and custom-data items are protected.");

@@ -235,8 +235,7 @@ namespace TallaTix.Efficiencies
                 {
                     // Keeps the health fraction. For example, 400 of 500 raised to a 600 max
                     // becomes 480.
-                    var health = SailingRules.RescaleHealth(data.GetFloat(ZDOVars.s_health, current), current, target);
-                    data.Set(ZDOVars.s_health, health);
+                    data.Set(ZDOVars.s_health, SailingRules.RescaleHealth(data.GetFloat(ZDOVars.s_health, current), current, target));
                     data.Set(MaxHull, target);
                 }
             }

@@ -20,9 +20,9 @@ internal static class StationCrafting
         KeyValuePair<Recipe, ItemDrop.ItemData> selection,
         ItemDrop.ItemData upgrade, bool multi, int amount);
 
-    private static LegacyHave? handHave;
-    private static LegacyDisplay? otherDisplay;
-    private static LegacyClick? handClick;
+    private static LegacyHave? legacyHave;
+    private static LegacyDisplay? legacyDisplay;
+    private static LegacyClick? legacyClick;
     private static readonly List<Action> restoreLegacy = new();
     private static readonly AccessTools.FieldRef<InventoryGui, int> variant
         = AccessTools.FieldRefAccess<InventoryGui, int>("m_craftVariant");
@@ -45,12 +45,12 @@ internal static class StationCrafting
         selection = AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
         selectedRecipe = AccessTools.Property(selection.FieldType, "Recipe");
         selectedItem = AccessTools.Property(selection.FieldType, "ItemData");
-        fi(typeof(Player), "HaveRequirementItems", "HaveRequirementItems_Patch", false, ref handHave!);
-        fi(typeof(InventoryGui), "SetupRequirement", "InventoryGui_SetupRequirement_Patch", false, ref otherDisplay!);
+        TakeOver(typeof(Player), "HaveRequirementItems", "HaveRequirementItems_Patch", false, ref legacyHave!);
+        TakeOver(typeof(InventoryGui), "SetupRequirement", "InventoryGui_SetupRequirement_Patch", false, ref legacyDisplay!);
         if (selectedRecipe != null && selectedItem != null)
-            fi(typeof(InventoryGui), "OnCraftPressed", "DoCrafting_Patch", true, ref handClick!);
+            TakeOver(typeof(InventoryGui), "OnCraftPressed", "DoCrafting_Patch", true, ref legacyClick!);
 
-        void fi<T>(Type native, string name, string nested, bool prefix, ref T handler) where T : Delegate
+        void TakeOver<T>(Type native, string name, string nested, bool prefix, ref T handler) where T : Delegate
         {
             MethodInfo? original = AccessTools.Method(native, name);
             MethodInfo? method = AccessTools.Method(type.GetNestedType(nested, BindingFlags.Public | BindingFlags.NonPublic), prefix ? "Prefix" : "Postfix");
@@ -72,9 +72,9 @@ internal static class StationCrafting
 
     internal static void RestoreCompatibility()
     {
-        handHave = null;
-        otherDisplay = null;
-        handClick = null;
+        legacyHave = null;
+        legacyDisplay = null;
+        legacyClick = null;
         // Handlers are nulled before re-patching, and the list is cleared so a second call
         // restores nothing twice.
         foreach (Action restore in restoreLegacy) restore();
@@ -121,7 +121,7 @@ internal static class StationCrafting
     /// </summary>
     internal static Plan? Quote(Stock stock, Recipe recipe, bool upgrader, int quality, int multiplier)
     {
-        Plan all = new(); Plan? atMost = null; int best = int.MaxValue;
+        Plan all = new(); Plan? bestSingle = null; int best = int.MaxValue;
         // Units already assigned to earlier requirements, so two requirements naming the same item
         // never spend the same stack twice.
         Dictionary<ItemDrop.ItemData, int> reserved = new();
@@ -181,12 +181,12 @@ internal static class StationCrafting
                 target.Single = target.Lines[0].Stack.Stack;
                 target.Need = need;
                 target.Extra = req.m_extraAmountOnlyOneIngredient;
-                atMost = target;
+                bestSingle = target;
                 best = bestRemote;
                 if (bestRemote == 0) break;
             }
         }
-        return recipe.m_requireOnlyOneIngredient ? atMost : all;
+        return recipe.m_requireOnlyOneIngredient ? bestSingle : all;
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ internal static class StationCrafting
         {
             if (!AtStation(__instance))
             {
-                handHave?.Invoke(__instance, ref __result, piece, discover, qualityLevel, ___m_knownMaterial, amount);
+                legacyHave?.Invoke(__instance, ref __result, piece, discover, qualityLevel, ___m_knownMaterial, amount);
                 return;
             }
             if (!discover)
@@ -363,7 +363,7 @@ internal static class StationCrafting
         {
             if (!craft || !AtStation(player))
             {
-                otherDisplay?.Invoke(InventoryGui.instance, elementRoot, req, player, craft, quality, craftMultiplier);
+                legacyDisplay?.Invoke(InventoryGui.instance, elementRoot, req, player, craft, quality, craftMultiplier);
                 return;
             }
             if (!__result || !req.m_resItem) return;
@@ -386,9 +386,9 @@ internal static class StationCrafting
         private static bool Prefix(InventoryGui __instance, ItemDrop.ItemData ___m_craftUpgradeItem,
             bool ___m_multiCrafting, int ___m_multiCraftAmount)
         {
-            if (handClick == null || AtStation(Player.m_localPlayer)) return true;
+            if (legacyClick == null || AtStation(Player.m_localPlayer)) return true;
             object selection = StationCrafting.selection!.GetValue(__instance);
-            return handClick(__instance, new KeyValuePair<Recipe, ItemDrop.ItemData>(
+            return legacyClick(__instance, new KeyValuePair<Recipe, ItemDrop.ItemData>(
                 (Recipe)StationCrafting.selectedRecipe!.GetValue(selection),
                 (ItemDrop.ItemData)StationCrafting.selectedItem!.GetValue(selection)),
                 ___m_craftUpgradeItem, ___m_multiCrafting, ___m_multiCraftAmount);

@@ -103,7 +103,7 @@ namespace TallaTix.Efficiencies
                     // Zero at the top and bottom rows and 1 in the middle, so strip edges stay
                     // dark.
                     float highlight = Mathf.Sin(Mathf.PI * around);
-                    pixels[row * 64 + column] = Color.Lerp((Color32)new Color32(105, 68, 39, 255), (Color32)new Color32(233, 196, 141, 255), highlight * (.28f + .57f * warp + .15f * fibres));
+                    pixels[row * 64 + column] = Color.Lerp(new Color32(105, 68, 39, 255), new Color32(233, 196, 141, 255), highlight * (.28f + .57f * warp + .15f * fibres));
                 }
             texture.SetPixels32(pixels);
             texture.Apply(true, true);
@@ -336,15 +336,15 @@ namespace TallaTix.Efficiencies
             // 0.12–1.2. A centre 1 m up gives 0.6 m.
             var anchor = neck + animal.transform.forward * Mathf.Clamp((neck.y - transform.position.y) * .6f, .12f, 1.2f);
             if (!hand) hand = player.GetVisEquipment()?.m_rightHand;
-            var holding = hand ? hand.position : player.GetCenterPoint() + player.transform.right * .24f;
+            var handPoint = hand ? hand.position : player.GetCenterPoint() + player.transform.right * .24f;
             // Sag is 0.32 at 1 m or closer and 0.06 at 5 m or beyond. At 3 m it is 0.19.
-            float sag = Mathf.Lerp(.32f, .06f, Mathf.InverseLerp(1f, 5f, Vector3.Distance(anchor, holding)));
+            float sag = Mathf.Lerp(.32f, .06f, Mathf.InverseLerp(1f, 5f, Vector3.Distance(anchor, handPoint)));
             for (int i = 0; i < tether.positionCount; i++)
             {
                 float t = (float)i / (tether.positionCount - 1);
                 // 4t(1−t) peaks at 1 when t = 0.5, which is point 6 of 13, so the middle drops by
                 // the full sag.
-                tether.SetPosition(i, Vector3.Lerp(anchor, holding, t) - Vector3.up * (4f * t * (1f - t) * sag));
+                tether.SetPosition(i, Vector3.Lerp(anchor, handPoint, t) - Vector3.up * (4f * t * (1f - t) * sag));
             }
         }
 

@@ -39,7 +39,7 @@ namespace TallaTix.Efficiencies
       string prefab = item.m_dropPrefab ? item.m_dropPrefab.name : "";
       // Weapon types win before any name rule.
       if (type is ItemDrop.ItemData.ItemType.OneHandedWeapon or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) return "weapons";
-      if (epicMaterials.TryGetValue(prefab, out string epicBook)) return epicBook;
+      if (epicMaterials.TryGetValue(prefab, out string epicGroup)) return epicGroup;
       if (prefab.EndsWith("_ShardStone", StringComparison.OrdinalIgnoreCase)) return "shard stones";
       return type switch
       {

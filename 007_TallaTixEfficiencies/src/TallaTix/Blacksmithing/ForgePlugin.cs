@@ -175,7 +175,7 @@ public sealed class ForgePlugin {
         // A pending SavedInput flag makes this batch consume normally while still counting as
         // saved.
         if (zdo.GetBool(SavedInput, false)) { zdo.Set(SavedInput, false); remaining = 1; }
-        int uses = remaining > 0 ? remaining : Roll(station.BatchRank, 25);
+        int uses = remaining > 0 ? remaining : Roll(station.BatchRank, ForgeRules.Savings);
         // Also true on the last, consuming use of a saved run, so the whole run is held to the
         // Master rule for bonus output.
         station.SavedIngredientThisBatch = uses > 1 || remaining > 0;
@@ -191,7 +191,7 @@ public sealed class ForgePlugin {
     private static float FuelCost(Smelter machine) {
       if (!stations.TryGetValue(machine, out var station)) return machine.m_fuelPerProduct;
       ZDO zdo = station.View.GetZDO(); int tier = zdo.GetInt(FuelTier, 0);
-      if (tier == 0) { tier = Roll(station.BatchRank, 25); zdo.Set(FuelTier, tier, false); }
+      if (tier == 0) { tier = Roll(station.BatchRank, ForgeRules.Savings); zdo.Set(FuelTier, tier, false); }
       return (float)machine.m_fuelPerProduct / tier;
     }
     /// <summary>
@@ -208,7 +208,7 @@ public sealed class ForgePlugin {
       // output.
       bool saved = station.SavedIngredientThisBatch || tier > 1;
       if (!ForgeRules.CanRollOutput(station.BatchRank, saved)) return;
-      int copies = Roll(station.BatchRank, 50);
+      int copies = Roll(station.BatchRank, ForgeRules.Output);
       for (int added = 1; added < copies; added++) enqueue(machine, ore);
     }
     /// <summary>
