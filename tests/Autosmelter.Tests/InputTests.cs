@@ -1,4 +1,4 @@
-// 001-J1..J5: stations fed from chests and from the ground.
+// Stations fed from chests and from the ground.
 using System.Linq;
 using Host;
 using UnityEngine;

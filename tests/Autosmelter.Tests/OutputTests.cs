@@ -1,4 +1,4 @@
-// 001-J6..J10: outputs marked, ejected, stored, kept through merges and reloads.
+// Outputs marked, ejected, stored, kept through merges and reloads.
 using System.Linq;
 using Host;
 using UnityEngine;

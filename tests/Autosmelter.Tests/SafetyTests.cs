@@ -1,4 +1,4 @@
-// 001-J11..J15: two peers, access and wards, the old settings file, the report, switching off
+// Two peers, access and wards, the old settings file, the report, switching off
 // and a startup that fails.
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// 007-J25..J27: Animal Handling (meals, taming, growth, breeding), the feeding trough, and tame
+// Animal Handling (meals, taming, growth, breeding), the feeding trough, and tame
 // health and damage by rank.
 using System.Linq;
 using Host;

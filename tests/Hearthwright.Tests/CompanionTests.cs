@@ -1,4 +1,4 @@
-// 007-J28 and J39: Pet Pantry's hunger patch and CraftFromContainers' crafting patches, taken over
+// Pet Pantry's hunger patch and CraftFromContainers' crafting patches, taken over
 // while the plugin runs and given back when it is unloaded (the test game has both mods).
 using System.Linq;
 using Host;

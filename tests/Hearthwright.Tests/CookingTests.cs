@@ -1,4 +1,4 @@
-// 007-J16..J19: cauldron orders, cooking-station orders, the B/N station keys, and the Fermenting
+// Cauldron orders, cooking-station orders, the B/N station keys, and the Fermenting
 // skill with its automatic loading and bottling.
 using System.Linq;
 using Host;

@@ -1,4 +1,4 @@
-// 007-J37..J40: reclaiming materials (Alt+right-click, the Reclaim tab), Craft Max, crafting from
+// Reclaiming materials (Alt+right-click, the Reclaim tab), Craft Max, crafting from
 // chests near a station and building from chests near the player.
 using System.Linq;
 using Host;

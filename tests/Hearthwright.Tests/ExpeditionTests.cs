@@ -1,4 +1,4 @@
-// 007-J35..J36: expedition rules (stacks, carry weight, food, stamina, building) and passive
+// Expedition rules (stacks, carry weight, food, stamina, building) and passive
 // guardian powers.
 using System.Linq;
 using Host;

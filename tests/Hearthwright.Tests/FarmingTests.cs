@@ -1,4 +1,4 @@
-// 007-J20..J24: the farm plot sign, crop tuning, the wild-plant starters, seed saving with Farming
+// The farm plot sign, crop tuning, the wild-plant starters, seed saving with Farming
 // XP, and berry and forage regrowth.
 using System.Linq;
 using Host;

@@ -1,4 +1,4 @@
-// 007-J5..J9: Blacksmithing at the smelter, kiln and blast furnace, the skills dialog, the settings
+// Blacksmithing at the smelter, kiln and blast furnace, the skills dialog, the settings
 // import, and the processing stations.
 using System.Diagnostics;
 using System.IO;

@@ -1,4 +1,4 @@
-// 007-J1..J4: hives and nests, their automatic collection, manual extraction, and the spawn sync.
+// Hives and nests, their automatic collection, manual extraction, and the spawn sync.
 using Host;
 using UnityEngine;
 using Xunit;

@@ -1,4 +1,4 @@
-// 007-J30..J32: Butchering (knife kills on tame animals), Mining (pickaxe strikes, whole-node
+// Butchering (knife kills on tame animals), Mining (pickaxe strikes, whole-node
 // breaks, extra ore) and Wood Cutting (axe strikes, extra wood, stump removal, falling logs).
 using System.Linq;
 using Host;

@@ -1,4 +1,4 @@
-// 007-J29: the stock lead: used on a tame animal it toggles the lead; the animal follows its handler
+// The stock lead: used on a tame animal it toggles the lead; the animal follows its handler
 // on a rope, and the lead lets go past 80 m or when the animal dies.
 using System.Linq;
 using Host;

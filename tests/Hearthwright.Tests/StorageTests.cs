@@ -1,4 +1,4 @@
-// 007-J10..J15: storage automation between public chests, loose drops, station feeding and output,
+// Storage automation between public chests, loose drops, station feeding and output,
 // the transfer trail, and the furnace material priority.
 using System.Linq;
 using Host;

@@ -1,4 +1,4 @@
-// 007-J33..J34: Cartography (revealing new land trains it; discoveries shared and received) and
+// Cartography (revealing new land trains it; discoveries shared and received) and
 // Sailing (time aboard trains it; the captain's rank boosts the ship).
 using System.Linq;
 using Host;

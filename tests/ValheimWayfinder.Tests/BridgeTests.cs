@@ -1,4 +1,4 @@
-// The jobs of the local HTTP bridge (006-J1 to J11, J23, J28) and its request rules.
+// The jobs of the local HTTP bridge and its request rules.
 using System.Linq;
 using System.Net;
 using System.Text.Json;

@@ -1,4 +1,4 @@
-// The game-side jobs of 006 in the stand-in world (006-J12 to J22, J24 to J27).
+// The game-side jobs of 006 in the stand-in world.
 using System.Linq;
 using System.Text.Json;
 using BepInEx;

@@ -1,4 +1,4 @@
-// 006-J8: the map page and its scripts, served from the web folder beside the DLL with an ETag.
+// The map page and its scripts, served from the web folder beside the DLL with an ETag.
 using System.IO;
 using System.Net;
 using System.Net.Http;

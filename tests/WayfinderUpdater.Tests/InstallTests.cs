@@ -1,4 +1,4 @@
-// 004-J5 and J7: Install latest Wayfinder from the stand-in update site, waiting for the game.
+// Install latest Wayfinder from the stand-in update site, waiting for the game.
 using System.IO;
 using System.Linq;
 using Xunit;

@@ -1,4 +1,4 @@
-// 004-J6: the checks of a downloaded package (UpdaterCore.ReadPackage) before anything is installed.
+// The checks of a downloaded package (UpdaterCore.ReadPackage) before anything is installed.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

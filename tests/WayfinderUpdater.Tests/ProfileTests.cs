@@ -1,4 +1,4 @@
-// 004-J2 and J3: the profiles the updater lists, and Browse.
+// The profiles the updater lists, and Browse.
 using System.IO;
 using Microsoft.Win32;
 using Xunit;

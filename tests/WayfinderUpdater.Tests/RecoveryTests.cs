@@ -1,4 +1,4 @@
-// 004-J8 and the install's own checks: recovery from pending.json, restoring the backup when an
+// The install's own checks: recovery from pending.json, restoring the backup when an
 // install fails, no downgrade, and an up-to-date install left alone (UpdaterCore.Install).
 using System;
 using System.Collections.Generic;

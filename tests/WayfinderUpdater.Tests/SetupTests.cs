@@ -1,4 +1,4 @@
-// 004-J4: Save one-time setup.
+// Save one-time setup.
 using System.IO;
 using Microsoft.Win32;
 using TallaTix.WayfinderUpdater;

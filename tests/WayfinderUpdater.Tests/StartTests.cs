@@ -1,4 +1,4 @@
-// 004-J1: how the updater starts: the window, the update button's link, refused arguments, one copy.
+// How the updater starts: the window, the update button's link, refused arguments, one copy.
 using System.IO;
 using Xunit;
 
