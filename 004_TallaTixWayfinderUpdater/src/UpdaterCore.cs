@@ -176,8 +176,8 @@ namespace TallaTix.WayfinderUpdater
             string backup = Within(Path.Combine(profile, "WayfinderUpdaterBackups"), record.backup);
             NoLinks(plugin); NoLinks(backup); ensureClosed();
             // The old folder had been moved out and nothing was published, so the backup is moved
-            // back. If a plugin DLL already exists, the install had finished and only the record
-            // is stale.
+            // back. If a plugin DLL already exists, the install had finished, and if neither folder
+            // exists, a first install stopped before publishing: either way only the record is stale.
             if (!Directory.Exists(plugin) && Directory.Exists(backup)) { Directory.Move(backup, plugin); log("Recovered the previous Wayfinder installation after an interrupted update."); }
             else if ((Directory.Exists(plugin) || Directory.Exists(backup)) && !File.Exists(Path.Combine(plugin, "ValheimWayfinder.dll"))) throw new InvalidDataException("An interrupted update needs attention. Your previous files are in " + backup);
             File.Delete(recovery);
